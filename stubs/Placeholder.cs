@@ -1,0 +1,3 @@
+namespace MonoTorrent.Client { }
+namespace MaterialDesignThemes.Wpf { }
+namespace HandyControl.Controls { }
