@@ -160,7 +160,7 @@ namespace aTubeCatcher
                         var notification = new System.Windows.Forms.NotifyIcon()
                         {
                             Icon = System.Drawing.SystemIcons.Information,
-                            BalloonTipTitle = Resources.PasteFromClipboard,
+                            BalloonTipTitle = Properties.Resources.PasteFromClipboard,
                             BalloonTipText = "\n\r" + clipboardtext
                         };
                         notification.BalloonTipClicked += (s, e) =>
@@ -189,7 +189,7 @@ namespace aTubeCatcher
             try
             {
                 var fbd = new System.Windows.Forms.FolderBrowserDialog();
-                fbd.Description = Resources.SaveDownloadsTo;
+                fbd.Description = Properties.Resources.SaveDownloadsTo;
                 fbd.ShowNewFolderButton = true;
                 fbd.UseDescriptionForTitle = true;
                 // The current folder is preselected only if it still exists. Otherwise the dialog
@@ -247,8 +247,8 @@ namespace aTubeCatcher
                 if (!StorageManager.CanWriteToDirectory(this.carpeta.Text))
                 {
                     MessageBox.Show(
-                        $"{Resources.WindowsIsBlockingAccessToSelectedDownloadsFolder}\n\n{this.carpeta.Text}\n\n{Resources.PleaseSelectADifferentFolderToSaveYourDownloads}",
-                        Resources.WindowsControlledFolderError,
+                        $"{Properties.Resources.WindowsIsBlockingAccessToSelectedDownloadsFolder}\n\n{this.carpeta.Text}\n\n{Properties.Resources.PleaseSelectADifferentFolderToSaveYourDownloads}",
+                        Properties.Resources.WindowsControlledFolderError,
                         MessageBoxButton.OK,
                         MessageBoxImage.Warning
                         );
@@ -308,7 +308,7 @@ namespace aTubeCatcher
                             // result leaves the list empty.
                             if (result is object && result is bool shouldLoad && shouldLoad == true)
                             {
-                                var progressDialog = new ProgressDialog("", Resources.RecoveringDownloadList, new CancellationTokenSource());
+                                var progressDialog = new ProgressDialog("", Properties.Resources.RecoveringDownloadList, new CancellationTokenSource());
                                 // DialogHost.Show completes only when the dialog closes, so it is
                                 // not awaited here. Awaiting it would stop the load below from
                                 // ever starting.

@@ -696,7 +696,7 @@ namespace aTubeCatcher
                         {
                             using (var pump = new StreamPump(exeProcess.StandardError.BaseStream, reader.BaseStream, 4096))
                             {
-                                pump.Pump();
+                                pump.Pump(null);
                                 exeProcess.WaitForExit(3000);
                                 pump.Wait(1000);
                                 // The pump left the position at the end of what it wrote, so the
@@ -1169,7 +1169,7 @@ namespace aTubeCatcher
             System.IO.MemoryStream outMemoryStream = new MemoryStream();
             using (var pump = new StreamPump(p.StandardOutput.BaseStream, outMemoryStream, 4096))
             {
-                pump.Pump();
+                pump.Pump(null);
                 while (!p.WaitForExit(outputUpdateTimeoutInMilliseconds))
                 {
                     if (lastValue != outMemoryStream.Position)

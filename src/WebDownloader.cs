@@ -761,7 +761,7 @@ namespace aTubeCatcher
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void OnDownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
+        private void OnDownloadProgressChanged(object sender, Downloader.DownloadProgressChangedEventArgs e)
         {
             try
             {
@@ -780,7 +780,7 @@ namespace aTubeCatcher
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void OnChunkDownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
+        private void OnChunkDownloadProgressChanged(object sender, Downloader.DownloadProgressChangedEventArgs e)
         {
         }
 

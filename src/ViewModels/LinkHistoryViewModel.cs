@@ -35,7 +35,7 @@ namespace aTubeCatcher.ViewModels
         public event PropertyChangedEventHandler PropertyChanged;
 
         private FileSystemWatcher fsw;
-        private Timer timerForReloadThumbnailsFilter;
+        private System.Timers.Timer timerForReloadThumbnailsFilter;
 
         private System.Action<PropertyChangedEventArgs> RaisePropertyChanged()
         {
@@ -149,7 +149,7 @@ namespace aTubeCatcher.ViewModels
 
                 if (this.timerForReloadThumbnailsFilter == null)
                 {
-                    this.timerForReloadThumbnailsFilter = new Timer(1000);
+                    this.timerForReloadThumbnailsFilter = new System.Timers.Timer(1000);
                     this.timerForReloadThumbnailsFilter.Elapsed += TimerForReloadThumbnailsFilter_Elapsed;
                     this.timerForReloadThumbnailsFilter.AutoReset = false;
                 }

@@ -573,7 +573,7 @@ namespace aTubeCatcher.ViewModels
                             else
                                 MessageBox.Show(Resources.UpdatesMessage, Resources.Update, MessageBoxButton.OK, MessageBoxImage.Information);
                             updateIconKind = PackIconKind.FlagOutline;
-                            updateIconforeGroundColor = Brushes.Yellow;
+                            updateIconforeGroundColor = System.Windows.Media.Brushes.Yellow;
                             searchingForUpdates = false;
                             versioningMessage = msg;
                         });
@@ -582,7 +582,7 @@ namespace aTubeCatcher.ViewModels
                     {
                         // The last-check time is stored only after a successful check. After a
                         // failure, the next tick shows the "searching" state again.
-                        if (updateCheckResult != SearchUpdatesDialog.atcUpdateCheckResult.UpdateCheckFailure)
+                        if (updateCheckResult != SearchUpdatesDialog.atcUpdateCheckResult.Error)
                         {
                             Settings.Default.LastUpdateCheck = DateTime.Now;
                             Settings.Default.Save();
@@ -603,7 +603,7 @@ namespace aTubeCatcher.ViewModels
             // the first tick comes 4 s later, so they are normally in place before the timer
             // overwrites them.
             updateIconKind = (PackIconKind)1692;
-            updateIconforeGroundColor = Brushes.Green;
+            updateIconforeGroundColor = System.Windows.Media.Brushes.Green;
             versioningMessage = " " + Resources.Version + " " + Application.ResourceAssembly.GetName().Version.ToString();
         }
 

@@ -61,7 +61,7 @@ namespace aTubeCatcher.Views
                 if (sender is Expander expander && MainScrollView != null)
                 {
                     // Get the position of the expander in the ScrollViewer
-                    var relativePosition = expander.TranslatePoint(new Point(0, 0), MainScrollView);
+                    var relativePosition = expander.TranslatePoint(new System.Windows.Point(0, 0), MainScrollView);
 
                     // Scroll the ScrollViewer to the position of the expander
                     double adjustedOffset = MainScrollView.VerticalOffset + relativePosition.Y;

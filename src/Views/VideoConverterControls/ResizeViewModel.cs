@@ -36,7 +36,7 @@ class ResizeViewModel : INotifyPropertyChanged
         {
             this.MutateVerbose(ref _startPosition, value, RaisePropertyChanged());
             // Convert.ToInt32 rounds to whole seconds, so 12.6 shows as 00:00:13.
-            startTimeText = new TimeSpan(0, 0, Convert.ToInt32(value));
+            startTimeText = new TimeSpan(0, 0, System.Convert.ToInt32(value));
             startPosTimer.Enabled = false;
             startPosTimer.Enabled = true;
         }
@@ -172,7 +172,7 @@ class ResizeViewModel : INotifyPropertyChanged
         set
         {
             this.MutateVerbose(ref _endPosition, value, RaisePropertyChanged());
-            endTimeText = new TimeSpan(0, 0, Convert.ToInt32(value));
+            endTimeText = new TimeSpan(0, 0, System.Convert.ToInt32(value));
             stopPosTimer.Enabled = false;
             stopPosTimer.Enabled = true;
         }
@@ -210,8 +210,8 @@ class ResizeViewModel : INotifyPropertyChanged
     /// Debounce timers for the previews; their Elapsed handlers run on a thread-pool thread, not on
     /// the UI thread.
     /// </summary>
-    private Timer startPosTimer = new Timer(500);
-    private Timer stopPosTimer = new Timer(500);
+    private System.Timers.Timer startPosTimer = new System.Timers.Timer(500);
+    private System.Timers.Timer stopPosTimer = new System.Timers.Timer(500);
 
 
 
@@ -293,7 +293,7 @@ class ResizeViewModel : INotifyPropertyChanged
 
                if (!string.IsNullOrEmpty(path))
                {
-                   if (File.Exists(path))
+                   if (System.IO.File.Exists(path))
                    {
                        System.Windows.Input.Mouse.OverrideCursor = Cursors.Wait;
                        workingFile = new FileInfo(path);
@@ -460,7 +460,7 @@ class ResizeViewModel : INotifyPropertyChanged
         {
             if (workingFile.Exists)
             {
-                var image = await VideoConverter.GetThumbnailInternal(workingFile.FullName, 300, 200, startPosition,
+                var image = await aTubeCatcher.VideoConverter.GetThumbnailInternal(workingFile.FullName, 300, 200, startPosition,
                     getVideoCropArguments());
                 if (image != null)
                 {
@@ -481,7 +481,7 @@ class ResizeViewModel : INotifyPropertyChanged
         {
             if (workingFile.Exists)
             {
-                var image = await VideoConverter.GetThumbnailInternal(workingFile.FullName, 300, 200, endPosition,
+                var image = await aTubeCatcher.VideoConverter.GetThumbnailInternal(workingFile.FullName, 300, 200, endPosition,
                     getVideoCropArguments());
                 if (image != null)
                 {
