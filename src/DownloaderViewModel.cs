@@ -1,12 +1,7 @@
 using aTubeCatcher.ViewModels;
-using Egorozh.ColorPicker.WPF.Dialog;
-using HtmlAgilityPack;
 using MaterialDesignThemes.Wpf;
-using Microsoft.Extensions.Logging.Abstractions;
 using MonoTorrent;
-using MonoTorrent.BEncoding;
 using MonoTorrent.Client;
-using QRCoder;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

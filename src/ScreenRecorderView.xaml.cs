@@ -1,8 +1,5 @@
-using aTubeCatcher.DataModels;
 using aTubeCatcher.ViewModels;
 using CaptureManagerToCSharpProxy.Interfaces;
-using Composition.WindowsRuntimeHelpers;
-using LibVLCSharp.Shared;
 using System;
 using System.IO;
 using System.Threading.Tasks;

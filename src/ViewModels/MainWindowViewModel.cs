@@ -3,7 +3,6 @@ using aTubeCatcher.Properties;
 using aTubeCatcher.Views;
 using CaptureManagerToCSharpProxy;
 using MaterialDesignThemes.Wpf;
-using Python.Runtime;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.ObjectModel;

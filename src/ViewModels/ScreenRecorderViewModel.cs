@@ -17,9 +17,6 @@ using System.Windows.Threading;
 using System.Windows;
 using MaterialDesignThemes.Wpf;
 using System.Collections.ObjectModel;
-using QRCoder;
-using MaterialDesignColors;
-using SkiaSharp;
 
 
 namespace aTubeCatcher.ViewModels

@@ -1,8 +1,5 @@
 using aTubeCatcher.Models;
 using aTubeCatcher.Views.VideoConverterControls;
-using DownloaderCoreModule;
-using MediaToolkit.Core;
-using SharedComponents;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,5 +1,4 @@
 using aTubeCatcher.Properties;
-using HtmlAgilityPack;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;

@@ -1,4 +1,3 @@
-using aTubeCatcher.Helper;
 using MaterialDesignThemes.Wpf;
 using Microsoft.Win32;
 using System.ComponentModel;

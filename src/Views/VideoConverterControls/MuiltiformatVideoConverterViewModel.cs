@@ -1,4 +1,3 @@
-using aTubeCatcher.Helper;
 using MaterialDesignThemes.Wpf;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
