@@ -1,3 +1,2 @@
-namespace MonoTorrent.Client { }
 namespace MaterialDesignThemes.Wpf { }
 namespace HandyControl.Controls { }

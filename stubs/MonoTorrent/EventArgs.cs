@@ -1,0 +1,107 @@
+// Stands in for the MonoTorrent library's event arguments and the peer types they carry.
+using System;
+
+namespace MonoTorrent
+{
+    /// <summary>A peer as known before connecting to it.</summary>
+    public sealed class PeerInfo
+    {
+        internal PeerInfo(Uri connectionUri)
+        {
+            ConnectionUri = connectionUri;
+        }
+
+        public Uri ConnectionUri { get; }
+    }
+}
+
+namespace MonoTorrent.Client
+{
+    /// <summary>A connected peer.</summary>
+    public sealed class PeerId
+    {
+        internal PeerId(Uri uri)
+        {
+            Uri = uri;
+        }
+
+        public Uri Uri { get; }
+    }
+
+    public enum ConnectionFailureReason
+    {
+        Unreachable,
+        HandshakeFailed,
+        Unknown
+    }
+
+    public sealed class TorrentStateChangedEventArgs : EventArgs
+    {
+        internal TorrentStateChangedEventArgs(TorrentState oldState, TorrentState newState)
+        {
+            OldState = oldState;
+            NewState = newState;
+        }
+
+        public TorrentState OldState { get; }
+
+        public TorrentState NewState { get; }
+    }
+
+    public sealed class PeersAddedEventArgs : EventArgs
+    {
+        internal PeersAddedEventArgs()
+        {
+        }
+    }
+
+    public sealed class PeerConnectedEventArgs : EventArgs
+    {
+        internal PeerConnectedEventArgs(PeerId peer)
+        {
+            Peer = peer;
+        }
+
+        public PeerId Peer { get; }
+    }
+
+    public sealed class ConnectionAttemptFailedEventArgs : EventArgs
+    {
+        internal ConnectionAttemptFailedEventArgs(PeerInfo peer, ConnectionFailureReason reason)
+        {
+            Peer = peer;
+            Reason = reason;
+        }
+
+        public PeerInfo Peer { get; }
+
+        public ConnectionFailureReason Reason { get; }
+    }
+
+    public sealed class PieceHashedEventArgs : EventArgs
+    {
+        internal PieceHashedEventArgs(int pieceIndex, bool hashPassed)
+        {
+            PieceIndex = pieceIndex;
+            HashPassed = hashPassed;
+        }
+
+        public int PieceIndex { get; }
+
+        public bool HashPassed { get; }
+    }
+
+    public sealed class AnnounceResponseEventArgs : EventArgs
+    {
+        internal AnnounceResponseEventArgs(Uri tracker, bool successful)
+        {
+            Tracker = tracker;
+            Successful = successful;
+        }
+
+        /// <summary>The tracker's announce address.</summary>
+        public Uri Tracker { get; }
+
+        public bool Successful { get; }
+    }
+}
