@@ -1,4 +1,3 @@
-using Egorozh.ColorPicker.WPF.Dialog;
 using MaterialDesignColors;
 using MaterialDesignThemes.MahApps;
 using MaterialDesignThemes.Wpf;

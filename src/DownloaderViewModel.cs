@@ -1,5 +1,4 @@
 using aTubeCatcher.ViewModels;
-using Egorozh.ColorPicker.WPF.Dialog;
 using HtmlAgilityPack;
 using MaterialDesignThemes.Wpf;
 using Microsoft.Extensions.Logging.Abstractions;

@@ -1,3 +1,1 @@
 namespace MonoTorrent.Client { }
-namespace MaterialDesignThemes.Wpf { }
-namespace HandyControl.Controls { }

@@ -1,0 +1,107 @@
+// Stand-in for the MaterialDesignThemes.Wpf library: PackIcon and PackIconKind. The icon art is not
+// rebuilt: an icon takes its place and size and draws nothing visible.
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+
+namespace MaterialDesignThemes.Wpf
+{
+    /// <summary>
+    /// The icon names the program uses in code, in XAML and as strings bound to Kind. Numeric casts
+    /// such as (PackIconKind)6918 compile but name no member here.
+    /// </summary>
+    public enum PackIconKind
+    {
+        Autorenew,
+        Bookmark,
+        BugReplay,
+        Calendar,
+        Camera,
+        Cast,
+        Cellphone,
+        Clock,
+        ClockWarning,
+        Close,
+        ContentCopy,
+        ContentCutOutline,
+        ContentPaste,
+        DeleteOutline,
+        DotsVertical,
+        Download,
+        EmoticonOutline,
+        File,
+        FileRemoveOutline,
+        FileSearch,
+        FlagOutline,
+        Folder,
+        FolderHome,
+        FolderOpenOutline,
+        FolderOutline,
+        FormatAnnotationPlus,
+        HandsPray,
+        History,
+        Microphone,
+        MusicNoteOutline,
+        MusicNoteSwapOutline,
+        OpenInNew,
+        Pause,
+        Pencil,
+        Play,
+        PlayCircleOutline,
+        PlaylistEdit,
+        Qrcode,
+        Rotate3dVariant,
+        ScissorsCuttingOutline,
+        Settings,
+        SettingsOutline,
+        Stop,
+        StopCircleOutline,
+        Television,
+        TickCircle,
+        TimerSandFull,
+        TransformationOutline,
+        TrayArrowDown,
+        Vacuum,
+        VideoMoeMinus,
+        VideoSwitchOutline,
+    }
+
+    /// <summary>
+    /// A blank square placeholder for an icon: 16 x 16 unless Width/Height say otherwise. Kind takes
+    /// enum values or, from XAML and bindings, their names as strings.
+    /// </summary>
+    public class PackIcon : Control
+    {
+        private const double DefaultSize = 16;
+
+        public static readonly DependencyProperty KindProperty = DependencyProperty.Register(
+            nameof(Kind), typeof(PackIconKind), typeof(PackIcon), new FrameworkPropertyMetadata(default(PackIconKind)));
+
+        static PackIcon()
+        {
+            FocusableProperty.OverrideMetadata(typeof(PackIcon), new FrameworkPropertyMetadata(false));
+            IsTabStopProperty.OverrideMetadata(typeof(PackIcon), new FrameworkPropertyMetadata(false));
+        }
+
+        public PackIconKind Kind
+        {
+            get { return (PackIconKind)GetValue(KindProperty); }
+            set { SetValue(KindProperty, value); }
+        }
+
+        protected override Size MeasureOverride(Size constraint)
+        {
+            return new Size(System.Math.Min(DefaultSize, constraint.Width), System.Math.Min(DefaultSize, constraint.Height));
+        }
+
+        protected override Size ArrangeOverride(Size arrangeBounds)
+        {
+            return arrangeBounds;
+        }
+
+        protected override void OnRender(DrawingContext drawingContext)
+        {
+            drawingContext.DrawRectangle(Brushes.Transparent, null, new Rect(RenderSize));
+        }
+    }
+}
