@@ -1,2 +1,0 @@
-namespace MaterialDesignThemes.Wpf { }
-namespace HandyControl.Controls { }
