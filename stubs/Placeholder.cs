@@ -1,3 +1,0 @@
-namespace MonoTorrent.Client { }
-namespace MaterialDesignThemes.Wpf { }
-namespace HandyControl.Controls { }
