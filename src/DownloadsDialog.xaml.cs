@@ -361,10 +361,9 @@ namespace aTubeCatcher
                         subtitlesCombo.Items.SortDescriptions.Add(new SortDescription("languageDisplayName", ListSortDirection.Ascending));
                         subtitlesCombo.ItemsSource = mi.subtitles.items;
                         subtitlesCombo.SelectionChanged += SubtitlesCombo_SelectionChanged;
-                        // First() throws when no language matches the current culture name. The
-                        // catch then skips setting showSubtitlesSelector, so the subtitle panel
-                        // stays hidden.
-                        subtitlesCombo.SelectedItem = mi.subtitles.items.First(x => CultureInfo.CurrentCulture.Name.IndexOf(x.language) >= 0);
+                        // The language of the current culture is preselected; when none matches,
+                        // nothing is selected and the user can still pick another language.
+                        subtitlesCombo.SelectedItem = SubtitleManager.GetSubtitleItem(CultureInfo.CurrentCulture.Name, ref mi.subtitles.items);
                         showSubtitlesSelector = true;
                     }
                 }

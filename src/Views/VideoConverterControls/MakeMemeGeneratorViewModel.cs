@@ -413,17 +413,7 @@ namespace aTubeCatcher.Views.VideoConverterControls
 
         private BitmapImage ImageToBitmapImage(Image image)
         {
-            var stream = StreamManager.GetStream();
-            new Bitmap(image).Save(stream, ImageFormat.Bmp);
-            stream.Seek(0, SeekOrigin.Begin);
-            var bitmapimage = new BitmapImage();
-            bitmapimage.BeginInit();
-            // OnLoad reads the whole stream during EndInit, so the image no longer depends on the
-            // stream after this.
-            bitmapimage.CacheOption = BitmapCacheOption.OnLoad;
-            bitmapimage.StreamSource = stream;
-            bitmapimage.EndInit();
-            return bitmapimage;
+            return BitmapTools.BitmapToImageSource(image);
         }
 
         private Action<PropertyChangedEventArgs> RaisePropertyChanged()

@@ -500,18 +500,7 @@ class ResizeViewModel : INotifyPropertyChanged
     /// </summary>
     BitmapImage ImageToBitmapImage(System.Drawing.Image image)
     {
-        var ms = StreamManager.GetStream();
-        new System.Drawing.Bitmap(image).Save(ms,
-            ImageFormat.Bmp);
-        ms.Seek(0, SeekOrigin.Begin);
-        BitmapImage bitmapImage = new BitmapImage();
-
-        bitmapImage.BeginInit();
-        bitmapImage.CacheOption = BitmapCacheOption.OnLoad;
-        bitmapImage.StreamSource = ms;
-        bitmapImage.EndInit();
-
-        return bitmapImage;
+        return BitmapTools.BitmapToImageSource(image);
     }
 
     private Action<PropertyChangedEventArgs> RaisePropertyChanged()
