@@ -96,6 +96,11 @@ namespace aTubeCatcher
 
         #region JSON
 
+        /// <summary>
+        /// Shared, so the member lists of each type are worked out once.
+        /// </summary>
+        private static readonly DataMembersContractResolver MembersResolver = new DataMembersContractResolver();
+
         private static Newtonsoft.Json.JsonSerializer CreateSerializer(Type rootType)
         {
             var settings = new JsonSerializerSettings
@@ -106,7 +111,7 @@ namespace aTubeCatcher
                 TypeNameHandling = TypeNameHandling.Auto,
                 TypeNameAssemblyFormatHandling = TypeNameAssemblyFormatHandling.Simple,
                 SerializationBinder = new KnownAssembliesBinder(rootType),
-                ContractResolver = new DataMembersContractResolver(),
+                ContractResolver = MembersResolver,
                 ReferenceLoopHandling = ReferenceLoopHandling.Ignore,
                 // Lists that constructors pre-fill are replaced, not appended to.
                 ObjectCreationHandling = ObjectCreationHandling.Replace,
@@ -260,8 +265,7 @@ namespace aTubeCatcher
 
         /// <summary>
         /// Only types from the program itself, from the assemblies of the saved type and its type
-        /// arguments, and plain collections of the framework may be named in a file; and never
-        /// live objects.
+        /// arguments, and plain collections of the framework may be named in a file.
         /// </summary>
         private sealed class KnownAssembliesBinder : DefaultSerializationBinder
         {
@@ -292,7 +296,7 @@ namespace aTubeCatcher
 
             private bool IsAllowed(Type type, int depth)
             {
-                if (type == null || depth > 8 || !allowed.Contains(type.Assembly) || IsLiveObjectType(type))
+                if (type == null || depth > 8 || !allowed.Contains(type.Assembly))
                     return false;
                 if (type.IsArray)
                     return IsAllowed(type.GetElementType(), depth + 1);
