@@ -79,17 +79,9 @@ namespace aTubeCatcher.Models
         /// <summary>
         /// Count shown on the tab's badge; never below 0.
         /// </summary>
-        public int Notifications
+        public int NotificationsCount
         {
             get => _notifications;
-        }
-
-        /// <summary>
-        /// True while the badge has something to show.
-        /// </summary>
-        public bool HasNotifications
-        {
-            get => _notifications > 0;
         }
 
         /// <summary>
@@ -123,8 +115,7 @@ namespace aTubeCatcher.Models
 
         private void RaiseNotificationsChanged()
         {
-            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Notifications)));
-            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(HasNotifications)));
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(NotificationsCount)));
         }
     }
 }
