@@ -3,6 +3,8 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
+using Size = System.Windows.Size;
+using Brushes = System.Windows.Media.Brushes;
 
 namespace MaterialDesignThemes.Wpf
 {

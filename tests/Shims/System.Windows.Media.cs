@@ -1,0 +1,48 @@
+// Test-side shim: the WPF colour, brush and image base types that the linked files touch.
+namespace System.Windows.Media
+{
+    public struct Color
+    {
+        public byte A { get; set; }
+        public byte R { get; set; }
+        public byte G { get; set; }
+        public byte B { get; set; }
+        public static Color FromArgb(byte a, byte r, byte g, byte b) => new Color { A = a, R = r, G = g, B = b };
+        public static Color FromRgb(byte r, byte g, byte b) => FromArgb(0xFF, r, g, b);
+    }
+
+    public static class Colors
+    {
+        public static Color White => Color.FromRgb(0xFF, 0xFF, 0xFF);
+        public static Color Black => Color.FromRgb(0, 0, 0);
+    }
+
+    public class Freezable : DependencyObject
+    {
+        public bool CanFreeze => true;
+        public bool IsFrozen { get; private set; }
+        public void Freeze() => IsFrozen = true;
+    }
+
+    public abstract class Brush : Freezable { }
+
+    public class SolidColorBrush : Brush
+    {
+        public SolidColorBrush(Color color) { Color = color; }
+        public Color Color { get; set; }
+    }
+
+    public static class Brushes
+    {
+        public static SolidColorBrush Transparent => new SolidColorBrush(Color.FromArgb(0, 0xFF, 0xFF, 0xFF));
+    }
+
+    public class Pen { }
+
+    public abstract class DrawingContext
+    {
+        public abstract void DrawRectangle(Brush brush, Pen pen, Rect rectangle);
+    }
+
+    public abstract class ImageSource : Freezable { }
+}

@@ -1,0 +1,101 @@
+// Test-side shim: the few WPF types in System.Windows that the linked program and stub files touch.
+// Plain net10.0 has no WPF; these keep the linked code compiling and run no UI. There is no running
+// application in the tests, so Application.Current stays null.
+using System.Windows.Threading;
+
+namespace System.Windows
+{
+    public class Application
+    {
+        public static Application Current { get; protected set; }
+        public ResourceDictionary Resources { get; set; } = new ResourceDictionary();
+        public Window MainWindow { get; set; }
+        public Dispatcher Dispatcher { get; } = new Dispatcher();
+        public void Shutdown() { }
+        protected virtual void OnStartup(StartupEventArgs e) { }
+        protected virtual void OnExit(ExitEventArgs e) { }
+    }
+
+    public class ResourceDictionary : Collections.Generic.Dictionary<object, object> { }
+
+    public class StartupEventArgs : EventArgs
+    {
+        public string[] Args { get; } = Array.Empty<string>();
+    }
+
+    public class ExitEventArgs : EventArgs { }
+
+    public enum FlowDirection { LeftToRight, RightToLeft }
+
+    public class DependencyObject
+    {
+        private readonly Collections.Generic.Dictionary<DependencyProperty, object> values = new();
+        public object GetValue(DependencyProperty property) => values.TryGetValue(property, out object value) ? value : property.DefaultValue;
+        public void SetValue(DependencyProperty property, object value) => values[property] = value;
+    }
+
+    public class DependencyProperty
+    {
+        internal object DefaultValue;
+        public static DependencyProperty Register(string name, Type propertyType, Type ownerType, PropertyMetadata metadata)
+            => new DependencyProperty { DefaultValue = metadata?.DefaultValue };
+        public void OverrideMetadata(Type forType, PropertyMetadata metadata) { }
+    }
+
+    public class PropertyMetadata
+    {
+        public PropertyMetadata(object defaultValue) { DefaultValue = defaultValue; }
+        public object DefaultValue { get; }
+    }
+
+    public class FrameworkPropertyMetadata : PropertyMetadata
+    {
+        public FrameworkPropertyMetadata(object defaultValue) : base(defaultValue) { }
+    }
+
+    public class UIElement : DependencyObject
+    {
+        public static readonly DependencyProperty FocusableProperty = DependencyProperty.Register("Focusable", typeof(bool), typeof(UIElement), new PropertyMetadata(true));
+        public Size RenderSize { get; set; }
+        protected virtual void OnRender(Media.DrawingContext drawingContext) { }
+    }
+
+    public class FrameworkElement : UIElement
+    {
+        public object DataContext { get; set; }
+        public bool IsLoaded { get; }
+        protected virtual Size MeasureOverride(Size availableSize) => availableSize;
+        protected virtual Size ArrangeOverride(Size finalSize) => finalSize;
+    }
+
+    public class Window : FrameworkElement { }
+
+    public struct Size
+    {
+        public Size(double width, double height) { Width = width; Height = height; }
+        public double Width { get; set; }
+        public double Height { get; set; }
+    }
+
+    public struct Rect
+    {
+        public Rect(Size size) { Width = size.Width; Height = size.Height; }
+        public double Width { get; set; }
+        public double Height { get; set; }
+    }
+
+    public enum MessageBoxButton { OK, OKCancel, YesNoCancel, YesNo }
+
+    public enum MessageBoxImage { None = 0, Error = 16, Question = 32, Warning = 48, Information = 64 }
+
+    public enum MessageBoxResult { None = 0, OK = 1, Cancel = 2, Yes = 6, No = 7 }
+
+    /// <summary>No one is there to answer: every box returns the default result.</summary>
+    public static class MessageBox
+    {
+        public static MessageBoxResult Show(string messageBoxText, string caption, MessageBoxButton button, MessageBoxImage icon)
+            => MessageBoxResult.None;
+        public static MessageBoxResult Show(string messageBoxText, string caption, MessageBoxButton button, MessageBoxImage icon, MessageBoxResult defaultResult)
+            => defaultResult;
+    }
+}

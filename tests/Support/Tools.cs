@@ -1,0 +1,66 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+
+namespace aTubeCatcher.Tests
+{
+    /// <summary>
+    /// Debian's tools under the file names the program builds beside its exe, and media made with them.
+    /// The program joins Windows paths such as Resource\ffmpeg\ffmpeg.dll to the exe's folder; on Linux
+    /// that whole string is one file name, so a symlink of that name in the test's output folder works.
+    /// </summary>
+    static class Tools
+    {
+        public const string Ffmpeg = "/usr/bin/ffmpeg";
+
+        static readonly object gate = new object();
+
+        /// <summary>Links a file of the program's name (Resource\...) in the output folder to target.</summary>
+        public static void LinkResource(string programName, string target)
+        {
+            string link = Path.Combine(Path.GetDirectoryName(App.AppBaseDir()), programName);
+            lock (gate)
+            {
+                if (new FileInfo(link).LinkTarget == target)
+                    return;
+                File.Delete(link);
+                File.CreateSymbolicLink(link, target);
+            }
+        }
+
+        public static void LinkFfmpeg() => LinkResource(@"Resource\ffmpeg\ffmpeg.dll", Ffmpeg);
+
+        /// <summary>Runs Debian's ffmpeg with the arguments and fails when it does.</summary>
+        public static void MakeMedia(string arguments)
+        {
+            var info = new ProcessStartInfo(Ffmpeg, "-hide_banner -loglevel error -y " + arguments)
+            {
+                RedirectStandardError = true,
+                UseShellExecute = false
+            };
+            using Process p = Process.Start(info);
+            string error = p.StandardError.ReadToEnd();
+            p.WaitForExit();
+            if (p.ExitCode != 0)
+                throw new InvalidOperationException("ffmpeg " + arguments + ": " + error);
+        }
+
+        static readonly string root = Path.Combine(Path.GetTempPath(), "atc-tests-" + Environment.ProcessId);
+
+        static Tools()
+        {
+            AppDomain.CurrentDomain.ProcessExit += (s, e) =>
+            {
+                try { Directory.Delete(root, true); } catch (Exception) { }
+            };
+        }
+
+        /// <summary>A fresh folder under this run's temp folder, which goes when the run ends.</summary>
+        public static string NewFolder()
+        {
+            string dir = Path.Combine(root, Path.GetRandomFileName());
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+    }
+}
