@@ -311,7 +311,7 @@ namespace aTubeCatcher
                                 // Live recording has no known total size, so progress is shown as
                                 // indeterminate until RecordStreamAsync returns.
                                 isIndeterminateProgress = true;
-                                await _hlsdownloader.RecordStreamAsync(package.urlInfo, package.package.FileName, cancellationTokenSource);
+                                await _hlsdownloader.RecordStreamAsync(package.urlInfo, package.package.FileName, cancellationTokenSource, fileInfo.maxLiveStreamRecordingTimeMs / 1000.0);
                                 _hlsdownloader = null;
                                 isIndeterminateProgress=false;
                             }
@@ -341,7 +341,7 @@ namespace aTubeCatcher
                         await processDownloadedFile();
                     }
                 }
-           , TaskScheduler.Default);
+           , TaskScheduler.Default).Unwrap();
 
                 // Released only after post-processing, so a second Start cannot rebuild the
                 // download list while files are being merged or renamed.
@@ -838,8 +838,10 @@ namespace aTubeCatcher
                 // A fresh token source per start, since a cancelled source cannot be reused.
                 cancellationTokenSource = new CancellationTokenSource();
                 DownloaderTask = Task.Run(async () => {
+                    // Subtitles are fetched alongside the download: processDownloadedFile waits for them.
+                    Task subtitlesTask = CheckForSubtitles();
                     await RunDownloader().ConfigureAwait(false);
-                    await CheckForSubtitles().ConfigureAwait(false);
+                    await subtitlesTask.ConfigureAwait(false);
                 }, cancellationTokenSource.Token); 
 
             }

@@ -1,0 +1,49 @@
+using System.Collections.ObjectModel;
+using System.IO;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace aTubeCatcher.Tests
+{
+    public class WebDownloaderTests
+    {
+        [Fact]
+        public async Task Start_downloads_the_selected_format_and_its_subtitles_then_reports_downloaded()
+        {
+            Tools.LinkFfmpeg();
+            string folder = Tools.NewFolder();
+            string source = Path.Combine(folder, "source.mp4");
+            Tools.MakeMedia($"-f lavfi -i testsrc=s=64x48:d=1 -f lavfi -i sine=d=1 -c:v mpeg4 -c:a aac -shortest \"{source}\"");
+            byte[] served = File.ReadAllBytes(source);
+            using var server = new LoopbackServer();
+            server.Serve("/media/clip", served);
+            server.Serve("/subs/clip.vtt", "WEBVTT\n\n00:00.000 --> 00:01.000\nhello\n");
+
+            // As DownloaderViewModel prepares an extracted item: a .part name in the folder, the
+            // chosen format, and the subtitle file beside the media.
+            var info = new MediaInfo { title = "clip", localFilePath = Path.Combine(folder, "clip.part") };
+            info.fileURL = new ObservableCollection<MediaUrl> { new MediaUrl { sourceUrl = server.Url("/media/clip"), quality = new MediaQuality { formatId = "18" } } };
+            info.selectedFormats = new[] { "18" };
+            info.subtitles.selectedItem = new SubtitleItem { language = "en", extension = "vtt", url = server.Url("/subs/clip.vtt") };
+            info.subtitles.localfile = Path.Combine(folder, "clip.vtt");
+            var downloader = new WebDownloader { fileInfo = info };
+            bool subtitlesOnDiskAtCompletion = false;
+            long bytesAtCompletion = -1;
+            downloader.DownloadComplete += (s, e) =>
+            {
+                subtitlesOnDiskAtCompletion = File.Exists(info.subtitles.localfile);
+                bytesAtCompletion = downloader.bytesReceived;
+            };
+
+            await downloader.Start();
+
+            Assert.True(await Wait.Until(() => downloader.status == mediaStatus.downloaded), "status " + downloader.status);
+            Assert.Equal(Path.Combine(folder, "clip.mp4"), info.localFilePath);
+            Assert.Equal(served, File.ReadAllBytes(info.localFilePath));
+            // Post-processing ran inside the download: counters are still those of the transfer
+            // and the subtitles (fetched alongside) are there for a conversion that follows.
+            Assert.Equal(served.Length, bytesAtCompletion);
+            Assert.True(subtitlesOnDiskAtCompletion);
+        }
+    }
+}
