@@ -36,6 +36,13 @@ namespace aTubeCatcher.Tests
 
         public void Serve(string path, Func<byte[]> content) => routes[path] = content;
 
+        /// <summary>Serves each file of the folder under the prefix, e.g. "/high/" + "seg0.ts".</summary>
+        public void ServeFolder(string prefix, string folder)
+        {
+            foreach (string file in Directory.GetFiles(folder))
+                Serve(prefix + Path.GetFileName(file), File.ReadAllBytes(file));
+        }
+
         async Task AcceptLoop()
         {
             while (!stop.IsCancellationRequested)

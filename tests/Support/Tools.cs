@@ -55,6 +55,22 @@ namespace aTubeCatcher.Tests
             };
         }
 
+        /// <summary>Width, height and duration (s) of the first video stream, as ffprobe reads them.</summary>
+        public static (int Width, int Height, double Seconds) Probe(string file)
+        {
+            var info = new ProcessStartInfo("/usr/bin/ffprobe", $"-v error -select_streams v:0 -show_entries stream=width,height:format=duration -of default=nw=1 \"{file}\"")
+            {
+                RedirectStandardOutput = true,
+                UseShellExecute = false
+            };
+            using Process p = Process.Start(info);
+            string output = p.StandardOutput.ReadToEnd();
+            p.WaitForExit();
+            string Value(string key) => System.Text.RegularExpressions.Regex.Match(output, key + "=([0-9.]+)").Groups[1].Value;
+            return (int.Parse("0" + Value("width")), int.Parse("0" + Value("height")),
+                double.Parse("0" + Value("duration"), System.Globalization.CultureInfo.InvariantCulture));
+        }
+
         /// <summary>A fresh folder under this run's temp folder, which goes when the run ends.</summary>
         public static string NewFolder()
         {

@@ -319,8 +319,10 @@ namespace aTubeCatcher.DownloaderEngine.HLS
                 {
                     if (segment.localFilePath == null)
                     {
+                        // Segments the playlist refresh added after the recording stopped (time
+                        // limit reached) were never fetched: the recording ends before them.
                         Console.WriteLine("Local file path is not specified for one or more media segments");
-                        return;
+                        break;
                     }
 
                     await using (FileStream sourceSegmentFile = File.OpenRead(segment.localFilePath))
@@ -722,11 +724,11 @@ namespace aTubeCatcher.DownloaderEngine.HLS
                     {
                         if (currentSegment != null)
                         {
-                            // "1000@200" gives length 1000 and offset 200; without "@" the offset
-                            // is 0.
+                            // "1000@200" gives length 1000 and offset 200; without "@" the range
+                            // starts right after the previous segment's range (0 for the first).
                             var byteRange = line.Substring("#EXT-X-BYTERANGE:".Length).Split('@');
                             currentSegment.ByteRangeLength = int.Parse(byteRange[0]);
-                            currentSegment.ByteRangeOffset = byteRange.Length > 1 ? int.Parse(byteRange[1]) : 0;
+                            currentSegment.ByteRangeOffset = byteRange.Length > 1 ? int.Parse(byteRange[1]) : playlist.MediaSegments.Select(s => s.ByteRangeOffset + s.ByteRangeLength).LastOrDefault();
                             Console.WriteLine($"Byte Range : {currentSegment.ByteRangeOffset} - {currentSegment.ByteRangeOffset + currentSegment.ByteRangeLength - 1}");
 
                         }
