@@ -169,8 +169,6 @@ namespace aTubeCatcher
                             {
                                 this.VideoUrl.Text = clipboardtext;
                                 this.FindMainWindow();
-                                // If the split button has no command, the null reference is caught
-                                // below and the click does nothing beyond filling the URL field.
                                 this.botonDescarga.Command.Execute(this.botonDescarga.CommandParameter);
                             }
                             catch (Exception err)
