@@ -116,7 +116,6 @@ namespace aTubeCatcher
             }
             set
             {
-                _videoConversionProfiles = value;
                 this.MutateVerbose(ref _videoConversionProfiles, value, RaisePropertyChanged());
             }
         }
@@ -533,7 +532,7 @@ namespace aTubeCatcher
                                     if (BiggestCompletedFile != null && File.Exists(BiggestCompletedFile))
                                         Process.Start(strCmdText, "\"" + BiggestCompletedFile + "\"");
                                     else
-                                        Process.Start(strCmdText, "\"" + td.manager.SavePath + "\"");
+                                        Process.Start(strCmdText, "\"" + (td.manager?.SavePath ?? td.fileInfo.localFilePath) + "\"");
                                 }
                                 else
                                 {
@@ -700,13 +699,13 @@ namespace aTubeCatcher
                     {
                         TorrentDownloader td = (TorrentDownloader)item;
                         // Only the first file of a torrent is used, even for multi-file torrents.
-                        var firstFilePath = td.manager.Files.FirstOrDefault();
-                        var firstFileFullPath = firstFilePath.FullPath;
+                        var firstFilePath = td.manager?.Files.FirstOrDefault();
+                        var firstFileFullPath = firstFilePath?.FullPath;
 
                         if (firstFileFullPath != null && File.Exists(firstFileFullPath))
                             selectCommand = "/select, \"" + firstFileFullPath + "\"";
                         else
-                            selectCommand = "\"" + td.manager.SavePath + "\"";
+                            selectCommand = "\"" + (td.manager?.SavePath ?? td.fileInfo.localFilePath) + "\"";
                     }
                     else
                     {
@@ -981,11 +980,14 @@ namespace aTubeCatcher
             {
                 try
                 {
+                    // A .txt path given by the caller (command line) is read as it is; otherwise the
+                    // user picks the file.
+                    string txtFile = parametro as string;
                     Microsoft.Win32.OpenFileDialog openFileDialog = new Microsoft.Win32.OpenFileDialog();
                     openFileDialog.Filter = Properties.Resources.Files + " TXT (*.txt) |*.txt";
-                    if ((bool)openFileDialog.ShowDialog())
+                    if (!string.IsNullOrEmpty(txtFile) || (bool)openFileDialog.ShowDialog())
                     {
-                        string[] lines = System.IO.File.ReadAllLines(openFileDialog.FileName);
+                        string[] lines = System.IO.File.ReadAllLines(string.IsNullOrEmpty(txtFile) ? openFileDialog.FileName : txtFile);
                         if (lines != null)
                         {
                             foreach (string link in lines)
@@ -1264,11 +1266,10 @@ namespace aTubeCatcher
                     }
                 }
                 // Conversions start only below SimultaneousConversions. The first downloaded item
-                // is taken, and only if it has an output profile; items without one stay
-                // downloaded.
+                // that has an output profile is taken; items without one stay downloaded.
                 if (countActiveConversions() < Properties.Settings.Default.SimultaneousConversions)
                 {
-                    foreach (IGenericDownloader dl in descargas.Where(x => x.status == mediaStatus.downloaded).
+                    foreach (IGenericDownloader dl in descargas.Where(x => x.status == mediaStatus.downloaded && x.fileInfo.outputProfile != null).
                                                                     ToList().
                                                                     Take(1))
                     {
@@ -1342,6 +1343,10 @@ namespace aTubeCatcher
                     mi.cookies = minfo[0].cookies;
                     mi.author = minfo[0].author;
                     mi.title = minfo[0].title;
+                    // A scheduled item holds only its folder until now: its file is named from the
+                    // title, as downloadVideo names a new download.
+                    if (Directory.Exists(mi.localFilePath))
+                        mi.localFilePath = StorageManager.getUniqueFileName(Path.Combine(mi.localFilePath, StorageManager.getValidFileNameFromTitle(mi.title, mi.localFilePath)) + ".part");
                     // An existing thumbnail is kept; the extracted one only fills a null.
                     mi.thumbnailUrl ??= minfo[0].thumbnailUrl;
                     mi.fileURL = minfo[0].fileURL;
@@ -1367,6 +1372,7 @@ namespace aTubeCatcher
                     () =>
                     {
                         WebDownloader wd = new WebDownloader();
+                        wd.DownloadComplete += DownloaderViewModel_DownloadComplete;
                         wd.fileInfo = mi;
                         // Any non-null scheduledTime, even an empty one, puts the item in the
                         // scheduled state.
@@ -1818,7 +1824,9 @@ namespace aTubeCatcher
         }
         /// <summary>
         /// Restores the saved list. Completion handlers are attached again for each restored web
-        /// and live item. Cancellation stops adding, which leaves a partial list.
+        /// and live item, and torrents get the shared controller. An item saved while active goes
+        /// back to the queue (one saved while converting is converted again). Cancellation stops
+        /// adding, which leaves a partial list.
         /// </summary>
         public async Task LoadDownloadsList(CancellationTokenSource cts)
         {
@@ -1835,6 +1843,11 @@ namespace aTubeCatcher
                     {
                         if (cts.IsCancellationRequested)
                             return;
+                        if (d.status == mediaStatus.encoding)
+                            d.status = mediaStatus.downloaded;
+                        else if (d.status is mediaStatus.starting or mediaStatus.downloading or mediaStatus.recording or mediaStatus.seeding
+                                 or mediaStatus.mergingVideoAndAudioStreams or mediaStatus.inserting_subtitles or mediaStatus.copying)
+                            d.status = mediaStatus.newDownload;
                         if (d is WebDownloader)
                         {
                             ((WebDownloader)d).DownloadComplete += DownloaderViewModel_DownloadComplete;
@@ -1842,6 +1855,10 @@ namespace aTubeCatcher
                         else if (d is VLCDownloader)
                         {
                             ((VLCDownloader)d).DownloadComplete += DownloaderViewModel_DownloadComplete;
+                        }
+                        else if (d is TorrentDownloader && mainTorrentController == null)
+                        {
+                            mainTorrentController = new TorrentController(defaultSavePath);
                         }
                         descargas.Add(d);
                     }

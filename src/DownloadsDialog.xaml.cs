@@ -517,7 +517,7 @@ namespace aTubeCatcher
             }
         }
 
-        private void FormatosLista_Loaded(object sender, RoutedEventArgs e)
+        private async void FormatosLista_Loaded(object sender, RoutedEventArgs e)
         {
             try
             {
@@ -534,7 +534,7 @@ namespace aTubeCatcher
                 ListView listView = sender as ListView;
                 while (listView.ItemContainerGenerator.Status != System.Windows.Controls.Primitives.GeneratorStatus.ContainersGenerated)
                 {
-                    Task.Delay(10);
+                    await Task.Delay(10);
                 }
                 // The italic font marks the suggested default row, even after the user selects
                 // something else.

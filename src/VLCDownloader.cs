@@ -22,8 +22,23 @@ internal class VLCDownloader : StatusTracker, IGenericDownloader
     {
     }
 
+    /// <summary>
+    /// Converts the recording as WebDownloader.Encode does: a WebDownloader over this item's
+    /// MediaInfo runs the conversion, and its status and progress are taken over here.
+    /// </summary>
     public void Encode()
     {
+        var converter = new WebDownloader { fileInfo = fileInfo };
+        converter.PropertyChanged += (s, e) =>
+        {
+            if (e.PropertyName == nameof(status))
+                status = converter.status;
+            else if (e.PropertyName == nameof(durationInSeconds))
+                durationInSeconds = converter.durationInSeconds;
+            else if (e.PropertyName == nameof(currentTimePosition))
+                currentTimePosition = converter.currentTimePosition;
+        };
+        converter.Encode();
     }
 
     public async Task Stop()

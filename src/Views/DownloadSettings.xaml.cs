@@ -97,9 +97,10 @@ namespace aTubeCatcher.Views
 			{
 				isHttpDownload = true;
 				httpDownloader = (WebDownloader)downloader;
-				if(httpDownloader.downloaderConfiguration.MaximumBytesPerSecond < long.MaxValue && httpDownloader.downloaderConfiguration.MaximumBytesPerSecond > 0)
+				long maximumBytesPerSecond = httpDownloader.downloaderConfiguration?.MaximumBytesPerSecond ?? httpDownloader.fileInfo.speedLimit;
+				if(maximumBytesPerSecond < long.MaxValue && maximumBytesPerSecond > 0)
 				{
-					httpMaxDownloadSpeed = httpDownloader.downloaderConfiguration.MaximumBytesPerSecond / 1048576.0;
+					httpMaxDownloadSpeed = maximumBytesPerSecond / 1048576.0;
 					httpLimitSpeed = true;
 				}
 				else
@@ -205,14 +206,17 @@ namespace aTubeCatcher.Views
 			{
 				if(httpDownloader != null)
 				{
+					// The item's own limit is what the downloader applies at its next start; the
+					// running configuration, if there is one, takes it at once.
 					if (httpLimitSpeed)
 					{
-						httpDownloader.downloaderConfiguration.MaximumBytesPerSecond = (long)(httpMaxDownloadSpeed * 1048576.0);
+						httpDownloader.fileInfo.speedLimit = (long)(httpMaxDownloadSpeed * 1048576.0);
 					}
 					else
 					{
-						httpDownloader.downloaderConfiguration.MaximumBytesPerSecond = 0;
+						httpDownloader.fileInfo.speedLimit = 0;
 					}
+					httpDownloader.downloaderConfiguration?.MaximumBytesPerSecond = httpDownloader.fileInfo.speedLimit;
 					if (enablePostConvert) { 
 						httpDownloader.fileInfo.outputProfile = selectedVideoConversionProfile;
 					}

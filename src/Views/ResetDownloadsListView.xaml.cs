@@ -12,7 +12,8 @@ namespace aTubeCatcher.Views
     public partial class ResetDownloadsListView : UserControl
     {
         /// <summary>
-        /// Has no behavior; it only supplies an empty view.
+        /// Has no behavior of its own: its buttons close the dialog with 1 (remove finished
+        /// downloads), 2 (stop all and clear the list) or null (cancel).
         /// </summary>
         public ResetDownloadsListView()
         {
