@@ -259,14 +259,14 @@ namespace aTubeCatcher
             }
         }
         /// <summary>
-        /// FileSystemWatcher raises events on a thread-pool thread, so the reload is routed through
-        /// the captured execution context.
+        /// FileSystemWatcher raises events on a thread-pool thread, so the reload runs on the
+        /// dispatcher (the list is bound to the view), through the captured execution context.
         /// </summary>
         private void OnProfilesFileChanged(object sender, FileSystemEventArgs e)
         {
             try
             {
-                UseSavedContextInNewThreadForLoadProfiles();
+                Application.Current?.Dispatcher?.Invoke(UseSavedContextInNewThreadForLoadProfiles);
             }
             catch (Exception)
             {
