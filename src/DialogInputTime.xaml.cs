@@ -1,0 +1,17 @@
+using System.Windows.Controls;
+
+namespace aTubeCatcher
+{
+    /// <summary>
+    /// Asks how long a screen recording should last. The dialog closes with null when cancelled,
+    /// with the picked time (a DateTime whose time of day is the duration) for a limited
+    /// recording, or with true for a recording without a limit.
+    /// </summary>
+    public partial class DialogInputTime : UserControl
+    {
+        public DialogInputTime()
+        {
+            InitializeComponent();
+        }
+    }
+}
