@@ -19,7 +19,6 @@ namespace aTubeCatcher
         {
             // -1: no video stream, so a recording holds the audio stream only.
             selectedVideoCompressedMediaTypeIndex = -1;
-            recordAudio = true;
         }
 
         /// <summary>
