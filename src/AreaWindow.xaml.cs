@@ -22,7 +22,37 @@ namespace aTubeCatcher
         public AreaWindow()
         {
             InitializeComponent();
+            SourceInitialized += AreaWindow_SourceInitialized;
             Loaded += (s, e) => Activate();
+        }
+
+        /// <summary>
+        /// The caller places the window on a display's working area measured in pixels (as the
+        /// WinForms Screen reports it), while WPF places windows in device-independent units; the
+        /// area of the display so given is converted here, so the window covers exactly that area
+        /// at any scaling. A window given no size covers the primary display's working area.
+        /// </summary>
+        private void AreaWindow_SourceInitialized(object sender, EventArgs e)
+        {
+            try
+            {
+                System.Windows.Forms.Screen screen = System.Windows.Forms.Screen.PrimaryScreen;
+                if (!double.IsNaN(Left) && !double.IsNaN(Top) && !double.IsNaN(Width) && !double.IsNaN(Height) && Width >= 1 && Height >= 1)
+                    screen = System.Windows.Forms.Screen.FromRectangle(new System.Drawing.Rectangle((int)Left, (int)Top, (int)Width, (int)Height));
+                System.Drawing.Rectangle area = screen.WorkingArea;
+
+                System.Windows.Media.Matrix fromDevice = PresentationSource.FromVisual(this)?.CompositionTarget?.TransformFromDevice ?? System.Windows.Media.Matrix.Identity;
+                System.Windows.Point topLeft = fromDevice.Transform(new System.Windows.Point(area.Left, area.Top));
+                System.Windows.Point bottomRight = fromDevice.Transform(new System.Windows.Point(area.Right, area.Bottom));
+                Left = topLeft.X;
+                Top = topLeft.Y;
+                Width = bottomRight.X - topLeft.X;
+                Height = bottomRight.Y - topLeft.Y;
+            }
+            catch (Exception)
+            {
+                // Keeps the placement the caller gave.
+            }
         }
 
         private void AreaWindow_KeyDown(object sender, KeyEventArgs e)
