@@ -12,6 +12,7 @@ internal class VLCDownloader : StatusTracker, IGenericDownloader
 {
     private LibVLC libvlc;
     private MediaPlayer mediaPlayer;
+    private WebDownloader converter;
 
     public VLCDownloader(ref MediaInfo mediainfo) : this()
     {
@@ -28,7 +29,7 @@ internal class VLCDownloader : StatusTracker, IGenericDownloader
     /// </summary>
     public void Encode()
     {
-        var converter = new WebDownloader { fileInfo = fileInfo };
+        var converter = this.converter = new WebDownloader { fileInfo = fileInfo };
         converter.PropertyChanged += (s, e) =>
         {
             if (e.PropertyName == nameof(status))
@@ -43,6 +44,12 @@ internal class VLCDownloader : StatusTracker, IGenericDownloader
 
     public async Task Stop()
     {
+        // While converting, the stop goes to the conversion, as WebDownloader.Stop does.
+        if (status == mediaStatus.encoding && converter != null)
+        {
+            await converter.Stop();
+            return;
+        }
         // Stop is handed to the thread pool because stopping the player from one of its own event
         // callbacks can block; the method returns before the player has actually stopped.
         ThreadPool.QueueUserWorkItem(delegate
