@@ -299,6 +299,7 @@ namespace aTubeCatcher
             try
             {
                 SaveCurrentThreadContext();
+                var previousProfile = selectedVideoConversionProfile;
                 videoConversionProfiles = new ObservableCollection<VideoConversionProfile>();
                 // Clearing the cached list forces loadConversionProfilesXml to read the files
                 // again instead of returning stale entries.
@@ -311,12 +312,10 @@ namespace aTubeCatcher
                 // Index 0 is the "no conversion" choice. downloadVideo only assigns a profile that
                 // has XML or a path, so picking this entry leaves outputProfile unset.
                 videoConversionProfiles.Insert(0, new VideoConversionProfile(string.Empty));
-                // A user's existing choice is kept across reloads; only a first load picks the
-                // empty default.
-                if (selectedVideoConversionProfile == null)
-                {
-                    selectedVideoConversionProfile = videoConversionProfiles[0];
-                }
+                // A user's existing choice is kept across reloads (found again by name in the new
+                // list, which the view's selection follows); only a first load picks the empty
+                // default.
+                selectedVideoConversionProfile = videoConversionProfiles.FirstOrDefault(x => x.profileName == previousProfile?.profileName) ?? videoConversionProfiles[0];
             }
             catch (Exception)
             {
