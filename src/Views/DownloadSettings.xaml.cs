@@ -1,4 +1,3 @@
-using MahApps.Metro.Controls;
 using MaterialDesignThemes.Wpf;
 using MonoTorrent.Client;
 using System;
