@@ -25,6 +25,12 @@ namespace aTubeCatcher
         static List<TorrentManager> torrents;
         static Top10Listener Listener;
 
+        /// <summary>
+        /// The controller made last: the engine is static, so its engine is the one that runs.
+        /// TorrentDownloader items restored without a controller share it.
+        /// </summary>
+        public static TorrentController Current { get; private set; }
+
         public TorrentController(string defaultBasePath = "")
         {
             #region base path for torrent downloads
@@ -132,6 +138,7 @@ namespace aTubeCatcher
                     Shutdown().Wait();
                 });
             CreateEngineInstance();
+            Current = this;
         }
 
         /// <summary>
@@ -186,7 +193,7 @@ namespace aTubeCatcher
                         //check if torrent already in list and if it is return it from there
                         foreach (TorrentManager m in engine.Value.Torrents)
                         {
-                            if (m.Torrent.SHA1.Equals(tor.SHA1))
+                            if (m.Torrent?.SHA1.Equals(tor.SHA1) == true)
                                 return m;
                         }
 

@@ -6,7 +6,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web;
-using System.Windows;
 using MonoTorrent;
 using MonoTorrent.Client;
 
@@ -509,35 +508,12 @@ namespace aTubeCatcher
         }
 
         /// <summary>
-        /// The downloader tab's controller, created there if it has none yet, so that every
-        /// torrent shares one engine; a controller of its own only when there is no such tab.
+        /// The downloader tab's controller (the one made last, TorrentController.Current), so that
+        /// every torrent shares one engine; a controller of its own only when there is none yet.
         /// </summary>
         private static TorrentController FindSharedController()
         {
-            TorrentController found = null;
-            try
-            {
-                Application.Current?.Dispatcher?.Invoke(() =>
-                {
-                    var mainViewModel = ((App)Application.Current)?.appMainWindow?.DataContext as ViewModels.MainWindowViewModel;
-                    if (mainViewModel?.appItems == null)
-                        return;
-                    foreach (var item in mainViewModel.appItems)
-                    {
-                        if (item.Content is DownloaderView view && view.DataContext is DownloaderViewModel downloaderViewModel)
-                        {
-                            if (downloaderViewModel.mainTorrentController == null)
-                                downloaderViewModel.mainTorrentController = new TorrentController(downloaderViewModel.defaultSavePath);
-                            found = downloaderViewModel.mainTorrentController;
-                            break;
-                        }
-                    }
-                });
-            }
-            catch (Exception)
-            {
-            }
-            return found ?? new TorrentController();
+            return TorrentController.Current ?? new TorrentController();
         }
     }
 }
