@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
+using System.Linq;
 
 namespace aTubeCatcher.Tests
 {
@@ -29,6 +31,24 @@ namespace aTubeCatcher.Tests
         }
 
         public static void LinkFfmpeg() => LinkResource(@"Resource\ffmpeg\ffmpeg.dll", Ffmpeg);
+
+        /// <summary>
+        /// Debian's libpython3 as the embeddable Python the program loads, and Debian's yt_dlp package
+        /// folder zipped as Resource\utils.dat, which the program puts first on sys.path.
+        /// </summary>
+        public static void LinkPythonAndYtDlp()
+        {
+            string libpython = Directory.GetDirectories("/usr/lib")
+                .SelectMany(dir => Directory.GetFiles(dir, "libpython3.*.so.1.0"))
+                .OrderBy(file => file).Last();
+            LinkResource(@"Resource\python-3.13.1-embed-amd64\python313.dll", libpython);
+            string utils = Path.Combine(Path.GetDirectoryName(App.AppBaseDir()), @"Resource\utils.dat");
+            lock (gate)
+            {
+                if (!File.Exists(utils))
+                    ZipFile.CreateFromDirectory("/usr/lib/python3/dist-packages/yt_dlp", utils, CompressionLevel.Fastest, includeBaseDirectory: true);
+            }
+        }
 
         /// <summary>Runs Debian's ffmpeg with the arguments and fails when it does.</summary>
         public static void MakeMedia(string arguments)

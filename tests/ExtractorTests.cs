@@ -1,0 +1,26 @@
+using System.Threading;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace aTubeCatcher.Tests
+{
+    public class ExtractorTests
+    {
+        [Fact]
+        public async Task ExtractVideoAsync_finds_the_media_link_of_a_page_through_yt_dlp()
+        {
+            Tools.LinkPythonAndYtDlp();
+            using var server = new LoopbackServer();
+            server.Serve("/watch/page.html", "<html><head><title>Clip page</title></head><body><video src=\"/media/clip.mp4\"></video></body></html>");
+            server.Serve("/media/clip.mp4", new byte[2048]);
+            string page = server.Url("/watch/page.html");
+
+            // As DownloaderViewModel asks for a link typed or pasted by the user.
+            var found = await new GeneralExtractor(new CancellationTokenSource()).extractVideoAsync(page, false);
+
+            MediaInfo info = Assert.Single(found);
+            Assert.Equal(page, info.originalURL);
+            Assert.Equal(server.Url("/media/clip.mp4"), MediaInfo.GetMediaUrlByFormatId(info.fileURL, info.defaultFormatId)?.sourceUrl);
+        }
+    }
+}
