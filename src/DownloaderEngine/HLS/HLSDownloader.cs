@@ -315,7 +315,12 @@ namespace aTubeCatcher.DownloaderEngine.HLS
             // file is deleted right after it is copied.
             await using (FileStream fs = File.Open(outputFilePath, FileMode.OpenOrCreate))
             {
-                foreach (var segment in playlist.MediaSegments)
+                // A copy taken under the list's lock: a playlist refresh still in flight may add
+                // segments while these are joined.
+                M3U8MediaSegment[] segments;
+                lock (playlist.MediaSegments)
+                    segments = playlist.MediaSegments.ToArray();
+                foreach (var segment in segments)
                 {
                     if (segment.localFilePath == null)
                     {
