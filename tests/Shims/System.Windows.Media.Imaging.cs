@@ -5,10 +5,10 @@ using System.IO;
 
 namespace System.Windows.Media.Imaging
 {
-    public enum BitmapCacheOption { Default, OnDemand, OnLoad, None }
+    public enum BitmapCacheOption { OnLoad }
 
     [Flags]
-    public enum BitmapCreateOptions { None = 0, PreservePixelFormat = 1, IgnoreColorProfile = 2, IgnoreImageCache = 4, DelayCreation = 8 }
+    public enum BitmapCreateOptions { None = 0, PreservePixelFormat = 1, IgnoreImageCache = 4 }
 
     public abstract class BitmapSource : ImageSource
     {

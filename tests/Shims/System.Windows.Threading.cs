@@ -6,7 +6,6 @@ namespace System.Windows.Threading
     public class Dispatcher
     {
         public bool CheckAccess() => true;
-        public void Invoke(Action callback) => callback();
         public T Invoke<T>(Func<T> callback) => callback();
         public Task InvokeAsync(Action callback)
         {

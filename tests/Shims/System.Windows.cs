@@ -25,7 +25,7 @@ namespace System.Windows
 
     public class ExitEventArgs : EventArgs { }
 
-    public enum FlowDirection { LeftToRight, RightToLeft }
+    public enum FlowDirection { LeftToRight }
 
     public class DependencyObject
     {
@@ -62,7 +62,6 @@ namespace System.Windows
 
     public class FrameworkElement : UIElement
     {
-        public object DataContext { get; set; }
         public bool IsLoaded { get; }
         protected virtual Size MeasureOverride(Size availableSize) => availableSize;
         protected virtual Size ArrangeOverride(Size finalSize) => finalSize;
@@ -84,11 +83,11 @@ namespace System.Windows
         public double Height { get; set; }
     }
 
-    public enum MessageBoxButton { OK, OKCancel, YesNoCancel, YesNo }
+    public enum MessageBoxButton { OK }
 
-    public enum MessageBoxImage { None = 0, Error = 16, Question = 32, Warning = 48, Information = 64 }
+    public enum MessageBoxImage { None }
 
-    public enum MessageBoxResult { None = 0, OK = 1, Cancel = 2, Yes = 6, No = 7 }
+    public enum MessageBoxResult { None }
 
     /// <summary>No one is there to answer: every box returns the default result.</summary>
     public static class MessageBox
