@@ -234,12 +234,13 @@ public partial class App
         // mutex until OnExit disposes it.
         _mutex = new Mutex(true, @"GalneLio_Corp_aTubeCatcherAppMutex", out isNewInstance);
 
-        // A second launch hands its arguments to the running copy and exits before base.OnStartup,
-        // so no main window is ever created for it.
+        // A second launch hands its arguments to the running copy and exits before base.OnStartup;
+        // clearing StartupUri keeps the pending shutdown from still opening a main window.
         if (!isNewInstance)
         {
             // Sende die aktuellen Argumente an die laufende Instanz
             SendArgumentsToRunningInstance(e.Args);
+            StartupUri = null;
             Current.Shutdown();
             return;
         }

@@ -506,9 +506,9 @@ namespace aTubeCatcher
         }
 
         /// <summary>
-        /// Order of preference: a local file that exists, then, for a download only, the source URL
-        /// at its selected index. For a library item or converted file, the path is used only if
-        /// the file exists.
+        /// Order of preference: a local file that exists, then, for a web download only, the source
+        /// URL at its selected index. A live recording, a torrent's biggest completed file, a
+        /// library item or a converted file is used only if the file exists; otherwise null.
         /// </summary>
         private string getMediaUrlFromObject()
         {
@@ -519,6 +519,14 @@ namespace aTubeCatcher
                     return ((WebDownloader)mediaObject).fileInfo.localFilePath;
                 }
                 return ((WebDownloader)mediaObject).fileInfo.fileURL[((WebDownloader)mediaObject).fileInfo.selectedIndexFileURL].sourceUrl;
+            }
+            if (mediaObject is VLCDownloader vd && File.Exists(vd.fileInfo.localFilePath))
+            {
+                return vd.fileInfo.localFilePath;
+            }
+            if (mediaObject is TorrentDownloader td)
+            {
+                return td.GetBiggestCompletedFile();
             }
             if (mediaObject is MyLibraryItem)
             {
@@ -531,7 +539,7 @@ namespace aTubeCatcher
             {
                 return ((VideoConverterTask)mediaObject).outputFile;
             }
-            return "http://commondatastorage.googleapis.com/gtv-videos-bucket/sample/ElephantsDream.mp4";
+            return null;
         }
 
         private void StartCasting(ref LibVLCSharp.Shared.RendererItem renderOnItem)
@@ -544,6 +552,10 @@ namespace aTubeCatcher
             {
                 castingDeviceName = renderOnItem.Name;
                 string url = getMediaUrlFromObject();
+                if (url == null)
+                {
+                    return;
+                }
                 using LibVLCSharp.Shared.Media media = new LibVLCSharp.Shared.Media(_libVLC, new Uri(url));
                 // The player is created and its handlers are attached only once. Later casts reuse
                 // it and only switch the renderer.

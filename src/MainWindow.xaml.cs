@@ -224,7 +224,7 @@ public partial class MainWindow : Window
                 if (_viewModel.appItems[0].Content is DownloaderView downloaderView) {
                     if (downloaderView.DataContext is DownloaderViewModel DownloaderViewModel) {
                         foreach (string arg in args) {
-                            if (arg.StartsWith("http") && arg.IndexOf("://") > 4) {
+                            if (arg.StartsWith("http") && arg.IndexOf("://") >= 4) {
                                 DownloaderViewModel.recallDownloaderView();
                                 DownloaderViewModel.downloadByUrl.Execute(arg);
                             }
@@ -280,9 +280,10 @@ public partial class MainWindow : Window
         _pipeThread = new Thread(async () => {
             try {
                 // One server stream, inbound only, is created for the life of the window. A
-                // failure to create it, for example when another instance already owns the name,
-                // ends the listener thread silently.
-                using (var pipeServer = new NamedPipeServerStream(PipeName, PipeDirection.In)) {
+                // failure to create it ends the listener thread silently. More than one instance
+                // is allowed because a language change builds the new window before the old one
+                // closes its stream.
+                using (var pipeServer = new NamedPipeServerStream(PipeName, PipeDirection.In, NamedPipeServerStream.MaxAllowedServerInstances)) {
                     while (!cancellationToken.IsCancellationRequested) {
                         try {
                             var bringToFront = false;

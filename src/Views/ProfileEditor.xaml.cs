@@ -435,6 +435,8 @@ namespace aTubeCatcher.Views
             newProfile.profileXml = new XmlDocument();
             newProfile.profileName = Properties.Resources.NewProfile;
 
+            // Listed so the combo box can select it, which loads the defaults into the fields.
+            profileList.Add(newProfile);
             selectedConversionProfile = newProfile;
             // The file name is the localized label with spaces removed and upper-cased, so a label
             // of "New Profile" gives "NEWPROFILE".
