@@ -35,8 +35,39 @@ namespace aTubeCatcher
             Loaded += DeviceCapturerView_Loaded;
         }
 
+        /// <summary>
+        /// WMI watchers for plugged and removed devices; kept here so they live as long as the view.
+        /// </summary>
+        private ManagementEventWatcher? deviceInsertedWatcher, deviceRemovedWatcher;
+
+        /// <summary>
+        /// Runs once, as the audio recorder's Loaded does: creates the capture controls and lists,
+        /// makes the preview panel's window the target of the live preview, then keeps the
+        /// no-device notice and the device lists in step with the devices present.
+        /// </summary>
         private async void DeviceCapturerView_Loaded(object sender, RoutedEventArgs e)
         {
+            Loaded -= DeviceCapturerView_Loaded;
+            Mouse.OverrideCursor = Cursors.Wait;
+            try
+            {
+                await ((DeviceCapturerViewModel)DataContext).initCaptureControl();
+                ((DeviceCapturerViewModel)DataContext).EVRDisplayHandle = m_EVRDisplay.Handle;
+            }
+            catch (Exception) { }
+            Mouse.OverrideCursor = null;
+
+            checkDevicesTimer = new Timer(CheckDevicesTimerCallback, null, 2000, 2000);
+            try
+            {
+                deviceInsertedWatcher = new ManagementEventWatcher(new WqlEventQuery("SELECT * FROM __InstanceCreationEvent WITHIN 2 WHERE TargetInstance ISA 'Win32_PnPEntity'"));
+                deviceInsertedWatcher.EventArrived += DeviceInsertedEvent;
+                deviceInsertedWatcher.Start();
+                deviceRemovedWatcher = new ManagementEventWatcher(new WqlEventQuery("SELECT * FROM __InstanceDeletionEvent WITHIN 2 WHERE TargetInstance ISA 'Win32_PnPEntity'"));
+                deviceRemovedWatcher.EventArrived += DeviceRemovedEvent;
+                deviceRemovedWatcher.Start();
+            }
+            catch (Exception) { }
         }
         /// <summary>
         /// Keeps the no-device notice in step with the video source list: shown while the list is
@@ -128,11 +159,6 @@ namespace aTubeCatcher
             catch (Exception ex) { }
         }
         bool firstTimeFPSSelected = true;
-
-        private void MainWin_Loaded(object sender, RoutedEventArgs e)
-        {
-
-        }
 
         /// <summary>
         /// Builds the encoder-mode list for the chosen video encoder. Any missing or unparsable

@@ -492,7 +492,7 @@ namespace aTubeCatcher
                     var lResultList = new List<dynamic>();
 
                     //Create standard video - with Preview
-                    if (selectedVideoCompressedMediaTypeIndex > -1)
+                    if (lCompressedMediaType != null)
                     {
                         dynamic lPreviewRenderNode = null;
 
@@ -509,8 +509,8 @@ namespace aTubeCatcher
                             lResultList.Add(lNodeVideo);
                     }
 
-                    //Create Audio
-                    if (recordAudio && selectedAudioCompressedMediaTypeIndex > -1)
+                    //Create Audio (when its compressed type was obtained: an output node is left for it)
+                    if (recordAudio && lOutputNodeIndex < lOutputNodes.Count)
                     {
                         var lNodeAudio = await getSourceNode(selectedAudioSource, selectedAudioSream, selectedAudioMediaType, selectedAudioEncoder, selectedAudioEncodingMode, selectedAudioCompressedMediaTypeIndex, null, lOutputNodes[lOutputNodeIndex++]);
                         if (lResultList != null)
@@ -521,8 +521,8 @@ namespace aTubeCatcher
                     mISession = lSession;
                     if (mISession != null)
                     {
-                        // The timer starts only after the session has actually started. A false
-                        // result leaves the cursor reset but recordState still Started.
+                        // The timer starts only after the session has actually started; a false
+                        // result sets recordState back to Stopped.
                         if (await mISession.startSessionAsync(0L, Guid.Empty))
                         {
                             mState = State.Started;
@@ -535,10 +535,12 @@ namespace aTubeCatcher
                             _progressTimer.Interval = TimeSpan.FromSeconds(1);
                             _progressTimer.Start();
                         }
+                        else { statusText = Properties.Resources.SettingsError; recordState = recordingState.Stopped; }
                     }
                     else
                     {
                         statusText = Properties.Resources.SettingsError;
+                        recordState = recordingState.Stopped;
                     }
                     lResultList = null;
                 }
@@ -552,6 +554,9 @@ namespace aTubeCatcher
             }
             catch (Exception)
             {
+                recordState = recordingState.Stopped;
+                statusText = Properties.Resources.SettingsError;
+                Mouse.OverrideCursor = null;
             }
         }
 

@@ -28,10 +28,21 @@ namespace aTubeCatcher
         }
 
         bool firstTimeFPSSelected = true;
+        /// <summary>
+        /// Runs once, as the audio recorder's Loaded does: creates the capture controls and lists,
+        /// and makes the preview panel's window the target of the live preview.
+        /// </summary>
         private async void ScreenRecorderView_Loaded(object sender, RoutedEventArgs e)
         {
-
-            
+            Loaded -= ScreenRecorderView_Loaded;
+            Mouse.OverrideCursor = Cursors.Wait;
+            try
+            {
+                await ((ScreenRecorderViewModel)DataContext).initCaptureControl();
+                ((ScreenRecorderViewModel)DataContext).EVRDisplayHandle = m_EVRDisplay.Handle;
+            }
+            catch (Exception) { }
+            Mouse.OverrideCursor = null;
         }
         private void M_VideoSourceComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
@@ -57,11 +68,6 @@ namespace aTubeCatcher
                 }
             }
             catch (Exception){ }
-        }
-
-        private void MainWin_Loaded(object sender, RoutedEventArgs e)
-        {
-            
         }
 
         /// <summary>

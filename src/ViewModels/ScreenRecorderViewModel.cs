@@ -156,8 +156,8 @@ namespace aTubeCatcher.ViewModels
                 dllPath = App.AppBaseDir();
                 // This picks the CaptureManager.dll that matches the process bitness. Without that
                 // file, the parameterless constructor is used.
-                if (Environment.Is64BitProcess) { dllPath = Path.Combine(dllPath, @"\Resource\CMLib\x64"); }
-                else                            { dllPath = Path.Combine(dllPath, @"\Resource\CMLib\x86"); }
+                if (Environment.Is64BitProcess) { dllPath = Path.Combine(dllPath, @"Resource\CMLib\x64"); }
+                else                            { dllPath = Path.Combine(dllPath, @"Resource\CMLib\x86"); }
 
                 dllPath = Path.Combine(dllPath, @"CaptureManager.dll");
 
@@ -777,7 +777,8 @@ namespace aTubeCatcher.ViewModels
                                                                              this.selectedVideoEncoder,
                                                                              this.selectedVideoEncodingMode,
                                                                              this.selectedVideoCompressedMediaTypeIndex);
-
+            // The output nodes are made for the types obtained, video first.
+            bool lHasVideo = lCompressedMediaType != null;
 
 
 
@@ -814,7 +815,7 @@ namespace aTubeCatcher.ViewModels
 
 
                 //VIDEO
-                if (selectedVideoCompressedMediaTypeIndex > -1)
+                if (lHasVideo)
                 {
                     object lEVRNode = null;
                     if (showPreview)
@@ -837,9 +838,9 @@ namespace aTubeCatcher.ViewModels
                 }
 
 
-                // Audio is added only when it is enabled and a compressed type is chosen. An index
-                // of -1 means none is chosen.
-                if (recordAudio && selectedAudioCompressedMediaTypeIndex > -1)
+                // Audio is added only when it is enabled and its compressed type was obtained, that
+                // is when an output node is left for it.
+                if (recordAudio && lNodeIndex < mSourceOutputNodeLst.Count)
                 {
                     object lSourceNode = await getSourceNode(this.selectedAudioSource,
                                                                           this.selectedAudioSream,
@@ -871,11 +872,13 @@ namespace aTubeCatcher.ViewModels
 
                         enableIndeterminateProgressbar = true;
                     }
+                    else { statusText = Properties.Resources.SettingsError; recordState = recordingState.Stopped; }
                 }
                 else
                 {
                     statusText = Properties.Resources.SettingsError;
                     enableIndeterminateProgressbar = false;
+                    recordState = recordingState.Stopped;
                 }
 
 
