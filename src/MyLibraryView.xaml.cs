@@ -450,6 +450,8 @@ namespace aTubeCatcher
                 fsw = new FileSystemWatcher(libPath);
                 fsw.Renamed += Fsw_Renamed;
                 fsw.Deleted += Fsw_Deleted;
+                fsw.Created += Fsw_Created;
+                fsw.Changed += Fsw_Changed;
                 fsw.EnableRaisingEvents = true;
             }
             catch (Exception) { }
@@ -528,11 +530,55 @@ namespace aTubeCatcher
             catch (Exception ex) { Console.WriteLine("Error en Fsw_Renamed(object sender, RenamedEventArgs e):" + ex.Message); }
             Console.WriteLine("Renamed File: " + e.FullPath.ToString());
         }
+        /// <summary>
+        /// Items whose thumbnail Fsw_Changed is generating; used on the UI thread only.
+        /// </summary>
+        private readonly HashSet<MyLibraryItem> thumbnailsLoading = new HashSet<MyLibraryItem>();
+
+        /// <summary>
+        /// A listed file that is still being written (a recording, a download, a conversion) gets
+        /// its thumbnail once its content allows one: until then it keeps the default picture, and
+        /// one attempt at a time is made.
+        /// </summary>
         private void Fsw_Changed(object sender, FileSystemEventArgs e)
         {
+            try
+            {
+                uiContext.Send(async state =>
+                {
+                    var archivo = archivosLibreria.FirstOrDefault(x => x.localFilePath == e.FullPath);
+                    if (archivo != null && (archivo.thumbnailSource == audioDefaultPicture || archivo.thumbnailSource == videoDefaultPicture) && thumbnailsLoading.Add(archivo))
+                    {
+                        try { await ThumbnailGenerator.loadThumbnail(cancelToken.Token, archivo); } catch (Exception) { }
+                        thumbnailsLoading.Remove(archivo);
+                    }
+                }, null);
+            }
+            catch (Exception) { }
         }
+        /// <summary>
+        /// A media file created in the library folder goes to the top of the list with a badge, as
+        /// a file renamed into a media name does in Fsw_Renamed.
+        /// </summary>
         private void Fsw_Created(object sender, FileSystemEventArgs e)
         {
+            try
+            {
+                if (Directory.Exists(e.FullPath)) return;
+                var vExtensions = "*.mp4;*.flv;*.mov;*.mpg;*.wmv;*.webm;*.ts;*.avi;*.mp2;*.mp3;*.mkv;*.m4a;*.mov;*.3gp;*.3g2;*.f4v;*.flac;*.wav;*.ogg;*.avi;*.aac;*.asf;*.wma;*.vob";
+                if (Path.HasExtension(e.FullPath) && vExtensions.Contains(Path.GetExtension(e.FullPath).ToLower()))
+                {
+                    uiContext.Send(state =>
+                    {
+                        if (!archivosLibreria.Any(x => x.localFilePath == e.FullPath))
+                        {
+                            var rtn = addLibraryFile(e.FullPath, 0, true);
+                            ThumbnailGenerator.loadThumbnail(cancelToken.Token, rtn).ConfigureAwait(false);
+                        }
+                    }, null);
+                }
+            }
+            catch (Exception) { }
         }
 
         private void loadFiles()

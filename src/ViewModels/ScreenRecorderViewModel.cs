@@ -526,9 +526,50 @@ namespace aTubeCatcher.ViewModels
 
 
         bool capturingWindowRunning = false;
-        private void screenSourceWindowSelect()
+        /// <summary>
+        /// Records a window's area: the first window of another program that the user brings to the
+        /// front (by clicking it) within ten seconds is taken, and its rectangle on the selected
+        /// display becomes the selected region, as a dragged area does in screenAreaSelect.
+        /// </summary>
+        private async void screenSourceWindowSelect()
         {
+            capturingWindowRunning = true;
+            areaToCapture = Properties.Resources.SpecificTarget + "...";
+            IntPtr lWindow = IntPtr.Zero;
+            for (int i = 0; i < 100 && lWindow == IntPtr.Zero; i++)
+            {
+                await Task.Delay(100);
+                IntPtr lForeground = GetForegroundWindow();
+                GetWindowThreadProcessId(lForeground, out uint lProcessId);
+                if (lForeground != IntPtr.Zero && lProcessId != (uint)Environment.ProcessId) { lWindow = lForeground; }
+            }
+            if (lWindow != IntPtr.Zero && GetWindowRect(lWindow, out RECT lRect))
+            {
+                // Physical pixels relative to the selected display, clipped to it, with an even
+                // width and height as AreaWindow gives them.
+                Rectangle lDisplay = System.Windows.Forms.Screen.FromRectangle(SelectionWindowArea).Bounds;
+                Rectangle lArea = Rectangle.Intersect(Rectangle.FromLTRB(lRect.Left, lRect.Top, lRect.Right, lRect.Bottom), lDisplay);
+                if (lArea.Width > 1 && lArea.Height > 1)
+                {
+                    AreaWindow.mSelectedRegion = new Rect(lArea.Left - lDisplay.Left, lArea.Top - lDisplay.Top, lArea.Width - lArea.Width % 2, lArea.Height - lArea.Height % 2);
+                }
+            }
+            areaToCapture = AreaWindow.mSelectedRegion.IsEmpty ? "" : Properties.Resources.SelectedArea + ": \"" + ((int)AreaWindow.mSelectedRegion.Left).ToString() + "," + ((int)AreaWindow.mSelectedRegion.Top).ToString() + " " + ((int)AreaWindow.mSelectedRegion.Width).ToString() + "x" + ((int)AreaWindow.mSelectedRegion.Height).ToString() + "\"";
+            capturingWindowRunning = false;
         }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct RECT { public int Left, Top, Right, Bottom; }
+
+        [DllImport("user32.dll")]
+        private static extern IntPtr GetForegroundWindow();
+
+        [DllImport("user32.dll")]
+        private static extern uint GetWindowThreadProcessId(IntPtr hWnd, out uint lpdwProcessId);
+
+        [DllImport("user32.dll")]
+        [return: MarshalAs(UnmanagedType.Bool)]
+        private static extern bool GetWindowRect(IntPtr hWnd, out RECT lpRect);
 
 
 
@@ -777,6 +818,7 @@ namespace aTubeCatcher.ViewModels
                                                                              this.selectedVideoEncoder,
                                                                              this.selectedVideoEncodingMode,
                                                                              this.selectedVideoCompressedMediaTypeIndex);
+
             // The output nodes are made for the types obtained, video first.
             bool lHasVideo = lCompressedMediaType != null;
 
