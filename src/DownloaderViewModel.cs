@@ -116,7 +116,6 @@ namespace aTubeCatcher
             }
             set
             {
-                _videoConversionProfiles = value;
                 this.MutateVerbose(ref _videoConversionProfiles, value, RaisePropertyChanged());
             }
         }
@@ -260,14 +259,14 @@ namespace aTubeCatcher
             }
         }
         /// <summary>
-        /// FileSystemWatcher raises events on a thread-pool thread, so the reload is routed through
-        /// the captured execution context.
+        /// FileSystemWatcher raises events on a thread-pool thread, so the reload runs on the
+        /// dispatcher (the list is bound to the view), through the captured execution context.
         /// </summary>
         private void OnProfilesFileChanged(object sender, FileSystemEventArgs e)
         {
             try
             {
-                UseSavedContextInNewThreadForLoadProfiles();
+                Application.Current?.Dispatcher?.Invoke(UseSavedContextInNewThreadForLoadProfiles);
             }
             catch (Exception)
             {
@@ -300,6 +299,7 @@ namespace aTubeCatcher
             try
             {
                 SaveCurrentThreadContext();
+                var previousProfile = selectedVideoConversionProfile;
                 videoConversionProfiles = new ObservableCollection<VideoConversionProfile>();
                 // Clearing the cached list forces loadConversionProfilesXml to read the files
                 // again instead of returning stale entries.
@@ -312,12 +312,10 @@ namespace aTubeCatcher
                 // Index 0 is the "no conversion" choice. downloadVideo only assigns a profile that
                 // has XML or a path, so picking this entry leaves outputProfile unset.
                 videoConversionProfiles.Insert(0, new VideoConversionProfile(string.Empty));
-                // A user's existing choice is kept across reloads; only a first load picks the
-                // empty default.
-                if (selectedVideoConversionProfile == null)
-                {
-                    selectedVideoConversionProfile = videoConversionProfiles[0];
-                }
+                // A user's existing choice is kept across reloads (found again by name in the new
+                // list, which the view's selection follows); only a first load picks the empty
+                // default.
+                selectedVideoConversionProfile = videoConversionProfiles.FirstOrDefault(x => x.profileName == previousProfile?.profileName) ?? videoConversionProfiles[0];
             }
             catch (Exception)
             {
@@ -533,7 +531,7 @@ namespace aTubeCatcher
                                     if (BiggestCompletedFile != null && File.Exists(BiggestCompletedFile))
                                         Process.Start(strCmdText, "\"" + BiggestCompletedFile + "\"");
                                     else
-                                        Process.Start(strCmdText, "\"" + td.manager.SavePath + "\"");
+                                        Process.Start(strCmdText, "\"" + (td.manager?.SavePath ?? td.fileInfo.localFilePath) + "\"");
                                 }
                                 else
                                 {
@@ -700,13 +698,13 @@ namespace aTubeCatcher
                     {
                         TorrentDownloader td = (TorrentDownloader)item;
                         // Only the first file of a torrent is used, even for multi-file torrents.
-                        var firstFilePath = td.manager.Files.FirstOrDefault();
-                        var firstFileFullPath = firstFilePath.FullPath;
+                        var firstFilePath = td.manager?.Files.FirstOrDefault();
+                        var firstFileFullPath = firstFilePath?.FullPath;
 
                         if (firstFileFullPath != null && File.Exists(firstFileFullPath))
                             selectCommand = "/select, \"" + firstFileFullPath + "\"";
                         else
-                            selectCommand = "\"" + td.manager.SavePath + "\"";
+                            selectCommand = "\"" + (td.manager?.SavePath ?? td.fileInfo.localFilePath) + "\"";
                     }
                     else
                     {
@@ -981,11 +979,14 @@ namespace aTubeCatcher
             {
                 try
                 {
+                    // A .txt path given by the caller (command line) is read as it is; otherwise the
+                    // user picks the file.
+                    string txtFile = parametro as string;
                     Microsoft.Win32.OpenFileDialog openFileDialog = new Microsoft.Win32.OpenFileDialog();
                     openFileDialog.Filter = Properties.Resources.Files + " TXT (*.txt) |*.txt";
-                    if ((bool)openFileDialog.ShowDialog())
+                    if (!string.IsNullOrEmpty(txtFile) || (bool)openFileDialog.ShowDialog())
                     {
-                        string[] lines = System.IO.File.ReadAllLines(openFileDialog.FileName);
+                        string[] lines = System.IO.File.ReadAllLines(string.IsNullOrEmpty(txtFile) ? openFileDialog.FileName : txtFile);
                         if (lines != null)
                         {
                             foreach (string link in lines)
@@ -1264,11 +1265,10 @@ namespace aTubeCatcher
                     }
                 }
                 // Conversions start only below SimultaneousConversions. The first downloaded item
-                // is taken, and only if it has an output profile; items without one stay
-                // downloaded.
+                // that has an output profile is taken; items without one stay downloaded.
                 if (countActiveConversions() < Properties.Settings.Default.SimultaneousConversions)
                 {
-                    foreach (IGenericDownloader dl in descargas.Where(x => x.status == mediaStatus.downloaded).
+                    foreach (IGenericDownloader dl in descargas.Where(x => x.status == mediaStatus.downloaded && x.fileInfo.outputProfile != null).
                                                                     ToList().
                                                                     Take(1))
                     {
@@ -1342,6 +1342,10 @@ namespace aTubeCatcher
                     mi.cookies = minfo[0].cookies;
                     mi.author = minfo[0].author;
                     mi.title = minfo[0].title;
+                    // A scheduled item holds only its folder until now: its file is named from the
+                    // title, as downloadVideo names a new download.
+                    if (Directory.Exists(mi.localFilePath))
+                        mi.localFilePath = StorageManager.getUniqueFileName(Path.Combine(mi.localFilePath, StorageManager.getValidFileNameFromTitle(mi.title, mi.localFilePath)) + ".part");
                     // An existing thumbnail is kept; the extracted one only fills a null.
                     mi.thumbnailUrl ??= minfo[0].thumbnailUrl;
                     mi.fileURL = minfo[0].fileURL;
@@ -1367,6 +1371,7 @@ namespace aTubeCatcher
                     () =>
                     {
                         WebDownloader wd = new WebDownloader();
+                        wd.DownloadComplete += DownloaderViewModel_DownloadComplete;
                         wd.fileInfo = mi;
                         // Any non-null scheduledTime, even an empty one, puts the item in the
                         // scheduled state.
@@ -1818,7 +1823,9 @@ namespace aTubeCatcher
         }
         /// <summary>
         /// Restores the saved list. Completion handlers are attached again for each restored web
-        /// and live item. Cancellation stops adding, which leaves a partial list.
+        /// and live item, and torrents get the shared controller. An item saved while active goes
+        /// back to the queue (one saved while converting is converted again). Cancellation stops
+        /// adding, which leaves a partial list.
         /// </summary>
         public async Task LoadDownloadsList(CancellationTokenSource cts)
         {
@@ -1835,6 +1842,11 @@ namespace aTubeCatcher
                     {
                         if (cts.IsCancellationRequested)
                             return;
+                        if (d.status == mediaStatus.encoding)
+                            d.status = mediaStatus.downloaded;
+                        else if (d.status is mediaStatus.starting or mediaStatus.downloading or mediaStatus.recording or mediaStatus.seeding
+                                 or mediaStatus.mergingVideoAndAudioStreams or mediaStatus.inserting_subtitles or mediaStatus.copying)
+                            d.status = mediaStatus.newDownload;
                         if (d is WebDownloader)
                         {
                             ((WebDownloader)d).DownloadComplete += DownloaderViewModel_DownloadComplete;
@@ -1842,6 +1854,10 @@ namespace aTubeCatcher
                         else if (d is VLCDownloader)
                         {
                             ((VLCDownloader)d).DownloadComplete += DownloaderViewModel_DownloadComplete;
+                        }
+                        else if (d is TorrentDownloader && mainTorrentController == null)
+                        {
+                            mainTorrentController = new TorrentController(defaultSavePath);
                         }
                         descargas.Add(d);
                     }
