@@ -980,11 +980,11 @@ namespace aTubeCatcher
                 try
                 {
                     // A .txt path given by the caller (command line) is read as it is; otherwise the
-                    // user picks the file.
+                    // user picks the file, in a dialog shown on the UI thread.
                     string txtFile = parametro as string;
                     Microsoft.Win32.OpenFileDialog openFileDialog = new Microsoft.Win32.OpenFileDialog();
                     openFileDialog.Filter = Properties.Resources.Files + " TXT (*.txt) |*.txt";
-                    if (!string.IsNullOrEmpty(txtFile) || (bool)openFileDialog.ShowDialog())
+                    if (!string.IsNullOrEmpty(txtFile) || Application.Current.Dispatcher.Invoke(() => openFileDialog.ShowDialog() == true))
                     {
                         string[] lines = System.IO.File.ReadAllLines(string.IsNullOrEmpty(txtFile) ? openFileDialog.FileName : txtFile);
                         if (lines != null)
