@@ -58,7 +58,7 @@ public partial class MainWindow : Window
     {
         ((App)Application.Current).appMainWindow = this;
         this.Closing += async (object s, CancelEventArgs e) => {
-            if (((App)Application.Current).appMainWindow.DataContext is MainWindowViewModel viewModel) {
+            if (this.DataContext is MainWindowViewModel viewModel) {
                 // The first app item is assumed to host the downloader; the list is saved only in
                 // that case.
                 if (viewModel.appItems[0].Content is DownloaderView d) {
