@@ -1,6 +1,5 @@
 using System;
 using System.ComponentModel;
-using System.Threading;
 using System.Windows.Input;
 using MaterialDesignThemes.Wpf;
 
@@ -12,110 +11,50 @@ namespace aTubeCatcher.Models
     /// </summary>
     public class AppItem : INotifyPropertyChanged
     {
-        private string _name;
-        private string _longName;
-        private string _iconKind;
-        private PackIconKind _selectedIcon;
-        private PackIconKind _unselectedIcon;
-        private object _content;
-        private ICommand _command;
+        private readonly object sync = new object();
         private int _notifications;
 
         public event PropertyChangedEventHandler PropertyChanged;
 
-        private Action<PropertyChangedEventArgs> RaisePropertyChanged()
-        {
-            return args => PropertyChanged?.Invoke(this, args);
-        }
-
-        public string Name
-        {
-            get => _name;
-            set => this.MutateVerbose(ref _name, value, RaisePropertyChanged());
-        }
-
-        public string LongName
-        {
-            get => _longName;
-            set => this.MutateVerbose(ref _longName, value, RaisePropertyChanged());
-        }
+        public string Name { get; set; }
+        public string LongName { get; set; }
 
         /// <summary>
         /// Name of a PackIconKind, as text, for the menus.
         /// </summary>
-        public string IconKind
-        {
-            get => _iconKind;
-            set => this.MutateVerbose(ref _iconKind, value, RaisePropertyChanged());
-        }
-
-        public PackIconKind SelectedIcon
-        {
-            get => _selectedIcon;
-            set => this.MutateVerbose(ref _selectedIcon, value, RaisePropertyChanged());
-        }
-
-        public PackIconKind UnselectedIcon
-        {
-            get => _unselectedIcon;
-            set => this.MutateVerbose(ref _unselectedIcon, value, RaisePropertyChanged());
-        }
+        public string IconKind { get; set; }
+        public PackIconKind SelectedIcon { get; set; }
+        public PackIconKind UnselectedIcon { get; set; }
 
         /// <summary>
         /// The view shown when the tab is selected.
         /// </summary>
-        public object Content
-        {
-            get => _content;
-            set => this.MutateVerbose(ref _content, value, RaisePropertyChanged());
-        }
-
-        public ICommand Command
-        {
-            get => _command;
-            set => this.MutateVerbose(ref _command, value, RaisePropertyChanged());
-        }
+        public object Content { get; set; }
+        public ICommand Command { get; set; }
 
         /// <summary>
-        /// Count shown on the tab's badge; never below 0.
+        /// Count shown on the tab's badge; never below 0. Changed from worker threads too
+        /// (finished conversions), hence the lock.
         /// </summary>
         public int NotificationsCount
         {
             get => _notifications;
+            private set => this.MutateVerbose(ref _notifications, value, args => PropertyChanged?.Invoke(this, args));
         }
 
-        /// <summary>
-        /// Called from worker threads too (finished conversions, new library files), so the count
-        /// changes atomically.
-        /// </summary>
         public void AddNewNotification()
         {
-            Interlocked.Increment(ref _notifications);
-            RaiseNotificationsChanged();
+            lock (sync) NotificationsCount++;
         }
 
         public void RemoveNotification()
         {
-            int current;
-            do
-            {
-                current = _notifications;
-                if (current <= 0)
-                    return;
-            }
-            while (Interlocked.CompareExchange(ref _notifications, current - 1, current) != current);
-            RaiseNotificationsChanged();
+            lock (sync) NotificationsCount = Math.Max(0, NotificationsCount - 1);
         }
 
         public void DismissAllNotifications()
         {
-            if (Interlocked.Exchange(ref _notifications, 0) != 0)
-                RaiseNotificationsChanged();
-        }
-
-        private void RaiseNotificationsChanged()
-        {
-            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(NotificationsCount)));
+            lock (sync) NotificationsCount = 0;
         }
     }
 }

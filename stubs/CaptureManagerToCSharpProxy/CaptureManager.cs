@@ -84,52 +84,26 @@ namespace CaptureManagerToCSharpProxy
         }
     }
 
-    /// <summary>A source's media type as handed out by the source control.</summary>
-    internal sealed record SourceMediaType(SourceDevice Source, uint StreamIndex, uint MediaTypeIndex);
-
-    /// <summary>An encoder's output media type for a source media type.</summary>
-    internal sealed record CompressedMediaType(EncoderInfo Encoder, SourceMediaType Source, uint Quality);
-
-    /// <summary>A node of a capture graph: what it is and what it is connected to. Nothing flows through it.</summary>
-    internal sealed class CaptureNode
-    {
-        public CaptureNode(string kind, params object?[] links)
-        {
-            Kind = kind;
-            Links = links;
-        }
-
-        public string Kind { get; }
-
-        public object?[] Links { get; }
-    }
-
-    /// <summary>Implements both the async and the synchronous source interfaces.</summary>
+    /// <summary>
+    /// Implements both the async and the synchronous source interfaces. A source's media type is its
+    /// catalogue MediaFormat (null for an unknown source); nodes are opaque objects.
+    /// </summary>
     internal sealed class SourceControl : ISourceControlAsync, ISourceControl
     {
         public Task<object?> getSourceOutputMediaTypeAsync(string SymbolicLink, uint StreamIndex, uint MediaTypeIndex)
         {
-            return Task.FromResult<object?>(Find(SymbolicLink, StreamIndex, MediaTypeIndex));
+            return Task.FromResult<object?>(Catalog.FindSource(SymbolicLink)?.Format);
         }
 
         public bool getSourceOutputMediaType(string SymbolicLink, uint StreamIndex, uint MediaTypeIndex, out object? MediaType)
         {
-            MediaType = Find(SymbolicLink, StreamIndex, MediaTypeIndex);
+            MediaType = Catalog.FindSource(SymbolicLink)?.Format;
             return MediaType != null;
         }
 
         public Task<object?> createSourceNodeWithDownStreamConnectionAsync(string SymbolicLink, uint StreamIndex, uint MediaTypeIndex, object DownStreamNode)
         {
-            SourceMediaType? mediaType = Find(SymbolicLink, StreamIndex, MediaTypeIndex);
-            object? node = mediaType != null && DownStreamNode is CaptureNode ? new CaptureNode("source", mediaType, DownStreamNode) : null;
-            return Task.FromResult(node);
-        }
-
-        /// <summary>Every source has one stream (index 0) with one media type (index 0).</summary>
-        private static SourceMediaType? Find(string symbolicLink, uint streamIndex, uint mediaTypeIndex)
-        {
-            SourceDevice? source = Catalog.FindSource(symbolicLink);
-            return source != null && streamIndex == 0 && mediaTypeIndex == 0 ? new SourceMediaType(source, streamIndex, mediaTypeIndex) : null;
+            return Task.FromResult<object?>(new object());
         }
     }
 
@@ -138,8 +112,7 @@ namespace CaptureManagerToCSharpProxy
     {
         public Task<IEncoderNodeFactoryAsync?> createEncoderNodeFactoryAsync(Guid clsidEncoder)
         {
-            EncoderInfo? encoder = Catalog.FindEncoder(clsidEncoder);
-            return Task.FromResult<IEncoderNodeFactoryAsync?>(encoder != null ? new EncoderNodeFactory(encoder) : null);
+            return Task.FromResult<IEncoderNodeFactoryAsync?>(new EncoderNodeFactory());
         }
 
         public Task<string> getMediaTypeCollectionOfEncoderAsync(object NComPtrObject, Guid clsidEncoder)
@@ -151,7 +124,7 @@ namespace CaptureManagerToCSharpProxy
         public bool getMediaTypeCollectionOfEncoder(object NComPtrObject, Guid clsidEncoder, out string MediaTypeCollection)
         {
             EncoderInfo? encoder = Catalog.FindEncoder(clsidEncoder);
-            MediaFormat? source = (NComPtrObject as SourceMediaType)?.Source.Format;
+            MediaFormat? source = NComPtrObject as MediaFormat;
             MediaTypeCollection = Catalog.EncoderMediaTypesXml(encoder, source);
             return encoder != null && source != null && encoder.IsAudio == source.IsAudio;
         }
@@ -159,33 +132,14 @@ namespace CaptureManagerToCSharpProxy
 
     internal sealed class EncoderNodeFactory : IEncoderNodeFactoryAsync
     {
-        private readonly EncoderInfo _encoder;
-
-        public EncoderNodeFactory(EncoderInfo encoder)
-        {
-            _encoder = encoder;
-        }
-
         public Task<object?> createCompressedMediaTypeAsync(object SourceMediaType, Guid EncodingMode, uint EncodingModeValue, uint CompressedMediaTypeIndex)
         {
-            return Task.FromResult<object?>(Compress(SourceMediaType, EncodingMode, EncodingModeValue, CompressedMediaTypeIndex));
+            return Task.FromResult<object?>(new object());
         }
 
         public Task<object?> createEncoderNodeAsync(object SourceMediaType, Guid EncodingMode, uint EncodingModeValue, uint CompressedMediaTypeIndex, object DownStreamNode)
         {
-            CompressedMediaType? output = Compress(SourceMediaType, EncodingMode, EncodingModeValue, CompressedMediaTypeIndex);
-            object? node = output != null && DownStreamNode is CaptureNode ? new CaptureNode("encoder", output, DownStreamNode) : null;
-            return Task.FromResult(node);
-        }
-
-        /// <summary>The encoder has one mode with one output media type (index 0), and takes only its own kind of media.</summary>
-        private CompressedMediaType? Compress(object sourceMediaType, Guid mode, uint quality, uint index)
-        {
-            if (sourceMediaType is SourceMediaType source && source.Source.Format.IsAudio == _encoder.IsAudio && mode == _encoder.Mode && index == 0)
-            {
-                return new CompressedMediaType(_encoder, source, quality);
-            }
-            return null;
+            return Task.FromResult<object?>(new object());
         }
     }
 
@@ -198,7 +152,7 @@ namespace CaptureManagerToCSharpProxy
 
         public Task<IFileSinkFactoryAsync?> createFileSinkFactoryAsync(Guid ContainerTypeGUID)
         {
-            return Task.FromResult<IFileSinkFactoryAsync?>(ContainerTypeGUID == Catalog.Mp4Container ? new FileSinkFactory() : null);
+            return Task.FromResult<IFileSinkFactoryAsync?>(new FileSinkFactory());
         }
     }
 
@@ -206,7 +160,7 @@ namespace CaptureManagerToCSharpProxy
     {
         public Task<object> createOutputNodeAsync(IntPtr WindowHandle)
         {
-            return Task.FromResult<object>(new CaptureNode("preview", WindowHandle));
+            return Task.FromResult(new object());
         }
     }
 
@@ -215,11 +169,7 @@ namespace CaptureManagerToCSharpProxy
         /// <summary>The file is named but never created: nothing is captured to write into it.</summary>
         public Task<List<object>> createOutputNodesAsync(List<object> CompressedMediaTypes, string FileName)
         {
-            List<object> nodes = CompressedMediaTypes.OfType<CompressedMediaType>()
-                .Select(mediaType => (object)new CaptureNode("file output", mediaType, FileName))
-                .ToList();
-            // Outputs are matched to media types by position, so all or none are made.
-            return Task.FromResult(nodes.Count == CompressedMediaTypes.Count ? nodes : new List<object>());
+            return Task.FromResult(CompressedMediaTypes.Select(mediaType => new object()).ToList());
         }
     }
 
@@ -235,7 +185,7 @@ namespace CaptureManagerToCSharpProxy
     {
         public Task<object> createSpreaderNodeAsync(List<object> DownStreamNodes)
         {
-            return Task.FromResult<object>(new CaptureNode("spreader", DownStreamNodes.ToArray()));
+            return Task.FromResult(new object());
         }
     }
 
@@ -243,29 +193,25 @@ namespace CaptureManagerToCSharpProxy
     {
         public Task<ISessionAsync?> createSessionAsync(object[] SourceNodes)
         {
-            bool valid = SourceNodes.Length > 0 && SourceNodes.All(node => node is CaptureNode { Kind: "source" });
-            return Task.FromResult<ISessionAsync?>(valid ? new Session() : null);
+            return Task.FromResult<ISessionAsync?>(new Session());
         }
     }
 
-    /// <summary>Starts and stops; with no device behind its nodes, nothing is recorded while it runs. A closed session no longer starts.</summary>
+    /// <summary>Starts and stops; with no device behind its nodes, nothing is recorded while it runs.</summary>
     internal sealed class Session : ISessionAsync
     {
-        private bool _closed;
-
         public Task<bool> startSessionAsync(long StartPosition, Guid TimeFormat)
         {
-            return Task.FromResult(!_closed);
+            return Task.FromResult(true);
         }
 
         public Task<bool> stopSessionAsync()
         {
-            return Task.FromResult(!_closed);
+            return Task.FromResult(true);
         }
 
         public Task<bool> closeSessionAsync()
         {
-            _closed = true;
             return Task.FromResult(true);
         }
     }

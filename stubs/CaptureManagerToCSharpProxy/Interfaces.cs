@@ -7,14 +7,14 @@ namespace CaptureManagerToCSharpProxy.Interfaces
 {
     /// <summary>
     /// Finds source media types and makes source nodes. A symbolic link may carry capture options
-    /// after " --options="; they are ignored. Media types and nodes are opaque objects.
+    /// after " --options="; they are ignored. Media types and nodes are opaque objects; the stand-in
+    /// offers one stream with one media type per source.
     /// </summary>
     public interface ISourceControlAsync
     {
-        /// <summary>The media type at MediaTypeIndex of stream StreamIndex of the source, or null when there is none.</summary>
+        /// <summary>The source's media type, or null for an unknown source.</summary>
         Task<object?> getSourceOutputMediaTypeAsync(string SymbolicLink, uint StreamIndex, uint MediaTypeIndex);
 
-        /// <summary>A source node feeding DownStreamNode, or null when the source or media type does not exist.</summary>
         Task<object?> createSourceNodeWithDownStreamConnectionAsync(string SymbolicLink, uint StreamIndex, uint MediaTypeIndex, object DownStreamNode);
     }
 
@@ -26,7 +26,6 @@ namespace CaptureManagerToCSharpProxy.Interfaces
 
     public interface IEncoderControlAsync
     {
-        /// <summary>The factory of the encoder with that CLSID, or null for an unknown CLSID.</summary>
         Task<IEncoderNodeFactoryAsync?> createEncoderNodeFactoryAsync(Guid clsidEncoder);
 
         /// <summary>
@@ -45,10 +44,8 @@ namespace CaptureManagerToCSharpProxy.Interfaces
 
     public interface IEncoderNodeFactoryAsync
     {
-        /// <summary>The compressed media type at CompressedMediaTypeIndex of mode EncodingMode, or null when there is none.</summary>
         Task<object?> createCompressedMediaTypeAsync(object SourceMediaType, Guid EncodingMode, uint EncodingModeValue, uint CompressedMediaTypeIndex);
 
-        /// <summary>An encoder node feeding DownStreamNode, or null when the mode or media type does not exist.</summary>
         Task<object?> createEncoderNodeAsync(object SourceMediaType, Guid EncodingMode, uint EncodingModeValue, uint CompressedMediaTypeIndex, object DownStreamNode);
     }
 
@@ -56,7 +53,6 @@ namespace CaptureManagerToCSharpProxy.Interfaces
     {
         Task<IEVRSinkFactoryAsync?> createEVRSinkFactoryAsync(Guid SinkFactoryGUID);
 
-        /// <summary>The file sink for the container with that GUID, or null for an unknown container.</summary>
         Task<IFileSinkFactoryAsync?> createFileSinkFactoryAsync(Guid ContainerTypeGUID);
     }
 
@@ -85,7 +81,6 @@ namespace CaptureManagerToCSharpProxy.Interfaces
 
     public interface ISessionControlAsync
     {
-        /// <summary>A session over the source nodes, or null when there are none or one is not a source node.</summary>
         Task<ISessionAsync?> createSessionAsync(object[] SourceNodes);
     }
 

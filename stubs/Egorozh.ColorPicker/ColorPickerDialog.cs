@@ -17,7 +17,6 @@ namespace Egorozh.ColorPicker.Dialog
         {
             using (System.Windows.Forms.ColorDialog dialog = new System.Windows.Forms.ColorDialog())
             {
-                dialog.FullOpen = true;
                 dialog.Color = System.Drawing.Color.FromArgb(Color.A, Color.R, Color.G, Color.B);
                 if (dialog.ShowDialog() != System.Windows.Forms.DialogResult.OK)
                 {

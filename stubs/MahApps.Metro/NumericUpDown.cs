@@ -22,13 +22,10 @@ namespace MahApps.Metro.Controls
             new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, null, CoerceValue));
 
         public static readonly DependencyProperty MinimumProperty = DependencyProperty.Register(
-            nameof(Minimum), typeof(double), typeof(NumericUpDown), new PropertyMetadata(double.MinValue, OnMinimumChanged));
+            nameof(Minimum), typeof(double), typeof(NumericUpDown), new PropertyMetadata(double.MinValue));
 
         public static readonly DependencyProperty IntervalProperty = DependencyProperty.Register(
             nameof(Interval), typeof(double), typeof(NumericUpDown), new PropertyMetadata(1.0));
-
-        private ButtonBase? _downPart;
-        private ButtonBase? _upPart;
 
         public NumericUpDown()
         {
@@ -55,25 +52,9 @@ namespace MahApps.Metro.Controls
 
         public override void OnApplyTemplate()
         {
-            if (_downPart != null)
-            {
-                _downPart.Click -= OnDownClick;
-            }
-            if (_upPart != null)
-            {
-                _upPart.Click -= OnUpClick;
-            }
             base.OnApplyTemplate();
-            _downPart = GetTemplateChild(DownPartName) as ButtonBase;
-            _upPart = GetTemplateChild(UpPartName) as ButtonBase;
-            if (_downPart != null)
-            {
-                _downPart.Click += OnDownClick;
-            }
-            if (_upPart != null)
-            {
-                _upPart.Click += OnUpClick;
-            }
+            ((ButtonBase)GetTemplateChild(DownPartName)).Click += OnDownClick;
+            ((ButtonBase)GetTemplateChild(UpPartName)).Click += OnUpClick;
         }
 
         private void OnDownClick(object sender, RoutedEventArgs e)
@@ -91,11 +72,6 @@ namespace MahApps.Metro.Controls
             double? value = (double?)baseValue;
             double minimum = ((NumericUpDown)d).Minimum;
             return value.HasValue && value.Value < minimum ? minimum : value;
-        }
-
-        private static void OnMinimumChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
-        {
-            d.CoerceValue(ValueProperty);
         }
 
         private static ControlTemplate CreateTemplate()

@@ -59,9 +59,6 @@ namespace MahApps.Metro.Controls
             on.Setters.Add(new Setter(HorizontalAlignmentProperty, HorizontalAlignment.Right, KnobPartName));
             on.Setters.Add(new Setter(Border.BackgroundProperty, new DynamicResourceExtension("MahApps.Brushes.Accent"), TrackPartName));
             template.Triggers.Add(on);
-            Trigger disabled = new Trigger { Property = IsEnabledProperty, Value = false };
-            disabled.Setters.Add(new Setter(OpacityProperty, 0.5, TrackPartName));
-            template.Triggers.Add(disabled);
             return template;
         }
     }

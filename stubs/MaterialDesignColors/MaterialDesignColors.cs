@@ -33,24 +33,13 @@ namespace MaterialDesignColors
 
     public class Hue
     {
-        public Hue(Color color)
-        {
-            Color = color;
-        }
-
         public Color Color { get; }
     }
 
     /// <summary>A swatch's main hue and, for swatches that have accents, its accent hue.</summary>
     public class Swatch
     {
-        public Swatch(Hue exemplarHue, Hue? secondaryExemplarHue)
-        {
-            ExemplarHue = exemplarHue;
-            SecondaryExemplarHue = secondaryExemplarHue;
-        }
-
-        public Hue ExemplarHue { get; }
+        public Hue? ExemplarHue { get; }
 
         public Hue? SecondaryExemplarHue { get; }
     }

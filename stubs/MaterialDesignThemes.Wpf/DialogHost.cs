@@ -8,7 +8,6 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
-using System.Windows.Threading;
 
 namespace MaterialDesignThemes.Wpf
 {
@@ -78,7 +77,6 @@ namespace MaterialDesignThemes.Wpf
 
         private TaskCompletionSource<object?>? _dialogTask;
         private DialogClosingEventHandler? _closingHandler;
-        private IInputElement? _focusBeforeOpen;
 
         static DialogHost()
         {
@@ -171,21 +169,9 @@ namespace MaterialDesignThemes.Wpf
 
             _dialogTask = new TaskCompletionSource<object?>();
             _closingHandler = closingEventHandler;
-            _focusBeforeOpen = Keyboard.FocusedElement;
             OpenHosts.Add(this);
             SetValue(DialogContentProperty, content);
             SetValue(IsOpenProperty, true);
-
-            // Keyboard input goes to the dialog, not to the content behind it, unless the content
-            // has already put the focus on one of its own elements.
-            Dispatcher.BeginInvoke(DispatcherPriority.Loaded, new Action(() =>
-            {
-                if (_dialogTask != null && GetTemplateChild(DialogPartName) is FrameworkElement dialogLayer
-                    && !dialogLayer.IsKeyboardFocusWithin)
-                {
-                    dialogLayer.Focus();
-                }
-            }));
             CommandManager.InvalidateRequerySuggested();
 
             openedEventHandler?.Invoke(this, new DialogOpenedEventArgs());
@@ -209,12 +195,6 @@ namespace MaterialDesignThemes.Wpf
             OpenHosts.Remove(this);
             SetValue(IsOpenProperty, false);
             SetValue(DialogContentProperty, null);
-            if (_focusBeforeOpen != null)
-            {
-                Keyboard.Focus(_focusBeforeOpen);
-                _focusBeforeOpen = null;
-            }
-            CommandManager.InvalidateRequerySuggested();
 
             dialogTask.SetResult(parameter);
         }
@@ -269,9 +249,6 @@ namespace MaterialDesignThemes.Wpf
             card.SetValue(HorizontalAlignmentProperty, HorizontalAlignment.Center);
             card.SetValue(VerticalAlignmentProperty, VerticalAlignment.Center);
             card.SetValue(Border.CornerRadiusProperty, new CornerRadius(4));
-            card.SetValue(FocusableProperty, true);
-            card.SetValue(FocusVisualStyleProperty, null);
-            card.SetValue(KeyboardNavigation.TabNavigationProperty, KeyboardNavigationMode.Cycle);
             card.SetResourceReference(Border.BackgroundProperty, "MaterialDesignPaper");
             card.SetResourceReference(TextElement.ForegroundProperty, "MaterialDesignBody");
             card.AppendChild(dialog);

@@ -2,7 +2,6 @@
 // rebuilt: an icon takes its place and size and draws nothing visible.
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Media;
 
 namespace MaterialDesignThemes.Wpf
 {
@@ -19,8 +18,6 @@ namespace MaterialDesignThemes.Wpf
         Camera,
         Cast,
         Cellphone,
-        Clock,
-        ClockWarning,
         Close,
         ContentCopy,
         ContentCutOutline,
@@ -50,15 +47,12 @@ namespace MaterialDesignThemes.Wpf
         PlayCircleOutline,
         PlaylistEdit,
         Qrcode,
-        Rotate3dVariant,
         ScissorsCuttingOutline,
         Settings,
         SettingsOutline,
         Stop,
         StopCircleOutline,
         Television,
-        TickCircle,
-        TimerSandFull,
         TransformationOutline,
         TrayArrowDown,
         Vacuum,
@@ -67,8 +61,8 @@ namespace MaterialDesignThemes.Wpf
     }
 
     /// <summary>
-    /// A blank square placeholder for an icon: 16 x 16 unless Width/Height say otherwise. Kind takes
-    /// enum values or, from XAML and bindings, their names as strings.
+    /// A blank placeholder for an icon: 16 x 16 unless Width/Height say otherwise. Kind takes enum
+    /// values or, from XAML and bindings, their names as strings.
     /// </summary>
     public class PackIcon : Control
     {
@@ -76,12 +70,6 @@ namespace MaterialDesignThemes.Wpf
 
         public static readonly DependencyProperty KindProperty = DependencyProperty.Register(
             nameof(Kind), typeof(PackIconKind), typeof(PackIcon), new FrameworkPropertyMetadata(default(PackIconKind)));
-
-        static PackIcon()
-        {
-            FocusableProperty.OverrideMetadata(typeof(PackIcon), new FrameworkPropertyMetadata(false));
-            IsTabStopProperty.OverrideMetadata(typeof(PackIcon), new FrameworkPropertyMetadata(false));
-        }
 
         public PackIconKind Kind
         {
@@ -92,16 +80,6 @@ namespace MaterialDesignThemes.Wpf
         protected override Size MeasureOverride(Size constraint)
         {
             return new Size(System.Math.Min(DefaultSize, constraint.Width), System.Math.Min(DefaultSize, constraint.Height));
-        }
-
-        protected override Size ArrangeOverride(Size arrangeBounds)
-        {
-            return arrangeBounds;
-        }
-
-        protected override void OnRender(DrawingContext drawingContext)
-        {
-            drawingContext.DrawRectangle(Brushes.Transparent, null, new Rect(RenderSize));
         }
     }
 }

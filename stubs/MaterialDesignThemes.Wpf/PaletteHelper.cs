@@ -8,10 +8,8 @@ namespace MaterialDesignThemes.Wpf
     /// <summary>
     /// One theme object is current for the whole application: GetTheme returns that object itself
     /// (every PaletteHelper shares it), so a change made through any reference is applied by the next
-    /// SetTheme. SetTheme makes the given theme current and writes these brushes into
-    /// Application.Current.Resources: MaterialDesignPaper, MaterialDesignCardBackground,
-    /// MaterialDesignBody, MaterialDesignDivider, and PrimaryHue/SecondaryHue Light, Mid and Dark
-    /// Brush with their ForegroundBrush.
+    /// SetTheme. SetTheme makes the given theme current and writes the brushes that the program and
+    /// these stand-ins read into Application.Current.Resources.
     /// </summary>
     public class PaletteHelper
     {
@@ -25,23 +23,14 @@ namespace MaterialDesignThemes.Wpf
         public void SetTheme(Theme theme)
         {
             current = theme;
+            bool dark = theme.Base == BaseTheme.Dark;
             ResourceDictionary resources = Application.Current.Resources;
-            resources["MaterialDesignPaper"] = Brush(ThemeColors.Paper(theme.Base));
-            resources["MaterialDesignCardBackground"] = Brush(ThemeColors.CardBackground(theme.Base));
-            resources["MaterialDesignBody"] = Brush(ThemeColors.Body(theme.Base));
-            resources["MaterialDesignDivider"] = Brush(ThemeColors.Divider(theme.Base));
-            WritePair(resources, "PrimaryHueLight", theme.PrimaryLight);
-            WritePair(resources, "PrimaryHueMid", theme.PrimaryMid);
-            WritePair(resources, "PrimaryHueDark", theme.PrimaryDark);
-            WritePair(resources, "SecondaryHueLight", theme.SecondaryLight);
-            WritePair(resources, "SecondaryHueMid", theme.SecondaryMid);
-            WritePair(resources, "SecondaryHueDark", theme.SecondaryDark);
-        }
-
-        private static void WritePair(ResourceDictionary resources, string name, ColorPair pair)
-        {
-            resources[name + "Brush"] = Brush(pair.Color);
-            resources[name + "ForegroundBrush"] = Brush(pair.Foreground);
+            resources["MaterialDesignPaper"] = Brush(dark ? Color.FromRgb(0x30, 0x30, 0x30) : Color.FromRgb(0xFA, 0xFA, 0xFA));
+            resources["MaterialDesignCardBackground"] = Brush(dark ? Color.FromRgb(0x42, 0x42, 0x42) : Colors.White);
+            resources["MaterialDesignBody"] = Brush(dark ? Colors.White : Color.FromArgb(0xDD, 0, 0, 0));
+            resources["MaterialDesignDivider"] = Brush(dark ? Color.FromArgb(0x1F, 0xFF, 0xFF, 0xFF) : Color.FromArgb(0x1F, 0, 0, 0));
+            resources["SecondaryHueMidBrush"] = Brush(theme.SecondaryMid.Color);
+            resources["SecondaryHueMidForegroundBrush"] = Brush(theme.SecondaryMid.Foreground);
         }
 
         internal static SolidColorBrush Brush(Color color)

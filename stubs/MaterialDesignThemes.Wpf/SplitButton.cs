@@ -3,7 +3,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using System.Windows.Input;
 
 namespace MaterialDesignThemes.Wpf
 {
@@ -15,7 +14,6 @@ namespace MaterialDesignThemes.Wpf
         public static readonly DependencyProperty PopupContentProperty = DependencyProperty.Register(
             nameof(PopupContent), typeof(object), typeof(SplitButton), new PropertyMetadata(null));
 
-        private Button? _splitPart;
         private Popup? _popup;
 
         public SplitButton()
@@ -33,41 +31,15 @@ namespace MaterialDesignThemes.Wpf
 
         public override void OnApplyTemplate()
         {
-            if (_splitPart != null)
-            {
-                _splitPart.Click -= OnSplitPartClick;
-            }
             base.OnApplyTemplate();
-            _splitPart = GetTemplateChild(SplitPartName) as Button;
-            _popup = GetTemplateChild(PopupPartName) as Popup;
-            if (_splitPart != null)
-            {
-                _splitPart.Click += OnSplitPartClick;
-            }
-            if (_popup != null)
-            {
-                _popup.PlacementTarget = this;
-            }
-        }
-
-        protected override void OnMouseLeftButtonDown(MouseButtonEventArgs e)
-        {
-            // A press already taken by the split part or by a button in the popup is not a press
-            // of the main button.
-            if (e.Handled)
-            {
-                return;
-            }
-            base.OnMouseLeftButtonDown(e);
+            _popup = (Popup)GetTemplateChild(PopupPartName);
+            ((Button)GetTemplateChild(SplitPartName)).Click += OnSplitPartClick;
         }
 
         private void OnSplitPartClick(object sender, RoutedEventArgs e)
         {
             e.Handled = true;
-            if (_popup != null)
-            {
-                _popup.IsOpen = !_popup.IsOpen;
-            }
+            _popup!.IsOpen = !_popup.IsOpen;
         }
 
         private void OnAnyClick(object sender, RoutedEventArgs e)

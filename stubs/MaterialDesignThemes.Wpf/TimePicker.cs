@@ -9,9 +9,8 @@ using System.Windows.Input;
 namespace MaterialDesignThemes.Wpf
 {
     /// <summary>
-    /// The text is read when the box loses focus or on Enter: an empty text clears SelectedTime, a
-    /// time keeps SelectedTime's date (today's if none), anything else is replaced by the current
-    /// value again.
+    /// The text is read when the box loses focus: an empty text clears SelectedTime, a time keeps
+    /// SelectedTime's date (today's if none), anything else is replaced by the current value again.
     /// </summary>
     public class TimePicker : TextBox
     {
@@ -61,15 +60,6 @@ namespace MaterialDesignThemes.Wpf
             ReadText();
         }
 
-        protected override void OnKeyDown(KeyEventArgs e)
-        {
-            if (e.Key == Key.Enter)
-            {
-                ReadText();
-            }
-            base.OnKeyDown(e);
-        }
-
         private static void OnFormatChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             ((TimePicker)d).ShowTime();
@@ -87,13 +77,9 @@ namespace MaterialDesignThemes.Wpf
             {
                 SelectedTime = null;
             }
-            else if (DateTime.TryParseExact(text, TimeFormat, CultureInfo.CurrentCulture, DateTimeStyles.None, out DateTime exact))
+            else if (DateTime.TryParse(text, CultureInfo.CurrentCulture, DateTimeStyles.NoCurrentDateDefault, out DateTime time))
             {
-                SelectedTime = (SelectedTime?.Date ?? DateTime.Today) + exact.TimeOfDay;
-            }
-            else if (DateTime.TryParse(text, CultureInfo.CurrentCulture, DateTimeStyles.NoCurrentDateDefault, out DateTime loose))
-            {
-                SelectedTime = (SelectedTime?.Date ?? DateTime.Today) + loose.TimeOfDay;
+                SelectedTime = (SelectedTime?.Date ?? DateTime.Today) + time.TimeOfDay;
             }
             ShowTime();
         }
