@@ -2,6 +2,7 @@
 // rebuilt: an icon takes its place and size and draws nothing visible.
 using System.Windows;
 using System.Windows.Controls;
+using Size = System.Windows.Size;
 
 namespace MaterialDesignThemes.Wpf
 {
