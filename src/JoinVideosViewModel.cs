@@ -192,15 +192,15 @@ namespace aTubeCatcher
             }
             VideoConverterTask item = new VideoConverterTask();
             List<MyLibraryItem> items= new List<MyLibraryItem>();
-            // The join order comes from _orderedFileList, not fileList, so the user's
-            // drag-and-drop order is used; it has to be set before the command runs.
-            foreach(var orderedItem in _orderedFileList)
+            // The join order comes from _orderedFileList, so the user's drag-and-drop order is
+            // used; without a reorder it is the list's own order.
+            foreach(var orderedItem in _orderedFileList ?? fileList.ToArray())
             {
                items.Add((MyLibraryItem)orderedItem);
             }
             item.inputFilesEx = items;
             item.outputFileExtension = outputFormat.ToLower();
-            item.mediaPreview = ((MyLibraryItem)_orderedFileList[0]).thumbnailSource;
+            item.mediaPreview = items[0].thumbnailSource;
             // getUniqueFileName is given the base name so an existing output in the folder is not
             // overwritten.
             item.outputFile = StorageManager.getUniqueFileName(Path.Combine(defaultSavePath, "My Mixed Video." + item.outputFileExtension));

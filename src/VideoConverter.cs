@@ -1191,9 +1191,9 @@ namespace aTubeCatcher
                 }
                 try
                 {
-                    // The stream is not rewound before decoding. Image.FromStream reads from the
-                    // current position, so this relies on the pump having left the position where
-                    // the image can be read.
+                    // The pump left the position at the end of what it wrote, so the stream is
+                    // rewound before Image.FromStream reads it.
+                    outMemoryStream.Seek(0L, SeekOrigin.Begin);
                     return System.Drawing.Image.FromStream(outMemoryStream);
                 }
                 catch (Exception)

@@ -79,7 +79,7 @@ namespace Dragablz
     /// Shows its items in a vertical stack. The items collection itself is never reordered: the control
     /// keeps its own display order, which a drag changes live as the dragged item passes over others.
     /// New items join at the bottom. PositionMonitor's OrderChanged reports the display order after
-    /// each drag and after each change of the items, so it always matches what is shown.
+    /// each drag only, as the library does; adding or removing items raises nothing.
     /// </summary>
     public class DragablzItemsControl : ItemsControl
     {
@@ -161,7 +161,6 @@ namespace Dragablz
                     _order.Add(item);
                 }
             }
-            ReportOrder();
         }
     }
 

@@ -130,6 +130,7 @@ namespace aTubeCatcher.Views.VideoConverterControls
                 // If loading the profiles fails, profiles stays null and the failure is only
                 // written to the console.
                 this.profiles = VideoConverter.loadConversionProfilesXml("\\MP3");
+                this.converterProfileSelected = this.profiles.FirstOrDefault();
             }
             catch (Exception ex)
             {

@@ -262,10 +262,9 @@ namespace aTubeCatcher.Views.VideoConverterControls
                     {
                     new MyLibraryItem
                     {
-                        // maxLength takes endPosition as is, so by the names it is read as a
-                        // length from seekStart and not as an end time.
+                        // maxLength is the length from seekStart, so it is end minus start.
                         localFilePath = workingFile.FullName,
-                        maxLength = endPosition,
+                        maxLength = endPosition - startPosition,
                         seekStart = startPosition
                     }
                     },
@@ -408,7 +407,14 @@ namespace aTubeCatcher.Views.VideoConverterControls
 
         private async Task setEndThumbnail()
         {
-
+            if (workingFile != null && workingFile.Exists)
+            {
+                var image = await VideoConverter.GetThumbnailInternal(workingFile.FullName, 400, 224, endPosition, getEncoderDrawTextParameters());
+                if (image != null)
+                {
+                    Application.Current?.Dispatcher?.Invoke(() => { endImage = ImageToBitmapImage(image); });
+                }
+            }
         }
 
         private BitmapImage ImageToBitmapImage(Image image)

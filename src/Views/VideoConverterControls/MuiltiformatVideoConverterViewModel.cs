@@ -80,6 +80,7 @@ namespace aTubeCatcher.Views.VideoConverterControls
                    profileList.Add(x);
                }
            });
+                selectedConversionProfile = profileList.FirstOrDefault();
             });
 
             defaultSavePath = Properties.Settings.Default.MyLibraryPath;
