@@ -12,6 +12,7 @@ internal class VLCDownloader : StatusTracker, IGenericDownloader
 {
     private LibVLC libvlc;
     private MediaPlayer mediaPlayer;
+    private WebDownloader converter;
 
     public VLCDownloader(ref MediaInfo mediainfo) : this()
     {
@@ -22,12 +23,33 @@ internal class VLCDownloader : StatusTracker, IGenericDownloader
     {
     }
 
+    /// <summary>
+    /// Converts the recording as WebDownloader.Encode does: a WebDownloader over this item's
+    /// MediaInfo runs the conversion, and its status and progress are taken over here.
+    /// </summary>
     public void Encode()
     {
+        var converter = this.converter = new WebDownloader { fileInfo = fileInfo };
+        converter.PropertyChanged += (s, e) =>
+        {
+            if (e.PropertyName == nameof(status))
+                status = converter.status;
+            else if (e.PropertyName == nameof(durationInSeconds))
+                durationInSeconds = converter.durationInSeconds;
+            else if (e.PropertyName == nameof(currentTimePosition))
+                currentTimePosition = converter.currentTimePosition;
+        };
+        converter.Encode();
     }
 
     public async Task Stop()
     {
+        // While converting, the stop goes to the conversion, as WebDownloader.Stop does.
+        if (status == mediaStatus.encoding && converter != null)
+        {
+            await converter.Stop();
+            return;
+        }
         // Stop is handed to the thread pool because stopping the player from one of its own event
         // callbacks can block; the method returns before the player has actually stopped.
         ThreadPool.QueueUserWorkItem(delegate
