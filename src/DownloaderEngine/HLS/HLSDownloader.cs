@@ -315,12 +315,19 @@ namespace aTubeCatcher.DownloaderEngine.HLS
             // file is deleted right after it is copied.
             await using (FileStream fs = File.Open(outputFilePath, FileMode.OpenOrCreate))
             {
-                foreach (var segment in playlist.MediaSegments)
+                // A copy taken under the list's lock: a playlist refresh still in flight may add
+                // segments while these are joined.
+                M3U8MediaSegment[] segments;
+                lock (playlist.MediaSegments)
+                    segments = playlist.MediaSegments.ToArray();
+                foreach (var segment in segments)
                 {
                     if (segment.localFilePath == null)
                     {
+                        // Segments the playlist refresh added after the recording stopped (time
+                        // limit reached) were never fetched: the recording ends before them.
                         Console.WriteLine("Local file path is not specified for one or more media segments");
-                        return;
+                        break;
                     }
 
                     await using (FileStream sourceSegmentFile = File.OpenRead(segment.localFilePath))
@@ -722,11 +729,11 @@ namespace aTubeCatcher.DownloaderEngine.HLS
                     {
                         if (currentSegment != null)
                         {
-                            // "1000@200" gives length 1000 and offset 200; without "@" the offset
-                            // is 0.
+                            // "1000@200" gives length 1000 and offset 200; without "@" the range
+                            // starts right after the previous segment's range (0 for the first).
                             var byteRange = line.Substring("#EXT-X-BYTERANGE:".Length).Split('@');
                             currentSegment.ByteRangeLength = int.Parse(byteRange[0]);
-                            currentSegment.ByteRangeOffset = byteRange.Length > 1 ? int.Parse(byteRange[1]) : 0;
+                            currentSegment.ByteRangeOffset = byteRange.Length > 1 ? int.Parse(byteRange[1]) : playlist.MediaSegments.Select(s => s.ByteRangeOffset + s.ByteRangeLength).LastOrDefault();
                             Console.WriteLine($"Byte Range : {currentSegment.ByteRangeOffset} - {currentSegment.ByteRangeOffset + currentSegment.ByteRangeLength - 1}");
 
                         }
