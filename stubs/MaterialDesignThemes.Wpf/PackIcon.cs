@@ -2,6 +2,7 @@
 // rebuilt: an icon takes its place and size and draws nothing visible.
 using System.Windows;
 using System.Windows.Controls;
+using Size = System.Windows.Size;
 
 namespace MaterialDesignThemes.Wpf
 {
@@ -18,6 +19,8 @@ namespace MaterialDesignThemes.Wpf
         Camera,
         Cast,
         Cellphone,
+        Clock,
+        ClockWarning,
         Close,
         ContentCopy,
         ContentCutOutline,
@@ -47,12 +50,15 @@ namespace MaterialDesignThemes.Wpf
         PlayCircleOutline,
         PlaylistEdit,
         Qrcode,
+        Rotate3dVariant,
         ScissorsCuttingOutline,
         Settings,
         SettingsOutline,
         Stop,
         StopCircleOutline,
         Television,
+        TickCircle,
+        TimerSandFull,
         TransformationOutline,
         TrayArrowDown,
         Vacuum,
