@@ -1,4 +1,3 @@
-using System;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
@@ -7,23 +6,17 @@ using MaterialDesignThemes.Wpf;
 namespace aTubeCatcher
 {
     /// <summary>
-    /// A "please wait" dialog shown in a DialogHost while something runs; its Cancel button
-    /// cancels cancelToken and closes it.
+    /// A "please wait" dialog shown in a DialogHost; its Cancel button cancels cancelToken and
+    /// closes it.
     /// </summary>
     public partial class ProgressDialog : UserControl
     {
-        private bool closeRequested;
-
-        /// <summary>
-        /// Cancelled by the Cancel button; the work being waited for watches it.
-        /// </summary>
         public CancellationTokenSource cancelToken { get; set; }
 
         public ProgressDialog()
         {
             InitializeComponent();
             messageText.Text = Properties.Resources.WorkingOnTheLinkPleaseWait;
-            this.Loaded += ProgressDialog_Loaded;
         }
 
         /// <summary>
@@ -36,54 +29,25 @@ namespace aTubeCatcher
                 titleText.Text = title;
                 titleText.Visibility = Visibility.Visible;
             }
-            if (message != null)
-            {
-                messageText.Text = message;
-            }
+            messageText.Text = message;
             cancelToken = cancellationTokenSource;
         }
 
         /// <summary>
-        /// Closes the dialog host that shows this dialog. Callable from any thread; a dialog that
-        /// is not on screen yet closes as soon as it is.
+        /// Closes the dialog host that shows this dialog; one that is not on screen yet (a link
+        /// that failed at once) closes as soon as it is.
         /// </summary>
         public void Close()
         {
-            try
-            {
-                if (!Dispatcher.CheckAccess())
-                {
-                    Dispatcher.Invoke(Close);
-                    return;
-                }
-                closeRequested = true;
-                if (IsLoaded)
-                {
-                    DialogHost.CloseDialogCommand.Execute(null, this);
-                }
-            }
-            catch (Exception)
-            {
-            }
-        }
-
-        private void ProgressDialog_Loaded(object sender, RoutedEventArgs e)
-        {
-            if (closeRequested)
-            {
+            if (IsLoaded)
                 DialogHost.CloseDialogCommand.Execute(null, this);
-            }
+            else
+                Loaded += (s, e) => DialogHost.CloseDialogCommand.Execute(null, this);
         }
 
         private void CancelButton_Click(object sender, RoutedEventArgs e)
         {
-            try
-            {
-                cancelToken?.Cancel();
-            }
-            catch (Exception)
-            {
-            }
+            cancelToken?.Cancel();
             Close();
         }
     }
