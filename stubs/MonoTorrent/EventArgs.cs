@@ -6,11 +6,6 @@ namespace MonoTorrent
     /// <summary>A peer as known before connecting to it.</summary>
     public sealed class PeerInfo
     {
-        internal PeerInfo(Uri connectionUri)
-        {
-            ConnectionUri = connectionUri;
-        }
-
         public Uri ConnectionUri { get; }
     }
 }
@@ -20,11 +15,6 @@ namespace MonoTorrent.Client
     /// <summary>A connected peer.</summary>
     public sealed class PeerId
     {
-        internal PeerId(Uri uri)
-        {
-            Uri = uri;
-        }
-
         public Uri Uri { get; }
     }
 
@@ -50,29 +40,15 @@ namespace MonoTorrent.Client
 
     public sealed class PeersAddedEventArgs : EventArgs
     {
-        internal PeersAddedEventArgs()
-        {
-        }
     }
 
     public sealed class PeerConnectedEventArgs : EventArgs
     {
-        internal PeerConnectedEventArgs(PeerId peer)
-        {
-            Peer = peer;
-        }
-
         public PeerId Peer { get; }
     }
 
     public sealed class ConnectionAttemptFailedEventArgs : EventArgs
     {
-        internal ConnectionAttemptFailedEventArgs(PeerInfo peer, ConnectionFailureReason reason)
-        {
-            Peer = peer;
-            Reason = reason;
-        }
-
         public PeerInfo Peer { get; }
 
         public ConnectionFailureReason Reason { get; }
@@ -80,12 +56,6 @@ namespace MonoTorrent.Client
 
     public sealed class PieceHashedEventArgs : EventArgs
     {
-        internal PieceHashedEventArgs(int pieceIndex, bool hashPassed)
-        {
-            PieceIndex = pieceIndex;
-            HashPassed = hashPassed;
-        }
-
         public int PieceIndex { get; }
 
         public bool HashPassed { get; }
@@ -93,12 +63,6 @@ namespace MonoTorrent.Client
 
     public sealed class AnnounceResponseEventArgs : EventArgs
     {
-        internal AnnounceResponseEventArgs(Uri tracker, bool successful)
-        {
-            Tracker = tracker;
-            Successful = successful;
-        }
-
         /// <summary>The tracker's announce address.</summary>
         public Uri Tracker { get; }
 
