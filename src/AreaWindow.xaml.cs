@@ -74,7 +74,6 @@ namespace aTubeCatcher
             hintText.Visibility = Visibility.Collapsed;
             UpdateSelection(_dragStart);
             selectionRectangle.Visibility = Visibility.Visible;
-            sizeText.Visibility = Visibility.Visible;
         }
 
         private void AreaWindow_MouseMove(object sender, MouseEventArgs e)
@@ -95,7 +94,6 @@ namespace aTubeCatcher
             {
                 // A click without a drag selects nothing; the user can drag again.
                 selectionRectangle.Visibility = Visibility.Collapsed;
-                sizeText.Visibility = Visibility.Collapsed;
                 hintText.Visibility = Visibility.Visible;
                 return;
             }
@@ -104,7 +102,7 @@ namespace aTubeCatcher
         }
 
         /// <summary>
-        /// Draws the rectangle between the drag start and the given point, with its size in pixels.
+        /// Draws the rectangle between the drag start and the given point.
         /// </summary>
         private void UpdateSelection(System.Windows.Point current)
         {
@@ -113,11 +111,6 @@ namespace aTubeCatcher
             Canvas.SetTop(selectionRectangle, rect.Top);
             selectionRectangle.Width = rect.Width;
             selectionRectangle.Height = rect.Height;
-
-            Rect pixels = ToDisplayPixels(rect);
-            sizeText.Text = ((int)pixels.Width).ToString() + "x" + ((int)pixels.Height).ToString();
-            Canvas.SetLeft(sizeText, rect.Left);
-            Canvas.SetTop(sizeText, rect.Bottom + 4 + 24 < selectionCanvas.ActualHeight ? rect.Bottom + 4 : Math.Max(0, rect.Top - 28));
         }
 
         /// <summary>

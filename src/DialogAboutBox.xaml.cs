@@ -12,8 +12,7 @@ namespace aTubeCatcher
         {
             InitializeComponent();
             AssemblyName assembly = Assembly.GetExecutingAssembly().GetName();
-            var product = Assembly.GetExecutingAssembly().GetCustomAttribute<AssemblyProductAttribute>()?.Product;
-            ProgramName.Text = string.IsNullOrEmpty(product) ? assembly.Name : product;
+            ProgramName.Text = assembly.Name;
             ProgramVersion.Text = assembly.Version?.ToString();
         }
     }

@@ -29,12 +29,8 @@ namespace aTubeCatcher
             // A list of IGenericDownloader comes back as its WebDownloader, VLCDownloader and
             // TorrentDownloader items.
             TypeNameHandling = TypeNameHandling.Auto,
-            SerializationBinder = new OwnTypesBinder(),
             ContractResolver = new DataMembersContractResolver(),
-            Converters = { new HeadersConverter() },
-            // A member that cannot be read or written (a getter that throws) is skipped instead of
-            // losing the whole list; broken JSON still fails.
-            Error = (sender, args) => args.ErrorContext.Handled = !(args.ErrorContext.Error is JsonReaderException) && args.CurrentObject != null
+            Converters = { new HeadersConverter() }
         };
 
         /// <summary>
@@ -94,20 +90,6 @@ namespace aTubeCatcher
                     parameters.AddProperty(CreatePropertyFromConstructorParameter(match, parameter));
                 }
                 return parameters;
-            }
-        }
-
-        /// <summary>
-        /// Only the program's own types may be named in a file.
-        /// </summary>
-        private sealed class OwnTypesBinder : DefaultSerializationBinder
-        {
-            public override Type BindToType(string assemblyName, string typeName)
-            {
-                Type type = base.BindToType(assemblyName, typeName);
-                if (type.Assembly != typeof(JsonCryptoHelper).Assembly)
-                    throw new JsonSerializationException("Type not allowed in a saved list: " + typeName);
-                return type;
             }
         }
 

@@ -139,7 +139,7 @@ namespace aTubeCatcher
 
             // Also a 0..1 fraction: 30 s encoded of 120 s gives 0.25; a duration of 0 or less
             // gives 0.
-            getPercent = new transcodeProgress { durationInSeconds = durationInSeconds, currentTimePosition = currentTimePosition }.getPercentProgress();
+            getPercent = durationInSeconds > 0 ? currentTimePosition / durationInSeconds : 0;
 
             setStatusText();
         }

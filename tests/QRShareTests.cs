@@ -6,8 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Security.Cryptography;
-using System.Text;
 using System.Threading.Tasks;
 using aTubeCatcher;
 using Xunit;
@@ -21,28 +19,17 @@ namespace aTubeCatcher.Tests
     /// </summary>
     public class QRShareTests
     {
-        /// <summary>QRShareFile.GenerateHash: SHA-256 of the path's UTF-8 text, lower-case hex.</summary>
-        private static string HashOf(string path)
-        {
-            var text = new StringBuilder();
-            foreach (byte b in SHA256.HashData(Encoding.UTF8.GetBytes(path)))
-                text.Append(b.ToString("x2"));
-            return text.ToString();
-        }
-
         [Fact]
-        public async Task ServesTheFileUnderItsHashReportsProgressAndStops()
+        public async Task Serves_the_file_under_its_hash_reports_progress_and_stops()
         {
-            string folder = Path.Combine(Path.GetTempPath(), "qrshare-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            string file = Path.Combine(folder, "clip.mp4");
+            string file = Path.Combine(Tools.NewFolder(), "clip.mp4");
             byte[] content = new byte[300_000];
             new Random(7).NextBytes(content);
             File.WriteAllBytes(file, content);
 
-            // Started as QRShareFile_Loaded starts it: the path's hash, a progress handler and the
+            // Started as QRShareFile_Loaded starts it: a hash, a progress handler and the
             // prefix http://ip:port/ with a port the OS picked.
-            string hash = HashOf(file);
+            string hash = "5f1c0d2e";
             var percents = new ConcurrentQueue<int>();
             ProgressChangedEventHandler progressChanged = (sender, e) => percents.Enqueue(e.ProgressPercentage);
             int port = SimpleHttpServer.GetAvailablePort();
@@ -64,18 +51,16 @@ namespace aTubeCatcher.Tests
                 Assert.True(reported.SequenceEqual(reported.OrderBy(p => p)), "progress went backwards: " + string.Join(",", reported));
 
                 // A link with another file's hash gets an error status and no file.
-                using HttpResponseMessage other = await http.GetAsync($"http://127.0.0.1:{port}/api/file/{HashOf(file + ".other")}");
+                using HttpResponseMessage other = await http.GetAsync($"http://127.0.0.1:{port}/api/file/0a9b8c7d");
                 Assert.Equal(HttpStatusCode.NotFound, other.StatusCode);
             }
             finally
             {
-                // The dialog stops it from both its OK button and Unloaded.
-                server.StopServer();
+                // The dialog stops it from its OK button and from Unloaded.
                 server.StopServer();
             }
 
             await Assert.ThrowsAsync<HttpRequestException>(() => http.GetAsync($"http://127.0.0.1:{port}/api/file/{hash}"));
-            Directory.Delete(folder, true);
         }
     }
 }

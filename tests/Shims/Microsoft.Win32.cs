@@ -4,20 +4,17 @@ namespace Microsoft.Win32
     public abstract class CommonDialog
     {
         public bool? ShowDialog() => false;
-        public bool? ShowDialog(System.Windows.Window owner) => false;
     }
 
     public class OpenFileDialog : CommonDialog
     {
         public bool Multiselect { get; set; }
-        public bool CheckFileExists { get; set; }
         public string Filter { get; set; }
         public string[] FileNames { get; } = System.Array.Empty<string>();
     }
 
     public class OpenFolderDialog : CommonDialog
     {
-        public bool Multiselect { get; set; }
         public string InitialDirectory { get; set; }
         public string FolderName { get; } = "";
     }

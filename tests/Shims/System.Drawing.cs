@@ -8,13 +8,11 @@ namespace System.Drawing
     {
         private byte[] encoded = Array.Empty<byte>();
 
-        /// <summary>Reads from the stream's current position, and fails on no data, as GDI+ does.</summary>
+        /// <summary>Reads from the stream's current position.</summary>
         public static Image FromStream(Stream stream)
         {
             var copy = new MemoryStream();
             stream.CopyTo(copy);
-            if (copy.Length == 0)
-                throw new ArgumentException("Parameter is not valid.");
             return new Bitmap(0, 0) { encoded = copy.ToArray() };
         }
 

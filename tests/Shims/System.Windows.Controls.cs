@@ -1,8 +1,5 @@
 // Test-side shim: WPF's Control, the base of the PackIcon stand-in.
 namespace System.Windows.Controls
 {
-    public class Control : FrameworkElement
-    {
-        public static readonly DependencyProperty IsTabStopProperty = DependencyProperty.Register("IsTabStop", typeof(bool), typeof(Control), new PropertyMetadata(true));
-    }
+    public class Control : FrameworkElement { }
 }

@@ -14,12 +14,10 @@ namespace System.Windows.Media
     public static class Colors
     {
         public static Color White => Color.FromRgb(0xFF, 0xFF, 0xFF);
-        public static Color Black => Color.FromRgb(0, 0, 0);
     }
 
     public class Freezable : DependencyObject
     {
-        public bool CanFreeze => true;
         public bool IsFrozen { get; private set; }
         public void Freeze() => IsFrozen = true;
     }
@@ -30,18 +28,6 @@ namespace System.Windows.Media
     {
         public SolidColorBrush(Color color) { Color = color; }
         public Color Color { get; set; }
-    }
-
-    public static class Brushes
-    {
-        public static SolidColorBrush Transparent => new SolidColorBrush(Color.FromArgb(0, 0xFF, 0xFF, 0xFF));
-    }
-
-    public class Pen { }
-
-    public abstract class DrawingContext
-    {
-        public abstract void DrawRectangle(Brush brush, Pen pen, Rect rectangle);
     }
 
     public abstract class ImageSource : Freezable { }

@@ -5,7 +5,6 @@ namespace System.Windows.Threading
 {
     public class Dispatcher
     {
-        public bool CheckAccess() => true;
         public T Invoke<T>(Func<T> callback) => callback();
         public Task InvokeAsync(Action callback)
         {

@@ -9,7 +9,6 @@ namespace System.Windows
     {
         public static Application Current { get; protected set; }
         public ResourceDictionary Resources { get; set; } = new ResourceDictionary();
-        public Window MainWindow { get; set; }
         public Uri StartupUri { get; set; }
         public Dispatcher Dispatcher { get; } = new Dispatcher();
         public void Shutdown() { }
@@ -40,7 +39,6 @@ namespace System.Windows
         internal object DefaultValue;
         public static DependencyProperty Register(string name, Type propertyType, Type ownerType, PropertyMetadata metadata)
             => new DependencyProperty { DefaultValue = metadata?.DefaultValue };
-        public void OverrideMetadata(Type forType, PropertyMetadata metadata) { }
     }
 
     public class PropertyMetadata
@@ -54,18 +52,11 @@ namespace System.Windows
         public FrameworkPropertyMetadata(object defaultValue) : base(defaultValue) { }
     }
 
-    public class UIElement : DependencyObject
-    {
-        public static readonly DependencyProperty FocusableProperty = DependencyProperty.Register("Focusable", typeof(bool), typeof(UIElement), new PropertyMetadata(true));
-        public Size RenderSize { get; set; }
-        protected virtual void OnRender(Media.DrawingContext drawingContext) { }
-    }
+    public class UIElement : DependencyObject { }
 
     public class FrameworkElement : UIElement
     {
-        public bool IsLoaded { get; }
         protected virtual Size MeasureOverride(Size availableSize) => availableSize;
-        protected virtual Size ArrangeOverride(Size finalSize) => finalSize;
     }
 
     public class Window : FrameworkElement { }
@@ -73,13 +64,6 @@ namespace System.Windows
     public struct Size
     {
         public Size(double width, double height) { Width = width; Height = height; }
-        public double Width { get; set; }
-        public double Height { get; set; }
-    }
-
-    public struct Rect
-    {
-        public Rect(Size size) { Width = size.Width; Height = size.Height; }
         public double Width { get; set; }
         public double Height { get; set; }
     }
