@@ -234,15 +234,13 @@ public partial class App
         // mutex until OnExit disposes it.
         _mutex = new Mutex(true, @"GalneLio_Corp_aTubeCatcherAppMutex", out isNewInstance);
 
-        // A second launch hands its arguments to the running copy and exits before base.OnStartup;
-        // clearing StartupUri keeps the pending shutdown from still opening a main window.
+        // A second launch hands its arguments to the running copy and then ends the process at
+        // once, before base.OnStartup, so StartupUri never opens a main window.
         if (!isNewInstance)
         {
             // Sende die aktuellen Argumente an die laufende Instanz
             SendArgumentsToRunningInstance(e.Args);
-            StartupUri = null;
-            Current.Shutdown();
-            return;
+            Environment.Exit(0);
         }
         else
         {

@@ -10,9 +10,7 @@ namespace System.Windows
         public static Application Current { get; protected set; }
         public ResourceDictionary Resources { get; set; } = new ResourceDictionary();
         public Window MainWindow { get; set; }
-        public Uri StartupUri { get; set; }
         public Dispatcher Dispatcher { get; } = new Dispatcher();
-        public void Shutdown() { }
         protected virtual void OnStartup(StartupEventArgs e) { }
         protected virtual void OnExit(ExitEventArgs e) { }
     }
