@@ -283,7 +283,7 @@ public partial class MainWindow : Window
                 // failure to create it ends the listener thread silently. More than one instance
                 // is allowed because a language change builds the new window before the old one
                 // closes its stream.
-                using (var pipeServer = new NamedPipeServerStream(PipeName, PipeDirection.In, NamedPipeServerStream.MaxAllowedServerInstances)) {
+                using (var pipeServer = new NamedPipeServerStream(PipeName, PipeDirection.In, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous)) {
                     while (!cancellationToken.IsCancellationRequested) {
                         try {
                             var bringToFront = false;
