@@ -104,15 +104,6 @@ public partial class MainWindow : Window
 
         AppDomain.CurrentDomain.UnhandledException += (sender, e) => { return; };
         Thread.GetDomain().UnhandledException += (sender, e) => { return; };
-        // Startup arguments are parsed off the UI thread; AppArguments marshals back through the
-        // dispatcher, so they are handled after construction completes.
-        ThreadPool.QueueUserWorkItem(state => {
-            try {
-                AppArguments(Environment.GetCommandLineArgs());
-            }
-            catch (Exception) {
-            }
-        });
     }
 
     private void MainWindow_KeyDown(object sender, KeyEventArgs e)
@@ -392,6 +383,9 @@ public partial class MainWindow : Window
         }
         catch (Exception) {
         }
+        // Startup arguments are handled once the host is loaded and the welcome tip, if shown, is
+        // closed, so a torrent or magnet link can open its dialog on that host.
+        AppArguments(Environment.GetCommandLineArgs());
     }
 
     private async void Show_AboutDialog(object sender, RoutedEventArgs e)
