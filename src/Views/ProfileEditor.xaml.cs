@@ -22,6 +22,11 @@ namespace aTubeCatcher.Views
         bool isRunnigTest = false;
 
         /// <summary>
+        /// The converter of the running test, kept so Stop test can end its run.
+        /// </summary>
+        VideoConverter testEncoder;
+
+        /// <summary>
         /// Returns a delegate that MutateVerbose calls to raise PropertyChanged for the changed
         /// property.
         /// </summary>
@@ -100,22 +105,29 @@ namespace aTubeCatcher.Views
                      );
 
             // Needs an existing input file, a chosen output path and no test already marked as
-            // running. Executing it only sets the flag that swaps which of Run and Stop is
-            // enabled.
+            // running. Executing it converts the input to the output with the profile as it stands
+            // in the fields; the flag, which swaps which of Run and Stop is enabled, is cleared
+            // when the run ends.
             this.RunProfileTest = new RelayCommand(objectstate =>
             {
                 // Call the RunProfileTest
                 isRunnigTest = true;
+                VideoConversionProfile testProfile = new VideoConversionProfile("");
+                testProfile.profileXml = encodeProfileXml();
+                testEncoder = new VideoConverter();
+                testEncoder.FFMpegExited += () => { isRunnigTest = false; Dispatcher.InvokeAsync(() => { RunProfileTest.RaiseCanExecuteChanged(); }); };
+                _ = testEncoder.convertVideo(testInputFile, testOutputFile, testProfile);
             },
             state => !String.IsNullOrEmpty(testInputFile) &&
                      File.Exists(testInputFile) &&
                      !String.IsNullOrEmpty(testOutputFile) &&
                      !isRunnigTest);
 
-            // Clears the flag, which enables Run again.
+            // Ends the test run and clears the flag, which enables Run again.
             this.StopProfileTest = new RelayCommand(objectstate =>
             {
                 // Call the StopProfileTest
+                testEncoder.CancelEncoding();
                 isRunnigTest = false;
             },
             state => isRunnigTest);
@@ -446,24 +458,8 @@ namespace aTubeCatcher.Views
         /// Builds a fresh XML document from the current field values instead of editing the loaded
         /// one, so tags the editor does not know are not carried over.
         /// </summary>
-        private void encodeProfileValues()
+        private XmlDocument encodeProfileXml()
         {
-            string folder = StorageManager.getAppDataProfilesFolder();
-
-            // Prevenire l'errore di File not found
-            try { if (selectedConversionProfile != null) StorageManager.CanWriteToDirectory(Path.GetDirectoryName(selectedConversionProfile.profilePath)); }
-            catch (Exception) { }
-
-            // Creates the profiles folder on first save so Save does not fail with a missing
-            // directory.
-            if (!System.IO.Directory.Exists(folder))
-            {
-                System.IO.Directory.CreateDirectory(folder);
-            }
-            // The name is not checked here, so saving under an existing name replaces that file
-            // once the user confirms.
-            string path = System.IO.Path.Combine(folder, profileFileName + ".apf2");
-
             XmlDocument xmlDocument = new XmlDocument();
 
             XmlDeclaration xmldecl;
@@ -592,8 +588,31 @@ namespace aTubeCatcher.Views
             rootNode.AppendChild(audioSettings);
             rootNode.AppendChild(fileSettings);
 
+            return xmlDocument;
+        }
+
+        private void encodeProfileValues()
+        {
+            string folder = StorageManager.getAppDataProfilesFolder();
+
+            // Prevenire l'errore di File not found
+            try { if (selectedConversionProfile != null) StorageManager.CanWriteToDirectory(Path.GetDirectoryName(selectedConversionProfile.profilePath)); }
+            catch (Exception) { }
+
+            // Creates the profiles folder on first save so Save does not fail with a missing
+            // directory.
+            if (!System.IO.Directory.Exists(folder))
+            {
+                System.IO.Directory.CreateDirectory(folder);
+            }
+            // The name is not checked here, so saving under an existing name replaces that file
+            // once the user confirms.
+            string path = System.IO.Path.Combine(folder, profileFileName + ".apf2");
+
+            XmlDocument xmlDocument = encodeProfileXml();
+
             // Ask for save profile
-            if (System.Windows.MessageBox.Show(Properties.Resources.DoYouWantToSaveProfileChanges + "\n\n" + profileName.InnerText, Properties.Resources.SaveProfile,
+            if (System.Windows.MessageBox.Show(Properties.Resources.DoYouWantToSaveProfileChanges + "\n\n" + this.ProfilesComboBox.Text, Properties.Resources.SaveProfile,
                 MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
             {
                 // Save file
