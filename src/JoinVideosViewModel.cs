@@ -17,8 +17,6 @@ namespace aTubeCatcher
 {
     class JoinVideosViewModel : INotifyPropertyChanged
     {
-        public object[] _orderedFileList = null;
-
         public event PropertyChangedEventHandler PropertyChanged;
 
         public ObservableCollection<MyLibraryItem> fileList { get; set; }
@@ -192,9 +190,9 @@ namespace aTubeCatcher
             }
             VideoConverterTask item = new VideoConverterTask();
             List<MyLibraryItem> items= new List<MyLibraryItem>();
-            // The join order comes from _orderedFileList, so the user's drag-and-drop order is
-            // used; without a reorder it is the list's own order.
-            foreach(var orderedItem in _orderedFileList ?? fileList.ToArray())
+            // The view moves fileList into the order shown after each drag, so the list as it
+            // stands is joined in that order.
+            foreach(var orderedItem in fileList)
             {
                items.Add((MyLibraryItem)orderedItem);
             }

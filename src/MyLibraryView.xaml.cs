@@ -537,8 +537,8 @@ namespace aTubeCatcher
 
         /// <summary>
         /// A listed file that is still being written (a recording, a download, a conversion) gets
-        /// its thumbnail once its content allows one: until then it keeps the default picture, and
-        /// one attempt at a time is made.
+        /// its thumbnail once its writer has closed it: until then the open fails and it keeps the
+        /// default picture, and one attempt at a time is made.
         /// </summary>
         private void Fsw_Changed(object sender, FileSystemEventArgs e)
         {
@@ -549,7 +549,7 @@ namespace aTubeCatcher
                     var archivo = archivosLibreria.FirstOrDefault(x => x.localFilePath == e.FullPath);
                     if (archivo != null && (archivo.thumbnailSource == audioDefaultPicture || archivo.thumbnailSource == videoDefaultPicture) && thumbnailsLoading.Add(archivo))
                     {
-                        try { await ThumbnailGenerator.loadThumbnail(cancelToken.Token, archivo); } catch (Exception) { }
+                        try { File.Open(e.FullPath, FileMode.Open, FileAccess.Read, FileShare.Read).Dispose(); await ThumbnailGenerator.loadThumbnail(cancelToken.Token, archivo); } catch (Exception) { }
                         thumbnailsLoading.Remove(archivo);
                     }
                 }, null);
@@ -558,7 +558,7 @@ namespace aTubeCatcher
         }
         /// <summary>
         /// A media file created in the library folder goes to the top of the list with a badge, as
-        /// a file renamed into a media name does in Fsw_Renamed.
+        /// a file renamed into a media name does in Fsw_Renamed; its thumbnail comes as in Fsw_Changed.
         /// </summary>
         private void Fsw_Created(object sender, FileSystemEventArgs e)
         {
@@ -572,10 +572,10 @@ namespace aTubeCatcher
                     {
                         if (!archivosLibreria.Any(x => x.localFilePath == e.FullPath))
                         {
-                            var rtn = addLibraryFile(e.FullPath, 0, true);
-                            ThumbnailGenerator.loadThumbnail(cancelToken.Token, rtn).ConfigureAwait(false);
+                            addLibraryFile(e.FullPath, 0, true);
                         }
                     }, null);
+                    Fsw_Changed(sender, e);
                 }
             }
             catch (Exception) { }

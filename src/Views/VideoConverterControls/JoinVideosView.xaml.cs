@@ -67,23 +67,24 @@ namespace aTubeCatcher.Views.VideoConverterControls
 
         /// <summary>
         /// Renumbers ids from 1 in the new visual order, e.g. three items become 1, 2, 3 top to
-        /// bottom, and stores that order for the join.
+        /// bottom, and moves the bound list into that order for the join, as the control reorders
+        /// only its display.
         /// </summary>
         private void StackPositionMonitor_OnOrderChanged(object sender, OrderChangedEventArgs e)
         {
             try
             {
                 //renumerar la lista
+                var fileList = (this.DataContext as JoinVideosViewModel).fileList;
                 int i = 0;
                 (e.NewOrder as object[]).ToList().ForEach((x) => 
                 {
                     var item = (x as MyLibraryItem);
                     // Any item that is not a MyLibraryItem throws here, so neither the renumbering
-                    // nor the stored order is completed.
+                    // nor the reordering is completed.
                     item.id = ++i;
+                    fileList.Move(fileList.IndexOf(item), i - 1);
                 });
-
-                ((this.DataContext as JoinVideosViewModel)._orderedFileList) = e.NewOrder;
             }
             catch (Exception)
             {

@@ -295,6 +295,8 @@ namespace aTubeCatcher.Views.VideoConverterControls
         {
             workingFileduration = await VideoConverter.getVideoDuration(file);
             startPosition = (double)0.0;
+            // The setter restarts the preview only on a change, so it is started here too.
+            startPosTimer.Enabled = true;
             defaultSavePath = workingFile.DirectoryName;
         }
 
