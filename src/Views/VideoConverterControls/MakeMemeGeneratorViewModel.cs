@@ -409,14 +409,7 @@ namespace aTubeCatcher.Views.VideoConverterControls
 
         private async Task setEndThumbnail()
         {
-            if (workingFile != null && workingFile.Exists)
-            {
-                var image = await VideoConverter.GetThumbnailInternal(workingFile.FullName, 400, 224, endPosition, getEncoderDrawTextParameters());
-                if (image != null)
-                {
-                    Application.Current?.Dispatcher?.Invoke(() => { endImage = ImageToBitmapImage(image); });
-                }
-            }
+
         }
 
         private BitmapImage ImageToBitmapImage(Image image)
