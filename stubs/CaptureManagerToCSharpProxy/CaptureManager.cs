@@ -1,4 +1,4 @@
-// Stands in for the capture library's entry points (CaptureManager, LogManager) and its controls: it captures nothing.
+// Stand-in for the capture library's entry points (CaptureManager, LogManager) and its controls: it captures nothing.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -85,20 +85,14 @@ namespace CaptureManagerToCSharpProxy
     }
 
     /// <summary>
-    /// Implements both the async and the synchronous source interfaces. A source's media type is its
-    /// catalogue MediaFormat (null for an unknown source); nodes are opaque objects.
+    /// A source's media type is its catalogue MediaFormat (null for an unknown source); nodes are
+    /// opaque objects.
     /// </summary>
-    internal sealed class SourceControl : ISourceControlAsync, ISourceControl
+    internal sealed class SourceControl : ISourceControlAsync
     {
         public Task<object?> getSourceOutputMediaTypeAsync(string SymbolicLink, uint StreamIndex, uint MediaTypeIndex)
         {
             return Task.FromResult<object?>(Catalog.FindSource(SymbolicLink)?.Format);
-        }
-
-        public bool getSourceOutputMediaType(string SymbolicLink, uint StreamIndex, uint MediaTypeIndex, out object? MediaType)
-        {
-            MediaType = Catalog.FindSource(SymbolicLink)?.Format;
-            return MediaType != null;
         }
 
         public Task<object?> createSourceNodeWithDownStreamConnectionAsync(string SymbolicLink, uint StreamIndex, uint MediaTypeIndex, object DownStreamNode)
@@ -107,8 +101,7 @@ namespace CaptureManagerToCSharpProxy
         }
     }
 
-    /// <summary>Implements both the async and the synchronous encoder interfaces.</summary>
-    internal sealed class EncoderControl : IEncoderControlAsync, IEncoderControl
+    internal sealed class EncoderControl : IEncoderControlAsync
     {
         public Task<IEncoderNodeFactoryAsync?> createEncoderNodeFactoryAsync(Guid clsidEncoder)
         {
@@ -117,16 +110,9 @@ namespace CaptureManagerToCSharpProxy
 
         public Task<string> getMediaTypeCollectionOfEncoderAsync(object NComPtrObject, Guid clsidEncoder)
         {
-            getMediaTypeCollectionOfEncoder(NComPtrObject, clsidEncoder, out string collection);
-            return Task.FromResult(collection);
-        }
-
-        public bool getMediaTypeCollectionOfEncoder(object NComPtrObject, Guid clsidEncoder, out string MediaTypeCollection)
-        {
             EncoderInfo? encoder = Catalog.FindEncoder(clsidEncoder);
             MediaFormat? source = NComPtrObject as MediaFormat;
-            MediaTypeCollection = Catalog.EncoderMediaTypesXml(encoder, source);
-            return encoder != null && source != null && encoder.IsAudio == source.IsAudio;
+            return Task.FromResult(Catalog.EncoderMediaTypesXml(encoder, source));
         }
     }
 

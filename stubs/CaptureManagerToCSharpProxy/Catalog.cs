@@ -1,4 +1,4 @@
-// Stands in for the capture library's device, encoder and sink descriptions (the XML collections it hands out).
+// Stand-in for the capture library's device, encoder and sink descriptions (the XML collections it hands out).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -11,42 +11,35 @@ namespace CaptureManagerToCSharpProxy
     /// One media format, as a source offers it or an encoder puts it out. Null fields are not part
     /// of the format (video has no sample rate, audio no frame size).
     /// </summary>
-    internal sealed record MediaFormat(bool IsAudio, string SubtypeName, Guid Subtype,
+    internal sealed record MediaFormat(bool IsAudio, string SubtypeName,
         int? Width = null, int? Height = null, int? FrameRate = null,
-        int? SamplesPerSecond = null, int? Channels = null, int? BitsPerSample = null)
+        int? SamplesPerSecond = null, int? Channels = null)
     {
         /// <summary>
-        /// MediaType[@Index] with MediaTypeItem[@Name] children: MF_MT_MAJOR_TYPE and
-        /// MF_MT_SUBTYPE (SingleValue @Value name, @GUID), MF_MT_FRAME_SIZE (ValuePart Width and
-        /// Height), MF_MT_FRAME_RATE (RatioValue @Value in frames per second, with Numerator and
-        /// Denominator parts), MF_MT_AUDIO_SAMPLES_PER_SECOND, MF_MT_AUDIO_NUM_CHANNELS and
-        /// MF_MT_AUDIO_BITS_PER_SAMPLE (SingleValue @Value).
+        /// MediaType[@Index] with MediaTypeItem[@Name] children: MF_MT_SUBTYPE (SingleValue @Value
+        /// name), MF_MT_FRAME_SIZE (ValuePart Width and Height), MF_MT_FRAME_RATE (RatioValue
+        /// @Value in frames per second), MF_MT_AUDIO_SAMPLES_PER_SECOND and
+        /// MF_MT_AUDIO_NUM_CHANNELS (SingleValue @Value).
         /// </summary>
         public XElement ToXml(int index)
         {
             XElement mediaType = new XElement("MediaType", new XAttribute("Index", index),
-                Item("MF_MT_MAJOR_TYPE", Single(IsAudio ? "MFMediaType_Audio" : "MFMediaType_Video", IsAudio ? Catalog.MediaTypeAudio : Catalog.MediaTypeVideo)),
-                Item("MF_MT_SUBTYPE", Single(SubtypeName, Subtype)));
+                Item("MF_MT_SUBTYPE", Single(SubtypeName)));
             if (Width.HasValue && Height.HasValue)
             {
                 mediaType.Add(Item("MF_MT_FRAME_SIZE", Parts(("Width", Width.Value), ("Height", Height.Value))));
             }
             if (FrameRate.HasValue)
             {
-                mediaType.Add(Item("MF_MT_FRAME_RATE", new XElement("RatioValue", new XAttribute("Value", Number(FrameRate.Value)),
-                    Parts(("Numerator", FrameRate.Value), ("Denominator", 1)))));
+                mediaType.Add(Item("MF_MT_FRAME_RATE", new XElement("RatioValue", new XAttribute("Value", Number(FrameRate.Value)))));
             }
             if (SamplesPerSecond.HasValue)
             {
-                mediaType.Add(Item("MF_MT_AUDIO_SAMPLES_PER_SECOND", Single(Number(SamplesPerSecond.Value), null)));
+                mediaType.Add(Item("MF_MT_AUDIO_SAMPLES_PER_SECOND", Single(Number(SamplesPerSecond.Value))));
             }
             if (Channels.HasValue)
             {
-                mediaType.Add(Item("MF_MT_AUDIO_NUM_CHANNELS", Single(Number(Channels.Value), null)));
-            }
-            if (BitsPerSample.HasValue)
-            {
-                mediaType.Add(Item("MF_MT_AUDIO_BITS_PER_SAMPLE", Single(Number(BitsPerSample.Value), null)));
+                mediaType.Add(Item("MF_MT_AUDIO_NUM_CHANNELS", Single(Number(Channels.Value))));
             }
             return mediaType;
         }
@@ -56,14 +49,9 @@ namespace CaptureManagerToCSharpProxy
             return new XElement("MediaTypeItem", new XAttribute("Name", name), value);
         }
 
-        private static XElement Single(string value, Guid? guid)
+        private static XElement Single(string value)
         {
-            XElement single = new XElement("SingleValue", new XAttribute("Value", value));
-            if (guid.HasValue)
-            {
-                single.Add(new XAttribute("GUID", Catalog.Text(guid.Value)));
-            }
-            return single;
+            return new XElement("SingleValue", new XAttribute("Value", value));
         }
 
         private static XElement Parts(params (string Title, int Value)[] parts)
@@ -82,57 +70,55 @@ namespace CaptureManagerToCSharpProxy
     internal sealed record SourceDevice(string FriendlyName, string SymbolicLink, bool IsHardware, MediaFormat Format);
 
     /// <summary>An encoder with one mode; its output keeps the source's frame size, rate, sample rate and channels.</summary>
-    internal sealed record EncoderInfo(string Name, string Title, Guid Clsid, bool IsAudio, Guid Mode, string ModeTitle, string OutputSubtypeName, Guid OutputSubtype)
+    internal sealed record EncoderInfo(string Name, string Title, Guid Clsid, bool IsAudio, Guid Mode, string ModeTitle, string OutputSubtypeName)
     {
         public MediaFormat OutputFor(MediaFormat source)
         {
-            return source with { SubtypeName = OutputSubtypeName, Subtype = OutputSubtype, BitsPerSample = null };
+            return source with { SubtypeName = OutputSubtypeName };
         }
     }
 
     /// <summary>
     /// What this stand-in reports: one screen, one camera and one microphone; an H.264 video and an
     /// AAC audio encoder with one mode each; a file sink with one container, MP4. It captures
-    /// nothing. Major type and format GUIDs are the Media Foundation values (FOURCC or format tag
-    /// in the first field); the encoder, mode, sink and container GUIDs are this stand-in's own.
+    /// nothing. Major type GUIDs are the Media Foundation values; the encoder, mode and container
+    /// GUIDs are this stand-in's own.
     ///
     /// The XML shapes:
     /// Sources/Source: Source.Attributes/Attribute[@Name]/SingleValue/@Value with the names
-    ///   MF_DEVSOURCE_ATTRIBUTE_FRIENDLY_NAME, MF_DEVSOURCE_ATTRIBUTE_SOURCE_TYPE
-    ///   (MF_DEVSOURCE_ATTRIBUTE_SOURCE_TYPE_VIDCAP_GUID or _AUDCAP_GUID),
-    ///   MF_DEVSOURCE_ATTRIBUTE_SOURCE_TYPE_VIDCAP_HW_SOURCE (Software for the screen, Hardware for
-    ///   the camera; video only), and MF_DEVSOURCE_ATTRIBUTE_SOURCE_TYPE_VIDCAP_SYMBOLIC_LINK or
+    ///   MF_DEVSOURCE_ATTRIBUTE_FRIENDLY_NAME, MF_DEVSOURCE_ATTRIBUTE_SOURCE_TYPE_VIDCAP_HW_SOURCE
+    ///   (Software for the screen, Hardware for the camera; video only), and
+    ///   MF_DEVSOURCE_ATTRIBUTE_SOURCE_TYPE_VIDCAP_SYMBOLIC_LINK or
     ///   MF_DEVSOURCE_ATTRIBUTE_SOURCE_TYPE_AUDCAP_SYMBOLIC_LINK; then
-    ///   PresentationDescriptor/StreamDescriptor[@Index, @MajorType, @MajorTypeGUID]/MediaTypes/MediaType[@Index]
+    ///   PresentationDescriptor/StreamDescriptor[@Index, @MajorType]/MediaTypes/MediaType[@Index]
     ///   (see MediaFormat.ToXml).
-    /// EncoderFactories/Group[@Title, @GUID = major type]/EncoderFactory[@Name, @Title, @CLSID].
+    /// EncoderFactories/Group[@GUID = major type]/EncoderFactory[@Title, @CLSID].
     /// EncoderMediaTypes/Group[@Title, @GUID = mode]/MediaType[@Index] (per source media type).
-    /// SinkFactories/SinkFactory[@Name, @GUID, @Title]/Value.ValueParts/ValuePart[@Title, @Value = extension, @MIME, @Description, @GUID = container].
+    /// SinkFactories/SinkFactory[@Name]/Value.ValueParts/ValuePart[@Value = extension, @Description, @GUID = container].
     /// </summary>
     internal static class Catalog
     {
         public static readonly Guid MediaTypeVideo = new Guid("73646976-0000-0010-8000-00AA00389B71");
         public static readonly Guid MediaTypeAudio = new Guid("73647561-0000-0010-8000-00AA00389B71");
-        public static readonly Guid FileSinkFactory = new Guid("EFDEDDAD-CBEB-4B41-B3F5-B101A235412D");
         public static readonly Guid Mp4Container = new Guid("58022692-4262-40B2-9919-505C90699B79");
 
         public static readonly IReadOnlyList<SourceDevice> Sources = new[]
         {
             // The screen's size is not known to this stand-in, so its format has no frame size.
             new SourceDevice("Screen", "capture-stand-in://screen", false,
-                new MediaFormat(false, "MFVideoFormat_RGB32", new Guid("00000016-0000-0010-8000-00AA00389B71"), FrameRate: 30)),
+                new MediaFormat(false, "MFVideoFormat_RGB32", FrameRate: 30)),
             new SourceDevice("Camera", "capture-stand-in://camera", true,
-                new MediaFormat(false, "MFVideoFormat_NV12", new Guid("3231564E-0000-0010-8000-00AA00389B71"), Width: 640, Height: 480, FrameRate: 30)),
+                new MediaFormat(false, "MFVideoFormat_NV12", Width: 640, Height: 480, FrameRate: 30)),
             new SourceDevice("Microphone", "capture-stand-in://microphone", true,
-                new MediaFormat(true, "MFAudioFormat_PCM", new Guid("00000001-0000-0010-8000-00AA00389B71"), SamplesPerSecond: 48000, Channels: 2, BitsPerSample: 16))
+                new MediaFormat(true, "MFAudioFormat_PCM", SamplesPerSecond: 48000, Channels: 2))
         };
 
         public static readonly IReadOnlyList<EncoderInfo> Encoders = new[]
         {
             new EncoderInfo("H264Encoder", "H.264 video encoder", new Guid("CC7EAC56-2F50-4753-8A05-FC454154BDC3"), false,
-                new Guid("AD33C8B7-D825-4D05-991D-76D7DF4302DA"), "Quality", "MFVideoFormat_H264", new Guid("34363248-0000-0010-8000-00AA00389B71")),
+                new Guid("AD33C8B7-D825-4D05-991D-76D7DF4302DA"), "Quality", "MFVideoFormat_H264"),
             new EncoderInfo("AACEncoder", "AAC audio encoder", new Guid("5FD44C05-FAB4-4ABF-801B-9E1E913FBDC2"), true,
-                new Guid("4F2A683D-D954-4E3F-A831-4FEED3871FFE"), "Quality", "MFAudioFormat_AAC", new Guid("00001610-0000-0010-8000-00AA00389B71"))
+                new Guid("4F2A683D-D954-4E3F-A831-4FEED3871FFE"), "Quality", "MFAudioFormat_AAC")
         };
 
         public static string Text(Guid guid)
@@ -160,8 +146,7 @@ namespace CaptureManagerToCSharpProxy
             {
                 bool audio = source.Format.IsAudio;
                 XElement attributes = new XElement("Source.Attributes",
-                    Attribute("MF_DEVSOURCE_ATTRIBUTE_FRIENDLY_NAME", source.FriendlyName),
-                    Attribute("MF_DEVSOURCE_ATTRIBUTE_SOURCE_TYPE", audio ? "MF_DEVSOURCE_ATTRIBUTE_SOURCE_TYPE_AUDCAP_GUID" : "MF_DEVSOURCE_ATTRIBUTE_SOURCE_TYPE_VIDCAP_GUID"));
+                    Attribute("MF_DEVSOURCE_ATTRIBUTE_FRIENDLY_NAME", source.FriendlyName));
                 if (!audio)
                 {
                     attributes.Add(Attribute("MF_DEVSOURCE_ATTRIBUTE_SOURCE_TYPE_VIDCAP_HW_SOURCE", source.IsHardware ? "Hardware" : "Software"));
@@ -171,10 +156,9 @@ namespace CaptureManagerToCSharpProxy
                 XElement stream = new XElement("StreamDescriptor",
                     new XAttribute("Index", 0),
                     new XAttribute("MajorType", audio ? "MFMediaType_Audio" : "MFMediaType_Video"),
-                    new XAttribute("MajorTypeGUID", Text(audio ? MediaTypeAudio : MediaTypeVideo)),
-                    new XElement("MediaTypes", new XAttribute("TypeCount", 1), source.Format.ToXml(0)));
+                    new XElement("MediaTypes", source.Format.ToXml(0)));
                 sources.Add(new XElement("Source", attributes,
-                    new XElement("PresentationDescriptor", new XAttribute("StreamCount", 1), stream)));
+                    new XElement("PresentationDescriptor", stream)));
             }
             return Document(sources);
         }
@@ -185,10 +169,8 @@ namespace CaptureManagerToCSharpProxy
             foreach (bool audio in new[] { false, true })
             {
                 factories.Add(new XElement("Group",
-                    new XAttribute("Title", audio ? "Audio" : "Video"),
                     new XAttribute("GUID", Text(audio ? MediaTypeAudio : MediaTypeVideo)),
                     Encoders.Where(encoder => encoder.IsAudio == audio).Select(encoder => new XElement("EncoderFactory",
-                        new XAttribute("Name", encoder.Name),
                         new XAttribute("Title", encoder.Title),
                         new XAttribute("CLSID", Text(encoder.Clsid))))));
             }
@@ -214,13 +196,9 @@ namespace CaptureManagerToCSharpProxy
             return Document(new XElement("SinkFactories",
                 new XElement("SinkFactory",
                     new XAttribute("Name", "FileSinkFactory"),
-                    new XAttribute("GUID", Text(FileSinkFactory)),
-                    new XAttribute("Title", "File sink"),
                     new XElement("Value.ValueParts",
                         new XElement("ValuePart",
-                            new XAttribute("Title", "Container format"),
                             new XAttribute("Value", "MP4"),
-                            new XAttribute("MIME", "video/mp4"),
                             new XAttribute("Description", "MPEG-4 file"),
                             new XAttribute("GUID", Text(Mp4Container)))))));
         }

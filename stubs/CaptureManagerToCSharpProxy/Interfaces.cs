@@ -1,4 +1,4 @@
-// Stands in for the capture library's control and factory interfaces (CaptureManagerToCSharpProxy.Interfaces).
+// Stand-in for the capture library's control and factory interfaces (CaptureManagerToCSharpProxy.Interfaces).
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;

@@ -1,4 +1,4 @@
-// Stands in for the Downloader library's download settings (DownloadConfiguration).
+// Stand-in for the Downloader library's download settings (DownloadConfiguration).
 namespace Downloader
 {
     /// <summary>

@@ -1,4 +1,4 @@
-// Stands in for the Downloader library's event arguments (DownloadStartedEventArgs, DownloadProgressChangedEventArgs).
+// Stand-in for the Downloader library's event arguments (DownloadStartedEventArgs, DownloadProgressChangedEventArgs).
 using System;
 
 namespace Downloader

@@ -1,4 +1,4 @@
-// Stands in for the Downloader library's download package (DownloadPackage) and its status enum.
+// Stand-in for the Downloader library's download package (DownloadPackage) and its status enum.
 namespace Downloader
 {
     public enum DownloadStatus

@@ -1,4 +1,4 @@
-// Stands in for the Downloader library's download engine (DownloadService): a small HTTP downloader over HttpClient.
+// Stand-in for the Downloader library's download engine (DownloadService): a small HTTP downloader over HttpClient.
 using System;
 using System.ComponentModel;
 using System.Diagnostics;
@@ -23,7 +23,6 @@ namespace Downloader
         private static readonly TimeSpan RetryPause = TimeSpan.FromMilliseconds(500);
 
         private readonly DownloadConfiguration _configuration;
-        private readonly SemaphoreSlim _runLock = new SemaphoreSlim(1, 1);
         private readonly object _sync = new object();
         private CancellationTokenSource? _cancellation;
 
@@ -99,8 +98,6 @@ namespace Downloader
 
         private async Task RunAsync(DownloadPackage package, bool resume, CancellationToken cancellationToken)
         {
-            // Runs of one service never overlap, so two of them cannot write the same file.
-            await _runLock.WaitAsync().ConfigureAwait(false);
             CancellationTokenSource cancellation = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
             lock (_sync)
             {
@@ -163,7 +160,6 @@ namespace Downloader
                 IsCancelled = cancelled;
             }
             cancellation.Dispose();
-            _runLock.Release();
 
             DownloadFileCompleted?.Invoke(this, new AsyncCompletedEventArgs(error, cancelled, package));
         }

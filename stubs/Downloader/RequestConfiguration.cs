@@ -1,4 +1,4 @@
-// Stands in for the Downloader library's request settings (RequestConfiguration).
+// Stand-in for the Downloader library's request settings (RequestConfiguration).
 using System;
 using System.Net;
 

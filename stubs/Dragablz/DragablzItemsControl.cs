@@ -143,11 +143,6 @@ namespace Dragablz
             return new DragablzItem();
         }
 
-        protected override bool IsItemItsOwnContainerOverride(object item)
-        {
-            return item is DragablzItem;
-        }
-
         protected override void OnItemsChanged(NotifyCollectionChangedEventArgs e)
         {
             base.OnItemsChanged(e);

@@ -1,4 +1,4 @@
-// Stands in for the MonoTorrent library's bencoding reader (used here only to read .torrent files).
+// Stand-in for the MonoTorrent library's bencoding reader (used here only to read .torrent files).
 using System;
 using System.Collections.Generic;
 using System.IO;

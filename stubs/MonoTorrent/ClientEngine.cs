@@ -1,4 +1,4 @@
-// Stands in for the MonoTorrent library's engine (ClientEngine): it keeps the torrents added to it and transfers nothing.
+// Stand-in for the MonoTorrent library's engine (ClientEngine): it keeps the torrents added to it and transfers nothing.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -12,10 +12,7 @@ namespace MonoTorrent.Client
 
         public ClientEngine(EngineSettings settings)
         {
-            Settings = settings;
         }
-
-        internal EngineSettings Settings { get; }
 
         /// <summary>A snapshot of the managers added and not removed.</summary>
         public IList<TorrentManager> Torrents

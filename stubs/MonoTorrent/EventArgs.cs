@@ -1,4 +1,4 @@
-// Stands in for the MonoTorrent library's event arguments and the peer types they carry.
+// Stand-in for the MonoTorrent library's event arguments and the peer types they carry.
 using System;
 
 namespace MonoTorrent

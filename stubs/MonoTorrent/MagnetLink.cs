@@ -1,4 +1,4 @@
-// Stands in for the MonoTorrent library's magnet link parser (MagnetLink).
+// Stand-in for the MonoTorrent library's magnet link parser (MagnetLink).
 using System;
 
 namespace MonoTorrent

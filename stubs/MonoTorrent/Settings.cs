@@ -1,39 +1,12 @@
-// Stands in for the MonoTorrent library's settings and their builders (EngineSettings, TorrentSettings).
+// Stand-in for the MonoTorrent library's settings and their builders (EngineSettings, TorrentSettings).
 using System.Collections.Generic;
 using System.Net;
 
 namespace MonoTorrent.Client
 {
-    /// <summary>Engine settings; the stand-in engine keeps them but has no network side to apply them to.</summary>
+    /// <summary>Engine settings; the stand-in engine has no network side to apply them to, so they carry nothing.</summary>
     public sealed class EngineSettings
     {
-        internal EngineSettings(EngineSettingsBuilder builder)
-        {
-            CacheDirectory = builder.CacheDirectory;
-            AllowPortForwarding = builder.AllowPortForwarding;
-            AutoSaveLoadDhtCache = builder.AutoSaveLoadDhtCache;
-            AutoSaveLoadFastResume = builder.AutoSaveLoadFastResume;
-            AutoSaveLoadMagnetLinkMetadata = builder.AutoSaveLoadMagnetLinkMetadata;
-            ListenEndPoints = new Dictionary<string, IPEndPoint>(builder.ListenEndPoints);
-            DhtEndPoint = builder.DhtEndPoint;
-            HttpStreamingPrefix = builder.HttpStreamingPrefix;
-        }
-
-        internal string CacheDirectory { get; }
-
-        internal bool AllowPortForwarding { get; }
-
-        internal bool AutoSaveLoadDhtCache { get; }
-
-        internal bool AutoSaveLoadFastResume { get; }
-
-        internal bool AutoSaveLoadMagnetLinkMetadata { get; }
-
-        internal Dictionary<string, IPEndPoint> ListenEndPoints { get; }
-
-        internal IPEndPoint? DhtEndPoint { get; }
-
-        internal string HttpStreamingPrefix { get; }
     }
 
     public sealed class EngineSettingsBuilder
@@ -56,7 +29,7 @@ namespace MonoTorrent.Client
 
         public EngineSettings ToSettings()
         {
-            return new EngineSettings(this);
+            return new EngineSettings();
         }
     }
 

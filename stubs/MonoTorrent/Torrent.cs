@@ -1,4 +1,4 @@
-// Stands in for the MonoTorrent library's torrent metadata types (Torrent, InfoHash, InfoHashes, ITorrentManagerFile).
+// Stand-in for the MonoTorrent library's torrent metadata types (Torrent, InfoHash, InfoHashes, ITorrentManagerFile).
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,4 +1,4 @@
-// Stands in for the MonoTorrent library's per-torrent manager (TorrentManager, TorrentState, ITrackerManager).
+// Stand-in for the MonoTorrent library's per-torrent manager (TorrentManager, TorrentState, ITrackerManager).
 using System;
 using System.Collections.Generic;
 using System.IO;
