@@ -70,7 +70,7 @@ namespace CaptureManagerToCSharpProxy
     internal sealed record SourceDevice(string FriendlyName, string SymbolicLink, bool IsHardware, MediaFormat Format);
 
     /// <summary>An encoder with one mode; its output keeps the source's frame size, rate, sample rate and channels.</summary>
-    internal sealed record EncoderInfo(string Name, string Title, Guid Clsid, bool IsAudio, Guid Mode, string ModeTitle, string OutputSubtypeName)
+    internal sealed record EncoderInfo(string Title, Guid Clsid, bool IsAudio, Guid Mode, string ModeTitle, string OutputSubtypeName)
     {
         public MediaFormat OutputFor(MediaFormat source)
         {
@@ -115,9 +115,9 @@ namespace CaptureManagerToCSharpProxy
 
         public static readonly IReadOnlyList<EncoderInfo> Encoders = new[]
         {
-            new EncoderInfo("H264Encoder", "H.264 video encoder", new Guid("CC7EAC56-2F50-4753-8A05-FC454154BDC3"), false,
+            new EncoderInfo("H.264 video encoder", new Guid("CC7EAC56-2F50-4753-8A05-FC454154BDC3"), false,
                 new Guid("AD33C8B7-D825-4D05-991D-76D7DF4302DA"), "Quality", "MFVideoFormat_H264"),
-            new EncoderInfo("AACEncoder", "AAC audio encoder", new Guid("5FD44C05-FAB4-4ABF-801B-9E1E913FBDC2"), true,
+            new EncoderInfo("AAC audio encoder", new Guid("5FD44C05-FAB4-4ABF-801B-9E1E913FBDC2"), true,
                 new Guid("4F2A683D-D954-4E3F-A831-4FEED3871FFE"), "Quality", "MFAudioFormat_AAC")
         };
 
