@@ -722,7 +722,8 @@ namespace aTubeCatcher
                 }
             }, item => { return ((IGenericDownloader)item)?.fileInfo?.localFilePath?.Length > 0; });
             // Cancel aborts. No keeps the files on disk but still removes the item and its temp
-            // files. Yes also deletes the downloaded and encoded files.
+            // files (a recording has none: its file is the result). Yes also deletes the
+            // downloaded and encoded files.
             deleteFromDescargas = new RelayCommand(async (item) => 
             {
                 try
@@ -740,7 +741,8 @@ namespace aTubeCatcher
                         await ((IGenericDownloader)item)?.Stop();
                     }
 
-                    (item as IGenericDownloader)?.ClearTempFiles();
+                    if (!(item is VLCDownloader))
+                        (item as IGenericDownloader)?.ClearTempFiles();
 
                     if (msgres==MessageBoxResult.Yes)
                     {
@@ -819,8 +821,8 @@ namespace aTubeCatcher
                                                                        ((IGenericDownloader)item)?.status != mediaStatus.newDownload; });
 
             // The timer is disabled first so no new download starts. The one-second wait covers a
-            // full tick interval before the active ones are stopped. Resume only re-enables the
-            // timer; stopped items are not restarted.
+            // full tick interval before the active ones are stopped. Resume re-enables the timer
+            // and starts the paused items again.
             pauseAll = new RelayCommand(async (x) =>
             {
                 downloadsTimer.IsEnabled = false;
@@ -830,6 +832,11 @@ namespace aTubeCatcher
             resumeAll = new RelayCommand((x) =>
             {
                 downloadsTimer.IsEnabled = true;
+                foreach (IGenericDownloader d in descargas)
+                {
+                    if (d.status == mediaStatus.paused)
+                        d.Start();
+                }
             }, (x) => { return !downloadsTimer.IsEnabled; });
             showDownloadSettings = new RelayCommand(new Action<object>(async (item) =>
             {
@@ -982,7 +989,7 @@ namespace aTubeCatcher
                     // A .txt path given by the caller (command line) is read as it is; otherwise the
                     // user picks the file, in a dialog shown on the UI thread.
                     string txtFile = parametro as string;
-                    Microsoft.Win32.OpenFileDialog openFileDialog = new Microsoft.Win32.OpenFileDialog();
+                    Microsoft.Win32.OpenFileDialog openFileDialog = Application.Current.Dispatcher.Invoke(() => new Microsoft.Win32.OpenFileDialog());
                     openFileDialog.Filter = Properties.Resources.Files + " TXT (*.txt) |*.txt";
                     if (!string.IsNullOrEmpty(txtFile) || Application.Current.Dispatcher.Invoke(() => openFileDialog.ShowDialog() == true))
                     {

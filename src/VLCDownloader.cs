@@ -54,7 +54,7 @@ internal class VLCDownloader : StatusTracker, IGenericDownloader
         // callbacks can block; the method returns before the player has actually stopped.
         ThreadPool.QueueUserWorkItem(delegate
         {
-            mediaPlayer.Stop();
+            mediaPlayer?.Stop();
         });
     }
 

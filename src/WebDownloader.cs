@@ -164,7 +164,13 @@ namespace aTubeCatcher
             // including the early return for stopped or paused states.
             semaphoreSlim.Wait();
             // The download list is built once and kept, so a restart resumes the same packages and
-            // temp file names instead of creating new ones.
+            // temp file names instead of creating new ones. Links extracted afresh (reset and
+            // restart) replace it, and its partial files are deleted.
+            if (downloads!=null && !fileInfo.fileURL.Contains(downloads[0].urlInfo))
+            {
+                ClearTempFiles();
+                downloads=null;
+            }
             if (downloads==null)
             {
                 downloads= new List<(MediaUrl, DownloadPackage)> ();

@@ -45,5 +45,34 @@ namespace aTubeCatcher.Tests
             Assert.Equal(served.Length, bytesAtCompletion);
             Assert.True(subtitlesOnDiskAtCompletion);
         }
+
+        [Fact]
+        public async Task Reset_and_restart_fetches_the_freshly_extracted_link_instead_of_the_expired_one()
+        {
+            Tools.LinkFfmpeg();
+            string folder = Tools.NewFolder();
+            string source = Path.Combine(folder, "source.mp4");
+            Tools.MakeMedia($"-f lavfi -i testsrc=s=64x48:d=1 -c:v mpeg4 \"{source}\"");
+            using var server = new LoopbackServer();
+            server.Serve("/fresh/clip", File.ReadAllBytes(source));
+
+            // The first link has expired: the server no longer serves it, so the first run fails.
+            var info = new MediaInfo { title = "clip", localFilePath = Path.Combine(folder, "clip.part") };
+            info.fileURL = new ObservableCollection<MediaUrl> { new MediaUrl { sourceUrl = server.Url("/expired/clip"), quality = new MediaQuality { formatId = "18" } } };
+            info.selectedFormats = new[] { "18" };
+            var downloader = new WebDownloader { fileInfo = info };
+            await downloader.Start();
+            Assert.True(await Wait.Until(() => downloader.status == mediaStatus.error), "status " + downloader.status);
+
+            // As the reset command does, then the queue's fresh extraction and start.
+            await downloader.Stop();
+            info.fileURL.Clear();
+            downloader.status = mediaStatus.newDownload;
+            info.fileURL = new ObservableCollection<MediaUrl> { new MediaUrl { sourceUrl = server.Url("/fresh/clip"), quality = new MediaQuality { formatId = "18" } } };
+            await downloader.Start();
+
+            Assert.True(await Wait.Until(() => downloader.status == mediaStatus.downloaded), "status " + downloader.status);
+            Assert.Contains(server.Requests, request => request.Path == "/fresh/clip");
+        }
     }
 }

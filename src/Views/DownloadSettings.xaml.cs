@@ -228,7 +228,7 @@ namespace aTubeCatcher.Views
 					setLiveStreamRecordingTime();
 				}else if(torrentDownloader != null) {
 					torrentDownloader.seedAfterDownload = seedAfterDownload;
-					ThreadPool.QueueUserWorkItem(async _ =>
+					if (torrentDownloader.manager != null) ThreadPool.QueueUserWorkItem(async _ =>
 					{
 						await torrentDownloader.manager.UpdateSettingsAsync(new TorrentSettingsBuilder(torrentDownloader.manager.Settings)
 						{
