@@ -110,7 +110,7 @@ namespace aTubeCatcher
         public async Task Stop()
         {
             TorrentManager current = manager ?? torrentController?.getEngineInstance().Torrents
-                .FirstOrDefault(m => fileInfo.magnetLink?.Contains(m.InfoHashes.V1OrV2.ToHex(), StringComparison.OrdinalIgnoreCase) == true);
+                .FirstOrDefault(m => MagnetLink.TryParse(fileInfo.magnetLink, out MagnetLink link) && m.InfoHashes.V1OrV2.Equals(link.InfoHashes.V1OrV2));
             if (current != null)
             {
                 status = mediaStatus.stopping;

@@ -12,6 +12,7 @@ namespace aTubeCatcher.Tests
     public class TorrentTests
     {
         const string Hash = "0123456789ABCDEF0123456789ABCDEF01234567";
+        const string Base32Hash = "AERUKZ4JVPG66AJDIVTYTK6N54ASGRLH";
 
         /// <summary>A single-file .torrent (one piece), bencoded.</summary>
         static byte[] TorrentFile(string name, byte[] content)
@@ -36,7 +37,7 @@ namespace aTubeCatcher.Tests
             string folder = Tools.NewFolder();
             var controller = new TorrentController(folder);
             string magnetFolder = Path.Combine(folder, "magnet");
-            var magnet = Downloader(ref controller, new MediaInfo { Type = Download_MediaType.Torrent, magnetLink = $"magnet:?xt=urn:btih:{Hash}&dn=Some+Show", localFilePath = magnetFolder });
+            var magnet = Downloader(ref controller, new MediaInfo { Type = Download_MediaType.Torrent, magnetLink = $"magnet:?xt=urn:btih:{Base32Hash}&dn=Some+Show", localFilePath = magnetFolder });
             string torrentPath = Path.Combine(folder, "clip.torrent");
             File.WriteAllBytes(torrentPath, TorrentFile("clip.bin", new byte[1000]));
             var file = Downloader(ref controller, new MediaInfo { Type = Download_MediaType.Torrent, torrentFile = torrentPath, localFilePath = folder });

@@ -15,7 +15,7 @@ namespace MonoTorrent
             Name = name;
         }
 
-        internal InfoHashes InfoHashes { get; }
+        public InfoHashes InfoHashes { get; }
 
         internal string? Name { get; }
 
