@@ -3,24 +3,21 @@ using System;
 
 namespace MonoTorrent
 {
-    /// <summary>A magnet link's info hash (xt=urn:btih:...) and display name (dn).</summary>
+    /// <summary>A magnet link's info hash (xt=urn:btih:...).</summary>
     public sealed class MagnetLink
     {
         private const string HashPrefix = "urn:btih:";
         private const string Base32Alphabet = "ABCDEFGHIJKLMNOPQRSTUVWXYZ234567";
 
-        private MagnetLink(InfoHashes infoHashes, string? name)
+        private MagnetLink(InfoHashes infoHashes)
         {
             InfoHashes = infoHashes;
-            Name = name;
         }
 
         public InfoHashes InfoHashes { get; }
 
-        internal string? Name { get; }
-
         /// <summary>
-        /// Parses "magnet:?xt=urn:btih:HASH&amp;dn=NAME..."; HASH is 40 hex digits or 32 base32
+        /// Parses "magnet:?xt=urn:btih:HASH..."; HASH is 40 hex digits or 32 base32
         /// characters. False when the text is not a magnet link with such a hash.
         /// </summary>
         public static bool TryParse(string uri, out MagnetLink? magnetLink)
@@ -32,7 +29,6 @@ namespace MonoTorrent
             }
 
             InfoHash? hash = null;
-            string? name = null;
             foreach (string pair in uri.Substring("magnet:?".Length).Split('&', StringSplitOptions.RemoveEmptyEntries))
             {
                 int equals = pair.IndexOf('=');
@@ -46,17 +42,13 @@ namespace MonoTorrent
                 {
                     hash = ParseHash(value.Substring(HashPrefix.Length));
                 }
-                else if (key == "dn" && name == null)
-                {
-                    name = value;
-                }
             }
 
             if (hash == null)
             {
                 return false;
             }
-            magnetLink = new MagnetLink(new InfoHashes(hash), name);
+            magnetLink = new MagnetLink(new InfoHashes(hash));
             return true;
         }
 
