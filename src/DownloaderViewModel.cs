@@ -1851,8 +1851,9 @@ namespace aTubeCatcher
                             return;
                         if (d.status == mediaStatus.encoding)
                             d.status = mediaStatus.downloaded;
-                        else if (d.status is mediaStatus.starting or mediaStatus.downloading or mediaStatus.recording or mediaStatus.seeding
-                                 or mediaStatus.mergingVideoAndAudioStreams or mediaStatus.inserting_subtitles or mediaStatus.copying)
+                        else if (d.status == mediaStatus.starting || d.status == mediaStatus.downloading || d.status == mediaStatus.recording ||
+                                 d.status == mediaStatus.seeding || d.status == mediaStatus.mergingVideoAndAudioStreams ||
+                                 d.status == mediaStatus.inserting_subtitles || d.status == mediaStatus.copying)
                             d.status = mediaStatus.newDownload;
                         if (d is WebDownloader)
                         {

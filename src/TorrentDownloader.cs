@@ -56,11 +56,6 @@ namespace aTubeCatcher
         public async Task Start()
         {
             bool isMagnet = !string.IsNullOrEmpty(fileInfo.magnetLink);
-            if (!isMagnet && !File.Exists(fileInfo.torrentFile))
-            {
-                status = mediaStatus.error;
-                return;
-            }
             if (isMagnet)
                 fileInfo.title = HttpUtility.ParseQueryString(fileInfo.magnetLink.Substring(fileInfo.magnetLink.IndexOf('?') + 1))["dn"] ?? fileInfo.title;
             status = mediaStatus.downloading;

@@ -29,7 +29,7 @@ internal class VLCDownloader : StatusTracker, IGenericDownloader
     /// </summary>
     public void Encode()
     {
-        var converter = this.converter = new WebDownloader { fileInfo = fileInfo };
+        converter = new WebDownloader { fileInfo = fileInfo };
         converter.PropertyChanged += (s, e) =>
         {
             if (e.PropertyName == nameof(status))

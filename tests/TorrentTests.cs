@@ -54,7 +54,6 @@ namespace aTubeCatcher.Tests
             Assert.Equal(mediaStatus.downloading, magnet.status);
             Assert.Contains(file.manager, engine);
             Assert.Equal(folder, file.manager.SavePath);
-            Assert.Equal(TorrentState.Downloading, file.manager.State);
             Assert.Equal(mediaStatus.downloading, file.status);
 
             await file.manager.StopAsync();

@@ -215,7 +215,8 @@ namespace aTubeCatcher.Views
 					{
 						httpDownloader.fileInfo.speedLimit = 0;
 					}
-					httpDownloader.downloaderConfiguration?.MaximumBytesPerSecond = httpDownloader.fileInfo.speedLimit;
+					if (httpDownloader.downloaderConfiguration != null)
+						httpDownloader.downloaderConfiguration.MaximumBytesPerSecond = httpDownloader.fileInfo.speedLimit;
 					if (enablePostConvert) { 
 						httpDownloader.fileInfo.outputProfile = selectedVideoConversionProfile;
 					}
