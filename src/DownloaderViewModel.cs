@@ -43,6 +43,7 @@ namespace aTubeCatcher
         /// appear first.
         /// </summary>
         public ObservableCollection<IGenericDownloader> descargas { get; set; }
+        private List<IGenericDownloader> pausedDownloads = new List<IGenericDownloader>();
         /// <summary>
         /// Created lazily by the first magnet or .torrent request and then shared by every
         /// TorrentDownloader.
@@ -822,7 +823,7 @@ namespace aTubeCatcher
 
             // The timer is disabled first so no new download starts. The one-second wait covers a
             // full tick interval before the active ones are stopped. Resume re-enables the timer
-            // and starts the paused items again.
+            // and starts again the downloads that Pause all stopped (a stopped recording is finished).
             pauseAll = new RelayCommand(async (x) =>
             {
                 downloadsTimer.IsEnabled = false;
@@ -832,11 +833,12 @@ namespace aTubeCatcher
             resumeAll = new RelayCommand((x) =>
             {
                 downloadsTimer.IsEnabled = true;
-                foreach (IGenericDownloader d in descargas)
+                foreach (IGenericDownloader d in pausedDownloads)
                 {
-                    if (d.status == mediaStatus.paused)
+                    if (d.status == mediaStatus.paused || d.status == mediaStatus.stopped)
                         d.Start();
                 }
+                pausedDownloads.Clear();
             }, (x) => { return !downloadsTimer.IsEnabled; });
             showDownloadSettings = new RelayCommand(new Action<object>(async (item) =>
             {
@@ -947,7 +949,10 @@ namespace aTubeCatcher
                 foreach (IGenericDownloader d in descargas)
                 {
                     if (d.status == mediaStatus.downloading || d.status == mediaStatus.recording)
+                    {
                         d.Stop();
+                        pausedDownloads.Add(d);
+                    }
                 }
             }
             catch (Exception)
