@@ -37,7 +37,7 @@ namespace aTubeCatcher
             try
             {
                 System.Windows.Forms.Screen screen = System.Windows.Forms.Screen.PrimaryScreen;
-                if (!double.IsNaN(Left) && !double.IsNaN(Top) && !double.IsNaN(Width) && !double.IsNaN(Height) && Width >= 1 && Height >= 1)
+                if (Width >= 1 && Height >= 1)
                     screen = System.Windows.Forms.Screen.FromRectangle(new System.Drawing.Rectangle((int)Left, (int)Top, (int)Width, (int)Height));
                 System.Drawing.Rectangle area = screen.WorkingArea;
 

@@ -535,7 +535,11 @@ namespace aTubeCatcher
                             _progressTimer.Interval = TimeSpan.FromSeconds(1);
                             _progressTimer.Start();
                         }
-                        else { statusText = Properties.Resources.SettingsError; recordState = recordingState.Stopped; }
+                        else
+                        {
+                            statusText = Properties.Resources.SettingsError;
+                            recordState = recordingState.Stopped;
+                        }
                     }
                     else
                     {

@@ -18,6 +18,11 @@ namespace aTubeCatcher
 
         public event PropertyChangedEventHandler PropertyChanged;
 
+        private Action<PropertyChangedEventArgs> RaisePropertyChanged()
+        {
+            return args => PropertyChanged?.Invoke(this, args);
+        }
+
         public string url { get; set; }
 
         public DateTime? selectedDate { get; set; } = DateTime.Today;
@@ -30,7 +35,7 @@ namespace aTubeCatcher
         public string errorMessage
         {
             get => _errorMessage;
-            set => this.MutateVerbose(ref _errorMessage, value, args => PropertyChanged?.Invoke(this, args));
+            set => this.MutateVerbose(ref _errorMessage, value, RaisePropertyChanged());
         }
 
         public DialogScheduleDownload()

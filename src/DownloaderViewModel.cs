@@ -835,7 +835,7 @@ namespace aTubeCatcher
                 downloadsTimer.IsEnabled = true;
                 foreach (IGenericDownloader d in pausedDownloads)
                 {
-                    if (d.status == mediaStatus.paused || d.status == mediaStatus.stopped)
+                    if (descargas.Contains(d) && (d.status == mediaStatus.paused || d.status == mediaStatus.stopped))
                         d.Start();
                 }
                 pausedDownloads.Clear();

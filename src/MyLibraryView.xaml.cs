@@ -549,7 +549,12 @@ namespace aTubeCatcher
                     var archivo = archivosLibreria.FirstOrDefault(x => x.localFilePath == e.FullPath);
                     if (archivo != null && (archivo.thumbnailSource == audioDefaultPicture || archivo.thumbnailSource == videoDefaultPicture) && thumbnailsLoading.Add(archivo))
                     {
-                        try { File.Open(e.FullPath, FileMode.Open, FileAccess.Read, FileShare.Read).Dispose(); await ThumbnailGenerator.loadThumbnail(cancelToken.Token, archivo); } catch (Exception) { }
+                        try
+                        {
+                            File.Open(e.FullPath, FileMode.Open, FileAccess.Read, FileShare.Read).Dispose();
+                            await ThumbnailGenerator.loadThumbnail(cancelToken.Token, archivo);
+                        }
+                        catch (Exception) { }
                         thumbnailsLoading.Remove(archivo);
                     }
                 }, null);

@@ -61,7 +61,7 @@ namespace aTubeCatcher
         /// </summary>
         public static SubtitleItem GetSubtitleItem(string language, ref List<SubtitleItem> items)
         {
-            if (string.IsNullOrEmpty(language) || items == null)
+            if (string.IsNullOrEmpty(language))
                 return default(SubtitleItem);
 
             foreach (SubtitleItem item in items)

@@ -60,7 +60,7 @@ namespace aTubeCatcher
                 fileInfo.title = HttpUtility.ParseQueryString(fileInfo.magnetLink.Substring(fileInfo.magnetLink.IndexOf('?') + 1))["dn"] ?? fileInfo.title;
             status = mediaStatus.downloading;
             isIndeterminateProgress = true;
-            torrentController ??= TorrentController.Current ?? new TorrentController();
+            torrentController ??= TorrentController.Current;
             var settings = new DownloadUserSettings
             {
                 remoteUrl = isMagnet ? fileInfo.magnetLink : fileInfo.torrentFile,

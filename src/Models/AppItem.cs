@@ -14,6 +14,11 @@ namespace aTubeCatcher.Models
 
         public event PropertyChangedEventHandler PropertyChanged;
 
+        private Action<PropertyChangedEventArgs> RaisePropertyChanged()
+        {
+            return args => PropertyChanged?.Invoke(this, args);
+        }
+
         public string Name { get; set; }
 
         public string LongName { get; set; }
@@ -40,7 +45,7 @@ namespace aTubeCatcher.Models
         public int NotificationsCount
         {
             get => _notificationsCount;
-            private set => this.MutateVerbose(ref _notificationsCount, value, args => PropertyChanged?.Invoke(this, args));
+            private set => this.MutateVerbose(ref _notificationsCount, value, RaisePropertyChanged());
         }
 
         public void AddNewNotification()

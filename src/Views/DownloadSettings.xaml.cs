@@ -229,15 +229,17 @@ namespace aTubeCatcher.Views
 					setLiveStreamRecordingTime();
 				}else if(torrentDownloader != null) {
 					torrentDownloader.seedAfterDownload = seedAfterDownload;
-					if (torrentDownloader.manager != null) ThreadPool.QueueUserWorkItem(async _ =>
-					{
-						await torrentDownloader.manager.UpdateSettingsAsync(new TorrentSettingsBuilder(torrentDownloader.manager.Settings)
+					if (torrentDownloader.manager != null) {
+						ThreadPool.QueueUserWorkItem(async _ =>
 						{
-							MaximumConnections = maxTorrentUserConnections,
-							MaximumDownloadRate = (int)(downloadSpeedLimit * (1024 * 125)),
-							MaximumUploadRate = (int)(uploadSpeedLimit * (1024 * 125))
-						}.ToSettings()).ConfigureAwait(false);
-					});
+							await torrentDownloader.manager.UpdateSettingsAsync(new TorrentSettingsBuilder(torrentDownloader.manager.Settings)
+							{
+								MaximumConnections = maxTorrentUserConnections,
+								MaximumDownloadRate = (int)(downloadSpeedLimit * (1024 * 125)),
+								MaximumUploadRate = (int)(uploadSpeedLimit * (1024 * 125))
+							}.ToSettings()).ConfigureAwait(false);
+						});
+					}
 					
 				}
 			}
