@@ -49,7 +49,7 @@ namespace CaptureManagerToCSharpProxy
             return new XElement("MediaTypeItem", new XAttribute("Name", name), value);
         }
 
-        private static XElement Single(string value)
+        internal static XElement Single(string value)
         {
             return new XElement("SingleValue", new XAttribute("Value", value));
         }
@@ -205,7 +205,7 @@ namespace CaptureManagerToCSharpProxy
 
         private static XElement Attribute(string name, string value)
         {
-            return new XElement("Attribute", new XAttribute("Name", name), new XElement("SingleValue", new XAttribute("Value", value)));
+            return new XElement("Attribute", new XAttribute("Name", name), MediaFormat.Single(value));
         }
 
         private static string Document(XElement root)

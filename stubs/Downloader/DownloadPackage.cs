@@ -28,8 +28,5 @@ namespace Downloader
 
         /// <summary>True only once FileName holds the complete file.</summary>
         public bool IsSaveComplete { get; set; }
-
-        /// <summary>Size of the whole file as announced by the server; 0 while unknown.</summary>
-        internal long TotalFileSize { get; set; }
     }
 }

@@ -59,8 +59,6 @@ namespace Downloader
         {
             Package.Urls = new[] { address };
             Package.FileName = fileName;
-            Package.IsSaveComplete = false;
-            Package.TotalFileSize = 0;
             return RunAsync(Package, false, CancellationToken.None);
         }
 
@@ -167,11 +165,6 @@ namespace Downloader
         /// <summary>One request and its body; throws on any failure.</summary>
         private async Task TransferAsync(DownloadPackage package, bool resume, RunState run, CancellationToken token)
         {
-            if (package.Urls == null || package.Urls.Length == 0 || string.IsNullOrEmpty(package.Urls[0]))
-            {
-                throw new InvalidOperationException("The package has no address to download from.");
-            }
-
             long offset = 0;
             if (resume && File.Exists(package.FileName))
             {
@@ -186,8 +179,7 @@ namespace Downloader
                 && response.Content.Headers.ContentRange?.Length == offset)
             {
                 // The file on disk already holds every byte the server has.
-                package.TotalFileSize = offset;
-                ReportStarted(package, run);
+                ReportStarted(run, offset);
                 return;
             }
             response.EnsureSuccessStatusCode();
@@ -210,8 +202,7 @@ namespace Downloader
             {
                 total = length ?? 0;
             }
-            package.TotalFileSize = total;
-            ReportStarted(package, run);
+            ReportStarted(run, total);
 
             using Stream body = await response.Content.ReadAsStreamAsync(token).ConfigureAwait(false);
             using FileStream file = new FileStream(package.FileName, append ? FileMode.OpenOrCreate : FileMode.Create, FileAccess.Write, FileShare.Read);
@@ -223,7 +214,7 @@ namespace Downloader
             }
 
             long received = offset;
-            byte[] buffer = new byte[Math.Max(1, _configuration.BufferBlockSize)];
+            byte[] buffer = new byte[_configuration.BufferBlockSize];
             while (true)
             {
                 int count = buffer.Length;
@@ -258,20 +249,12 @@ namespace Downloader
             HttpClientHandler handler = new HttpClientHandler
             {
                 AutomaticDecompression = settings.AutomaticDecompression,
-                UseDefaultCredentials = settings.UseDefaultCredentials
+                UseDefaultCredentials = settings.UseDefaultCredentials,
+                CookieContainer = settings.CookieContainer!
             };
-            if (settings.CookieContainer != null)
-            {
-                handler.CookieContainer = settings.CookieContainer;
-            }
-            else
-            {
-                handler.UseCookies = false;
-            }
             if (settings.Proxy != null)
             {
                 handler.Proxy = settings.Proxy;
-                handler.UseProxy = true;
             }
             return new HttpClient(handler, true);
         }
@@ -285,15 +268,9 @@ namespace Downloader
                 VersionPolicy = HttpVersionPolicy.RequestVersionOrLower
             };
 
-            if (settings.Headers != null)
+            foreach (string? name in settings.Headers.AllKeys)
             {
-                foreach (string? name in settings.Headers.AllKeys)
-                {
-                    if (!string.IsNullOrEmpty(name))
-                    {
-                        request.Headers.TryAddWithoutValidation(name, settings.Headers[name]);
-                    }
-                }
+                request.Headers.TryAddWithoutValidation(name, settings.Headers[name]);
             }
             SetHeader(request, "Accept", settings.Accept);
             SetHeader(request, "User-Agent", settings.UserAgent);
@@ -351,12 +328,12 @@ namespace Downloader
             }
         }
 
-        private void ReportStarted(DownloadPackage package, RunState run)
+        private void ReportStarted(RunState run, long total)
         {
             if (!run.Started)
             {
                 run.Started = true;
-                DownloadStarted?.Invoke(this, new DownloadStartedEventArgs(package.TotalFileSize));
+                DownloadStarted?.Invoke(this, new DownloadStartedEventArgs(total));
             }
         }
 

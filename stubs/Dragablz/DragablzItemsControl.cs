@@ -59,8 +59,11 @@ namespace Dragablz
         public object[] NewOrder { get; }
     }
 
-    /// <summary>Told by a DragablzItemsControl whenever the displayed order of its items changes.</summary>
-    public abstract class PositionMonitor
+    /// <summary>
+    /// The monitor for the control's vertical stack of items, told by a DragablzItemsControl whenever
+    /// the displayed order of its items changes.
+    /// </summary>
+    public sealed class VerticalPositionMonitor
     {
         public event OrderChangedEventHandler? OrderChanged;
 
@@ -68,11 +71,6 @@ namespace Dragablz
         {
             OrderChanged?.Invoke(sender, new OrderChangedEventArgs(newOrder));
         }
-    }
-
-    /// <summary>The monitor for the control's vertical stack of items.</summary>
-    public sealed class VerticalPositionMonitor : PositionMonitor
-    {
     }
 
     /// <summary>
@@ -90,7 +88,7 @@ namespace Dragablz
             ItemsPanel = new ItemsPanelTemplate(new FrameworkElementFactory(typeof(DragablzStackPanel)));
         }
 
-        public PositionMonitor? PositionMonitor { get; set; }
+        public VerticalPositionMonitor? PositionMonitor { get; set; }
 
         internal int DisplayIndexOf(DependencyObject container)
         {
@@ -272,12 +270,9 @@ namespace Dragablz
 
         protected override Size ArrangeOverride(Size finalSize)
         {
-            DragablzItemsControl? owner = ItemsControl.GetItemsOwner(this) as DragablzItemsControl;
-            IEnumerable<UIElement> children = InternalChildren.Cast<UIElement>();
-            if (owner != null)
-            {
-                children = children.OrderBy(child => owner.DisplayIndexOf(child));
-            }
+            DragablzItemsControl owner = (DragablzItemsControl)ItemsControl.GetItemsOwner(this);
+            IEnumerable<UIElement> children = InternalChildren.Cast<UIElement>()
+                .OrderBy(child => owner.DisplayIndexOf(child));
             double top = 0;
             foreach (UIElement child in children)
             {

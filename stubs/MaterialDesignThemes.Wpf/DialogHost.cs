@@ -253,8 +253,7 @@ namespace MaterialDesignThemes.Wpf
             card.SetResourceReference(TextElement.ForegroundProperty, "MaterialDesignBody");
             card.AppendChild(dialog);
 
-            SolidColorBrush dim = new SolidColorBrush(Color.FromArgb(0x80, 0, 0, 0));
-            dim.Freeze();
+            SolidColorBrush dim = PaletteHelper.Brush(Color.FromArgb(0x80, 0, 0, 0));
             FrameworkElementFactory overlay = new FrameworkElementFactory(typeof(Grid), OverlayPartName);
             overlay.SetValue(Panel.BackgroundProperty, dim);
             overlay.SetValue(VisibilityProperty, Visibility.Collapsed);

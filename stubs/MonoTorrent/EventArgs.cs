@@ -20,8 +20,6 @@ namespace MonoTorrent.Client
 
     public enum ConnectionFailureReason
     {
-        Unreachable,
-        HandshakeFailed,
         Unknown
     }
 

@@ -10,9 +10,7 @@ namespace MonoTorrent.Client
     public enum TorrentState
     {
         Stopped,
-        /// <summary>Started from a magnet link; waiting for the metadata, which this stand-in never receives.</summary>
-        Metadata,
-        /// <summary>Started with metadata; this stand-in has no peers, so no data arrives.</summary>
+        /// <summary>Started; this stand-in has no peers, so no data arrives, nor a magnet link's metadata.</summary>
         Downloading
     }
 
@@ -82,7 +80,7 @@ namespace MonoTorrent.Client
 
         public Task StartAsync()
         {
-            ChangeState(Torrent == null ? TorrentState.Metadata : TorrentState.Downloading, fromStoppedOnly: true);
+            ChangeState(TorrentState.Downloading, fromStoppedOnly: true);
             return Task.CompletedTask;
         }
 
