@@ -12,7 +12,6 @@ namespace aTubeCatcher.Tests
             Tools.LinkPythonAndYtDlp();
             using var server = new LoopbackServer();
             server.Serve("/watch/page.html", "<html><head><title>Clip page</title></head><body><video src=\"/media/clip.mp4\"></video></body></html>");
-            server.Serve("/media/clip.mp4", new byte[2048]);
             string page = server.Url("/watch/page.html");
 
             // As DownloaderViewModel asks for a link typed or pasted by the user.

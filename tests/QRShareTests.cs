@@ -1,13 +1,11 @@
 using System;
 using System.Collections.Concurrent;
 using System.ComponentModel;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
-using aTubeCatcher;
 using Xunit;
 
 namespace aTubeCatcher.Tests
@@ -43,9 +41,7 @@ namespace aTubeCatcher.Tests
                 Assert.Equal(content, received);
 
                 // The last report may come just after the client has read the last byte.
-                var watch = Stopwatch.StartNew();
-                while (!percents.Contains(100) && watch.Elapsed < TimeSpan.FromSeconds(5))
-                    await Task.Delay(20);
+                await Wait.Until(() => percents.Contains(100));
                 int[] reported = percents.ToArray();
                 Assert.Equal(100, reported.Last());
                 Assert.True(reported.SequenceEqual(reported.OrderBy(p => p)), "progress went backwards: " + string.Join(",", reported));

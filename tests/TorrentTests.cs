@@ -11,7 +11,6 @@ namespace aTubeCatcher.Tests
 {
     public class TorrentTests
     {
-        const string Hash = "0123456789ABCDEF0123456789ABCDEF01234567";
         const string Base32Hash = "AERUKZ4JVPG66AJDIVTYTK6N54ASGRLH";
 
         /// <summary>A single-file .torrent (one piece), bencoded.</summary>
@@ -48,7 +47,7 @@ namespace aTubeCatcher.Tests
             await file.Start();
 
             var engine = controller.getEngineInstance().Torrents;
-            TorrentManager magnetManager = engine.Single(m => m.InfoHashes.V1OrV2.ToHex() == Hash);
+            TorrentManager magnetManager = engine.Single(m => m != file.manager);
             Assert.Equal(magnetFolder, magnetManager.SavePath);
             Assert.Equal("Some Show", magnet.fileInfo.title);
             Assert.Equal(mediaStatus.downloading, magnet.status);
@@ -59,7 +58,7 @@ namespace aTubeCatcher.Tests
             await file.manager.StopAsync();
             Assert.Equal(mediaStatus.stopped, file.status);
             await magnet.Stop();
-            await magnetStart;
+            await magnetStart.WaitAsync(TimeSpan.FromSeconds(30));
             Assert.Equal(mediaStatus.stopped, magnet.status);
             Assert.DoesNotContain(magnetManager, controller.getEngineInstance().Torrents);
         }

@@ -87,11 +87,11 @@ namespace aTubeCatcher.Tests
             Tools.MakeMedia($"-f lavfi -i testsrc=s=320x240:d=3 -c:v mpeg4 \"{clip}\"");
             string frame = Path.ChangeExtension(clip, ".png");
 
-            System.Drawing.Image image = await new VideoConverter().getThumbNailFromVideo(clip, "160x90");
+            System.Drawing.Image image = await new VideoConverter().getThumbNailFromVideo(clip, "96x54");
             image.Save(frame, System.Drawing.Imaging.ImageFormat.Png);
 
             Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, File.ReadAllBytes(frame)[..4]);
-            Assert.Equal((160, 90), (Tools.Probe(frame).Width, Tools.Probe(frame).Height));
+            Assert.Equal((96, 54), (Tools.Probe(frame).Width, Tools.Probe(frame).Height));
         }
     }
 }

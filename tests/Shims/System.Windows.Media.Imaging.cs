@@ -8,11 +8,11 @@ namespace System.Windows.Media.Imaging
     public enum BitmapCacheOption { OnLoad }
 
     [Flags]
-    public enum BitmapCreateOptions { None = 0, PreservePixelFormat = 1, IgnoreImageCache = 4 }
+    public enum BitmapCreateOptions { None = 0, IgnoreImageCache = 4 }
 
     public abstract class BitmapSource : ImageSource
     {
-        public int PixelWidth { get; protected set; }
+        public int PixelWidth { get; }
     }
 
     public class BitmapImage : BitmapSource

@@ -3,11 +3,10 @@ namespace System.Windows.Media
 {
     public struct Color
     {
-        public byte A { get; set; }
         public byte R { get; set; }
         public byte G { get; set; }
         public byte B { get; set; }
-        public static Color FromArgb(byte a, byte r, byte g, byte b) => new Color { A = a, R = r, G = g, B = b };
+        public static Color FromArgb(byte a, byte r, byte g, byte b) => new Color { R = r, G = g, B = b };
         public static Color FromRgb(byte r, byte g, byte b) => FromArgb(0xFF, r, g, b);
     }
 
@@ -18,8 +17,7 @@ namespace System.Windows.Media
 
     public class Freezable : DependencyObject
     {
-        public bool IsFrozen { get; private set; }
-        public void Freeze() => IsFrozen = true;
+        public void Freeze() { }
     }
 
     public abstract class Brush : Freezable { }
@@ -27,7 +25,7 @@ namespace System.Windows.Media
     public class SolidColorBrush : Brush
     {
         public SolidColorBrush(Color color) { Color = color; }
-        public Color Color { get; set; }
+        public Color Color { get; }
     }
 
     public abstract class ImageSource : Freezable { }

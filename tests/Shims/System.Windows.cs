@@ -7,8 +7,8 @@ namespace System.Windows
 {
     public class Application
     {
-        public static Application Current { get; protected set; }
-        public ResourceDictionary Resources { get; set; } = new ResourceDictionary();
+        public static Application Current { get; }
+        public ResourceDictionary Resources { get; } = new ResourceDictionary();
         public Dispatcher Dispatcher { get; } = new Dispatcher();
         protected virtual void OnStartup(StartupEventArgs e) { }
         protected virtual void OnExit(ExitEventArgs e) { }
@@ -23,7 +23,7 @@ namespace System.Windows
 
     public class ExitEventArgs : EventArgs { }
 
-    public enum FlowDirection { LeftToRight }
+    public enum FlowDirection { }
 
     public class DependencyObject
     {
@@ -62,13 +62,13 @@ namespace System.Windows
     public struct Size
     {
         public Size(double width, double height) { Width = width; Height = height; }
-        public double Width { get; set; }
-        public double Height { get; set; }
+        public double Width { get; }
+        public double Height { get; }
     }
 
-    public enum MessageBoxButton { OK }
+    public enum MessageBoxButton { }
 
-    public enum MessageBoxImage { None }
+    public enum MessageBoxImage { }
 
     public enum MessageBoxResult { None }
 

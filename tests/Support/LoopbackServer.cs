@@ -11,7 +11,7 @@ namespace aTubeCatcher.Tests
 {
     /// <summary>
     /// A small HTTP/1.1 server on 127.0.0.1 with a port the OS picks. It serves the bytes set per
-    /// path (GET, with single "bytes=a-b" or "bytes=a-" ranges), answers 404 otherwise, closes each
+    /// path (GET, with single "bytes=a-b" ranges), answers 404 otherwise, closes each
     /// connection after its response, and keeps every request line with its Range header.
     /// </summary>
     sealed class LoopbackServer : IDisposable
@@ -90,8 +90,7 @@ namespace aTubeCatcher.Tests
                     {
                         string[] bounds = range.Substring(6).Split('-');
                         from = long.Parse(bounds[0]);
-                        if (bounds[1].Length > 0)
-                            to = Math.Min(long.Parse(bounds[1]), to);
+                        to = long.Parse(bounds[1]);
                         Write(stream, "206 Partial Content", $"Content-Range: bytes {from}-{to}/{body.Length}\r\n", body, from, to - from + 1);
                     }
                     else

@@ -13,7 +13,7 @@ namespace aTubeCatcher.Tests
     /// </summary>
     static class Tools
     {
-        public const string Ffmpeg = "/usr/bin/ffmpeg";
+        const string Ffmpeg = "/usr/bin/ffmpeg";
 
         static readonly object gate = new object();
 

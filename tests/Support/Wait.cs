@@ -5,10 +5,10 @@ namespace aTubeCatcher.Tests
 {
     static class Wait
     {
-        /// <summary>Polls until the condition holds; false when it has not within the time.</summary>
-        public static async Task<bool> Until(Func<bool> condition, int seconds = 30)
+        /// <summary>Polls until the condition holds; false when it has not within 30 s.</summary>
+        public static async Task<bool> Until(Func<bool> condition)
         {
-            DateTime end = DateTime.UtcNow.AddSeconds(seconds);
+            DateTime end = DateTime.UtcNow.AddSeconds(30);
             while (!condition())
             {
                 if (DateTime.UtcNow > end)
