@@ -115,6 +115,7 @@ namespace aTubeCatcher.Views
                 VideoConversionProfile testProfile = new VideoConversionProfile("");
                 testProfile.profileXml = encodeProfileXml();
                 testEncoder = new VideoConverter();
+                testEncoder.FFmpegProgress += progress => { };
                 testEncoder.FFMpegExited += () => { isRunnigTest = false; Dispatcher.InvokeAsync(() => { RunProfileTest.RaiseCanExecuteChanged(); }); };
                 _ = testEncoder.convertVideo(testInputFile, testOutputFile, testProfile);
             },
