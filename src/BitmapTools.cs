@@ -7,7 +7,7 @@ namespace aTubeCatcher
     public static class BitmapTools
     {
         /// <summary>
-        /// Turns a GDI+ picture (a QR code, a video frame) into a WPF bitmap: encodes it as BMP into
+        /// Turns a GDI+ picture (the QR code) into a WPF bitmap: encodes it as BMP into
         /// memory and decodes that. OnLoad reads the whole stream during EndInit, and the result is
         /// frozen, so it no longer depends on the stream or on the thread that made it.
         /// </summary>

@@ -160,6 +160,11 @@ namespace aTubeCatcher
         }
         bool firstTimeFPSSelected = true;
 
+        private void MainWin_Loaded(object sender, RoutedEventArgs e)
+        {
+
+        }
+
         /// <summary>
         /// Builds the encoder-mode list for the chosen video encoder. Any missing or unparsable
         /// piece in the chain below leaves the current mode list unchanged, with no message.

@@ -3,7 +3,6 @@ namespace aTubeCatcher
     /// <summary>
     /// What the user asked for with one new download: the link or file, where to save it and how
     /// to treat it. A struct, so that a default value can stand as an optional parameter.
-    /// Rates are as the dialogs give them (TorrentController turns them into engine limits).
     /// </summary>
     public struct DownloadUserSettings
     {

@@ -627,7 +627,21 @@ namespace aTubeCatcher
         /// <returns>BitmapImage.</returns>
         private System.Windows.Media.Imaging.BitmapImage ImageToBitmapImage(RuntimeImage image)
         {
-            return BitmapTools.BitmapToImageSource(image);
+            using (var memory = new MemoryStream())
+            {
+                image.Save(memory, System.Drawing.Imaging.ImageFormat.Bmp);
+                memory.Seek(0, SeekOrigin.Begin);
+
+                var bitmapImage = new System.Windows.Media.Imaging.BitmapImage();
+                bitmapImage.BeginInit();
+                // OnLoad reads the data completely in EndInit, so disposing the stream afterwards
+                // leaves the bitmap intact.
+                bitmapImage.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
+                bitmapImage.StreamSource = memory;
+                bitmapImage.EndInit();
+
+                return bitmapImage;
+            }
         }
         /// <summary>
         /// Gets the video converter task.

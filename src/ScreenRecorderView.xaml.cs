@@ -70,6 +70,11 @@ namespace aTubeCatcher
             catch (Exception){ }
         }
 
+        private void MainWin_Loaded(object sender, RoutedEventArgs e)
+        {
+            
+        }
+
         /// <summary>
         /// Rebuilds the encoder mode list for the chosen video encoder. It runs only when the
         /// encoder has a CLSID that parses as a Guid and a source, stream and media type are all

@@ -6,7 +6,7 @@ namespace aTubeCatcher
 {
     /// <summary>
     /// Subtitles of one media item. Fields rather than properties, because callers pass them by
-    /// ref and bind to them directly.
+    /// ref.
     /// </summary>
     public struct SubtitlesInfo
     {

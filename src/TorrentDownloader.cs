@@ -50,8 +50,8 @@ namespace aTubeCatcher
         }
 
         /// <summary>
-        /// Adds the torrent through the controller, whatever the current status (the list sets
-        /// downloading before calling it). A magnet link waits here for its metadata.
+        /// Adds the torrent through the controller, whatever the current status. A magnet link
+        /// waits here for its metadata.
         /// </summary>
         public async Task Start()
         {

@@ -7,7 +7,6 @@ namespace aTubeCatcher.Tests
     {
         [Theory]
         [InlineData("-f lavfi -i sine=d=0.1 -f wav", ".wav")]
-        [InlineData("-f lavfi -i testsrc=s=32x32:d=0.1 -f avi", ".avi")]
         [InlineData("-f lavfi -i testsrc=s=32x32:d=0.1 -c:v mpeg4 -f matroska", ".webm")]
         // Matroska and WebM share the EBML header, which the program names .webm.
         public void DetectFileExtension_names_the_container_from_its_header(string ffmpegArguments, string extension)

@@ -7,7 +7,6 @@ namespace System.Windows.Media.Imaging
 {
     public enum BitmapCacheOption { OnLoad }
 
-    [Flags]
     public enum BitmapCreateOptions { None = 0, IgnoreImageCache = 4 }
 
     public abstract class BitmapSource : ImageSource

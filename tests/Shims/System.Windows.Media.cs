@@ -15,7 +15,7 @@ namespace System.Windows.Media
         public static Color White => Color.FromRgb(0xFF, 0xFF, 0xFF);
     }
 
-    public class Freezable : DependencyObject
+    public class Freezable
     {
         public void Freeze() { }
     }

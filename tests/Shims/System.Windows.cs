@@ -16,33 +16,31 @@ namespace System.Windows
 
     public class ResourceDictionary : Collections.Generic.Dictionary<object, object> { }
 
-    public class StartupEventArgs : EventArgs
+    public class StartupEventArgs
     {
         public string[] Args { get; } = Array.Empty<string>();
     }
 
-    public class ExitEventArgs : EventArgs { }
+    public class ExitEventArgs { }
 
     public enum FlowDirection { }
 
     public class DependencyObject
     {
         private readonly Collections.Generic.Dictionary<DependencyProperty, object> values = new();
-        public object GetValue(DependencyProperty property) => values.TryGetValue(property, out object value) ? value : property.DefaultValue;
+        public object GetValue(DependencyProperty property) => values.TryGetValue(property, out object value) ? value : null;
         public void SetValue(DependencyProperty property, object value) => values[property] = value;
     }
 
     public class DependencyProperty
     {
-        internal object DefaultValue;
         public static DependencyProperty Register(string name, Type propertyType, Type ownerType, PropertyMetadata metadata)
-            => new DependencyProperty { DefaultValue = metadata?.DefaultValue };
+            => new DependencyProperty();
     }
 
     public class PropertyMetadata
     {
-        public PropertyMetadata(object defaultValue) { DefaultValue = defaultValue; }
-        public object DefaultValue { get; }
+        public PropertyMetadata(object defaultValue) { }
     }
 
     public class FrameworkPropertyMetadata : PropertyMetadata
@@ -50,14 +48,10 @@ namespace System.Windows
         public FrameworkPropertyMetadata(object defaultValue) : base(defaultValue) { }
     }
 
-    public class UIElement : DependencyObject { }
-
-    public class FrameworkElement : UIElement
+    public class FrameworkElement : DependencyObject
     {
         protected virtual Size MeasureOverride(Size availableSize) => availableSize;
     }
-
-    public class Window : FrameworkElement { }
 
     public struct Size
     {

@@ -8,7 +8,7 @@ namespace aTubeCatcher
     {
     }
 
-    public class MainWindow : System.Windows.Window
+    public class MainWindow
     {
         public void SetCaptionColor(int color)
         {

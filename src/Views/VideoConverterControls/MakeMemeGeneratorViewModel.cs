@@ -414,7 +414,17 @@ namespace aTubeCatcher.Views.VideoConverterControls
 
         private BitmapImage ImageToBitmapImage(Image image)
         {
-            return BitmapTools.BitmapToImageSource(image);
+            var stream = StreamManager.GetStream();
+            new Bitmap(image).Save(stream, ImageFormat.Bmp);
+            stream.Seek(0, SeekOrigin.Begin);
+            var bitmapimage = new BitmapImage();
+            bitmapimage.BeginInit();
+            // OnLoad reads the whole stream during EndInit, so the image no longer depends on the
+            // stream after this.
+            bitmapimage.CacheOption = BitmapCacheOption.OnLoad;
+            bitmapimage.StreamSource = stream;
+            bitmapimage.EndInit();
+            return bitmapimage;
         }
 
         private Action<PropertyChangedEventArgs> RaisePropertyChanged()

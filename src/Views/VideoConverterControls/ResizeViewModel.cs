@@ -500,7 +500,18 @@ class ResizeViewModel : INotifyPropertyChanged
     /// </summary>
     BitmapImage ImageToBitmapImage(System.Drawing.Image image)
     {
-        return BitmapTools.BitmapToImageSource(image);
+        var ms = StreamManager.GetStream();
+        new System.Drawing.Bitmap(image).Save(ms,
+            ImageFormat.Bmp);
+        ms.Seek(0, SeekOrigin.Begin);
+        BitmapImage bitmapImage = new BitmapImage();
+
+        bitmapImage.BeginInit();
+        bitmapImage.CacheOption = BitmapCacheOption.OnLoad;
+        bitmapImage.StreamSource = ms;
+        bitmapImage.EndInit();
+
+        return bitmapImage;
     }
 
     private Action<PropertyChangedEventArgs> RaisePropertyChanged()
