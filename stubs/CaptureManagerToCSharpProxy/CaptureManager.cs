@@ -84,15 +84,12 @@ namespace CaptureManagerToCSharpProxy
         }
     }
 
-    /// <summary>
-    /// A source's media type is its catalogue MediaFormat (null for an unknown source); nodes are
-    /// opaque objects.
-    /// </summary>
+    /// <summary>A source's media type is its catalogue MediaFormat; nodes are opaque objects.</summary>
     internal sealed class SourceControl : ISourceControlAsync
     {
         public Task<object?> getSourceOutputMediaTypeAsync(string SymbolicLink, uint StreamIndex, uint MediaTypeIndex)
         {
-            return Task.FromResult<object?>(Catalog.FindSource(SymbolicLink)?.Format);
+            return Task.FromResult<object?>(Catalog.FindSource(SymbolicLink).Format);
         }
 
         public Task<object?> createSourceNodeWithDownStreamConnectionAsync(string SymbolicLink, uint StreamIndex, uint MediaTypeIndex, object DownStreamNode)
@@ -110,8 +107,8 @@ namespace CaptureManagerToCSharpProxy
 
         public Task<string> getMediaTypeCollectionOfEncoderAsync(object NComPtrObject, Guid clsidEncoder)
         {
-            EncoderInfo? encoder = Catalog.FindEncoder(clsidEncoder);
-            MediaFormat? source = NComPtrObject as MediaFormat;
+            EncoderInfo encoder = Catalog.FindEncoder(clsidEncoder);
+            MediaFormat source = (MediaFormat)NComPtrObject;
             return Task.FromResult(Catalog.EncoderMediaTypesXml(encoder, source));
         }
     }

@@ -127,16 +127,16 @@ namespace CaptureManagerToCSharpProxy
         }
 
         /// <summary>The source with that symbolic link; capture options after " --options=" are ignored.</summary>
-        public static SourceDevice? FindSource(string symbolicLink)
+        public static SourceDevice FindSource(string symbolicLink)
         {
             int options = symbolicLink.IndexOf(" --options=", StringComparison.Ordinal);
             string link = options >= 0 ? symbolicLink.Substring(0, options) : symbolicLink;
-            return Sources.FirstOrDefault(source => source.SymbolicLink == link);
+            return Sources.First(source => source.SymbolicLink == link);
         }
 
-        public static EncoderInfo? FindEncoder(Guid clsid)
+        public static EncoderInfo FindEncoder(Guid clsid)
         {
-            return Encoders.FirstOrDefault(encoder => encoder.Clsid == clsid);
+            return Encoders.First(encoder => encoder.Clsid == clsid);
         }
 
         public static string SourcesXml()
@@ -177,18 +177,14 @@ namespace CaptureManagerToCSharpProxy
             return Document(factories);
         }
 
-        /// <summary>The encoder's one mode with its one output media type; no Group when the encoder does not take the source's media.</summary>
-        public static string EncoderMediaTypesXml(EncoderInfo? encoder, MediaFormat? source)
+        /// <summary>The encoder's one mode with its one output media type.</summary>
+        public static string EncoderMediaTypesXml(EncoderInfo encoder, MediaFormat source)
         {
-            XElement mediaTypes = new XElement("EncoderMediaTypes");
-            if (encoder != null && source != null && encoder.IsAudio == source.IsAudio)
-            {
-                mediaTypes.Add(new XElement("Group",
+            return Document(new XElement("EncoderMediaTypes",
+                new XElement("Group",
                     new XAttribute("Title", encoder.ModeTitle),
                     new XAttribute("GUID", Text(encoder.Mode)),
-                    encoder.OutputFor(source).ToXml(0)));
-            }
-            return Document(mediaTypes);
+                    encoder.OutputFor(source).ToXml(0))));
         }
 
         public static string SinksXml()

@@ -12,7 +12,7 @@ namespace CaptureManagerToCSharpProxy.Interfaces
     /// </summary>
     public interface ISourceControlAsync
     {
-        /// <summary>The source's media type, or null for an unknown source.</summary>
+        /// <summary>The source's media type.</summary>
         Task<object?> getSourceOutputMediaTypeAsync(string SymbolicLink, uint StreamIndex, uint MediaTypeIndex);
 
         Task<object?> createSourceNodeWithDownStreamConnectionAsync(string SymbolicLink, uint StreamIndex, uint MediaTypeIndex, object DownStreamNode);
@@ -30,8 +30,7 @@ namespace CaptureManagerToCSharpProxy.Interfaces
 
         /// <summary>
         /// The encoder's modes and output media types for the source media type NComPtrObject, as
-        /// XML (EncoderMediaTypes/Group[@GUID]/MediaType[@Index]); no Group when the encoder does
-        /// not take that kind of media.
+        /// XML (EncoderMediaTypes/Group[@GUID]/MediaType[@Index]).
         /// </summary>
         Task<string> getMediaTypeCollectionOfEncoderAsync(object NComPtrObject, Guid clsidEncoder);
     }

@@ -28,7 +28,7 @@ namespace Downloader
         /// <summary>How many times a failed transfer is tried again, each time resuming from the bytes on disk.</summary>
         public int MaxTryAgainOnFailure { get; set; }
 
-        /// <summary>Timeout in milliseconds for one block read; zero or less means no timeout.</summary>
+        /// <summary>Timeout in milliseconds for one block read.</summary>
         public int Timeout { get; set; } = 1000;
 
         /// <summary>Speed limit in bytes per second; zero or less means unlimited.</summary>

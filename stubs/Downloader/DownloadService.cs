@@ -43,8 +43,8 @@ namespace Downloader
         /// <summary>Raised at the end of every run; UserState is the package.</summary>
         public event EventHandler<AsyncCompletedEventArgs>? DownloadFileCompleted;
 
-        /// <summary>The package of the current or last run; a new service starts with an empty one.</summary>
-        public DownloadPackage Package { get; private set; }
+        /// <summary>The package that DownloadFileTaskAsync(address, fileName) fills and fetches; a new service starts with an empty one.</summary>
+        public DownloadPackage Package { get; }
 
         public DownloadStatus Status { get; private set; } = DownloadStatus.None;
 
@@ -65,7 +65,6 @@ namespace Downloader
         /// <summary>Fetches the package, resuming from the bytes already in its file unless it is complete.</summary>
         public Task DownloadFileTaskAsync(DownloadPackage package, CancellationToken cancellationToken = default)
         {
-            Package = package;
             return RunAsync(package, !package.IsSaveComplete, cancellationToken);
         }
 
@@ -82,16 +81,10 @@ namespace Downloader
             }
         }
 
-        /// <summary>Stops any running transfer and forgets the package. Files on disk are left as they are.</summary>
+        /// <summary>Stops any running transfer. Files on disk are left as they are.</summary>
         public void Clear()
         {
             CancelAsync();
-            lock (_sync)
-            {
-                Package = new DownloadPackage();
-                Status = DownloadStatus.None;
-                IsCancelled = false;
-            }
         }
 
         private async Task RunAsync(DownloadPackage package, bool resume, CancellationToken cancellationToken)
@@ -121,7 +114,7 @@ namespace Downloader
                 }
                 catch (Exception ex) when (token.IsCancellationRequested)
                 {
-                    error = ex as OperationCanceledException ?? new OperationCanceledException("The download was cancelled.", ex, token);
+                    error = ex;
                     cancelled = true;
                     break;
                 }
@@ -217,15 +210,8 @@ namespace Downloader
             byte[] buffer = new byte[_configuration.BufferBlockSize];
             while (true)
             {
-                int count = buffer.Length;
-                long limit = _configuration.MaximumBytesPerSecond;
-                if (limit > 0 && limit < count)
-                {
-                    count = (int)limit;
-                }
-
                 long blockStart = Stopwatch.GetTimestamp();
-                int read = await ReadBlockAsync(body, buffer, count, token).ConfigureAwait(false);
+                int read = await ReadBlockAsync(body, buffer, token).ConfigureAwait(false);
                 if (read == 0)
                 {
                     break;
@@ -292,19 +278,14 @@ namespace Downloader
             }
         }
 
-        private async Task<int> ReadBlockAsync(Stream body, byte[] buffer, int count, CancellationToken token)
+        private async Task<int> ReadBlockAsync(Stream body, byte[] buffer, CancellationToken token)
         {
             int timeout = _configuration.Timeout;
-            if (timeout <= 0)
-            {
-                return await body.ReadAsync(buffer.AsMemory(0, count), token).ConfigureAwait(false);
-            }
-
             using CancellationTokenSource blockCancellation = CancellationTokenSource.CreateLinkedTokenSource(token);
             blockCancellation.CancelAfter(timeout);
             try
             {
-                return await body.ReadAsync(buffer.AsMemory(0, count), blockCancellation.Token).ConfigureAwait(false);
+                return await body.ReadAsync(buffer, blockCancellation.Token).ConfigureAwait(false);
             }
             catch (OperationCanceledException) when (!token.IsCancellationRequested)
             {

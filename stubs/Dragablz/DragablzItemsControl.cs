@@ -20,7 +20,7 @@ namespace Dragablz
 
     public class DragablzDragStartedEventArgs : RoutedEventArgs
     {
-        public DragablzDragStartedEventArgs(RoutedEvent routedEvent, DragablzItem dragablzItem) : base(routedEvent, dragablzItem)
+        internal DragablzDragStartedEventArgs(RoutedEvent routedEvent, DragablzItem dragablzItem) : base(routedEvent, dragablzItem)
         {
             DragablzItem = dragablzItem;
         }
@@ -35,7 +35,7 @@ namespace Dragablz
 
     public class DragablzDragCompletedEventArgs : RoutedEventArgs
     {
-        public DragablzDragCompletedEventArgs(RoutedEvent routedEvent, DragablzItem dragablzItem) : base(routedEvent, dragablzItem)
+        internal DragablzDragCompletedEventArgs(RoutedEvent routedEvent, DragablzItem dragablzItem) : base(routedEvent, dragablzItem)
         {
             DragablzItem = dragablzItem;
         }
@@ -51,7 +51,7 @@ namespace Dragablz
     /// <summary>NewOrder holds the control's items in their displayed order, top first.</summary>
     public class OrderChangedEventArgs : EventArgs
     {
-        public OrderChangedEventArgs(object[] newOrder)
+        internal OrderChangedEventArgs(object[] newOrder)
         {
             NewOrder = newOrder;
         }
@@ -102,10 +102,7 @@ namespace Dragablz
         internal void MoveDuringDrag(DragablzItem dragged, Point pointer)
         {
             int draggedIndex = DisplayIndexOf(dragged);
-            if (draggedIndex < 0 || !(VisualTreeHelper.GetParent(dragged) is Panel panel))
-            {
-                return;
-            }
+            Panel panel = (Panel)VisualTreeHelper.GetParent(dragged);
             Point inPanel = TranslatePoint(pointer, panel);
             int newIndex = draggedIndex;
             foreach (UIElement child in panel.Children)
@@ -117,7 +114,7 @@ namespace Dragablz
                 {
                     newIndex = Math.Max(newIndex, index);
                 }
-                else if (index >= 0 && index < draggedIndex && inPanel.Y < middle)
+                else if (index < draggedIndex && inPanel.Y < middle)
                 {
                     newIndex = Math.Min(newIndex, index);
                 }
@@ -195,10 +192,6 @@ namespace Dragablz
         protected override void OnMouseLeftButtonDown(MouseButtonEventArgs e)
         {
             base.OnMouseLeftButtonDown(e);
-            if (e.Handled || Owner == null)
-            {
-                return;
-            }
             _pressPoint = e.GetPosition(Owner);
             CaptureMouse();
             e.Handled = true;
@@ -207,8 +200,8 @@ namespace Dragablz
         protected override void OnMouseMove(MouseEventArgs e)
         {
             base.OnMouseMove(e);
-            DragablzItemsControl? owner = Owner;
-            if (_pressPoint == null || owner == null || !IsMouseCaptured)
+            DragablzItemsControl owner = Owner!;
+            if (_pressPoint == null || !IsMouseCaptured)
             {
                 return;
             }

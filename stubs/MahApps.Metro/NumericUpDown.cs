@@ -1,6 +1,5 @@
 // Stand-in for the MahApps.Metro library: NumericUpDown, a number box with buttons that step the value
 // down and up.
-using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;

@@ -23,7 +23,7 @@ namespace MaterialDesignThemes.Wpf
     /// <summary>Raised before a dialog closes; Parameter is the value the dialog closes with.</summary>
     public class DialogClosingEventArgs : EventArgs
     {
-        public DialogClosingEventArgs(object? parameter)
+        internal DialogClosingEventArgs(object? parameter)
         {
             Parameter = parameter;
         }
@@ -123,7 +123,7 @@ namespace MaterialDesignThemes.Wpf
             return FindHost(identifier)._dialogTask != null;
         }
 
-        /// <summary>Closes the host's dialog with a null parameter; nothing happens if none is open.</summary>
+        /// <summary>Closes the host's open dialog with a null parameter.</summary>
         public static void Close(object? identifier)
         {
             FindHost(identifier).CloseDialog(null);
@@ -180,16 +180,11 @@ namespace MaterialDesignThemes.Wpf
 
         private void CloseDialog(object? parameter)
         {
-            if (_dialogTask == null)
-            {
-                return;
-            }
-
             _closingHandler?.Invoke(this, new DialogClosingEventArgs(parameter));
 
             // The host is reset before the task completes, so code awaiting Show may open the next
             // dialog on it at once; the content is detached so it can be shown again later.
-            TaskCompletionSource<object?> dialogTask = _dialogTask;
+            TaskCompletionSource<object?> dialogTask = _dialogTask!;
             _dialogTask = null;
             _closingHandler = null;
             OpenHosts.Remove(this);

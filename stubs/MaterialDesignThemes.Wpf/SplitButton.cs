@@ -44,7 +44,7 @@ namespace MaterialDesignThemes.Wpf
 
         private void OnAnyClick(object sender, RoutedEventArgs e)
         {
-            if (_popup != null && _popup.IsOpen && e.OriginalSource != this)
+            if (_popup!.IsOpen && e.OriginalSource != this)
             {
                 _popup.IsOpen = false;
             }

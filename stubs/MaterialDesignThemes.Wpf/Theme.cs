@@ -10,23 +10,18 @@ namespace MaterialDesignThemes.Wpf
         Dark,
     }
 
-    /// <summary>A colour and the colour of text drawn on it (white when none is given).</summary>
+    /// <summary>A colour and the colour of text drawn on it.</summary>
     public readonly struct ColorPair
     {
-        private readonly Color? _foreground;
-
-        public ColorPair(Color color, Color? foregroundColor)
+        public ColorPair(Color color, Color foregroundColor)
         {
             Color = color;
-            _foreground = foregroundColor;
+            Foreground = foregroundColor;
         }
 
         public Color Color { get; }
 
-        internal Color Foreground
-        {
-            get { return _foreground ?? Colors.White; }
-        }
+        internal Color Foreground { get; }
     }
 
     public class Theme
@@ -56,12 +51,12 @@ namespace MaterialDesignThemes.Wpf
 
         public static void SetPrimaryColor(this Theme theme, Color color)
         {
-            theme.PrimaryLight = theme.PrimaryMid = theme.PrimaryDark = new ColorPair(color, null);
+            theme.PrimaryLight = theme.PrimaryMid = theme.PrimaryDark = new ColorPair(color, Colors.White);
         }
 
         public static void SetSecondaryColor(this Theme theme, Color color)
         {
-            theme.SecondaryLight = theme.SecondaryMid = theme.SecondaryDark = new ColorPair(color, null);
+            theme.SecondaryLight = theme.SecondaryMid = theme.SecondaryDark = new ColorPair(color, Colors.White);
         }
     }
 }

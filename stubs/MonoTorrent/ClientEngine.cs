@@ -34,7 +34,7 @@ namespace MonoTorrent.Client
         /// <summary>Loads the .torrent file at metadataPath; throws InvalidDataException when it cannot be read.</summary>
         public Task<TorrentManager> AddAsync(string metadataPath, string saveDirectory, TorrentSettings settings)
         {
-            if (!Torrent.TryLoad(metadataPath, out Torrent? torrent) || torrent == null)
+            if (!Torrent.TryLoad(metadataPath, out Torrent? torrent))
             {
                 throw new InvalidDataException($"'{metadataPath}' is not a readable torrent file.");
             }

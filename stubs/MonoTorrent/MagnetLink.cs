@@ -37,7 +37,7 @@ namespace MonoTorrent
                     continue;
                 }
                 string key = pair.Substring(0, equals);
-                string value = Uri.UnescapeDataString(pair.Substring(equals + 1).Replace('+', ' '));
+                string value = Uri.UnescapeDataString(pair.Substring(equals + 1));
                 if (key == "xt" && hash == null && value.StartsWith(HashPrefix, StringComparison.OrdinalIgnoreCase))
                 {
                     hash = ParseHash(value.Substring(HashPrefix.Length));

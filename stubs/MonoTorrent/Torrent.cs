@@ -1,6 +1,7 @@
 // Stand-in for the MonoTorrent library's torrent metadata types (Torrent, InfoHash, InfoHashes, ITorrentManagerFile).
 using System;
 using System.Collections.Generic;
+using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -77,14 +78,13 @@ namespace MonoTorrent
         internal InfoHashes InfoHashes { get; }
 
         /// <summary>Reads a .torrent file; false when it cannot be read or is not a valid torrent.</summary>
-        public static bool TryLoad(string path, out Torrent? torrent)
+        public static bool TryLoad(string path, [NotNullWhen(true)] out Torrent? torrent)
         {
             try
             {
                 torrent = Load(File.ReadAllBytes(path));
             }
-            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is InvalidDataException
-                || ex is InvalidCastException || ex is KeyNotFoundException || ex is ArgumentException)
+            catch (Exception)
             {
                 torrent = null;
             }

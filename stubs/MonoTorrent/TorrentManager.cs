@@ -80,13 +80,13 @@ namespace MonoTorrent.Client
 
         public Task StartAsync()
         {
-            ChangeState(TorrentState.Downloading, fromStoppedOnly: true);
+            ChangeState(TorrentState.Downloading);
             return Task.CompletedTask;
         }
 
         public Task StopAsync()
         {
-            ChangeState(TorrentState.Stopped, fromStoppedOnly: false);
+            ChangeState(TorrentState.Stopped);
             return Task.CompletedTask;
         }
 
@@ -97,14 +97,14 @@ namespace MonoTorrent.Client
         }
 
         /// <summary>
-        /// Completes at once when the metadata is there. Otherwise it would come from peers, which
-        /// this stand-in has none of, so the wait ends when the torrent is stopped.
+        /// The metadata would come from peers, which this stand-in has none of, so the wait ends
+        /// when the torrent is stopped.
         /// </summary>
         public Task WaitForMetadataAsync()
         {
             lock (_sync)
             {
-                if (Torrent != null || State == TorrentState.Stopped)
+                if (State == TorrentState.Stopped)
                 {
                     return Task.CompletedTask;
                 }
@@ -113,14 +113,14 @@ namespace MonoTorrent.Client
             }
         }
 
-        private void ChangeState(TorrentState newState, bool fromStoppedOnly)
+        private void ChangeState(TorrentState newState)
         {
             TorrentState oldState;
             TaskCompletionSource? stopped = null;
             lock (_sync)
             {
                 oldState = State;
-                if (oldState == newState || (fromStoppedOnly && oldState != TorrentState.Stopped))
+                if (oldState == newState)
                 {
                     return;
                 }
