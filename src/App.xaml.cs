@@ -82,9 +82,9 @@ public partial class App
     {
         try
         {
-            var theme = _paletteHelper.GetTheme();
-
             ModifyTheme(isDark);
+
+            var theme = _paletteHelper.GetTheme();
 
             Stopwatch sw1 = new Stopwatch();
             sw1.Start();
@@ -92,10 +92,10 @@ public partial class App
             try
             {
                 // MaterialDesignPaper is read after ModifyTheme so the caption takes the new
-                // background; the colour is packed as 0xRRGGBB, e.g. R=0x12, G=0x34, B=0x56 gives
-                // 0x123456.
+                // background; the colour is packed as 0x00BBGGRR, e.g. R=0x12, G=0x34, B=0x56 gives
+                // 0x563412.
                 System.Windows.Media.Color color = ((SolidColorBrush)Application.Current.Resources["MaterialDesignPaper"]).Color;
-                int rgb = (color.R << 16) | (color.G << 8) | color.B;
+                int rgb = (color.B << 16) | (color.G << 8) | color.R;
                 appMainWindow?.SetCaptionColor(rgb);
             }
             catch (Exception ex)
@@ -115,7 +115,7 @@ public partial class App
                 MaterialDesignAssist.SetMahApps(Resources, theme, BaseTheme.Light);
             }
 
-            // The theme captured before ModifyTheme is written back here, after the MahApps
+            // The theme read after ModifyTheme is written back here, after the MahApps
             // resources were built from it.
             _paletteHelper.SetTheme(theme);
 

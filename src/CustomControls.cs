@@ -300,9 +300,9 @@ namespace aTubeCatcher
         public CastWindow()
         {
             dialogMode = CastingDialogMode.DeviceFinder;
-            // Each new CastWindow replaces the shared static collection. The XAML binds to the
-            // static property path.
-            rendererItems = new ObservableCollection<LibVLCSharp.Shared.RendererItem>();
+            // All CastWindows share one collection: discovery runs once and reports each renderer
+            // only once. The XAML binds to the static property path.
+            rendererItems ??= new ObservableCollection<LibVLCSharp.Shared.RendererItem>();
             playButtonIcon = "Play";
             PausePlayMP = new RelayCommand(PausePlayMedia, (object param) => true);
             StopMP = new RelayCommand(StopMedia, (object param) => true);

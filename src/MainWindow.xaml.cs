@@ -82,10 +82,9 @@ public partial class MainWindow : Window
         }
         try {
             Color c = ((SolidColorBrush)Application.Current.Resources["MaterialDesignPaper"]).Color;
-            // DWM expects the colour as 0x00BBGGRR, but this packs red into the high byte. For
-            // R=0x12, G=0x34, B=0x56 the value is 0x123456, which the caption reads as red 0x56
-            // and blue 0x12.
-            int color = (c.R << 16) | (c.G << 8) | c.B;
+            // DWM expects the colour as 0x00BBGGRR: for R=0x12, G=0x34, B=0x56 the value is
+            // 0x563412.
+            int color = (c.B << 16) | (c.G << 8) | c.R;
             SetCaptionColor(color);
 
         }

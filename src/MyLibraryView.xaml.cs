@@ -465,7 +465,7 @@ namespace aTubeCatcher
         {
             try
             {
-                foreach (var archivo in archivosLibreria)
+                foreach (var archivo in Application.Current?.Dispatcher?.Invoke(() => archivosLibreria.ToList()))
                 {
                     if (archivo.localFilePath == e.FullPath)
                     {
@@ -502,7 +502,7 @@ namespace aTubeCatcher
                 {
                     // The old full path is rebuilt from the new path's folder and OldName in order
                     // to find the existing entry.
-                    IEnumerable<MyLibraryItem> archivo = archivosLibreria.Where(archivo => archivo.localFilePath == Path.Combine(Path.GetDirectoryName(e.FullPath), e.OldName));
+                    IEnumerable<MyLibraryItem> archivo = Application.Current?.Dispatcher?.Invoke(() => archivosLibreria.ToList()).Where(archivo => archivo.localFilePath == Path.Combine(Path.GetDirectoryName(e.FullPath), e.OldName));
                     if (archivo.Count() > 0)
                     {
                         var archivoPartido = archivo.First();
@@ -630,9 +630,9 @@ namespace aTubeCatcher
                                     // stops being scheduled when the token is cancelled.
                                     po.MaxDegreeOfParallelism = 4;
                                     po.CancellationToken = cancelToken.Token;
-                                    Parallel.ForEach(archivosLibreria, po, async x =>
+                                    Parallel.ForEach(archivosLibreria, po, x =>
                                     {
-                                        await ThumbnailGenerator.loadThumbnail(cancelToken.Token, x);
+                                        ThumbnailGenerator.loadThumbnail(cancelToken.Token, x).Wait();
                                     });
                                 }
                             }

@@ -161,7 +161,7 @@ namespace aTubeCatcher
                 }
                 // Encodes the current thumbnail as JPEG and stores its bytes under the file path;
                 // any failure is silently ignored.
-                var memStream = GethumbnailSourceAsMemoryStream(ref instance._imageSource);
+                using var memStream = GethumbnailSourceAsMemoryStream(ref instance._imageSource);
                 await ThumbnailCache.addEntry(instance.localFilePath, memStream.ToArray());
             }
             catch (Exception E) { }

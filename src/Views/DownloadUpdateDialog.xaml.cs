@@ -138,6 +138,10 @@ namespace aTubeCatcher.Views
 							}
 						}
 					}
+					else
+					{
+						response.EnsureSuccessStatusCode();
+					}
 				}
 			}
 		}

@@ -163,10 +163,12 @@ namespace aTubeCatcher.Views
                 var cultureInfo = listBoxLanguages.SelectedItem as CultureInfo;
                 if (cultureInfo != null)
                 {
+                    var oldUICulture = Thread.CurrentThread.CurrentUICulture;
+                    var oldCulture = Thread.CurrentThread.CurrentCulture;
                     // Set the culture of the current thread
                     Thread.CurrentThread.CurrentUICulture = cultureInfo;
-                    // Both cultures change before the prompt, so they stay changed on this thread
-                    // even if the user answers No.
+                    // Both cultures change before the prompt, so it shows in the chosen language;
+                    // a No puts the earlier ones back.
                     Thread.CurrentThread.CurrentCulture = cultureInfo;
 
                     if (MessageBox.Show(Properties.Resources.ConfirmChanges, "Restart App", MessageBoxButton.YesNo,
@@ -203,6 +205,11 @@ namespace aTubeCatcher.Views
                         Application.Current.MainWindow.Show();
                         owner.Close();
 
+                    }
+                    else
+                    {
+                        Thread.CurrentThread.CurrentUICulture = oldUICulture;
+                        Thread.CurrentThread.CurrentCulture = oldCulture;
                     }
                 }
             }

@@ -132,7 +132,7 @@ namespace aTubeCatcher.Views
             try
             {
                 // The file can vanish between construction and load. The URL is then never built,
-                // so _localIP and _localPort keep their defaults while the server still starts.
+                // and no server is started.
                 if (System.IO.File.Exists(_LocalFilePath))
                 {
                     this.FileName = System.IO.Path.GetFileName(_LocalFilePath);
@@ -141,6 +141,10 @@ namespace aTubeCatcher.Views
                     // and _localPort that the server constructor and prefix read.
                     this.PublicFileURL = GenerateUrlWithHash(_LocalFilePath);
                     this.QRCode = GenerateQRCode(this.PublicFileURL);
+                }
+                else
+                {
+                    return;
                 }
                 // The server reports through this event. Its handlers marshal to the UI thread
                 // because progress arrives from the server's threads.
