@@ -82,6 +82,7 @@ namespace aTubeCatcher
             // and no timer exists, nothing happens.
             if (enabled)
             {
+                ClipBoardMonitor?.Dispose();
                 ClipBoardMonitor = this.tmrClipboardMonitorTimer();
             }
             else
@@ -175,7 +176,9 @@ namespace aTubeCatcher
                             {
 
                             }
+                            notification.Dispose();
                         };
+                        notification.BalloonTipClosed += (s, e) => notification.Dispose();
                         notification.Visible = true;
                         notification.ShowBalloonTip(5000);
                     }

@@ -1626,6 +1626,8 @@ namespace aTubeCatcher
                     if (!string.IsNullOrEmpty(referencePath))
                     {
                         mi.localFilePath = Path.Combine(referencePath, Path.GetFileName(mi.localFilePath));
+                        if (!string.IsNullOrEmpty(mi.subtitles.localfile))
+                            mi.subtitles.localfile = Path.Combine(referencePath, Path.GetFileName(mi.subtitles.localfile));
                     }
 
                     await LinkHistoryViewModel.writeNewItemToLinkHistoryFile(new LinkHistoryItem() { url = nd.fileInfo.originalURL, localPath = nd.fileInfo.localFilePath, title = nd.fileInfo.title, date = DateTime.Now });

@@ -44,7 +44,6 @@ namespace aTubeCatcher
             get => _videoConversionProfiles;
             set
             {
-                _videoConversionProfiles = value;
                 this.MutateVerbose(ref _videoConversionProfiles, value,  RaisePropertyChanged());
             }
         }

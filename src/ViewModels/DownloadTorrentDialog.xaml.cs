@@ -132,9 +132,9 @@ namespace aTubeCatcher.ViewModels
                 seedAfter = this.seedAfterDownload,
 
 
-                maxDownloadRate = this.downloadSpeedLimit,
+                maxDownloadRate = this.enableSpeedLimit ? this.downloadSpeedLimit : 0,
 
-                maxUploadRate = this.uploadSpeedLimit
+                maxUploadRate = this.enableSpeedLimit ? this.uploadSpeedLimit : 0
             };
 
             // The settings object is the command parameter, so the enclosing DialogHost hands it

@@ -166,8 +166,8 @@ namespace aTubeCatcher.Views
 				{
 					torrentDownloader = (TorrentDownloader)downloader;
 					seedAfterDownload = torrentDownloader.seedAfterDownload;
-					uploadSpeedLimit = torrentDownloader.manager.Settings.MaximumUploadRate > 0 ? torrentDownloader.manager.Settings.MaximumUploadRate / (1024 * 125) : 0;
-					downloadSpeedLimit = torrentDownloader.manager.Settings.MaximumDownloadRate > 0 ? torrentDownloader.manager.Settings.MaximumDownloadRate / (1024 * 125) : 0;
+					uploadSpeedLimit = torrentDownloader.manager.Settings.MaximumUploadRate > 0 ? torrentDownloader.manager.Settings.MaximumUploadRate / 125000 : 0;
+					downloadSpeedLimit = torrentDownloader.manager.Settings.MaximumDownloadRate > 0 ? torrentDownloader.manager.Settings.MaximumDownloadRate / 125000 : 0;
 					enableTorrentSpeedLimit = downloadSpeedLimit > 0 || uploadSpeedLimit > 0;
 					maxTorrentUserConnections = torrentDownloader.manager.Settings.MaximumConnections;
 				}
@@ -181,7 +181,7 @@ namespace aTubeCatcher.Views
 		public List<VideoConversionProfile> videoConversionProfiles
 		{
 			get => DownloadSettings._videoConversionProfiles;
-			set { DownloadSettings._videoConversionProfiles = value; this.MutateVerbose(ref _videoConversionProfiles, value, RaisePropertyChanged()); }
+			set { this.MutateVerbose(ref _videoConversionProfiles, value, RaisePropertyChanged()); }
 		}
 
 		static VideoConversionProfile _selectedVideoConversionProfile;
@@ -230,13 +230,13 @@ namespace aTubeCatcher.Views
 				}else if(torrentDownloader != null) {
 					torrentDownloader.seedAfterDownload = seedAfterDownload;
 					if (torrentDownloader.manager != null) {
-						ThreadPool.QueueUserWorkItem(async _ =>
+						Task.Run(async () =>
 						{
 							await torrentDownloader.manager.UpdateSettingsAsync(new TorrentSettingsBuilder(torrentDownloader.manager.Settings)
 							{
 								MaximumConnections = maxTorrentUserConnections,
-								MaximumDownloadRate = (int)(downloadSpeedLimit * (1024 * 125)),
-								MaximumUploadRate = (int)(uploadSpeedLimit * (1024 * 125))
+								MaximumDownloadRate = enableTorrentSpeedLimit ? (int)(downloadSpeedLimit * 125000) : 0,
+								MaximumUploadRate = enableTorrentSpeedLimit ? (int)(uploadSpeedLimit * 125000) : 0
 							}.ToSettings()).ConfigureAwait(false);
 						});
 					}

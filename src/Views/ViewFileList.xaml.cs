@@ -206,8 +206,8 @@ namespace aTubeCatcher.Views
         }
 
         /// <summary>
-        /// Attaches one FileSystemWatcher per row that lacks one; rows added later, such as temp
-        /// files, get none unless this is called again.
+        /// Attaches one FileSystemWatcher per row that lacks one and whose folder exists; rows added
+        /// later, such as temp files, get none unless this is called again.
         /// </summary>
         public void setWatchers()
         {
@@ -215,7 +215,7 @@ namespace aTubeCatcher.Views
             {
                 foreach (var item in this.FilesObjectCollection)
                 {
-                    if (item.watcher == null)
+                    if (item.watcher == null && Directory.Exists(Path.GetDirectoryName(item.FilePath)))
                     {
                         item.watcher = new FileSystemWatcher();
                         // Watching the parent folder with the file name as filter limits events to
@@ -251,6 +251,7 @@ namespace aTubeCatcher.Views
                     if(item.FilePath == e.OldFullPath)
                     {
                         item.FilePath = e.FullPath;
+                        item.watcher.Filter = Path.GetFileName(e.FullPath);
                         break;
                     }
                 }
