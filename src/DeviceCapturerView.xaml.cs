@@ -167,7 +167,8 @@ namespace aTubeCatcher
 
         /// <summary>
         /// Builds the encoder-mode list for the chosen video encoder. Any missing or unparsable
-        /// piece in the chain below leaves the current mode list unchanged, with no message.
+        /// piece in the chain below leaves the current mode list unchanged, with no message; a
+        /// failed query or parse also leaves it unchanged and shows its message in errorText.
         /// </summary>
         private async void m_VideoEncodersComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
@@ -224,6 +225,7 @@ namespace aTubeCatcher
                                                                     // media-type collection does not block the UI.
                                                                     await Task.Run(() => { lEncoderModedoc.LoadXml(MediaTypeCollection); });
                                                                     ((DeviceCapturerViewModel)DataContext).xmlEncoderModeProvider = new XmlDataProvider() { Document = lEncoderModedoc };
+                                                                    ((DeviceCapturerViewModel)DataContext).errorText = null;
                                                                     Mouse.OverrideCursor = null;
                                                                 }
                                                             }
@@ -239,7 +241,7 @@ namespace aTubeCatcher
                     }
                 }
             }
-            catch (Exception ex) { }
+            catch (Exception ex) { Mouse.OverrideCursor = null; ((DeviceCapturerViewModel)DataContext).errorText = ex.Message; }
         }
         /// <summary>
         /// Audio counterpart of the video handler. The result goes into the
@@ -295,6 +297,7 @@ namespace aTubeCatcher
                                                                         var lEncoderModedoc = new XmlDocument();
                                                                         lEncoderModedoc.LoadXml(MediaTypeCollection);
                                                                         lxmlAudioEncoderModeProvider.Document = lEncoderModedoc;
+                                                                        ((DeviceCapturerViewModel)DataContext).errorText = null;
                                                                     }
                                                                     // This clears only the local copy; the view model's
                                                                     // encoder control is untouched.
@@ -313,7 +316,7 @@ namespace aTubeCatcher
                     }
                 }
             }
-            catch (Exception ex) { }
+            catch (Exception ex) { ((DeviceCapturerViewModel)DataContext).errorText = ex.Message; }
         }
         /// <summary>
         /// Updates carpeta only when the user confirms a folder that exists; cancel or a vanished

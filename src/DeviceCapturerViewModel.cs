@@ -522,7 +522,7 @@ namespace aTubeCatcher
                     if (mISession != null)
                     {
                         // The timer starts only after the session has actually started; a false
-                        // result sets recordState back to Stopped.
+                        // result closes the session and sets recordState back to Stopped.
                         if (await mISession.startSessionAsync(0L, Guid.Empty))
                         {
                             mState = State.Started;
@@ -537,6 +537,8 @@ namespace aTubeCatcher
                         }
                         else
                         {
+                            await mISession.closeSessionAsync();
+                            mISession = null;
                             statusText = Properties.Resources.SettingsError;
                             recordState = recordingState.Stopped;
                         }

@@ -98,6 +98,8 @@ namespace aTubeCatcher
                 && (null != lSourceControl))
                 {
                     Mouse.OverrideCursor = Cursors.Wait;
+                    try
+                    {
                     // The raw symbolic link is passed through the view model's
                     // getScreenCaptureSymbolicLink before use; the audio handler passes the link
                     // unchanged.
@@ -116,7 +118,10 @@ namespace aTubeCatcher
                     // the provider is replaced.
                     await Task.Run(() => lEncoderModedoc.LoadXml(mediaTypeCollection));
                     ((ScreenRecorderViewModel)DataContext).xmlEncoderModeProvider = new XmlDataProvider() { Document = lEncoderModedoc };
+                    ((ScreenRecorderViewModel)DataContext).errorText = null;
                     Mouse.OverrideCursor = null;
+                    }
+                    catch (Exception ex) { Mouse.OverrideCursor = null; ((ScreenRecorderViewModel)DataContext).errorText = ex.Message; }
                 }
             }
         }
@@ -141,6 +146,8 @@ namespace aTubeCatcher
                 && (true == uint.TryParse(m_AudioSourceMediaTypeComboBox.SelectedItem is XmlNode selectedNode2 ? selectedNode2.SelectSingleNode("@Index")?.Value : "-1", out uint selectedTypeIndex))
                 && (null != lSourceControl))
                 {
+                    try
+                    {
                     Object sourceOutputMediaType = await
                         lSourceControl.getSourceOutputMediaTypeAsync(
                         (m_AudioSourceComboBox.SelectedItem as XmlNode).SelectSingleNode("Source.Attributes/Attribute[@Name='MF_DEVSOURCE_ATTRIBUTE_SOURCE_TYPE_VIDCAP_SYMBOLIC_LINK' or @Name='MF_DEVSOURCE_ATTRIBUTE_SOURCE_TYPE_AUDCAP_SYMBOLIC_LINK']/SingleValue/@Value").Value,
@@ -156,10 +163,13 @@ namespace aTubeCatcher
                     {
                         lEncoderModeProvider.Document = new XmlDocument();
                         lEncoderModeProvider.Document.LoadXml(mediaTypeCollection);
+                        ((ScreenRecorderViewModel)DataContext).errorText = null;
 
                         lEncoderControl = null;
                         return;
                     }
+                    }
+                    catch (Exception ex) { ((ScreenRecorderViewModel)DataContext).errorText = ex.Message; }
                 }
             }
         }

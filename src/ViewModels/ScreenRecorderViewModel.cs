@@ -914,7 +914,7 @@ namespace aTubeCatcher.ViewModels
 
                         enableIndeterminateProgressbar = true;
                     }
-                    else { statusText = Properties.Resources.SettingsError; recordState = recordingState.Stopped; }
+                    else { await mISession.closeSessionAsync(); mISession = null; statusText = Properties.Resources.SettingsError; recordState = recordingState.Stopped; }
                 }
                 else
                 {
