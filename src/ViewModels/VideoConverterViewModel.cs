@@ -107,7 +107,7 @@ namespace aTubeCatcher.ViewModels
 
             // Cancel leaves the job alone. No removes the job but keeps its output file. Yes
             // removes the job and also deletes the output file if it exists.
-            deleteSelectedJob = new RelayCommand(x =>
+            deleteSelectedJob = new RelayCommand(async x =>
             {
                 try
                 {
@@ -122,7 +122,7 @@ namespace aTubeCatcher.ViewModels
                     if (task.status == VideoConverterTask.VideoConverterStatus.running)
                     {
                         task.Stop();
-                        Task.Delay(100);
+                        await Task.Delay(100);
                     }
 
                     // The file is checked for existence first, so a job that never wrote output
@@ -173,9 +173,9 @@ namespace aTubeCatcher.ViewModels
             }
         }
         /// <summary>
-        /// Runs on a timer thread, not the UI thread. On each tick it starts at most one waiting
-        /// job, and only while fewer than three are running. With a 2680 ms period, filling three
-        /// free slots takes up to about 5.4 seconds after the first tick.
+        /// The timer hands each tick to the UI thread, which owns the collection. On each tick it
+        /// starts at most one waiting job, and only while fewer than three are running. With a
+        /// 2680 ms period, filling three free slots takes up to about 5.4 seconds after the first tick.
         /// </summary>
         private void tmrChecker(object? state)
         {
@@ -233,7 +233,7 @@ namespace aTubeCatcher.ViewModels
                 {
                     // The timer is created once, with a due time of 0, so the first check runs at
                     // once. Later adds reuse the running timer.
-                    if (tmrVideoConverterTaskScheduler == null) { tmrVideoConverterTaskScheduler = new Timer(tmrChecker, null, 0, 2680); }
+                    if (tmrVideoConverterTaskScheduler == null) { tmrVideoConverterTaskScheduler = new Timer(s => Application.Current?.Dispatcher?.InvokeAsync(() => tmrChecker(s)), null, 0, 2680); }
                 }
                 else
                 {

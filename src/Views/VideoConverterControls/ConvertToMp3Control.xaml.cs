@@ -171,8 +171,13 @@ namespace aTubeCatcher.Views.VideoConverterControls
                 vct.outputFileExtension = "MP3";
                 vct.mediaPreview = ConvertToMp3ControlViewModel.audioIcon;
                 // The output keeps the input name with an .mp3 extension in the save folder;
-                // getUniqueFileName is used so an existing file of the same name is not targeted.
+                // getUniqueFileName is used so an existing file of the same name is not targeted,
+                // and a number is added when an earlier file of this list already has that name.
                 vct.outputFile = StorageManager.getUniqueFileName(System.IO.Path.Combine(this.defaultSavePath, System.IO.Path.ChangeExtension(file.Name, "mp3")));
+                for (int i = 1; tasks.Any(t => string.Equals(t.outputFile, vct.outputFile, StringComparison.OrdinalIgnoreCase)); i++)
+                {
+                    vct.outputFile = StorageManager.getUniqueFileName(System.IO.Path.Combine(this.defaultSavePath, System.IO.Path.GetFileNameWithoutExtension(file.Name) + $" ({i}).mp3"));
+                }
 
                 vct.status = VideoConverterTask.VideoConverterStatus.waiting;
                 tasks.Add(vct);

@@ -333,6 +333,8 @@ namespace aTubeCatcher.Views.VideoConverterControls
                     case ']':
                         output.Append("\\\\\\\\\\\\\\");
                         break;
+                    case ':':
+                    case ';':
                     case ',':
                         output.Append("\\\\\\\\\\\\\\");
                         break;
@@ -414,8 +416,8 @@ namespace aTubeCatcher.Views.VideoConverterControls
 
         private BitmapImage ImageToBitmapImage(Image image)
         {
-            var stream = StreamManager.GetStream();
-            new Bitmap(image).Save(stream, ImageFormat.Bmp);
+            using var stream = StreamManager.GetStream();
+            using (var bitmap = new Bitmap(image)) bitmap.Save(stream, ImageFormat.Bmp);
             stream.Seek(0, SeekOrigin.Begin);
             var bitmapimage = new BitmapImage();
             bitmapimage.BeginInit();

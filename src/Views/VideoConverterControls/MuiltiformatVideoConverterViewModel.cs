@@ -215,8 +215,13 @@ namespace aTubeCatcher.Views.VideoConverterControls
                 task.inputFilesEx[0].localFilePath = item.localFilePath;
 
                 // Each output keeps its source file name with the profile extension, in the save
-                // folder, and is given a unique name if that file already exists.
+                // folder, and is given a unique name if that file already exists; a number is added
+                // when an earlier item of this list already has that name.
                 task.outputFile = StorageManager.getUniqueFileName(System.IO.Path.Combine(defaultSavePath, System.IO.Path.GetFileNameWithoutExtension(item.localFilePath) + $".{task.outputFileExtension}"));
+                for (int i = 1; output.Any(o => string.Equals(o.outputFile, task.outputFile, StringComparison.OrdinalIgnoreCase)); i++)
+                {
+                    task.outputFile = StorageManager.getUniqueFileName(System.IO.Path.Combine(defaultSavePath, System.IO.Path.GetFileNameWithoutExtension(item.localFilePath) + $" ({i}).{task.outputFileExtension}"));
+                }
                 task.mediaPreview = item.thumbnailSource;
                 task.conversionProfile = selectedConversionProfile;
                 task.status = VideoConverterTask.VideoConverterStatus.waiting;

@@ -460,7 +460,7 @@ class ResizeViewModel : INotifyPropertyChanged
         {
             if (workingFile.Exists)
             {
-                var image = await aTubeCatcher.VideoConverter.GetThumbnailInternal(workingFile.FullName, 300, 200, startPosition,
+                using var image = await aTubeCatcher.VideoConverter.GetThumbnailInternal(workingFile.FullName, 300, 200, startPosition,
                     getVideoCropArguments());
                 if (image != null)
                 {
@@ -481,7 +481,7 @@ class ResizeViewModel : INotifyPropertyChanged
         {
             if (workingFile.Exists)
             {
-                var image = await aTubeCatcher.VideoConverter.GetThumbnailInternal(workingFile.FullName, 300, 200, endPosition,
+                using var image = await aTubeCatcher.VideoConverter.GetThumbnailInternal(workingFile.FullName, 300, 200, endPosition,
                     getVideoCropArguments());
                 if (image != null)
                 {
@@ -500,8 +500,8 @@ class ResizeViewModel : INotifyPropertyChanged
     /// </summary>
     BitmapImage ImageToBitmapImage(System.Drawing.Image image)
     {
-        var ms = StreamManager.GetStream();
-        new System.Drawing.Bitmap(image).Save(ms,
+        using var ms = StreamManager.GetStream();
+        using (var bitmap = new System.Drawing.Bitmap(image)) bitmap.Save(ms,
             ImageFormat.Bmp);
         ms.Seek(0, SeekOrigin.Begin);
         BitmapImage bitmapImage = new BitmapImage();

@@ -265,6 +265,7 @@ namespace aTubeCatcher.Views.VideoConverterControls
         /// </summary>
         private async Task loadFile(string file)
         {
+            tmrNotifyChanges?.Dispose();
             tmrNotifyChanges = null;
             var converter = new VideoConverter();
             workingFileEx = await converter.getVideoInformation(file);
@@ -334,13 +335,13 @@ namespace aTubeCatcher.Views.VideoConverterControls
                     {
                         // The 160×90 preview is taken one second into the part, not at its first
                         // frame. A null reader leaves the thumbnail unset.
-                        var thumbReader = await VideoConverter.GetThumbnailInternal(workingFile.FullName, 160, 90, range.from + 1, "");
+                        using var thumbReader = await VideoConverter.GetThumbnailInternal(workingFile.FullName, 160, 90, range.from + 1, "");
                         if (thumbReader != null)
                         {
                             try
                             {
-                                var bitmap = new System.Drawing.Bitmap(thumbReader);
-                                MemoryStream thumbmemoryStream = StreamManager.GetStream();
+                                using var bitmap = new System.Drawing.Bitmap(thumbReader);
+                                using MemoryStream thumbmemoryStream = StreamManager.GetStream();
                                 bitmap.Save(thumbmemoryStream, ImageFormat.Bmp);
                                 thumbmemoryStream.Seek(0, SeekOrigin.Begin);
 
