@@ -115,19 +115,26 @@ namespace aTubeCatcher
                                 tmpimg.Freeze();
                                 libitem.thumbnailSource = tmpimg;
                             }
-                            totalLength += libitem.length;
                             // The collection is bound to the UI, so items are added on the
                             // dispatcher thread even though the work above runs on the thread
-                            // pool.
+                            // pool; the total is summed there too, one file at a time.
                             Application.Current?.Dispatcher?.Invoke(() => {
                                 fileList.Add(libitem);
+                                totalLength += libitem.length;
                             });
                         }));
                     });
 
                     // The audio track check below needs every file to be loaded, so it waits for
                     // all tasks first.
-                    await Task.WhenAll(taskList);
+                    try
+                    {
+                        await Task.WhenAll(taskList);
+                    }
+                    catch (Exception ex)
+                    {
+                        MessageBox.Show(ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                    }
                     //make sure, that all files have the same number of audio tracks
                     MyLibraryItem mostCommonItem = fileList.GroupBy(x => x.audioTrackCount).OrderByDescending(g => g.Count()).FirstOrDefault()?.First();
                     if (mostCommonItem != null)
@@ -138,6 +145,7 @@ namespace aTubeCatcher
                             if (mostCommonFormat != fileList[i].audioTrackCount)
                             {
                                 MessageBox.Show(Resources.AllFilesMustContainSameAudioAndVideoTracks + "\n\n" + fileList[i].localFilePath, "Error", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                                totalLength -= fileList[i].length;
                                 fileList.Remove(fileList[i]);
                                 // Removing shifts the later items down by one, so the index is
                                 // stepped back to avoid skipping the next file.

@@ -411,8 +411,8 @@ namespace aTubeCatcher
                     if ((bool)openFileDialog.ShowDialog() & File.Exists(openFileDialog.FileName))
                     {
                         workingReplaceFile = new System.IO.FileInfo(openFileDialog.FileName);
-                        // The wait cursor is reset only on success. If loading throws, the catch
-                        // leaves the cursor stuck on wait.
+                        // If loading throws, the catch resets the cursor and the command state
+                        // as well and shows the error.
                         Mouse.OverrideCursor = Cursors.Wait;
                         await loadReplaceWithFile();
                         await processPreview();
@@ -424,6 +424,9 @@ namespace aTubeCatcher
                 }
                 catch (Exception ex)
                 {
+                    runConverter.RaiseCanExecuteChanged();
+                    Mouse.OverrideCursor = null;
+                    MessageBox.Show(ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Exclamation);
                 }
             }, (x) => this.workingFile != null);
 
@@ -455,7 +458,7 @@ namespace aTubeCatcher
                 // The task list is returned as the dialog result, so the code that opened the
                 // dialog receives and queues it. A null result means the working file is missing.
                 DialogHost.CloseDialogCommand.Execute(tasksToAdd, null);
-            }, (x) => this.workingFile != null && this.workingReplaceFile != null);
+            }, (x) => this.workingFile != null && this.workingReplaceFile != null && this.workingFileEx != null);
         }
 
         /// <summary>
@@ -466,12 +469,15 @@ namespace aTubeCatcher
         private async Task loadFile(string file)
         {
             VideoConverter vc = new VideoConverter();
+            // Until the new file's information is read, the convert command stays disabled.
+            workingFileEx = null;
             workingFileEx = await vc.getVideoInformation(file);
             workingFileduration = workingFileEx.length;
             // Output goes by default to the folder of the source video, replacing the library path
             // set in the constructor.
             defaultSavePath = workingFile.DirectoryName;
             startPosition = 0;
+            runConverter.RaiseCanExecuteChanged();
         }
         /// <summary>
         /// Loads the with file.
@@ -487,7 +493,7 @@ namespace aTubeCatcher
             {
                 RuntimeImage prev = await new VideoConverter().getThumbNailFromVideo(this.workingReplaceFile.FullName, "160x90", 0, "", true);
                 // GetTempFileName creates an empty .tmp file. Changing the extension gives a
-                // different path, so the .tmp file itself is left behind.
+                // different path, so the .tmp file itself is deleted with the .jpg below.
                 string tmpThumb = RuntimePath.ChangeExtension(RuntimePath.GetTempFileName(), ".jpg");
                 prev.Save(tmpThumb);
                 // Read all the bytes out of the photo we just created
@@ -503,6 +509,7 @@ namespace aTubeCatcher
                 {
                     File.Delete(tmpThumb);
                 }
+                File.Delete(RuntimePath.ChangeExtension(tmpThumb, ".tmp"));
             }
             catch (Exception ex)
             {
@@ -547,7 +554,8 @@ namespace aTubeCatcher
                     {
                     }
 
-                    // Temporary frame files are deleted after each preview, so repeated previews
+                    // Temporary frame files are deleted after each preview, together with the
+                    // empty .tmp files GetTempFileName made for their names, so repeated previews
                     // do not leave files behind.
                     if (File.Exists(tmpOutputFile))
                     {
@@ -557,6 +565,8 @@ namespace aTubeCatcher
                     {
                         File.Delete(inputBackgroundImage);
                     }
+                    File.Delete(RuntimePath.ChangeExtension(tmpOutputFile, ".tmp"));
+                    File.Delete(RuntimePath.ChangeExtension(inputBackgroundImage, ".tmp"));
                 }
                 else
                 {

@@ -278,7 +278,7 @@ namespace aTubeCatcher
             {
                 try
                 {
-                    str2Return = str2Return + " -fs " + (Convert.ToInt32(strTmp) * 1048576).ToString();
+                    str2Return = str2Return + " -fs " + checked(Convert.ToInt32(strTmp) * 1048576).ToString();
                 }
                 catch (Exception)
                 {
@@ -950,8 +950,8 @@ namespace aTubeCatcher
                     intervalo = 1;
                 }
             }
-            var arguments = string.Format($" {((forceZeroInterval && intervalo == 0) ? " " : " -ss " + intervalo.ToString("f", System.Globalization.CultureInfo.GetCultureInfo("en")))} " + 
-                                        $"-i \"{filePath}\" -vframes 1 -s {size} {additionalParams} -f image2 -y \"{Tmp}\"");
+            var arguments = $" {((forceZeroInterval && intervalo == 0) ? " " : " -ss " + intervalo.ToString("f", System.Globalization.CultureInfo.GetCultureInfo("en")))} " + 
+                                        $"-i \"{filePath}\" -vframes 1 -s {size} {additionalParams} -f image2 -y \"{Tmp}\"";
             await executeFFMPEG(arguments);
             return File.Exists(Tmp);
         }

@@ -40,12 +40,12 @@ namespace aTubeCatcher.Tests
         [Fact]
         public void Profile_options_follow_the_video_audio_custom_and_target_rules()
         {
-            string Options(string video, string audio, string parameters, string target)
+            string Options(string video, string audio, string parameters, string target, string sizeLimit = "")
             {
                 string file = Path.Combine(Tools.NewFolder(), "test.apf2");
                 File.WriteAllText(file, "<?xml version=\"1.0\" encoding=\"utf-8\"?><Template><Name>Test</Name>" +
                     $"<Parameters>{parameters}</Parameters><VideoSettings>{video}</VideoSettings><AudioSettings>{audio}</AudioSettings>" +
-                    $"<FileSettings><FileFormat>mp4</FileFormat><SizeLimit></SizeLimit><SpecificTarget>{target}</SpecificTarget></FileSettings></Template>");
+                    $"<FileSettings><FileFormat>mp4</FileFormat><SizeLimit>{sizeLimit}</SizeLimit><SpecificTarget>{target}</SpecificTarget></FileSettings></Template>");
                 return new VideoConversionProfile(file).getConversorParemeters();
             }
             const string noVideo = "<RemoveVideo>1</RemoveVideo>";
@@ -75,6 +75,9 @@ namespace aTubeCatcher.Tests
 
             // A specific target other than "custom" takes the place of the file options (here "-f mp4").
             Assert.Equal($" -vn  -an  -threads {Environment.ProcessorCount} -target pal-dvd", Options(noVideo, noAudio, "-threads max", "pal-dvd"));
+
+            // A size limit whose byte count passes Int32 is dropped, not wrapped round (4096 MB gave "-fs 0").
+            Assert.DoesNotContain("-fs", Options(noVideo, noAudio, "", "None", "4096"));
         }
 
         // The library's thumbnails and the previews go through GetThumbnailInternal(ToFile), which sets
@@ -92,6 +95,33 @@ namespace aTubeCatcher.Tests
 
             Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, File.ReadAllBytes(frame)[..4]);
             Assert.Equal((96, 54), (Tools.Probe(frame).Width, Tools.Probe(frame).Height));
+        }
+
+        [Fact]
+        public async Task Thumbnail_to_file_takes_a_clip_whose_name_has_braces()
+        {
+            string clip = Path.Combine(Tools.NewFolder(), "clip {live}.mp4");
+            Tools.MakeMedia($"-f lavfi -i testsrc=s=320x240:d=3 -c:v mpeg4 \"{clip}\"");
+            string frame = Path.ChangeExtension(clip, ".png");
+
+            Assert.True(await new VideoConverter().getThumbNailFromVideoToFile(clip, "96x54", outputFile: frame));
+        }
+
+        // StreamPump copies the encoder's output into memory. Buffered in-memory streams complete
+        // each read and write at once and run their callbacks inline.
+        [Fact]
+        public void Pump_copies_streams_that_complete_at_once_whole()
+        {
+            byte[] data = new byte[32 * 1024 * 1024];
+            new Random(1).NextBytes(data);
+            var output = new MemoryStream();
+            using (var pump = new StreamPump(new BufferedStream(new MemoryStream(data)), new BufferedStream(output), 1024))
+            {
+                pump.Pump(null);
+                Assert.True(pump.Wait(60000));
+                pump.Output.Flush();
+            }
+            Assert.Equal(data, output.ToArray());
         }
     }
 }

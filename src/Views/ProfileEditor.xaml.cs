@@ -721,7 +721,7 @@ namespace aTubeCatcher.Views
                     System.Windows.MessageBox.Show(Properties.Resources.CannotWriteOnSelectedFolder + "\n\n\n" + destinationFolder, Properties.Resources.Error, MessageBoxButton.OK, MessageBoxImage.Warning);
                 }
             }
-            catch (Exception) { }
+            catch (Exception) { System.Windows.MessageBox.Show(Properties.Resources.ErrorExportingProfile, Properties.Resources.ExportProfile, MessageBoxButton.OK, MessageBoxImage.Warning); }
         }
         /// <summary>
         /// Deletes the selected profile file after confirmation, then reloads the list and selects
