@@ -165,10 +165,10 @@ namespace aTubeCatcher
         }
 
         /// <summary>
-        /// Conversion runs on the thread pool and is not awaited. The try block here catches only
-        /// failures to schedule the task, not errors inside it.
+        /// Conversion runs on the thread pool. The task is awaited, so the catch block also takes
+        /// errors inside it; the encoder's end is reported through FFMpegExited.
         /// </summary>
-        private void runVideoConverter()
+        private async void runVideoConverter()
         {
             if (fileInfo.outputProfile == null)
             {
@@ -178,24 +178,24 @@ namespace aTubeCatcher
 
             try
             {
-                Task.Run(() =>
+                await Task.Run(async () =>
                 {
                     string profileFormat = fileInfo.outputProfile.getProfileFormat();
                     if (!string.IsNullOrEmpty(profileFormat))
                     {
+                        // The handlers are attached once, with the encoder, which later runs reuse.
                         if (_videoEncoder == null)
+                        {
                             _videoEncoder = new VideoConverter();
-
-                        // The handlers are attached on every run while the encoder is reused, so
-                        // repeated conversions raise each event once per run so far.
-                        _videoEncoder.FFmpegProgress += _videoEncoder_FFmpegProgress;
-                        _videoEncoder.FFMpegExited += _videoEncoder_FFMpegExited;
+                            _videoEncoder.FFmpegProgress += _videoEncoder_FFmpegProgress;
+                            _videoEncoder.FFMpegExited += _videoEncoder_FFMpegExited;
+                        }
                         status = mediaStatus.encoding;
 
                         // Example: movie.webm with profile format mp4 becomes movie.mp4, made
                         // unique if that name is already taken.
                         fileInfo.encodedFilePath = StorageManager.getUniqueFileName(Path.ChangeExtension(fileInfo.localFilePath, profileFormat));
-                        _videoEncoder.convertVideo(fileInfo.localFilePath, fileInfo.encodedFilePath, fileInfo.outputProfile);
+                        await _videoEncoder.convertVideo(fileInfo.localFilePath, fileInfo.encodedFilePath, fileInfo.outputProfile);
                     }
                     else
                         status = mediaStatus.conversionFailed;
@@ -362,9 +362,9 @@ namespace aTubeCatcher
                     }
                     else
                     {
-                        // Resumes only when the service is paused or cancelled. The resume is not
-                        // awaited.
-                        if (thisDownloadService.IsPaused || thisDownloadService.IsCancelled)
+                        // Resumes only when the service is paused, cancelled or failed. The resume is
+                        // not awaited.
+                        if (thisDownloadService.IsPaused || thisDownloadService.IsCancelled || thisDownloadService.Status == DownloadStatus.Failed)
                         {
                             if (backupDownloadPackage != null)
                             {

@@ -126,13 +126,6 @@ namespace aTubeCatcher
                     }
                 });
 
-            // This handler is registered twice, so an unhandled exception runs Shutdown twice in a
-            // row.
-            AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler((sender, e) =>
-                {
-                    Shutdown().Wait();
-                });
-
             AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler((sender, e) =>
                 {
                     Shutdown().Wait();
@@ -290,8 +283,8 @@ namespace aTubeCatcher
             }
         }
         /// <summary>
-        /// A torrent that is already stopped is only dropped from the local list and stays inside
-        /// the engine.
+        /// A running torrent is stopped and then removed from the engine; a stopped one is only
+        /// removed.
         /// </summary>
         public void unregisterTorrent(ref TorrentManager torrent)
         {
@@ -310,6 +303,8 @@ namespace aTubeCatcher
                         await engine.Value.RemoveAsync(_t);
                     });
                 }
+                else
+                    engine.Value.RemoveAsync(torrent);
                 torrents.Remove(torrent);
             }
             catch (Exception ex)

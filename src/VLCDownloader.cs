@@ -67,6 +67,9 @@ internal class VLCDownloader : StatusTracker, IGenericDownloader
         status = mediaStatus.starting;
         if ((libvlc == null) || (mediaPlayer == null))
             initVLC();
+        // initVLC has set the error status when the player could not be made.
+        if (mediaPlayer == null)
+            return;
         Media media = new(libvlc, fileInfo.fileURL[fileInfo.selectedIndexFileURL].sourceUrl, FromType.FromLocation);
         // The sout chain writes the stream to the local path instead of rendering it; single
         // quotes are backslash-escaped so a quote in the path cannot end the dst value early.
@@ -140,8 +143,7 @@ internal class VLCDownloader : StatusTracker, IGenericDownloader
         }
         catch (Exception)
         {
-            // Failure leaves libvlc or mediaPlayer null, so Start will fail when it builds the
-            // media.
+            // Failure leaves libvlc or mediaPlayer null, so Start ends there.
             status = mediaStatus.error;
         }
     }

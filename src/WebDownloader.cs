@@ -474,7 +474,7 @@ namespace aTubeCatcher
                 ffmpegArguments += " -map 0:v:0 -map 1:a:0 -c:v copy -c:a copy ";
                 //The merged file gets a temp filename 
                 // Get the directory path of the input path
-                string tempPath = MediaInfo.detectFileExtension(videoFiles[0].localFilePath);
+                string tempPath = videoFiles[0].localFilePath;
                 // Generate a random file name
                 string randomFileName = System.IO.Path.GetRandomFileName();
                 // Combine the directory path with the random file name
@@ -514,8 +514,12 @@ namespace aTubeCatcher
                     {
                         File.Delete(this.fileInfo.localFilePath);
                     }
+                    // The failed merge output must not replace the video below.
+                    File.Delete(tempFileName);
                     this.fileInfo.localFilePath=videoFiles[0].localFilePath;
                     string audioFileName=MediaInfo.detectFileExtension(audioFiles[0].localFilePath);
+                    if (string.IsNullOrEmpty(audioFileName))
+                        audioFileName=audioFiles[0].localFilePath;
                     audioFileName=StorageManager.getUniqueFileName(Path.Combine(Path.GetDirectoryName(audioFileName),"Audio_" + Path.GetFileName(audioFileName)));
                     File.Move(audioFiles[0].localFilePath,audioFileName,true);
                 }
@@ -598,7 +602,7 @@ namespace aTubeCatcher
 
  
 
-        private void runVideoConverter()
+        private async void runVideoConverter()
         {
             status = mediaStatus.encoding;
 
@@ -613,9 +617,9 @@ namespace aTubeCatcher
   
                 try
                 {
-                    // Conversion runs in the background; completion and failure are reported
-                    // through the FFMpegExited handler, not this method.
-                    Task.Run(() =>
+                    // Conversion runs in the background; its end is reported through the
+                    // FFMpegExited handler, and an error inside the task reaches the catch below.
+                    await Task.Run(async () =>
                     {
                         String fileFormat = fileInfo.outputProfile.getProfileFormat();
                         if (!string.IsNullOrEmpty(fileFormat))
@@ -633,7 +637,7 @@ namespace aTubeCatcher
                             }
                             _videoEncoder.FFmpegProgress += new VideoConverter.reportTranscodingProgress(_videoEncoder_FFmpegProgress);
                             _videoEncoder.FFMpegExited += new VideoConverter.reportFFMpegExited(_videoEncoder_FFMpegExited);
-                            _videoEncoder.convertVideo(fileInfo.localFilePath, fileInfo.encodedFilePath, fileInfo.outputProfile, "", subtitleInfo).ConfigureAwait(false);
+                            await _videoEncoder.convertVideo(fileInfo.localFilePath, fileInfo.encodedFilePath, fileInfo.outputProfile, "", subtitleInfo).ConfigureAwait(false);
                         }
                         else
                         {

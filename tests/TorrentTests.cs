@@ -64,6 +64,26 @@ namespace aTubeCatcher.Tests
         }
 
         [Fact]
+        public async Task A_torrent_the_engine_has_stopped_leaves_the_engine_on_stop_and_is_added_afresh_on_start()
+        {
+            string folder = Tools.NewFolder();
+            var controller = new TorrentController(folder);
+            string torrentPath = Path.Combine(folder, "clip.torrent");
+            File.WriteAllBytes(torrentPath, TorrentFile("clip.bin", new byte[1000]));
+            var file = Downloader(ref controller, new MediaInfo { Type = Download_MediaType.Torrent, torrentFile = torrentPath, localFilePath = folder });
+            await file.Start();
+            TorrentManager first = file.manager;
+            await first.StopAsync();
+
+            await file.Stop();
+            Assert.DoesNotContain(first, controller.getEngineInstance().Torrents);
+            await file.Start();
+
+            Assert.NotSame(first, file.manager);
+            Assert.Equal(mediaStatus.downloading, file.status);
+        }
+
+        [Fact]
         public async Task A_torrent_file_that_does_not_exist_starts_nothing()
         {
             var controller = new TorrentController(Tools.NewFolder());

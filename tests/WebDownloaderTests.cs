@@ -47,6 +47,34 @@ namespace aTubeCatcher.Tests
         }
 
         [Fact]
+        public async Task Separate_video_and_audio_are_merged_when_the_video_file_already_has_its_extension()
+        {
+            Tools.LinkFfmpeg();
+            string sources = Tools.NewFolder();
+            string video = Path.Combine(sources, "video.mp4"), audio = Path.Combine(sources, "audio.m4a");
+            Tools.MakeMedia($"-f lavfi -i testsrc=s=64x48:d=1 -c:v mpeg4 \"{video}\"");
+            Tools.MakeMedia($"-f lavfi -i sine=d=1 -c:a aac \"{audio}\"");
+            using var server = new LoopbackServer();
+            server.Serve("/video", File.ReadAllBytes(video));
+            server.Serve("/audio", File.ReadAllBytes(audio));
+
+            var info = new MediaInfo { title = "clip", localFilePath = Path.Combine(Tools.NewFolder(), "clip.mp4") };
+            info.fileURL = new ObservableCollection<MediaUrl>
+            {
+                new MediaUrl { sourceUrl = server.Url("/video"), quality = new MediaQuality { formatId = "137" } },
+                new MediaUrl { sourceUrl = server.Url("/audio"), quality = new MediaQuality { formatId = "140" } }
+            };
+            info.selectedFormats = new[] { "137", "140" };
+            var downloader = new WebDownloader { fileInfo = info };
+
+            await downloader.Start();
+
+            Assert.True(await Wait.Until(() => downloader.status == mediaStatus.downloaded), "status " + downloader.status);
+            MyLibraryItem merged = await new VideoConverter().getVideoInformation(info.localFilePath);
+            Assert.Equal((1, 1), (merged.videoTrackCount, merged.audioTrackCount));
+        }
+
+        [Fact]
         public async Task Reset_and_restart_fetches_the_freshly_extracted_link_instead_of_the_expired_one()
         {
             Tools.LinkFfmpeg();
@@ -73,6 +101,30 @@ namespace aTubeCatcher.Tests
 
             Assert.True(await Wait.Until(() => downloader.status == mediaStatus.downloaded), "status " + downloader.status);
             Assert.Contains(server.Requests, request => request.Path == "/fresh/clip");
+        }
+
+        [Fact]
+        public async Task Http_download_that_failed_is_fetched_by_the_next_start()
+        {
+            Tools.LinkFfmpeg();
+            string folder = Tools.NewFolder();
+            string source = Path.Combine(folder, "source.mp4");
+            Tools.MakeMedia($"-f lavfi -i testsrc=s=64x48:d=1 -c:v mpeg4 \"{source}\"");
+            using var server = new LoopbackServer();
+
+            // The server does not serve the file yet, so the first run fails.
+            var info = new MediaInfo { title = "clip", localFilePath = Path.Combine(folder, "clip.part") };
+            info.fileURL = new ObservableCollection<MediaUrl> { new MediaUrl { sourceUrl = server.Url("/media/clip"), quality = new MediaQuality { formatId = "18" } } };
+            info.selectedFormats = new[] { "18" };
+            var downloader = new HttpDownloader { fileInfo = info };
+            await downloader.Start();
+            Assert.True(await Wait.Until(() => downloader.status == mediaStatus.error), "status " + downloader.status);
+
+            server.Serve("/media/clip", File.ReadAllBytes(source));
+            await downloader.Start();
+
+            Assert.True(await Wait.Until(() => downloader.status == mediaStatus.downloaded), "status " + downloader.status);
+            Assert.Equal(File.ReadAllBytes(source), File.ReadAllBytes(Path.Combine(folder, "clip.mp4")));
         }
     }
 }
