@@ -635,6 +635,9 @@ namespace aTubeCatcher
                             {
                                 subtitleInfo = fileInfo.subtitles;
                             }
+                            // The encoder is reused, so earlier runs' handlers are removed before they are attached.
+                            _videoEncoder.FFmpegProgress -= new VideoConverter.reportTranscodingProgress(_videoEncoder_FFmpegProgress);
+                            _videoEncoder.FFMpegExited -= new VideoConverter.reportFFMpegExited(_videoEncoder_FFMpegExited);
                             _videoEncoder.FFmpegProgress += new VideoConverter.reportTranscodingProgress(_videoEncoder_FFmpegProgress);
                             _videoEncoder.FFMpegExited += new VideoConverter.reportFFMpegExited(_videoEncoder_FFMpegExited);
                             await _videoEncoder.convertVideo(fileInfo.localFilePath, fileInfo.encodedFilePath, fileInfo.outputProfile, "", subtitleInfo).ConfigureAwait(false);
