@@ -259,9 +259,7 @@ namespace aTubeCatcher{
                 CancellationToken ct = cancelToken?.Token ?? new CancellationToken();
                 ct.ThrowIfCancellationRequested();
                 string extractorResponse = this.getExecutePythonScriptYTDL(url, disablePlaylist, defaultSearch);
-                // The comparison with false is also false when cancelToken is null, so an
-                // extractor built without a token never parses and always returns null.
-                if (cancelToken?.IsCancellationRequested == false)
+                if (!ct.IsCancellationRequested)
                     mediaInformation = await parseExtractorResponse(extractorResponse).ConfigureAwait(false);
             }).ConfigureAwait(false);
             return mediaInformation;

@@ -22,8 +22,9 @@ namespace aTubeCatcher
         {
             lock (this.traces)
             {
-                // Write appends to the last line. With no lines stored, Last is null and this
-                // throws.
+                // Write appends to the last line, starting one when none is stored yet.
+                if (traces.Last == null)
+                    traces.AddLast("");
                 traces.Last.Value += message;
             }
         }

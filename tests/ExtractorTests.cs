@@ -21,5 +21,23 @@ namespace aTubeCatcher.Tests
             Assert.Equal(page, info.originalURL);
             Assert.Equal(server.Url("/media/clip.mp4"), MediaInfo.GetMediaUrlByFormatId(info.fileURL, info.defaultFormatId)?.sourceUrl);
         }
+
+        [Fact]
+        public async Task ExtractVideoAsync_without_a_token_source_returns_what_it_found()
+        {
+            Tools.LinkPythonAndYtDlp();
+            using var server = new LoopbackServer();
+            server.Serve("/watch/page.html", "<html><head><title>Clip page</title></head><body><video src=\"/media/clip.mp4\"></video></body></html>");
+
+            var found = await new GeneralExtractor().extractVideoAsync(server.Url("/watch/page.html"), false);
+
+            Assert.Single(found);
+        }
+
+        [Fact]
+        public void GetJSONValVar_reads_a_value_to_its_last_character()
+        {
+            Assert.Equal("Clip title", new YouTubeHandler().getJSONValVar("title", "{\"title\":\"Clip title\",\"length\":\"12\"}"));
+        }
     }
 }

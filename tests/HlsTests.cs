@@ -1,7 +1,9 @@
 using System;
 using System.Collections.ObjectModel;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Net.Http;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -63,6 +65,66 @@ namespace aTubeCatcher.Tests
 
             Assert.Equal(new[] { $"bytes=0-{part - 1}", $"bytes={part}-{2 * part - 1}", $"bytes={2 * part}-{bytes.Length - 1}" },
                 server.Requests.Where(r => r.Path == "/whole.ts").Select(r => r.Range).OrderBy(r => r.Length).ThenBy(r => r));
+        }
+
+        [Fact]
+        public void Segment_line_keeps_the_decimal_point_where_the_culture_writes_a_comma()
+        {
+            var culture = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            culture.NumberFormat.NumberDecimalSeparator = ",";
+            CultureInfo saved = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = culture;
+            try
+            {
+                Assert.Equal("#EXTINF:4.0\nseg0.ts\n", new M3U8MediaSegment { Duration = 4.04, Uri = "seg0.ts" }.ToString());
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = saved;
+            }
+        }
+
+        [Fact]
+        public async Task RecordStreamAsync_fails_with_the_error_of_a_segment_that_failed_every_attempt()
+        {
+            Tools.LinkFfmpeg();
+            string dir = MakeStream("32x24", 3);
+            File.Delete(Path.Combine(dir, "seg0.ts"));
+            byte[] second = File.ReadAllBytes(Path.Combine(dir, "seg1.ts"));
+            using var server = new LoopbackServer();
+            server.ServeFolder("/", dir);
+            // The second segment outlasts the three attempts (5 s apart) at the missing first one.
+            server.Serve("/seg1.ts", () => { Thread.Sleep(12000); return second; });
+
+            await Assert.ThrowsAsync<HttpRequestException>(() => new HLSDownloader().RecordStreamAsync(new MediaUrl { sourceUrl = server.Url("/index.m3u8") }, Path.Combine(Tools.NewFolder(), "stream.mkv"), new CancellationTokenSource()));
+        }
+
+        [Fact]
+        public async Task RecordStreamAsync_fetches_the_last_live_segments_that_come_with_the_end_list()
+        {
+            Tools.LinkFfmpeg();
+            string dir = MakeStream("32x24", 5);
+            byte[] third = File.ReadAllBytes(Path.Combine(dir, "seg2.ts"));
+            using var server = new LoopbackServer();
+            server.ServeFolder("/live/", dir);
+            // A slow third segment keeps the first pass busy while a refresh brings the last two
+            // segments together with the end list.
+            server.Serve("/live/seg2.ts", () => { Thread.Sleep(1500); return third; });
+            DateTime? first = null;
+            server.Serve("/live/playlist.m3u8", () =>
+            {
+                first ??= DateTime.UtcNow;
+                int count = DateTime.UtcNow - first.Value < TimeSpan.FromSeconds(0.5) ? 3 : 5;
+                var text = new StringBuilder("#EXTM3U\n#EXT-X-VERSION:3\n#EXT-X-TARGETDURATION:1\n");
+                for (int i = 0; i < count; i++)
+                    text.Append($"#EXTINF:1.0,\nseg{i}.ts\n");
+                return Encoding.UTF8.GetBytes(text.Append(count == 5 ? "#EXT-X-ENDLIST\n" : "").ToString());
+            });
+            string dest = Path.Combine(Tools.NewFolder(), "live.mkv");
+
+            await new HLSDownloader().RecordStreamAsync(new MediaUrl { sourceUrl = server.Url("/live/playlist.m3u8") }, dest, new CancellationTokenSource());
+
+            Assert.InRange(Tools.Probe(dest).Seconds, 4.5, 5.5);
         }
 
         [Fact]

@@ -16,5 +16,20 @@ namespace aTubeCatcher.Tests
 
             Assert.Equal(Path.ChangeExtension(file, extension), MediaInfo.detectFileExtension(file));
         }
+
+        [Fact]
+        public void DetectFileExtension_keeps_the_name_of_a_file_whose_header_it_does_not_know()
+        {
+            string file = Path.Combine(Tools.NewFolder(), "sound.au");
+            Tools.MakeMedia("-f lavfi -i sine=d=0.1 -f au \"" + file + "\"");
+
+            Assert.Equal("", MediaInfo.detectFileExtension(file));
+        }
+
+        [Fact]
+        public void ValidFileNameFromTitle_puts_the_given_character_for_an_invalid_one()
+        {
+            Assert.Equal("AC-DC live", MediaInfo.ValidFileNameFromTitle("AC/DC live", '-'));
+        }
     }
 }

@@ -64,6 +64,18 @@ namespace aTubeCatcher.Tests
         }
 
         [Fact]
+        public void Top10Listener_keeps_a_write_that_comes_before_any_line()
+        {
+            var listener = new Top10Listener(10);
+            var output = new StringWriter();
+
+            listener.Write("Peers: 3");
+            listener.ExportTo(output);
+
+            Assert.Equal("Peers: 3" + Environment.NewLine, output.ToString());
+        }
+
+        [Fact]
         public async Task A_torrent_file_that_does_not_exist_starts_nothing()
         {
             var controller = new TorrentController(Tools.NewFolder());

@@ -253,7 +253,9 @@ namespace aTubeCatcher.DownloaderEngine.HLS
                     }
 
 
-                    var segment = mediaPlaylist.MediaSegments[currentSegmentNumber];
+                    M3U8MediaSegment segment;
+                    lock (mediaPlaylist.MediaSegments)
+                        segment = mediaPlaylist.MediaSegments[currentSegmentNumber];
                     segment.localFilePath = Path.Combine(localPath, $"aTube_Segment_{randomFileName}_{currentSegmentNumber + 1}.ts");
 
                     var downloadTask = DownloadSegment(segment, cts.Token, mediaPlaylist, mediaUrl);
@@ -270,11 +272,12 @@ namespace aTubeCatcher.DownloaderEngine.HLS
                     // completed ones are pruned before the next segment starts.
                     if (downloadTasks.Count >= maxConcurrentDownloads)
                     {
-                        // Wait for any task to complete
-                        await Task.WhenAny(downloadTasks);
+                        // Wait for any task to complete; a segment that failed every attempt
+                        // ends the recording with its error
+                        await await Task.WhenAny(downloadTasks);
 
-                        // Remove the completed task from the list
-                        downloadTasks.RemoveAll(t => t.IsCompleted);
+                        // Remove the completed task from the list; a failed one stays until awaited
+                        downloadTasks.RemoveAll(t => t.IsCompletedSuccessfully);
                     }
 
                     if (maxSecondsToRecordForLiveStreams > 0)
@@ -295,9 +298,10 @@ namespace aTubeCatcher.DownloaderEngine.HLS
                 // Gives the playlist timer time to append new live segments before checking again.
                 await Task.Delay(1000);
 
-                // Finished VOD content or an end list stops the loop; otherwise it waits for more
-                // live segments.
-                if (mediaPlaylist.HasXEndListPresent || mediaPlaylist.Type.Equals("VOD"))
+                // Finished VOD content stops the loop, and so does an end list once the segments the
+                // timer added with it are taken or the time limit is reached; otherwise it waits for
+                // more live segments.
+                if (mediaPlaylist.HasXEndListPresent && (currentSegmentNumber >= mediaPlaylist.MediaSegments.Count || maxSecondsToRecordForLiveStreams > 0 && RecordedTime >= maxSecondsToRecordForLiveStreams) || mediaPlaylist.Type.Equals("VOD"))
                 {
                     break;
                 }
@@ -675,13 +679,14 @@ namespace aTubeCatcher.DownloaderEngine.HLS
 
             foreach (var segment in newPlaylist.MediaSegments)
             {
-                if (currentPlaylist.MediaSegments.FirstOrDefault(x => x.Uri.Equals(segment.Uri)) == null)
+                // Checked and added under one lock: timer callbacks can overlap.
+                lock (currentPlaylist.MediaSegments)
                 {
-                    lock (currentPlaylist.MediaSegments)
+                    if (currentPlaylist.MediaSegments.FirstOrDefault(x => x.Uri.Equals(segment.Uri)) == null)
                     {
                         currentPlaylist.MediaSegments.Add(segment);
+                        updatedSegments = true;
                     }
-                    updatedSegments = true;
                 }
             }
 

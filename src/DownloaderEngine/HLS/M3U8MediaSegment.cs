@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 
 namespace aTubeCatcher.DownloaderEngine.HLS
 {
@@ -30,7 +31,7 @@ namespace aTubeCatcher.DownloaderEngine.HLS
         /// </summary>
         public override string ToString()
         {
-            var result = "#EXTINF:" + this.Duration.ToString("0.0") + ",";
+            var result = "#EXTINF:" + this.Duration.ToString("0.0", CultureInfo.InvariantCulture) + ",";
             foreach (var key in this.Tags)
             {
                 result += key.Key + "=\"" + key.Value + "\",";
