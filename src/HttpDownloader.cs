@@ -141,8 +141,8 @@ namespace aTubeCatcher
         }
 
         /// <summary>
-        /// Status becomes downloaded only when an extension was detected. Otherwise it stays at
-        /// whatever value it had before.
+        /// The file is renamed only when another extension was detected; either way the status
+        /// becomes downloaded.
         /// </summary>
         private async Task processDownloadedFile()
         {
@@ -159,9 +159,8 @@ namespace aTubeCatcher
                 await ThumbnailGenerator.saveThumbnailToCache(fileInfo);
                 // Overwrites any existing file at the target path.
                 File.Move(tmpFileName, newFileName, true);
-
-                status = mediaStatus.downloaded;
             }
+            status = mediaStatus.downloaded;
         }
 
         /// <summary>

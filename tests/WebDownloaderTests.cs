@@ -112,8 +112,9 @@ namespace aTubeCatcher.Tests
             Tools.MakeMedia($"-f lavfi -i testsrc=s=64x48:d=1 -c:v mpeg4 \"{source}\"");
             using var server = new LoopbackServer();
 
-            // The server does not serve the file yet, so the first run fails.
-            var info = new MediaInfo { title = "clip", localFilePath = Path.Combine(folder, "clip.part") };
+            // The server does not serve the file yet, so the first run fails. The path already has
+            // the file's extension, so the finished download keeps its name.
+            var info = new MediaInfo { title = "clip", localFilePath = Path.Combine(folder, "clip.mp4") };
             info.fileURL = new ObservableCollection<MediaUrl> { new MediaUrl { sourceUrl = server.Url("/media/clip"), quality = new MediaQuality { formatId = "18" } } };
             info.selectedFormats = new[] { "18" };
             var downloader = new HttpDownloader { fileInfo = info };
