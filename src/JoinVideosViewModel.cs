@@ -127,14 +127,7 @@ namespace aTubeCatcher
 
                     // The audio track check below needs every file to be loaded, so it waits for
                     // all tasks first.
-                    try
-                    {
-                        await Task.WhenAll(taskList);
-                    }
-                    catch (Exception ex)
-                    {
-                        MessageBox.Show(ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Exclamation);
-                    }
+                    await Task.WhenAll(taskList);
                     //make sure, that all files have the same number of audio tracks
                     MyLibraryItem mostCommonItem = fileList.GroupBy(x => x.audioTrackCount).OrderByDescending(g => g.Count()).FirstOrDefault()?.First();
                     if (mostCommonItem != null)
