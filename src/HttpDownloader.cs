@@ -10,7 +10,7 @@ namespace aTubeCatcher
 {
     /// <summary>
     /// Wraps a Downloader DownloadService for one media item. A new service is built only when none
-    /// exists, and a paused or cancelled one resumes from the package saved when it was created.
+    /// exists, and a paused, cancelled or failed one resumes from the package saved when it was created.
     /// </summary>
     public class HttpDownloader: StatusTracker, IGenericDownloader
     {
@@ -94,7 +94,7 @@ namespace aTubeCatcher
             this.downloaderConfiguration = this.GetDownloadConfiguration();
             this.thisDownloadService = this.CreateDownloadService(downloaderConfiguration);
             // The package reference is kept so that Start can resume this same transfer after a
-            // pause or a cancel.
+            // pause, a cancel or a failure.
             this.backupDownloadPackage = this.thisDownloadService.Package;
             this.resetByteCounter();
 

@@ -188,15 +188,15 @@ namespace aTubeCatcher
         }
 
         /// <summary>
-        /// unregisterTorrent stops and removes a running torrent in the background; this waits
-        /// (up to 10 s) for the engine to let it go, so that a following Start adds it afresh.
+        /// unregisterTorrent removes the torrent in the background, stopping it first when it runs;
+        /// this waits (up to 10 s) for the engine to let it go, so that a following Start adds it
+        /// afresh.
         /// </summary>
         private async Task Unregister(TorrentManager current)
         {
             current.TorrentStateChanged -= Manager_TorrentStateChanged;
-            bool running = current.State != TorrentState.Stopped;
             torrentController.unregisterTorrent(ref current);
-            for (int i = 0; running && i < 100 && torrentController.getEngineInstance().Torrents.Contains(current); i++)
+            for (int i = 0; i < 100 && torrentController.getEngineInstance().Torrents.Contains(current); i++)
                 await Task.Delay(100).ConfigureAwait(false);
         }
     }

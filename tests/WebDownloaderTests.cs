@@ -127,5 +127,26 @@ namespace aTubeCatcher.Tests
             Assert.True(await Wait.Until(() => downloader.status == mediaStatus.downloaded), "status " + downloader.status);
             Assert.Equal(File.ReadAllBytes(source), File.ReadAllBytes(Path.Combine(folder, "clip.mp4")));
         }
+
+        [Fact]
+        public async Task Http_conversion_retried_after_a_failure_keeps_its_output()
+        {
+            Tools.LinkFfmpeg();
+            Tools.LinkResource(@"profiles\MP3", Path.Combine(Path.GetDirectoryName(App.AppBaseDir()), "profiles", "MP3"));
+            string source = Path.Combine(Tools.NewFolder(), "clip.mp4");
+            var info = new MediaInfo { title = "clip", localFilePath = source, deleteSrcAfterConvert = true, outputProfile = await VideoConverter.GetMP3DefaultConversionProfileAsync() };
+            var downloader = new HttpDownloader { fileInfo = info };
+            // The source is not there yet, so the first conversion fails.
+            downloader.Encode();
+            Assert.True(await Wait.Until(() => downloader.status == mediaStatus.conversionFailed), "status " + downloader.status);
+
+            Tools.MakeMedia($"-f lavfi -i sine=d=1 -c:a aac \"{source}\"");
+            await downloader.Start();
+
+            Assert.True(await Wait.Until(() => downloader.status == mediaStatus.encodingComplete), "status " + downloader.status);
+            // Time for a second run of the exit handler, which deleted the converted file.
+            await Task.Delay(2000);
+            Assert.True(File.Exists(info.localFilePath), info.localFilePath);
+        }
     }
 }
