@@ -10,7 +10,8 @@ namespace aTubeCatcher
 {
     /// <summary>
     /// Wraps a Downloader DownloadService for one media item. A new service is built only when none
-    /// exists, and a paused, cancelled or failed one resumes from the package saved when it was created.
+    /// exists, and a paused, cancelled or failed one resumes from the package saved when it was
+    /// created.
     /// </summary>
     public class HttpDownloader: StatusTracker, IGenericDownloader
     {
@@ -182,13 +183,15 @@ namespace aTubeCatcher
                     string profileFormat = fileInfo.outputProfile.getProfileFormat();
                     if (!string.IsNullOrEmpty(profileFormat))
                     {
-                        // The handlers are attached once, with the encoder, which later runs reuse.
                         if (_videoEncoder == null)
-                        {
                             _videoEncoder = new VideoConverter();
-                            _videoEncoder.FFmpegProgress += _videoEncoder_FFmpegProgress;
-                            _videoEncoder.FFMpegExited += _videoEncoder_FFMpegExited;
-                        }
+
+                        // The encoder is reused, so earlier runs' handlers are removed before they
+                        // are attached.
+                        _videoEncoder.FFmpegProgress -= _videoEncoder_FFmpegProgress;
+                        _videoEncoder.FFMpegExited -= _videoEncoder_FFMpegExited;
+                        _videoEncoder.FFmpegProgress += _videoEncoder_FFmpegProgress;
+                        _videoEncoder.FFMpegExited += _videoEncoder_FFMpegExited;
                         status = mediaStatus.encoding;
 
                         // Example: movie.webm with profile format mp4 becomes movie.mp4, made
@@ -361,8 +364,8 @@ namespace aTubeCatcher
                     }
                     else
                     {
-                        // Resumes only when the service is paused, cancelled or failed. The resume is
-                        // not awaited.
+                        // Resumes only when the service is paused, cancelled or failed. The resume
+                        // is not awaited.
                         if (thisDownloadService.IsPaused || thisDownloadService.IsCancelled || thisDownloadService.Status == DownloadStatus.Failed)
                         {
                             if (backupDownloadPackage != null)

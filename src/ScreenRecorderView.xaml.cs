@@ -100,26 +100,26 @@ namespace aTubeCatcher
                     Mouse.OverrideCursor = Cursors.Wait;
                     try
                     {
-                    // The raw symbolic link is passed through the view model's
-                    // getScreenCaptureSymbolicLink before use; the audio handler passes the link
-                    // unchanged.
-                    String media_link=((ScreenRecorderViewModel)DataContext)?.getScreenCaptureSymbolicLink((m_VideoSourceComboBox.SelectedItem as XmlNode).SelectSingleNode("Source.Attributes/Attribute[@Name='MF_DEVSOURCE_ATTRIBUTE_SOURCE_TYPE_VIDCAP_SYMBOLIC_LINK' or @Name='MF_DEVSOURCE_ATTRIBUTE_SOURCE_TYPE_AUDCAP_SYMBOLIC_LINK']/SingleValue/@Value").Value);
+                        // The raw symbolic link is passed through the view model's
+                        // getScreenCaptureSymbolicLink before use; the audio handler passes the link
+                        // unchanged.
+                        String media_link=((ScreenRecorderViewModel)DataContext)?.getScreenCaptureSymbolicLink((m_VideoSourceComboBox.SelectedItem as XmlNode).SelectSingleNode("Source.Attributes/Attribute[@Name='MF_DEVSOURCE_ATTRIBUTE_SOURCE_TYPE_VIDCAP_SYMBOLIC_LINK' or @Name='MF_DEVSOURCE_ATTRIBUTE_SOURCE_TYPE_AUDCAP_SYMBOLIC_LINK']/SingleValue/@Value").Value);
                
-                    Object sourceOutputMediaType = await
-                        lSourceControl.getSourceOutputMediaTypeAsync(
-                        media_link,
-                        uint.Parse((m_VideoStreamComboBox.SelectedItem as XmlNode).SelectSingleNode("@Index").Value),
-                        uint.Parse((m_VideoSourceMediaTypeComboBox.SelectedItem as XmlNode).SelectSingleNode("@Index").Value)
-                        );
+                        Object sourceOutputMediaType = await
+                            lSourceControl.getSourceOutputMediaTypeAsync(
+                            media_link,
+                            uint.Parse((m_VideoStreamComboBox.SelectedItem as XmlNode).SelectSingleNode("@Index").Value),
+                            uint.Parse((m_VideoSourceMediaTypeComboBox.SelectedItem as XmlNode).SelectSingleNode("@Index").Value)
+                            );
 
-                    String mediaTypeCollection = await lEncoderControl.getMediaTypeCollectionOfEncoderAsync(sourceOutputMediaType, encoderGUID);
-                    XmlDocument lEncoderModedoc = new XmlDocument();
-                    // Parsing runs on a worker thread; the await resumes on the UI thread, where
-                    // the provider is replaced.
-                    await Task.Run(() => lEncoderModedoc.LoadXml(mediaTypeCollection));
-                    ((ScreenRecorderViewModel)DataContext).xmlEncoderModeProvider = new XmlDataProvider() { Document = lEncoderModedoc };
-                    ((ScreenRecorderViewModel)DataContext).errorText = null;
-                    Mouse.OverrideCursor = null;
+                        String mediaTypeCollection = await lEncoderControl.getMediaTypeCollectionOfEncoderAsync(sourceOutputMediaType, encoderGUID);
+                        XmlDocument lEncoderModedoc = new XmlDocument();
+                        // Parsing runs on a worker thread; the await resumes on the UI thread, where
+                        // the provider is replaced.
+                        await Task.Run(() => lEncoderModedoc.LoadXml(mediaTypeCollection));
+                        ((ScreenRecorderViewModel)DataContext).xmlEncoderModeProvider = new XmlDataProvider() { Document = lEncoderModedoc };
+                        ((ScreenRecorderViewModel)DataContext).errorText = null;
+                        Mouse.OverrideCursor = null;
                     }
                     catch (Exception ex) { Mouse.OverrideCursor = null; ((ScreenRecorderViewModel)DataContext).errorText = ex.Message; }
                 }
@@ -148,26 +148,26 @@ namespace aTubeCatcher
                 {
                     try
                     {
-                    Object sourceOutputMediaType = await
-                        lSourceControl.getSourceOutputMediaTypeAsync(
-                        (m_AudioSourceComboBox.SelectedItem as XmlNode).SelectSingleNode("Source.Attributes/Attribute[@Name='MF_DEVSOURCE_ATTRIBUTE_SOURCE_TYPE_VIDCAP_SYMBOLIC_LINK' or @Name='MF_DEVSOURCE_ATTRIBUTE_SOURCE_TYPE_AUDCAP_SYMBOLIC_LINK']/SingleValue/@Value").Value,
-                        uint.Parse((m_AudioStreamComboBox.SelectedItem as XmlNode).SelectSingleNode("@Index").Value),
-                        uint.Parse((m_AudioSourceMediaTypeComboBox.SelectedItem as XmlNode).SelectSingleNode("@Index").Value)
-                        );
+                        Object sourceOutputMediaType = await
+                            lSourceControl.getSourceOutputMediaTypeAsync(
+                            (m_AudioSourceComboBox.SelectedItem as XmlNode).SelectSingleNode("Source.Attributes/Attribute[@Name='MF_DEVSOURCE_ATTRIBUTE_SOURCE_TYPE_VIDCAP_SYMBOLIC_LINK' or @Name='MF_DEVSOURCE_ATTRIBUTE_SOURCE_TYPE_AUDCAP_SYMBOLIC_LINK']/SingleValue/@Value").Value,
+                            uint.Parse((m_AudioStreamComboBox.SelectedItem as XmlNode).SelectSingleNode("@Index").Value),
+                            uint.Parse((m_AudioSourceMediaTypeComboBox.SelectedItem as XmlNode).SelectSingleNode("@Index").Value)
+                            );
                     
 
-                    String mediaTypeCollection = await lEncoderControl.getMediaTypeCollectionOfEncoderAsync(sourceOutputMediaType, encoderGUID);
-                    XmlDataProvider? lEncoderModeProvider = Resources["XmlAudioEncoderModeProvider"] as XmlDataProvider;
-                    // If the resource is missing, the encoder's media type list is discarded.
-                    if (null != lEncoderModeProvider)
-                    {
-                        lEncoderModeProvider.Document = new XmlDocument();
-                        lEncoderModeProvider.Document.LoadXml(mediaTypeCollection);
-                        ((ScreenRecorderViewModel)DataContext).errorText = null;
+                        String mediaTypeCollection = await lEncoderControl.getMediaTypeCollectionOfEncoderAsync(sourceOutputMediaType, encoderGUID);
+                        XmlDataProvider? lEncoderModeProvider = Resources["XmlAudioEncoderModeProvider"] as XmlDataProvider;
+                        // If the resource is missing, the encoder's media type list is discarded.
+                        if (null != lEncoderModeProvider)
+                        {
+                            lEncoderModeProvider.Document = new XmlDocument();
+                            lEncoderModeProvider.Document.LoadXml(mediaTypeCollection);
+                            ((ScreenRecorderViewModel)DataContext).errorText = null;
 
-                        lEncoderControl = null;
-                        return;
-                    }
+                            lEncoderControl = null;
+                            return;
+                        }
                     }
                     catch (Exception ex) { ((ScreenRecorderViewModel)DataContext).errorText = ex.Message; }
                 }

@@ -78,9 +78,10 @@ namespace aTubeCatcher
                                     try
                                     {
                                         this.Output.EndWrite(writeResult);
-                                        // The next read starts on the thread pool, so the stack does
-                                        // not grow with the size of the stream even when the Begin
-                                        // calls complete synchronously and run their callbacks inline.
+                                        // The next read starts on the thread pool, so the stack
+                                        // does not grow with the size of the stream even when the
+                                        // Begin calls complete at once and run their callbacks
+                                        // inline.
                                         Task.Run(() => this.Pump(callback));
                                     }
                                     catch (Exception ex)

@@ -635,7 +635,8 @@ namespace aTubeCatcher
                             {
                                 subtitleInfo = fileInfo.subtitles;
                             }
-                            // The encoder is reused, so earlier runs' handlers are removed before they are attached.
+                            // The encoder is reused, so earlier runs' handlers are removed before
+                            // they are attached.
                             _videoEncoder.FFmpegProgress -= new VideoConverter.reportTranscodingProgress(_videoEncoder_FFmpegProgress);
                             _videoEncoder.FFMpegExited -= new VideoConverter.reportFFMpegExited(_videoEncoder_FFMpegExited);
                             _videoEncoder.FFmpegProgress += new VideoConverter.reportTranscodingProgress(_videoEncoder_FFmpegProgress);

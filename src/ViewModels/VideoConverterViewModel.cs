@@ -175,7 +175,8 @@ namespace aTubeCatcher.ViewModels
         /// <summary>
         /// The timer hands each tick to the UI thread, which owns the collection. On each tick it
         /// starts at most one waiting job, and only while fewer than three are running. With a
-        /// 2680 ms period, filling three free slots takes up to about 5.4 seconds after the first tick.
+        /// 2680 ms period, filling three free slots takes up to about 5.4 seconds after the first
+        /// tick.
         /// </summary>
         private void tmrChecker(object? state)
         {

@@ -206,8 +206,8 @@ namespace aTubeCatcher.Views
         }
 
         /// <summary>
-        /// Attaches one FileSystemWatcher per row that lacks one and whose folder exists; rows added
-        /// later, such as temp files, get none unless this is called again.
+        /// Attaches one FileSystemWatcher per row that lacks one and whose folder exists; rows
+        /// added later, such as temp files, get none unless this is called again.
         /// </summary>
         public void setWatchers()
         {
