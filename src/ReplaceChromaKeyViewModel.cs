@@ -17,10 +17,6 @@ using Egorozh.ColorPicker.Dialog;
 using MaterialDesignThemes.Wpf;
 using Microsoft.Win32;
 using aTubeCatcher.Properties;
-using RuntimeImage = System.Drawing.Image;
-using RuntimeBitmapDecoder = System.Windows.Media.Imaging.BitmapDecoder;
-using RuntimePath = System.IO.Path;
-using RuntimeColor = System.Windows.Media.Color;
 namespace aTubeCatcher
 {
     /// <summary>
@@ -41,7 +37,7 @@ namespace aTubeCatcher
         private const string _imageExtensions = "*.jpg;*.jfif;*.wmf;*.jpeg;*.png;*.svg;*.webp;*.bmp;*.img;*.jif;*.jfi;*.gif;*.jpe;*.tiff;*.ppm";
 
         private MyLibraryItem workingFileEx;
-        private RuntimeImage unmodifiedImage;
+        private System.Drawing.Image unmodifiedImage;
         /// <summary>
         /// The blend
         /// </summary>
@@ -491,17 +487,17 @@ namespace aTubeCatcher
             }
             try
             {
-                RuntimeImage prev = await new VideoConverter().getThumbNailFromVideo(this.workingReplaceFile.FullName, "160x90", 0, "", true);
+                System.Drawing.Image prev = await new VideoConverter().getThumbNailFromVideo(this.workingReplaceFile.FullName, "160x90", 0, "", true);
                 // GetTempFileName creates an empty .tmp file. Changing the extension gives a
                 // different path, so the .tmp file itself is deleted with the .jpg below.
-                string tmpThumb = RuntimePath.ChangeExtension(RuntimePath.GetTempFileName(), ".jpg");
+                string tmpThumb = Path.ChangeExtension(Path.GetTempFileName(), ".jpg");
                 prev.Save(tmpThumb);
                 // Read all the bytes out of the photo we just created
                 var bytes = File.ReadAllBytes(tmpThumb);
                 // Create a MemoryStream of those bytes
                 var ms = new MemoryStream(bytes);
                 // Use that stream to create the image
-                replaceWithImage = RuntimeBitmapDecoder.Create(ms, BitmapCreateOptions.None, BitmapCacheOption.OnLoad).Frames[0];
+                replaceWithImage = BitmapDecoder.Create(ms, BitmapCreateOptions.None, BitmapCacheOption.OnLoad).Frames[0];
                 // Freezing lets the image be shared across threads. OnLoad reads the whole stream
                 // at once, so the temporary file can be deleted afterwards.
                 replaceWithImage.Freeze();
@@ -509,7 +505,7 @@ namespace aTubeCatcher
                 {
                     File.Delete(tmpThumb);
                 }
-                File.Delete(RuntimePath.ChangeExtension(tmpThumb, ".tmp"));
+                File.Delete(Path.ChangeExtension(tmpThumb, ".tmp"));
             }
             catch (Exception ex)
             {
@@ -523,12 +519,12 @@ namespace aTubeCatcher
         {
             if (this.workingFile != null)
             {
-                RuntimeImage prev = await new VideoConverter().getThumbNailFromVideo(this.workingFile.FullName, "400x225", startPosition, "", false);
+                System.Drawing.Image prev = await new VideoConverter().getThumbNailFromVideo(this.workingFile.FullName, "400x225", startPosition, "", false);
 
                 if (workingReplaceFile != null)
                 {
-                    string tmpOutputFile = RuntimePath.ChangeExtension(RuntimePath.GetTempFileName(), ".jpg");
-                    string inputBackgroundImage = RuntimePath.ChangeExtension(RuntimePath.GetTempFileName(), ".jpg");
+                    string tmpOutputFile = Path.ChangeExtension(Path.GetTempFileName(), ".jpg");
+                    string inputBackgroundImage = Path.ChangeExtension(Path.GetTempFileName(), ".jpg");
                     prev.Save(inputBackgroundImage);
                     // The key colour is written as six hex digits, RR GG BB, so the colour picked
                     // as (2, 215, 0) becomes 0x02D700. Alpha is not passed to the filter.
@@ -546,7 +542,7 @@ namespace aTubeCatcher
                         // thread. Freezing it keeps it usable across threads.
                         Application.Current?.Dispatcher?.Invoke(() =>
                         {
-                            this.startImage = RuntimeBitmapDecoder.Create(new MemoryStream(File.ReadAllBytes(tmpOutputFile)), BitmapCreateOptions.None, BitmapCacheOption.OnLoad).Frames[0];
+                            this.startImage = BitmapDecoder.Create(new MemoryStream(File.ReadAllBytes(tmpOutputFile)), BitmapCreateOptions.None, BitmapCacheOption.OnLoad).Frames[0];
                             this.startImage.Freeze();
                         });
                     }
@@ -565,8 +561,8 @@ namespace aTubeCatcher
                     {
                         File.Delete(inputBackgroundImage);
                     }
-                    File.Delete(RuntimePath.ChangeExtension(tmpOutputFile, ".tmp"));
-                    File.Delete(RuntimePath.ChangeExtension(inputBackgroundImage, ".tmp"));
+                    File.Delete(Path.ChangeExtension(tmpOutputFile, ".tmp"));
+                    File.Delete(Path.ChangeExtension(inputBackgroundImage, ".tmp"));
                 }
                 else
                 {
@@ -578,7 +574,7 @@ namespace aTubeCatcher
                     {
                         Application.Current?.Dispatcher?.Invoke(() =>
                         {
-                            this.startImage = RuntimeBitmapDecoder.Create(ms, BitmapCreateOptions.None, BitmapCacheOption.OnLoad).Frames[0];
+                            this.startImage = BitmapDecoder.Create(ms, BitmapCreateOptions.None, BitmapCacheOption.OnLoad).Frames[0];
                             this.startImage.Freeze();
                         });
                     }
@@ -635,7 +631,7 @@ namespace aTubeCatcher
         /// </summary>
         /// <param name="image">The image.</param>
         /// <returns>BitmapImage.</returns>
-        private System.Windows.Media.Imaging.BitmapImage ImageToBitmapImage(RuntimeImage image)
+        private System.Windows.Media.Imaging.BitmapImage ImageToBitmapImage(System.Drawing.Image image)
         {
             using (var memory = new MemoryStream())
             {
@@ -696,7 +692,7 @@ namespace aTubeCatcher
             // Still images get "-loop 1" so the replacement lasts as long as the video. The
             // extension test is a substring search over the pattern list, so "png" or "jp" would
             // also match.
-            string ffmpegarg = $"{(_imageExtensions.Contains(RuntimePath.GetExtension(workingReplaceFile.FullName).ToLower()) ? " -loop 1" : "")} -i \"{workingReplaceFile.FullName}\" " +
+            string ffmpegarg = $"{(_imageExtensions.Contains(Path.GetExtension(workingReplaceFile.FullName).ToLower()) ? " -loop 1" : "")} -i \"{workingReplaceFile.FullName}\" " +
             $"-filter_complex \"[1:v][0:v]scale2ref[1v][0v];{(string.IsNullOrEmpty(aspectFix) ? "" : $"[1v]{aspectFix}[1vv];")}[0v]setpts=PTS-STARTPTS[00v];[00v]" +
             $"colorkey=0x{Colorkey.R.ToString("X2") + Colorkey.G.ToString("X2") + Colorkey.B.ToString("X2")}:{Math.Round(tolerance, 2).ToString("f", CultureInfo.GetCultureInfo("en"))}:{Math.Round(blend, 2).ToString("f", CultureInfo.GetCultureInfo("en"))}" +
             $"[ckout];" +
@@ -711,7 +707,7 @@ namespace aTubeCatcher
             task.conversionArguments = ffmpegarg;
             // A unique name is requested in the chosen folder, so repeated jobs do not overwrite
             // earlier results.
-            task.outputFile = StorageManager.getUniqueFileName(RuntimePath.Combine(defaultSavePath, "My Chromakey Replacement." + outputExtension.ToLower()));
+            task.outputFile = StorageManager.getUniqueFileName(Path.Combine(defaultSavePath, "My Chromakey Replacement." + outputExtension.ToLower()));
             task.status = VideoConverterTask.VideoConverterStatus.waiting;
 
             return new List<VideoConverterTask>() { task };
