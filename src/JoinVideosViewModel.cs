@@ -195,7 +195,7 @@ namespace aTubeCatcher
             // stands is joined in that order.
             foreach(var orderedItem in fileList)
             {
-               items.Add((MyLibraryItem)orderedItem);
+               items.Add(orderedItem);
             }
             item.inputFilesEx = items;
             item.outputFileExtension = outputFormat.ToLower();

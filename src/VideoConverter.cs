@@ -80,7 +80,7 @@ namespace aTubeCatcher
         /// </summary>
         public static bool isDefaultParamValue(string strParam)
         {
-            var tmp = strParam?.Trim().ToLower().ToString();
+            var tmp = strParam?.Trim().ToLower();
             return tmp == "auto" || string.IsNullOrEmpty(tmp) || tmp == "none" || tmp == "default";
         }
         /// <summary>
@@ -790,8 +790,8 @@ namespace aTubeCatcher
         {
             if (e.Data == null)
                 return;
-            strError.Append(e.Data.ToString());
-            updateProgressVars(e.Data.ToString());
+            strError.Append(e.Data);
+            updateProgressVars(e.Data);
         }
 
         /// <summary>

@@ -78,7 +78,7 @@ namespace aTubeCatcher
         {
             try
             {
-                var tmp = await MaterialDesignThemes.Wpf.DialogHost.Show(new Views.QRShareFile(x), "VideoConverterRootDialog");
+                await MaterialDesignThemes.Wpf.DialogHost.Show(new Views.QRShareFile(x), "VideoConverterRootDialog");
             }
             catch (Exception e)
             {

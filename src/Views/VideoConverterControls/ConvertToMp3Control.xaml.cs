@@ -134,7 +134,7 @@ namespace aTubeCatcher.Views.VideoConverterControls
             }
             catch (Exception ex)
             {
-                Console.WriteLine($"ConvertToMp3ControlViewModel.initProfiles() : {ex.Message.ToString()}");
+                Console.WriteLine($"ConvertToMp3ControlViewModel.initProfiles() : {ex.Message}");
             }
             this.defaultSavePath = Settings.Default.MyLibraryPath;
 

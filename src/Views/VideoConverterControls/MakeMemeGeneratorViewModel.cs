@@ -294,7 +294,7 @@ namespace aTubeCatcher.Views.VideoConverterControls
         private async Task loadFile(string file)
         {
             workingFileduration = await VideoConverter.getVideoDuration(file);
-            startPosition = (double)0.0;
+            startPosition = 0.0;
             // The setter restarts the preview only on a change, so it is started here too.
             startPosTimer.Enabled = true;
             defaultSavePath = workingFile.DirectoryName;
