@@ -668,25 +668,25 @@ namespace aTubeCatcher
 
             int i = 0;
             var maps = "";
-            var maps2 = "";
+            var audioFilters = "";
             // Each audio track of the working file is copied through the filter graph under its
             // own label, so a file with 2 tracks gives [a0] and [a1], each mapped to the output.
             // With no tracks, no audio is mapped.
             while (i < workingFileEx.audioTrackCount)
             {
-                maps2 += $";[0:a:{i}]acopy[a{i}]";
+                audioFilters += $";[0:a:{i}]acopy[a{i}]";
                 maps += $" -map \"[a{i}]\" ";
                 i++;
             }
 
-            string sardar = string.IsNullOrEmpty(workingFileEx.DAR) ? "" : $"setdar={workingFileEx.DAR.Replace(":", "/")}";
-            string sarsar = string.IsNullOrEmpty(workingFileEx.SAR) ? "" : $"setsar={workingFileEx.SAR.Replace(":", "/")}";
-            string aspectFix = sardar;
+            string setDar = string.IsNullOrEmpty(workingFileEx.DAR) ? "" : $"setdar={workingFileEx.DAR.Replace(":", "/")}";
+            string setSar = string.IsNullOrEmpty(workingFileEx.SAR) ? "" : $"setsar={workingFileEx.SAR.Replace(":", "/")}";
+            string aspectFix = setDar;
             if (!string.IsNullOrEmpty(aspectFix))
             {
                 aspectFix += ",";
             }
-            aspectFix += sarsar;
+            aspectFix += setSar;
 
 
             // Still images get "-loop 1" so the replacement lasts as long as the video. The
@@ -697,7 +697,7 @@ namespace aTubeCatcher
             $"colorkey=0x{Colorkey.R.ToString("X2") + Colorkey.G.ToString("X2") + Colorkey.B.ToString("X2")}:{Math.Round(tolerance, 2).ToString("f", CultureInfo.GetCultureInfo("en"))}:{Math.Round(blend, 2).ToString("f", CultureInfo.GetCultureInfo("en"))}" +
             $"[ckout];" +
             $"[{(string.IsNullOrEmpty(aspectFix) ? "1v" : "1vv")}]setpts=PTS-STARTPTS[11v];[11v][ckout]overlay=eof_action=endall" +
-            $"[out]{maps2}\" -map \"[out]\" {maps} -crf 22 ";
+            $"[out]{audioFilters}\" -map \"[out]\" {maps} -crf 22 ";
             task.inputFilesEx = new List<MyLibraryItem>();
             task.inputFilesEx.Add(new MyLibraryItem());
             task.inputFilesEx[0].localFilePath = workingFile.FullName;

@@ -883,16 +883,16 @@ namespace aTubeCatcher
         {
             MatchCollection allStreamsMatch = Regex.Matches(str, @"Stream.+Audio:", RegexOptions.Multiline);
 
-            int videoTrackMatch = 0;
+            int audioTrackMatch = 0;
             try
             {
-                videoTrackMatch = allStreamsMatch?.Count() ?? 0;
+                audioTrackMatch = allStreamsMatch?.Count() ?? 0;
             }
             catch (Exception)
             {
-                videoTrackMatch = 0;
+                audioTrackMatch = 0;
             }
-            return videoTrackMatch;
+            return audioTrackMatch;
         }
         public async Task<MyLibraryItem> getVideoInformation(string filePath)
         {

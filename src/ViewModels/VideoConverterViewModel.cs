@@ -111,8 +111,8 @@ namespace aTubeCatcher.ViewModels
             {
                 try
                 {
-                    MessageBoxResult MB = MessageBox.Show(Properties.Resources.AlsoDeleteFileFromDisk, Properties.Resources.DeleteFile, MessageBoxButton.YesNoCancel, MessageBoxImage.Warning, MessageBoxResult.Cancel);
-                    if (MB == MessageBoxResult.Cancel) { return; }
+                    MessageBoxResult answer = MessageBox.Show(Properties.Resources.AlsoDeleteFileFromDisk, Properties.Resources.DeleteFile, MessageBoxButton.YesNoCancel, MessageBoxImage.Warning, MessageBoxResult.Cancel);
+                    if (answer == MessageBoxResult.Cancel) { return; }
 
                     VideoConverterTask task = x as VideoConverterTask;
                     // The job leaves the collection before it is stopped, so the scheduler can no
@@ -127,7 +127,7 @@ namespace aTubeCatcher.ViewModels
 
                     // The file is checked for existence first, so a job that never wrote output
                     // needs no special case.
-                    if (MB == MessageBoxResult.Yes && File.Exists(task.outputFile))
+                    if (answer == MessageBoxResult.Yes && File.Exists(task.outputFile))
                     {
                         File.Delete(task.outputFile);
                     }

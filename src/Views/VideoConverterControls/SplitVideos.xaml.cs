@@ -335,12 +335,12 @@ namespace aTubeCatcher.Views.VideoConverterControls
                     {
                         // The 160×90 preview is taken one second into the part, not at its first
                         // frame. A null reader leaves the thumbnail unset.
-                        using var thumbReader = await VideoConverter.GetThumbnailInternal(workingFile.FullName, 160, 90, range.from + 1, "");
-                        if (thumbReader != null)
+                        using var thumbImage = await VideoConverter.GetThumbnailInternal(workingFile.FullName, 160, 90, range.from + 1, "");
+                        if (thumbImage != null)
                         {
                             try
                             {
-                                using var bitmap = new System.Drawing.Bitmap(thumbReader);
+                                using var bitmap = new System.Drawing.Bitmap(thumbImage);
                                 using MemoryStream thumbmemoryStream = StreamManager.GetStream();
                                 bitmap.Save(thumbmemoryStream, ImageFormat.Bmp);
                                 thumbmemoryStream.Seek(0, SeekOrigin.Begin);
