@@ -334,7 +334,7 @@ namespace aTubeCatcher.Views.VideoConverterControls
                     if (workingFileEx.videoTrackCount >= 1)
                     {
                         // The 160×90 preview is taken one second into the part, not at its first
-                        // frame. A null reader leaves the thumbnail unset.
+                        // frame. A null image leaves the thumbnail unset.
                         using var thumbImage = await VideoConverter.GetThumbnailInternal(workingFile.FullName, 160, 90, range.from + 1, "");
                         if (thumbImage != null)
                         {
