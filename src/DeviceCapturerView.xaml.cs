@@ -292,7 +292,7 @@ namespace aTubeCatcher
                                                                     // If that resource key is missing, the indexer gives
                                                                     // null, the pattern fails, and the mode list is left
                                                                     // as it was.
-                                                                    if (((XmlDataProvider)this.Resources["XmlAudioEncoderModeProvider"]) is XmlDataProvider lxmlAudioEncoderModeProvider)
+                                                                    if (this.Resources["XmlAudioEncoderModeProvider"] is XmlDataProvider lxmlAudioEncoderModeProvider)
                                                                     {
                                                                         var lEncoderModedoc = new XmlDocument();
                                                                         lEncoderModedoc.LoadXml(MediaTypeCollection);

@@ -466,7 +466,7 @@ namespace aTubeCatcher
                 // This must run before getOutputNodes, which reads the mFilename and
                 // mFileSinkFactory fields that setFileName sets. If the selected format lacks the
                 // needed attributes, those fields keep their values from the previous start.
-                IFileSinkFactoryAsync localFileSinkFactory = await setFileName(filename);
+                await setFileName(filename);
                 // The compressed types are added video first, then audio. The output nodes below
                 // are taken by lOutputNodeIndex in that same order, so the two sequences must stay
                 // aligned.
@@ -517,8 +517,7 @@ namespace aTubeCatcher
                             lResultList.Add(lNodeAudio);
                     }                    
 
-                    ISessionAsync lSession = await mISessionControl.createSessionAsync(lResultList.ToArray());
-                    mISession = lSession;
+                    mISession = await mISessionControl.createSessionAsync(lResultList.ToArray());
                     if (mISession != null)
                     {
                         // The timer starts only after the session has actually started; a false
@@ -715,8 +714,7 @@ namespace aTubeCatcher
             if (xmlSources == null)
                 return -1;
             var doc = new XmlDocument();
-            var lxml = await mCaptureManager.getCollectionOfSourcesAsync();
-            var lxmldoc = lxml;
+            var lxmldoc = await mCaptureManager.getCollectionOfSourcesAsync();
             // Parsing runs on the thread pool, and Document is assigned after the await, back on
             // the calling thread.
             await Task.Run(() => doc.LoadXml(lxmldoc));
@@ -726,13 +724,11 @@ namespace aTubeCatcher
             if (xmlEncoders == null)
                 return -1;
             doc = new XmlDocument();
-            lxml = await mCaptureManager.getCollectionOfEncodersAsync();
-            lxmldoc = lxml;
+            lxmldoc = await mCaptureManager.getCollectionOfEncodersAsync();
             await Task.Run(() => doc.LoadXml(lxmldoc));
             xmlEncoders.Document = doc;
 
-            lxml = await mCaptureManager.getCollectionOfSinksAsync();
-            lxmldoc = lxml;
+            lxmldoc = await mCaptureManager.getCollectionOfSinksAsync();
 
             // The sink collection is the source for the container type choices.
             xmlXmlContainerTypeProvider = new XmlDataProvider();

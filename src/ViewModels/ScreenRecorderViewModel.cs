@@ -230,7 +230,6 @@ namespace aTubeCatcher.ViewModels
             lXmlDataProvider.Document = doc;
             xmlXmlContainerTypeProvider = lXmlDataProvider;
 
-            var priority = Process.GetCurrentProcess().PriorityClass;
             // This raises the whole process, not only the capture, to the real-time priority class
             // for the rest of its life.
             Process.GetCurrentProcess().PriorityClass = ProcessPriorityClass.RealTime;
@@ -863,7 +862,7 @@ namespace aTubeCatcher.ViewModels
                     if (showPreview)
                     {
                         // The preview renders into the window given by EVRDisplayHandle.
-                        lEVRNode = await (Task<object>)mEVRMultiSinkFactory.createOutputNodeAsync(EVRDisplayHandle);
+                        lEVRNode = await mEVRMultiSinkFactory.createOutputNodeAsync(EVRDisplayHandle);
                     }
 
                     object lSourceNode = await getSourceNode(this.selectedDisplay,
@@ -902,7 +901,7 @@ namespace aTubeCatcher.ViewModels
                 {
                     if (true == await mISession.startSessionAsync(0, System.Guid.Empty))
                     {
-                        statusText = statusText = Properties.Resources.Recording;                        
+                        statusText = Properties.Resources.Recording;                        
                         mState = State.Started;
 
                         _progressTimer = new DispatcherTimer();
@@ -988,7 +987,7 @@ namespace aTubeCatcher.ViewModels
                 // compressed media type fits the source node created later.
                 lSymbolicLink = this.getScreenCaptureSymbolicLink(lSymbolicLink);
 
-                object lSourceMediaType = await (Task<object>)mSourceControl.getSourceOutputMediaTypeAsync(lSymbolicLink,
+                object lSourceMediaType = await mSourceControl.getSourceOutputMediaTypeAsync(lSymbolicLink,
                                                                                                             lStreamIndex,
                                                                                                             lMediaTypeIndex);
                 if (lSourceMediaType == null) { return lresult; }
@@ -996,7 +995,7 @@ namespace aTubeCatcher.ViewModels
                 IEncoderNodeFactoryAsync lfact = await mEncoderControl.createEncoderNodeFactoryAsync(lCLSIDEncoder);
                 if (lfact == null) { return lresult; }
 
-                lresult = await (Task<object>)lfact.createCompressedMediaTypeAsync(lSourceMediaType,
+                lresult = await lfact.createCompressedMediaTypeAsync(lSourceMediaType,
                                                                                    lCLSIDEncoderMode,
                                                                                    (uint)CompressionQuality,
                                                                                    (UInt32)aCompressedMediaTypeIndex);
@@ -1017,7 +1016,7 @@ namespace aTubeCatcher.ViewModels
             if (string.IsNullOrEmpty(mFilename)) { return mSourceOutputNodeLst; }
 
 
-            mSourceOutputNodeLst = await (Task<List<object>>)mFileSinkFactory.createOutputNodesAsync(aCompressedMediaTypeList, mFilename);
+            mSourceOutputNodeLst = await mFileSinkFactory.createOutputNodesAsync(aCompressedMediaTypeList, mFilename);
 
             return mSourceOutputNodeLst;
         }
@@ -1076,7 +1075,7 @@ namespace aTubeCatcher.ViewModels
                 // the media type that was negotiated there.
                 lSymbolicLink = getScreenCaptureSymbolicLink(lSymbolicLink);
 
-                object lSourceMediaType = await (Task<object>)mSourceControl.getSourceOutputMediaTypeAsync(lSymbolicLink,
+                object lSourceMediaType = await mSourceControl.getSourceOutputMediaTypeAsync(lSymbolicLink,
                                                                                                             lStreamIndex,
                                                                                                             lMediaTypeIndex);
                 if (lSourceMediaType == null) { return lresult; }
@@ -1085,7 +1084,7 @@ namespace aTubeCatcher.ViewModels
                 if (lfact == null) { return lresult; }
 
                 // The encoder node is created already connected to the file sink's output node.
-                object lEncoderNode = await (Task<object>)lfact.createEncoderNodeAsync(lSourceMediaType,
+                object lEncoderNode = await lfact.createEncoderNodeAsync(lSourceMediaType,
                                                                                                lCLSIDEncoderMode,
                                                                                                (uint)CompressionQuality,
                                                                                                (UInt32)aCompressedMediaTypeIndex,
@@ -1099,9 +1098,9 @@ namespace aTubeCatcher.ViewModels
                     List<object> lOutputNodes = new List<object>();
                     lOutputNodes.Add(PreviewRenderNode);
                     lOutputNodes.Add(lEncoderNode);
-                    lOutputNode = await (Task<object>)mSpreaderNodeFactory.createSpreaderNodeAsync(lOutputNodes);
+                    lOutputNode = await mSpreaderNodeFactory.createSpreaderNodeAsync(lOutputNodes);
                 }
-                lresult = await (Task<object>)mSourceControl.createSourceNodeWithDownStreamConnectionAsync(lSymbolicLink,
+                lresult = await mSourceControl.createSourceNodeWithDownStreamConnectionAsync(lSymbolicLink,
                                                                                                                lStreamIndex,
                                                                                                                lMediaTypeIndex,
                                                                                                                lOutputNode);
