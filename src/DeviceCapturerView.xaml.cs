@@ -263,32 +263,32 @@ namespace aTubeCatcher
                             if (Guid.TryParse(encoderCLSID.Value, out Guid guid))
                             {
                                 //Source: MF_DEVSOURCE_ATTRIBUTE_SOURCE_TYPE_AUDCAP_SYMBOLIC_LINK &
-                                if (this.m_AudioSourceComboBox.SelectedItem is System.Xml.XmlNode mVideoSourceDevice)
+                                if (this.m_AudioSourceComboBox.SelectedItem is System.Xml.XmlNode mAudioSourceDevice)
                                 {
-                                    if (mVideoSourceDevice.SelectSingleNode("Source.Attributes/Attribute[@Name='MF_DEVSOURCE_ATTRIBUTE_SOURCE_TYPE_VIDCAP_SYMBOLIC_LINK' or @Name='MF_DEVSOURCE_ATTRIBUTE_SOURCE_TYPE_AUDCAP_SYMBOLIC_LINK']/SingleValue/@Value") is System.Xml.XmlNode mVideoSourceAttributeValue)
+                                    if (mAudioSourceDevice.SelectSingleNode("Source.Attributes/Attribute[@Name='MF_DEVSOURCE_ATTRIBUTE_SOURCE_TYPE_VIDCAP_SYMBOLIC_LINK' or @Name='MF_DEVSOURCE_ATTRIBUTE_SOURCE_TYPE_AUDCAP_SYMBOLIC_LINK']/SingleValue/@Value") is System.Xml.XmlNode mAudioSourceAttributeValue)
                                     { //NString:Value => ie: \\?\usb#vid_0ac8&pid_3330&mi_00#6&30f358f8&0&0000#{65e8773d-8f56-11d0-a3b9-00a0c9223196}
-                                        string videoSourceSymbolicLink = mVideoSourceAttributeValue.Value;
+                                        string audioSourceSymbolicLink = mAudioSourceAttributeValue.Value;
                                         //NStreamIndex:Value
-                                        if (this.m_AudioStreamComboBox.SelectedItem is System.Xml.XmlNode videoStreamDevice)
+                                        if (this.m_AudioStreamComboBox.SelectedItem is System.Xml.XmlNode audioStreamDevice)
                                         { //NStreamIndex:Value ie: 0
-                                            if (videoStreamDevice.SelectSingleNode("@Index") is System.Xml.XmlNode mVideoSourceIndexValue)
+                                            if (audioStreamDevice.SelectSingleNode("@Index") is System.Xml.XmlNode mAudioSourceIndexValue)
                                             {
-                                                uint videoStreamIndex = 0;
-                                                if (uint.TryParse(mVideoSourceIndexValue.Value, out videoStreamIndex))
+                                                uint audioStreamIndex = 0;
+                                                if (uint.TryParse(mAudioSourceIndexValue.Value, out audioStreamIndex))
                                                 {
                                                     //NMediaTypeIndex:Value
-                                                    if (this.m_AudioSourceMediaTypeComboBox.SelectedItem is System.Xml.XmlNode videoSourceMediaTypeItem)
+                                                    if (this.m_AudioSourceMediaTypeComboBox.SelectedItem is System.Xml.XmlNode audioSourceMediaTypeItem)
                                                     {//NMediaTypeIndex:Value ie: 143
-                                                        if (videoSourceMediaTypeItem.SelectSingleNode("@Index") is System.Xml.XmlNode videoSourceMediaTypeIndex)
+                                                        if (audioSourceMediaTypeItem.SelectSingleNode("@Index") is System.Xml.XmlNode audioSourceMediaTypeIndex)
                                                         {
-                                                            uint videoMediaTypeIndex = 0;
-                                                            if (uint.TryParse(videoSourceMediaTypeIndex.Value, out videoMediaTypeIndex))
+                                                            uint audioMediaTypeIndex = 0;
+                                                            if (uint.TryParse(audioSourceMediaTypeIndex.Value, out audioMediaTypeIndex))
                                                             {
                                                                 //Now we have all info to get an audio element for INSC.getMediaTypeCollectionOfEncoder
                                                                 if (mSourceControl != null)
                                                                 {
-                                                                    object videoSourceElement = await mSourceControl.getSourceOutputMediaTypeAsync(videoSourceSymbolicLink, videoStreamIndex, videoMediaTypeIndex);
-                                                                    string MediaTypeCollection = await mEncoderControl.getMediaTypeCollectionOfEncoderAsync(NComPtrObject: videoSourceElement, clsidEncoder: guid);
+                                                                    object audioSourceElement = await mSourceControl.getSourceOutputMediaTypeAsync(audioSourceSymbolicLink, audioStreamIndex, audioMediaTypeIndex);
+                                                                    string MediaTypeCollection = await mEncoderControl.getMediaTypeCollectionOfEncoderAsync(NComPtrObject: audioSourceElement, clsidEncoder: guid);
                                                                     // If that resource key is missing, the indexer gives
                                                                     // null, the pattern fails, and the mode list is left
                                                                     // as it was.

@@ -792,19 +792,19 @@ namespace aTubeCatcher
                                                             var lEncoderFactoryAsync = await mEncoderControl.createEncoderNodeFactoryAsync(lCLSIDEncoder);
                                                             if (lEncoderFactoryAsync != null)
                                                             {
-                                                                var lCompressedVideoNode = await lEncoderFactoryAsync.createEncoderNodeAsync(lSourceMediaType, lCLSIDEncoderMode, (uint)CompressionQuality, (uint)aCompressedMediaTypeIndex, aOutputNode);
+                                                                var lEncoderNode = await lEncoderFactoryAsync.createEncoderNodeAsync(lSourceMediaType, lCLSIDEncoderMode, (uint)CompressionQuality, (uint)aCompressedMediaTypeIndex, aOutputNode);
                                                                 // Warning: if this is an audio branch the preview node must be null
-                                                                var lDownstream = lCompressedVideoNode;
+                                                                var lDownstream = lEncoderNode;
                                                                 // With a preview node, a spreader feeds the same
                                                                 // source samples to both the renderer and the
                                                                 // encoder. Without one, the source connects straight
                                                                 // to the encoder.
                                                                 if (PreviewRenderNode != null)
                                                                 {
-                                                                    var lSpreaderNode = new List<dynamic>();
-                                                                    lSpreaderNode.Add(PreviewRenderNode);
-                                                                    lSpreaderNode.Add(lCompressedVideoNode);
-                                                                    lDownstream = await mSpreaderNodeFactory.createSpreaderNodeAsync(lSpreaderNode);
+                                                                    var lDownstreamNodes = new List<dynamic>();
+                                                                    lDownstreamNodes.Add(PreviewRenderNode);
+                                                                    lDownstreamNodes.Add(lEncoderNode);
+                                                                    lDownstream = await mSpreaderNodeFactory.createSpreaderNodeAsync(lDownstreamNodes);
                                                                 }
                                                                 //Add some cursor feedback
                                                                 var lSymLink = lSymbolicLink + " --options=" + "<?xml version='1.0' encoding='UTF-8'?><Options><Option Type='Cursor' Visiblity='True'><Option.Extensions><Extension Type='BackImage' Height='100' Width='100' Fill='0x7055ff55' /></Option.Extensions></Option></Options>";

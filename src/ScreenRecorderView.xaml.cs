@@ -93,8 +93,8 @@ namespace aTubeCatcher
                 // skips the whole block.
                 if ((m_VideoSourceComboBox.SelectedItem is XmlNode sourceNode)
                 && (null != sourceNode.SelectSingleNode("Source.Attributes/Attribute[@Name='MF_DEVSOURCE_ATTRIBUTE_SOURCE_TYPE_VIDCAP_SYMBOLIC_LINK' or @Name='MF_DEVSOURCE_ATTRIBUTE_SOURCE_TYPE_AUDCAP_SYMBOLIC_LINK']/SingleValue/@Value"))
-                && (true == uint.TryParse(m_VideoStreamComboBox.SelectedItem is XmlNode selectedNode1 ? selectedNode1.SelectSingleNode("@Index")?.Value : "-1", out uint streamIndex))
-                && (true == uint.TryParse(m_VideoSourceMediaTypeComboBox.SelectedItem is XmlNode selectedNode2 ? selectedNode2.SelectSingleNode("@Index")?.Value : "-1", out uint selectedTypeIndex))
+                && (true == uint.TryParse(m_VideoStreamComboBox.SelectedItem is XmlNode streamNode ? streamNode.SelectSingleNode("@Index")?.Value : "-1", out uint streamIndex))
+                && (true == uint.TryParse(m_VideoSourceMediaTypeComboBox.SelectedItem is XmlNode mediaTypeNode ? mediaTypeNode.SelectSingleNode("@Index")?.Value : "-1", out uint selectedTypeIndex))
                 && (null != lSourceControl))
                 {
                     Mouse.OverrideCursor = Cursors.Wait;
@@ -142,8 +142,8 @@ namespace aTubeCatcher
             {
                 if ((m_AudioSourceComboBox.SelectedItem is XmlNode sourceNode)
                 && (null != sourceNode.SelectSingleNode("Source.Attributes/Attribute[@Name='MF_DEVSOURCE_ATTRIBUTE_SOURCE_TYPE_VIDCAP_SYMBOLIC_LINK' or @Name='MF_DEVSOURCE_ATTRIBUTE_SOURCE_TYPE_AUDCAP_SYMBOLIC_LINK']/SingleValue/@Value"))
-                && (true == uint.TryParse(m_AudioStreamComboBox.SelectedItem is XmlNode selectedNode1 ? selectedNode1.SelectSingleNode("@Index")?.Value : "-1", out uint streamIndex))
-                && (true == uint.TryParse(m_AudioSourceMediaTypeComboBox.SelectedItem is XmlNode selectedNode2 ? selectedNode2.SelectSingleNode("@Index")?.Value : "-1", out uint selectedTypeIndex))
+                && (true == uint.TryParse(m_AudioStreamComboBox.SelectedItem is XmlNode streamNode ? streamNode.SelectSingleNode("@Index")?.Value : "-1", out uint streamIndex))
+                && (true == uint.TryParse(m_AudioSourceMediaTypeComboBox.SelectedItem is XmlNode mediaTypeNode ? mediaTypeNode.SelectSingleNode("@Index")?.Value : "-1", out uint selectedTypeIndex))
                 && (null != lSourceControl))
                 {
                     try

@@ -138,7 +138,7 @@ namespace aTubeCatcher.ViewModels
             return aSymbolicLink + info;
         }
 
-        private void MainWindow_WriteDelegateEvent(string aMessage)
+        private void LogManager_WriteDelegateEvent(string aMessage)
         {
             System.Windows.MessageBox.Show(aMessage);
             
@@ -169,7 +169,7 @@ namespace aTubeCatcher.ViewModels
                 catch (Exception) { }
 
             // Log messages from the capture library are shown to the user as message boxes.
-            LogManager.getInstance().WriteDelegateEvent += MainWindow_WriteDelegateEvent;
+            LogManager.getInstance().WriteDelegateEvent += LogManager_WriteDelegateEvent;
 
 
             // An exception above leaves mCaptureManager unassigned. Initialisation then returns
@@ -777,10 +777,10 @@ namespace aTubeCatcher.ViewModels
 
                 if (dialogResult is DateTime) //finish when time expires
                 {
-                    DateTime lvt =  (DateTime)dialogResult;
+                    DateTime lTimeLimit =  (DateTime)dialogResult;
                     // Only the time of day counts as the duration and the date part is ignored.
                     // For example, 01:30:15 gives 3600 + 1800 + 15 = 5415 seconds.
-                    MaxRecordTime = lvt.Hour * 3600 + lvt.Minute * 60 + lvt.Second;
+                    MaxRecordTime = lTimeLimit.Hour * 3600 + lTimeLimit.Minute * 60 + lTimeLimit.Second;
                 }
                 else
                 {
@@ -802,11 +802,11 @@ namespace aTubeCatcher.ViewModels
             DateTime lNow = DateTime.Now;
             // Hyphens are used instead of colons because colons are not allowed in Windows file
             // names.
-            String lFilterName = lNow.ToString("yyyy-MM-dd HH-mm-ss");
+            String lFileName = lNow.ToString("yyyy-MM-dd HH-mm-ss");
 
             // This must run before getOutputNodes, which returns an empty list when
             // mFileSinkFactory or mFilename is unset.
-            await setFileName(lFilterName); //will create a file sink.
+            await setFileName(lFileName); //will create a file sink.
 
             List<object> CompressedMediaTypes = new List<object>();
 
@@ -847,9 +847,9 @@ namespace aTubeCatcher.ViewModels
 
 
             //Create output nodes
-            List<object> mSourceOutputNodeLst = await getOutputNodes(CompressedMediaTypes);
+            List<object> lOutputNodeLst = await getOutputNodes(CompressedMediaTypes);
 
-            if (mSourceOutputNodeLst != null && mSourceOutputNodeLst.Count > 0)
+            if (lOutputNodeLst != null && lOutputNodeLst.Count > 0)
             {
                 int lNodeIndex = 0;
                 List<object> lSourceNodeLst = new List<object>();
@@ -872,7 +872,7 @@ namespace aTubeCatcher.ViewModels
                                                                           this.selectedVideoEncodingMode,
                                                                           this.selectedVideoCompressedMediaTypeIndex,
                                                                           lEVRNode,
-                                                                          mSourceOutputNodeLst[lNodeIndex++]);
+                                                                          lOutputNodeLst[lNodeIndex++]);
 
                     if (lSourceNodeLst != null){ lSourceNodeLst.Add(lSourceNode);}
 
@@ -881,7 +881,7 @@ namespace aTubeCatcher.ViewModels
 
                 // Audio is added only when it is enabled and its compressed type was obtained, that
                 // is when an output node is left for it.
-                if (recordAudio && lNodeIndex < mSourceOutputNodeLst.Count)
+                if (recordAudio && lNodeIndex < lOutputNodeLst.Count)
                 {
                     object lSourceNode = await getSourceNode(this.selectedAudioSource,
                                                                           this.selectedAudioSream,
@@ -890,7 +890,7 @@ namespace aTubeCatcher.ViewModels
                                                                           this.selectedAudioEncodingMode,
                                                                           this.selectedAudioCompressedMediaTypeIndex,
                                                                           null,
-                                                                          mSourceOutputNodeLst[lNodeIndex++]);
+                                                                          lOutputNodeLst[lNodeIndex++]);
 
                     if (lSourceNodeLst != null) { lSourceNodeLst.Add(lSourceNode); }
                 }
@@ -1006,19 +1006,19 @@ namespace aTubeCatcher.ViewModels
 
         private async Task<List<object>> getOutputNodes( List<object> aCompressedMediaTypeList)
         {
-            List<object> mSourceOutputNodeLst = new List<object>();
+            List<object> lOutputNodeLst = new List<object>();
 
             // This method returns an empty list rather than null. Start_Click reports an empty
             // list as a settings error.
-            if (aCompressedMediaTypeList == null || aCompressedMediaTypeList.Count == 0) { return mSourceOutputNodeLst; }
+            if (aCompressedMediaTypeList == null || aCompressedMediaTypeList.Count == 0) { return lOutputNodeLst; }
 
-            if (mFileSinkFactory == null) { return mSourceOutputNodeLst; }
-            if (string.IsNullOrEmpty(mFilename)) { return mSourceOutputNodeLst; }
+            if (mFileSinkFactory == null) { return lOutputNodeLst; }
+            if (string.IsNullOrEmpty(mFilename)) { return lOutputNodeLst; }
 
 
-            mSourceOutputNodeLst = await mFileSinkFactory.createOutputNodesAsync(aCompressedMediaTypeList, mFilename);
+            lOutputNodeLst = await mFileSinkFactory.createOutputNodesAsync(aCompressedMediaTypeList, mFilename);
 
-            return mSourceOutputNodeLst;
+            return lOutputNodeLst;
         }
 
         /// <summary>
@@ -1112,10 +1112,10 @@ namespace aTubeCatcher.ViewModels
 
         private async Task<IFileSinkFactoryAsync> setFileName(String fileName)
         {
-            XmlNode xmlTmp = this.selectedFileFormat;
-            if (xmlTmp != null)
+            XmlNode xmlFileFormat = this.selectedFileFormat;
+            if (xmlFileFormat != null)
             {
-                XmlAttribute lAttr = xmlTmp.Attributes["Value"];
+                XmlAttribute lAttr = xmlFileFormat.Attributes["Value"];
                 if (lAttr != null)
                 {
                     String lPath = this.defaultSavePath;
@@ -1124,7 +1124,7 @@ namespace aTubeCatcher.ViewModels
                     // Value of "MP4" gives the timestamp plus ".mp4" inside the library folder.
                     mFilename = System.IO.Path.Combine(lPath, fileName + "." + lAttr.Value.ToLower());
 
-                    lAttr = xmlTmp.Attributes["GUID"];
+                    lAttr = xmlFileFormat.Attributes["GUID"];
                     if (lAttr != null)
                     {
                         this.mFileSinkFactory = await mSinkControl.createFileSinkFactoryAsync(System.Guid.Parse(lAttr.Value));
