@@ -143,7 +143,7 @@ namespace aTubeCatcher
                 return;
             }
             System.Xml.XmlAttribute xmlAttribute = xmlNode.Attributes["CLSID"];
-            if (xmlAttribute == null || !Guid.TryParse(xmlAttribute.Value, out var result))
+            if (xmlAttribute == null || !Guid.TryParse(xmlAttribute.Value, out var encoderClsid))
             {
                 return;
             }
@@ -160,14 +160,14 @@ namespace aTubeCatcher
             {
                 return;
             }
-            string value = xmlAttribute.Value;
+            string symbolicLink = xmlAttribute.Value;
             xmlNode = (m_AudioStreamComboBox!.SelectedItem as System.Xml.XmlNode);
             if (xmlNode == null)
             {
                 return;
             }
             xmlAttribute = xmlNode.SelectSingleNode("@Index") as System.Xml.XmlAttribute;
-            if (xmlAttribute == null || !uint.TryParse(xmlAttribute.Value, out var result2))
+            if (xmlAttribute == null || !uint.TryParse(xmlAttribute.Value, out var streamIndex))
             {
                 return;
             }
@@ -177,7 +177,7 @@ namespace aTubeCatcher
                 return;
             }
             xmlAttribute = xmlNode.SelectSingleNode("@Index") as System.Xml.XmlAttribute;
-            if (xmlAttribute == null || !uint.TryParse(xmlAttribute.Value, out var result3))
+            if (xmlAttribute == null || !uint.TryParse(xmlAttribute.Value, out var mediaTypeIndex))
             {
                 return;
             }
@@ -189,11 +189,11 @@ namespace aTubeCatcher
             // The arguments are the device symbolic link, the stream index and the media type
             // index, all read from the current selections. The media type returned here is the
             // input the encoder is asked about.
-            mSourceControl.getSourceOutputMediaType(value, result2, result3, out ppMediaType);
+            mSourceControl.getSourceOutputMediaType(symbolicLink, streamIndex, mediaTypeIndex, out ppMediaType);
             // The encoder is picked by the CLSID from the encoder combo. On success, the returned
             // XML replaces the provider's document, and the encoding-mode combo, bound to that
             // provider, rebuilds its list.
-            if (mEncoderControl.getMediaTypeCollectionOfEncoder(ppMediaType, result, out var pXmlMediaTypeCollection))
+            if (mEncoderControl.getMediaTypeCollectionOfEncoder(ppMediaType, encoderClsid, out var pXmlMediaTypeCollection))
             {
                 XmlDataProvider? xmlDataProvider = (XmlDataProvider)base.Resources["XmlAudioEncoderModeProvider"];
                 if (xmlDataProvider == null)
@@ -229,7 +229,7 @@ namespace aTubeCatcher
             }
         }
 
-        private void Carpeta_MouseDown(object sender, MouseButtonEventArgs e)
+        private void Carpeta_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
             try
             {
@@ -241,7 +241,7 @@ namespace aTubeCatcher
             }
         }
 
-        private void Button_Click(object sender, RoutedEventArgs e)
+        private void OutputFolderButton_Click(object sender, RoutedEventArgs e)
         {
             try
             {
@@ -663,7 +663,7 @@ namespace aTubeCatcher
                 // The picker dialog closes before casting starts.
                 DialogHost.CloseDialogCommand?.Execute(true, null);
                 StartCasting(ref renderer);
-                ((ListBox)(System.Windows.Controls.ListView)sender).UnselectAll();
+                ((System.Windows.Controls.ListView)sender).UnselectAll();
             }
         }
 
@@ -672,7 +672,7 @@ namespace aTubeCatcher
             try
             {
                 // The slider value is read on the UI thread before the seek is queued to a worker.
-                float valor = (float)((RangeBase)(System.Windows.Controls.Slider)sender).Value;
+                float valor = (float)((System.Windows.Controls.Slider)sender).Value;
                 ThreadPool.QueueUserWorkItem(delegate
                 {
                     _mediaPlayer.Position = valor;
