@@ -33,7 +33,7 @@ public partial class MainWindow : Window
     /// <summary>
     /// The attribute index for the caption colour in DwmSetWindowAttribute.
     /// </summary>
-    private const int DWWMA_CAPTION_COLOR = 35;
+    private const int DWMWA_CAPTION_COLOR = 35;
 
     [DllImport("DwmApi")]
     private static extern int DwmSetWindowAttribute(IntPtr hwnd, int attr, int[] attrValue, int attrSize);
@@ -49,7 +49,7 @@ public partial class MainWindow : Window
             // the window is shown.
             var hWnd = new WindowInteropHelper(this).EnsureHandle();
             var colorValue = new int[] { color };
-            DwmSetWindowAttribute(hWnd, DWWMA_CAPTION_COLOR, colorValue, sizeof(int));
+            DwmSetWindowAttribute(hWnd, DWMWA_CAPTION_COLOR, colorValue, sizeof(int));
         }
         catch (Exception) {
         }
@@ -167,7 +167,7 @@ public partial class MainWindow : Window
     }
 
 
-    private void Button_Click(object sender, RoutedEventArgs e)
+    private void ResetWindowSize_Click(object sender, RoutedEventArgs e)
     {
         try {
             this.Width = 1160;
@@ -178,12 +178,12 @@ public partial class MainWindow : Window
         }
     }
 
-    private async void Button_Click_1(object sender, RoutedEventArgs e)
+    private async void CastButton_Click(object sender, RoutedEventArgs e)
     {
         if (castingDlg != null) {
             try {
                 castingDlg.dialogMode = CastingDialogMode.DeviceController;
-                var result = await DialogHost.Show(castingDlg, "MainWindowRootDialog");
+                await DialogHost.Show(castingDlg, "MainWindowRootDialog");
             }
             catch (Exception) {
             }
@@ -212,26 +212,26 @@ public partial class MainWindow : Window
         base.Dispatcher?.Invoke(async () => {
             try {
                 if (_viewModel.appItems[0].Content is DownloaderView downloaderView) {
-                    if (downloaderView.DataContext is DownloaderViewModel DownloaderViewModel) {
+                    if (downloaderView.DataContext is DownloaderViewModel downloaderViewModel) {
                         foreach (string arg in args) {
                             if (arg.StartsWith("http") && arg.IndexOf("://") >= 4) {
-                                DownloaderViewModel.recallDownloaderView();
-                                DownloaderViewModel.downloadByUrl.Execute(arg);
+                                downloaderViewModel.recallDownloaderView();
+                                downloaderViewModel.downloadByUrl.Execute(arg);
                             }
                             else if (arg.StartsWith("magnet:?")) {
-                                DownloaderViewModel.recallDownloaderView();
-                                await DownloaderViewModel.loadTorrentFile(arg);
+                                downloaderViewModel.recallDownloaderView();
+                                await downloaderViewModel.loadTorrentFile(arg);
                             }
                             else if (IsFilePath(arg)) {
                                 // Only existing rooted .torrent and .txt files are loaded; other
                                 // files and relative paths are ignored.
                                 if (Path.GetExtension(arg).ToLower() == ".torrent") {
-                                    DownloaderViewModel.recallDownloaderView();
-                                    await DownloaderViewModel.loadTorrentFile(arg);
+                                    downloaderViewModel.recallDownloaderView();
+                                    await downloaderViewModel.loadTorrentFile(arg);
                                 }
                                 else if (Path.GetExtension(arg).ToLower() == ".txt") {
-                                    DownloaderViewModel.recallDownloaderView();
-                                    await DownloaderViewModel.loadTxtFile(arg);
+                                    downloaderViewModel.recallDownloaderView();
+                                    await downloaderViewModel.loadTxtFile(arg);
                                 }
                             }
                         }
@@ -377,7 +377,7 @@ public partial class MainWindow : Window
     {
         try {
             if (!Properties.Settings.Default.DontShowWelcomeTip) {
-                var result = await DialogHost.Show(new Views.WelcomePage(), "MainWindowRootDialog");
+                await DialogHost.Show(new Views.WelcomePage(), "MainWindowRootDialog");
             }
         }
         catch (Exception) {
@@ -390,7 +390,7 @@ public partial class MainWindow : Window
     private async void Show_AboutDialog(object sender, RoutedEventArgs e)
     {
         try {
-            var result = await DialogHost.Show(new DialogAboutBox(), "MainWindowRootDialog");
+            await DialogHost.Show(new DialogAboutBox(), "MainWindowRootDialog");
         }
         catch (Exception) {
         }
