@@ -66,7 +66,7 @@ namespace aTubeCatcher.Views
         /// Created on load and stopped from both the OK button and Unloaded, so StopServer can be
         /// called twice for one share.
         /// </summary>
-        SimpleHttpServer ss = null;
+        SimpleHttpServer server = null;
         private ImageSource _QRCode;
         public ImageSource QRCode
         {
@@ -109,7 +109,7 @@ namespace aTubeCatcher.Views
             }
             else if (state is string file)
             {
-                _LocalFilePath = file as string;
+                _LocalFilePath = file;
                 if (!System.IO.File.Exists(_LocalFilePath))
                 {
                     _LocalFilePath = null;
@@ -149,10 +149,10 @@ namespace aTubeCatcher.Views
                 // The server reports through this event. Its handlers marshal to the UI thread
                 // because progress arrives from the server's threads.
                 ProgressChanged += QRShareFile_ProgressChanged;
-                ss = new SimpleHttpServer(_LocalFilePath, _localFileHash, this.ProgressChanged);
+                server = new SimpleHttpServer(_LocalFilePath, _localFileHash, this.ProgressChanged);
                 // The prefix uses the same IP and port as the QR link, so the phone reaches
                 // exactly this listener.
-                await ss.StartAsync($"http://{_localIP}:{_localPort}/");
+                await server.StartAsync($"http://{_localIP}:{_localPort}/");
             }
             catch (Exception) { }
         }
@@ -169,9 +169,9 @@ namespace aTubeCatcher.Views
 
         private void QRShareFile_Unloaded(object sender, RoutedEventArgs e)
         {
-            if (ss != null)
+            if (server != null)
             {
-                ss.StopServer();
+                server.StopServer();
             }
         }
 
@@ -282,13 +282,13 @@ namespace aTubeCatcher.Views
             }
         }
 
-        private void Button_Click(object sender, RoutedEventArgs e)
+        private void OkButton_Click(object sender, RoutedEventArgs e)
         {
             try
             {
-                if (ss != null)
+                if (server != null)
                 {
-                    ss.StopServer();
+                    server.StopServer();
                 }
                 DialogHost.CloseDialogCommand?.Execute(null, null);
             }
@@ -299,16 +299,16 @@ namespace aTubeCatcher.Views
         {
             // Shows an indeterminate bar at 0 and at 100, between transfers, and a real value only
             // while a download is in progress.
-            bool x = (progressbar.Value == 100 || progressbar.Value == 0);
+            bool indeterminate = (progressbar.Value == 100 || progressbar.Value == 0);
             // The guard avoids re-setting the property and restarting the animation on every
             // progress tick.
-            if (progressbar.IsIndeterminate != x)
+            if (progressbar.IsIndeterminate != indeterminate)
             {
-                progressbar.IsIndeterminate = x;
+                progressbar.IsIndeterminate = indeterminate;
             }
         }
 
-        private void Button_Click_1(object sender, RoutedEventArgs e)
+        private void HelpButton_Click(object sender, RoutedEventArgs e)
         {
             try
             {
