@@ -29,7 +29,7 @@ namespace aTubeCatcher.Views
 
         CancellationTokenSource cts;
 
-		private async void Button_Click_1(object sender, RoutedEventArgs e)
+		private async void DownloadButton_Click(object sender, RoutedEventArgs e)
 		{
             try
             {
@@ -93,8 +93,8 @@ namespace aTubeCatcher.Views
                         VisitWebSiteButton?.Command?.Execute(VisitWebSiteButton.CommandParameter);
                     }
                 }
-                _ = filePath = null;
-                _ = downloadsFolder = null;
+                filePath = null;
+                downloadsFolder = null;
             }
             catch (Exception)
             {

@@ -260,7 +260,7 @@ namespace aTubeCatcher.Views
             }
         }
 
-        private void Button_Click(object sender, RoutedEventArgs e)
+        private void Button_Click_Library(object sender, RoutedEventArgs e)
         {
             try
             {
@@ -296,7 +296,7 @@ namespace aTubeCatcher.Views
             }
         }
 
-        private void Button_Click_1(object sender, RoutedEventArgs e)
+        private void Button_Click_MediaPlayer(object sender, RoutedEventArgs e)
         {
             try
             {
@@ -325,7 +325,7 @@ namespace aTubeCatcher.Views
             }
         }
 
-        private void Button_Click_2(object sender, RoutedEventArgs e)
+        private void Button_Click_Save(object sender, RoutedEventArgs e)
         {
 
             try

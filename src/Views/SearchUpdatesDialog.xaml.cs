@@ -66,7 +66,7 @@ namespace aTubeCatcher.Views
 
         public static atcVersion updateInfo;
 
-        private void Button_Click(object sender, RoutedEventArgs e)
+        private void OkButton_Click(object sender, RoutedEventArgs e)
         {
             DialogHost.CloseDialogCommand.Execute(null, null);
         }
