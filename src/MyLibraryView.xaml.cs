@@ -91,7 +91,7 @@ namespace aTubeCatcher
                 var mainWindow = (Application.Current as App)?.appMainWindow;
                 if (mainWindow != null)
                 {
-                    foreach (AppItem item in ((mainWindow as MainWindow).DataContext as ViewModels.MainWindowViewModel).appItems)
+                    foreach (AppItem item in (mainWindow.DataContext as ViewModels.MainWindowViewModel).appItems)
                     {
                         if (item.Content is VideoConverterView)
                         {
@@ -300,7 +300,7 @@ namespace aTubeCatcher
                 },
                 obj => !tmrInit.IsEnabled
             );
-            ICollectionView view = CollectionViewSource.GetDefaultView(archivosLibreria) as ICollectionView;
+            ICollectionView view = CollectionViewSource.GetDefaultView(archivosLibreria);
             if (view != null)
             {
                 // The filter is installed before the first load, so items are filtered as they are
@@ -330,7 +330,7 @@ namespace aTubeCatcher
                 MainWindow.castingDlg.mediaObject = state;
                 MainWindow.castingDlg.dialogMode = CastingDialogMode.DeviceFinder;
 
-                var result = await MaterialDesignThemes.Wpf.DialogHost.Show(MainWindow.castingDlg, "MainWindowRootDialog");
+                await MaterialDesignThemes.Wpf.DialogHost.Show(MainWindow.castingDlg, "MainWindowRootDialog");
             }
             catch (Exception)
             {
@@ -521,8 +521,8 @@ namespace aTubeCatcher
                         // loads.
                         uiContext.Send(state =>
                         {
-                            var rtn = addLibraryFile(e.FullPath, 0, true);
-                            ThumbnailGenerator.loadThumbnail(cancelToken.Token, rtn).ConfigureAwait(false);
+                            var newItem = addLibraryFile(e.FullPath, 0, true);
+                            ThumbnailGenerator.loadThumbnail(cancelToken.Token, newItem).ConfigureAwait(false);
                         }, null);
                     }
                 }
@@ -592,7 +592,7 @@ namespace aTubeCatcher
             // throws when there is not exactly one such tab, and the catch ignores that.
             try
             {
-                ((((Application.Current as App)?.appMainWindow as MainWindow)?.DataContext) as ViewModels.MainWindowViewModel)
+                (((Application.Current as App)?.appMainWindow?.DataContext) as ViewModels.MainWindowViewModel)
                     ?.appItems
                     ?.Where(
                         x => x.Content is MyLibrary
@@ -617,7 +617,7 @@ namespace aTubeCatcher
                         // Failures are caught per file, so one bad file does not stop the rest.
                         try { addLibraryFile(d); } catch (Exception) { }
                     }
-                    var res = Task.Factory.StartNew(() =>
+                    Task.Factory.StartNew(() =>
                     {
                         try
                         {
@@ -666,7 +666,7 @@ namespace aTubeCatcher
             {
                 try
                 {
-                    newItem.RelatedAppItem = ((((Application.Current as App)?.appMainWindow as MainWindow)
+                    newItem.RelatedAppItem = (((Application.Current as App)?.appMainWindow
                         ?.DataContext) as ViewModels.MainWindowViewModel)
                         ?.appItems
                         ?.Where(x => x.Content is MyLibrary)
