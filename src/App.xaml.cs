@@ -86,8 +86,8 @@ public partial class App
 
             var theme = _paletteHelper.GetTheme();
 
-            Stopwatch sw1 = new Stopwatch();
-            sw1.Start();
+            Stopwatch stopwatch = new Stopwatch();
+            stopwatch.Start();
 
             try
             {
@@ -119,7 +119,7 @@ public partial class App
             // resources were built from it.
             _paletteHelper.SetTheme(theme);
 
-            sw1.Stop();
+            stopwatch.Stop();
         }
         catch (Exception ex)
         {
@@ -176,14 +176,14 @@ public partial class App
             newTheme.SecondaryMid = new ColorPair(newTheme.SecondaryMid.Color, Colors.White);
             newTheme.SecondaryDark = new ColorPair(newTheme.SecondaryDark.Color, Colors.White);
 
-            Stopwatch sw1 = new Stopwatch();
-            sw1.Start();
+            Stopwatch stopwatch = new Stopwatch();
+            stopwatch.Start();
 
             MaterialDesignAssist.SetMahApps(Resources, newTheme, (isDarkMode == true) ? BaseTheme.Dark : BaseTheme.Light);
 
             _paletteHelper.SetTheme(newTheme);
 
-            sw1.Stop();
+            stopwatch.Stop();
         }
         catch (Exception ex)
         {

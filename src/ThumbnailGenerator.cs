@@ -89,14 +89,14 @@ namespace aTubeCatcher
             }
         }
 
-        static BitmapImage getThumbnailFromCache(string _localFilePath)
+        static BitmapImage getThumbnailFromCache(string filePath)
         {
             // The false argument asks only for an existing entry; generateThumbnail passes true to
             // get a path to write to.
-            string tmpUri = ThumbnailCache.getElementByFilePathAsUri(_localFilePath, false);
-            if (!string.IsNullOrEmpty(tmpUri))
+            string cachePath = ThumbnailCache.getElementByFilePathAsUri(filePath, false);
+            if (!string.IsNullOrEmpty(cachePath))
             {
-                return FileToBitmap(tmpUri);
+                return FileToBitmap(cachePath);
             }
             return null;
         }
@@ -107,20 +107,20 @@ namespace aTubeCatcher
             {
                 if (!string.IsNullOrEmpty(uri))
                 {
-                    BitmapImage tmp = new BitmapImage();
-                    tmp.BeginInit();
-                    tmp.UriSource = new Uri(uri, UriKind.Absolute);
+                    BitmapImage bitmap = new BitmapImage();
+                    bitmap.BeginInit();
+                    bitmap.UriSource = new Uri(uri, UriKind.Absolute);
                     // Decodes at 160 pixels wide to keep memory small; height follows the aspect
                     // ratio.
-                    tmp.DecodePixelWidth = 160;
+                    bitmap.DecodePixelWidth = 160;
                     // IgnoreImageCache makes a regenerated file at the same path load fresh
                     // instead of a stale cached bitmap.
-                    tmp.CreateOptions = BitmapCreateOptions.IgnoreImageCache;
-                    tmp.EndInit();
+                    bitmap.CreateOptions = BitmapCreateOptions.IgnoreImageCache;
+                    bitmap.EndInit();
                     // Freezing lets the bitmap be used from a thread other than the one that
                     // created it.
-                    tmp.Freeze();
-                    return tmp;
+                    bitmap.Freeze();
+                    return bitmap;
 
                 }
 
