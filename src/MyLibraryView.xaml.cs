@@ -505,13 +505,13 @@ namespace aTubeCatcher
                     IEnumerable<MyLibraryItem> archivo = Application.Current?.Dispatcher?.Invoke(() => archivosLibreria.ToList()).Where(archivo => archivo.localFilePath == Path.Combine(Path.GetDirectoryName(e.FullPath), e.OldName));
                     if (archivo.Count() > 0)
                     {
-                        var archivoPartido = archivo.First();
-                        if (archivoPartido != null)
+                        var renamedItem = archivo.First();
+                        if (renamedItem != null)
                         {
                             // A known file is updated in place, keeping its thumbnail and
                             // position.
-                            archivoPartido.localFilePath = e.FullPath;
-                            archivoPartido.title = e.Name;
+                            renamedItem.localFilePath = e.FullPath;
+                            renamedItem.title = e.Name;
                         }
                     }
                     else

@@ -161,12 +161,12 @@ namespace aTubeCatcher.ViewModels
             }
         }
 
-        private void setColor(ColorTheme wColor)
+        private void setColor(ColorTheme colorTheme)
         {
             try
             {
-                thisApp.setColorTheme(wColor, isDarkMode);
-                Settings.Default.ColorTheme = (int)wColor;
+                thisApp.setColorTheme(colorTheme, isDarkMode);
+                Settings.Default.ColorTheme = (int)colorTheme;
                 Settings.Default.Save();
             }
             catch (Exception) { }
