@@ -294,7 +294,7 @@ namespace aTubeCatcher
                                     try
                                     {
                                         semaphoreBytecounterUpdates.Wait();
-                                        bytesToReceive += (long)e;
+                                        bytesToReceive += e;
                                         semaphoreBytecounterUpdates.Release();
                                     }
                                     catch (Exception ex)
@@ -312,7 +312,7 @@ namespace aTubeCatcher
 
                                 _hlsdownloader.downloadedByteCount.ProgressChanged += (s, e) =>
                                 {
-                                    bytesReceived += (long)e;
+                                    bytesReceived += e;
                                 };
                                 // Live recording has no known total size, so progress is shown as
                                 // indeterminate until RecordStreamAsync returns.
@@ -738,26 +738,26 @@ namespace aTubeCatcher
             streamType filetype = streamType.None;
             if (File.Exists(filePath))
             {
-                byte[] byte_array = new byte[7];
+                byte[] header = new byte[7];
                 FileStream fs = File.OpenRead(filePath);
                 fs.Seek(0, SeekOrigin.Begin);
-                var test = fs.Read(byte_array, 0, 7);
+                var bytesRead = fs.Read(header, 0, 7);
                 fs.Close();
-                if (test >= 7)
+                if (bytesRead >= 7)
                 {
                     // The first seven bytes are compared against a fixed signature; a match marks
                     // the file as an HLS playlist rather than media, which sends it to the live
                     // recorder instead of post-processing.
-                    if (((byte_array[0] == 0x23) && (byte_array[1] == 0x45) &&
-                         (byte_array[2] == 0x58) && (byte_array[3] == 0x54) &&
-                         (byte_array[4] == 0x4D) && (byte_array[5] == 0x33) &&
-                         (byte_array[6] == 0x55)))
+                    if (((header[0] == 0x23) && (header[1] == 0x45) &&
+                         (header[2] == 0x58) && (header[3] == 0x54) &&
+                         (header[4] == 0x4D) && (header[5] == 0x33) &&
+                         (header[6] == 0x55)))
                     {
                         filetype = streamType.HLS;
                     }
-                    else if (((byte_array[0] == 0x3c) && (byte_array[1] == 0x3f) &&
-                         (byte_array[2] == 0x78) && (byte_array[3] == 0x6d) &&
-                         (byte_array[4] == 0x6c) && (byte_array[5] == 0x20)))
+                    else if (((header[0] == 0x3c) && (header[1] == 0x3f) &&
+                         (header[2] == 0x78) && (header[3] == 0x6d) &&
+                         (header[4] == 0x6c) && (header[5] == 0x20)))
                     {
                         filetype = streamType.DASH;
                     }
