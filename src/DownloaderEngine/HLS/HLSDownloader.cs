@@ -140,7 +140,7 @@ namespace aTubeCatcher.DownloaderEngine.HLS
             // Timer callback. It is async void, so any exception escaping it would have no
             // awaiting caller; the catch keeps a failed refresh from ending the process, and the
             // next tick tries again.
-            async void updatePlaylist(object a)
+            async void updatePlaylist(object state)
             {
                 try
                 {
@@ -307,7 +307,7 @@ namespace aTubeCatcher.DownloaderEngine.HLS
                 }
             }
             // Stops further playlist refreshes before the segment list is read for joining.
-            timer?.Change(-1, -1);
+            timer?.Change(Timeout.Infinite, Timeout.Infinite);
 
             await JoinMediaSegments(mediaPlaylist, Path.Combine(localPath, "aTube_Stream_" + randomFileName + ".ts"), destFile);
 
@@ -629,8 +629,7 @@ namespace aTubeCatcher.DownloaderEngine.HLS
 
                 if (response.IsSuccessStatusCode)
                 {
-                    string content = await response.Content.ReadAsStringAsync();
-                    return content;
+                    return await response.Content.ReadAsStringAsync();
                 }
                 else
                 {
@@ -651,8 +650,7 @@ namespace aTubeCatcher.DownloaderEngine.HLS
             try
             {
                 string filePath = new Uri(uri).LocalPath;
-                string content = await File.ReadAllTextAsync(filePath);
-                return content;
+                return await File.ReadAllTextAsync(filePath);
             }
             catch (Exception ex)
             {
@@ -664,9 +662,7 @@ namespace aTubeCatcher.DownloaderEngine.HLS
         private static string[] ConvertStringLinesToArray(string inputString)
         {
             // Empty lines are dropped, so the parser never sees blank entries.
-            var inputStringLines = inputString.Split(new[] { "\n", "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
-
-            return inputStringLines;
+            return inputString.Split(new[] { "\n", "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
         }
 
         /// <summary>
@@ -754,7 +750,6 @@ namespace aTubeCatcher.DownloaderEngine.HLS
                     }
                     else if (line.StartsWith("#EXT-X-MAP:"))
                     {
-                        var mapContent = line.Substring("#EXT-X-MAP:".Length);
                         playlist.XMap = ParseXMap(line, filePath);
                     }
                     else if (line.StartsWith("#EXT-X-MEDIA-SEQUENCE:"))
