@@ -115,7 +115,7 @@ namespace aTubeCatcher
 
             // Blocks the process exit until the torrents have stopped and there has been a 2
             // second delay.
-            AppDomain.CurrentDomain.ProcessExit += new EventHandler((object? a, EventArgs b) =>
+            AppDomain.CurrentDomain.ProcessExit += new EventHandler((object? sender, EventArgs e) =>
                 {
                     try
                     {
@@ -295,12 +295,12 @@ namespace aTubeCatcher
 
                 if (torrent.State != MonoTorrent.Client.TorrentState.Stopped)
                 {
-                    TorrentManager _t = torrent;
+                    TorrentManager runningTorrent = torrent;
                     // Stopping and removing run without being awaited. Errors from them are not
                     // caught here.
                     Task.Run(async () => { 
-                        await _t.StopAsync();
-                        await engine.Value.RemoveAsync(_t);
+                        await runningTorrent.StopAsync();
+                        await engine.Value.RemoveAsync(runningTorrent);
                     });
                 }
                 else
