@@ -242,8 +242,7 @@ namespace aTubeCatcher{
                 };
 
                 // Serialize the dictionary object to a pretty-formatted JSON string
-                string prettyJson = JsonConvert.SerializeObject(extractedData, Newtonsoft.Json.Formatting.Indented);
-                return prettyJson;
+                return JsonConvert.SerializeObject(extractedData, Newtonsoft.Json.Formatting.Indented);
             }
             catch (Exception ex)
             {
@@ -275,26 +274,26 @@ namespace aTubeCatcher{
             await Task.Run(async () =>
             {
                 retval = new List<MediaInfo>();
-                JObject obj;
+                JObject info;
                 JArray root = null;
                 try
                 {
-                    obj = JObject.Parse(response);
-                    if (obj.ContainsKey("entries"))
+                    info = JObject.Parse(response);
+                    if (info.ContainsKey("entries"))
                     {
                         // An entries value that is JSON null gives a null array, so the object
                         // itself is treated as the only entry.
-                        root = obj["entries"].ToObject<JArray>();
+                        root = info["entries"].ToObject<JArray>();
                         if (root == null)
                         {
                             root = new JArray();
-                            root.Add(obj);
+                            root.Add(info);
                         }
                     }
                     else
                     {
                         root = new JArray();
-                        root.Add(obj);
+                        root.Add(info);
                     }
                 }
                 catch (Exception ex)
@@ -514,11 +513,11 @@ namespace aTubeCatcher{
                                 if (_formatJson.ContainsKey("http_headers"))
                                 {
                                     dwnUrl.http_headers = new WebHeaderCollection();
-                                    foreach (JToken formatHeaderatHeader in _formatJson["http_headers"])
+                                    foreach (JToken header in _formatJson["http_headers"])
                                     {
                                         try
                                         {
-                                            JProperty prop = (JProperty)formatHeaderatHeader;
+                                            JProperty prop = (JProperty)header;
                                             dwnUrl.http_headers.Add(prop.Name.ToString(), prop.Value.ToString());
                                         }
                                         catch (Exception ex)
