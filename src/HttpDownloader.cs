@@ -225,8 +225,8 @@ namespace aTubeCatcher
 
                 try
                 {
-                    TimeSpan songDurationNew = await VideoConverter.getVideoDuration(fileInfo.encodedFilePath);
-                    duration_new = songDurationNew.TotalSeconds;
+                    TimeSpan encodedDuration = await VideoConverter.getVideoDuration(fileInfo.encodedFilePath);
+                    duration_new = encodedDuration.TotalSeconds;
                 }
                 catch (Exception ex)
                 {
