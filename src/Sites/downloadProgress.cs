@@ -18,55 +18,55 @@ public class downloadProgress
     /// </summary>
     public double GetPercentProgress()
     {
-        double t = 0;
+        double percent = 0;
 
         // Example: 512 of 2048 bytes gives 25.00, returned as 0.25.
         if (bytesToReceive > 0)
-            t = Math.Round(bytesReceived * 100.0 / bytesToReceive, 2);
+            percent = Math.Round(bytesReceived * 100.0 / bytesToReceive, 2);
 
-        return t / 100.0;
+        return percent / 100.0;
     }
 
     public override string ToString()
     {
-        string t = "";
+        string text = "";
 
         // Values under 1024 bytes produce no text, so small sizes and speeds are simply left out.
         if (bytesReceived > 0)
         {
             // 1024 * 1024 * 1024 still fits in int, so these thresholds need no long literal.
             if (bytesReceived >= (1024 * 1024 * 1024))
-                t = string.Format("{0:00.00} GB", (bytesReceived / (1024.0 * 1024 * 1024)));
+                text = string.Format("{0:00.00} GB", (bytesReceived / (1024.0 * 1024 * 1024)));
             else if (bytesReceived >= (1024 * 1024))
-                t = string.Format("{0:00.00} MB", (bytesReceived / (1024.0 * 1024)));
+                text = string.Format("{0:00.00} MB", (bytesReceived / (1024.0 * 1024)));
             else if (bytesReceived >= 1024)
-                t = string.Format("{0:00.00} KB", (bytesReceived) / 1024.0);
+                text = string.Format("{0:00.00} KB", (bytesReceived) / 1024.0);
         }
 
         if (bytesToReceive > 0)
         {
             if (bytesToReceive >= (1024 * 1024 * 1024))
-                t += " / " + string.Format("{0:00.00} GB", (bytesToReceive / (1024.0 * 1024 * 1024)));
+                text += " / " + string.Format("{0:00.00} GB", (bytesToReceive / (1024.0 * 1024 * 1024)));
             else if (bytesToReceive >= (1024 * 1024))
-                t += " / " + string.Format("{0:00.00} MB", (bytesToReceive / (1024.0 * 1024)));
+                text += " / " + string.Format("{0:00.00} MB", (bytesToReceive / (1024.0 * 1024)));
             else if (bytesToReceive >= 1024)
-                t += " / " + string.Format("{0:00.00} KB", (bytesToReceive) / 1024.0);
+                text += " / " + string.Format("{0:00.00} KB", (bytesToReceive) / 1024.0);
         }
 
         if (bytesPerSecond > 0)
         {
             if (bytesPerSecond >= (1024 * 1024 * 1024))
-                t += string.Format(" @ {0:00.00} GB/s", (bytesPerSecond / (1024.0 * 1024 * 1024)));
+                text += string.Format(" @ {0:00.00} GB/s", (bytesPerSecond / (1024.0 * 1024 * 1024)));
             else if (bytesPerSecond >= (1024 * 1024))
-                t += string.Format(" @ {0:00.00} MB/s", (bytesPerSecond / (1024.0 * 1024)));
+                text += string.Format(" @ {0:00.00} MB/s", (bytesPerSecond / (1024.0 * 1024)));
             else if (bytesPerSecond >= 1024)
-                t += string.Format(" @ {0:00.00} KB/s", (bytesPerSecond) / 1024.0);
+                text += string.Format(" @ {0:00.00} KB/s", (bytesPerSecond) / 1024.0);
         }
 
         // The percentage is always appended, so with nothing received the text starts with ", ".
-        t += ", " + string.Format(" @ {0:00.00} %", this.GetPercentProgress() * 100);
+        text += ", " + string.Format(" @ {0:00.00} %", this.GetPercentProgress() * 100);
 
-        return t;
+        return text;
     }
         
 
