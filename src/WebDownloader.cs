@@ -26,7 +26,7 @@ namespace aTubeCatcher
         private const int MAX_DOWNLOADSERVICES = 2;
 
         private VideoConverter _videoEncoder;
-        private SemaphoreSlim semaphoreSlim = new SemaphoreSlim(1, 1);
+        private SemaphoreSlim semaphoreRunDownloader = new SemaphoreSlim(1, 1);
         private SemaphoreSlim semaphoreBytecounterUpdates = new SemaphoreSlim (1, 1);
         private SemaphoreSlim semaphoreDownloadedFilesProcessor = new SemaphoreSlim(1,1);
         public long speedLimit;
@@ -162,7 +162,7 @@ namespace aTubeCatcher
         {
             // Serialises whole runs; every exit from this method must release this semaphore,
             // including the early return for stopped or paused states.
-            semaphoreSlim.Wait();
+            semaphoreRunDownloader.Wait();
             // The download list is built once and kept, so a restart resumes the same packages and
             // temp file names instead of creating new ones. Links extracted afresh (reset and
             // restart) replace it, and its partial files are deleted.
@@ -244,7 +244,7 @@ namespace aTubeCatcher
             // ends the run without starting any transfer.
             if (status == mediaStatus.stopping || status == mediaStatus.paused || status == mediaStatus.stopped)
             {
-                semaphoreSlim.Release();
+                semaphoreRunDownloader.Release();
                 return;
             }
 
@@ -351,7 +351,7 @@ namespace aTubeCatcher
 
                 // Released only after post-processing, so a second Start cannot rebuild the
                 // download list while files are being merged or renamed.
-                semaphoreSlim.Release();
+                semaphoreRunDownloader.Release();
                 if (cancellationTokenSource!=null)
                 {
                     if(!cancellationTokenSource.Token.IsCancellationRequested)
