@@ -354,7 +354,7 @@ namespace aTubeCatcher
                             }
                             else
                             {
-                                downloadedFileCountBadgeInToggleButton = difference.ToString(); ;
+                                downloadedFileCountBadgeInToggleButton = difference.ToString();
                             }
 
                             return;
@@ -517,9 +517,9 @@ namespace aTubeCatcher
                         {
                             // "Explorer" opens the file with its default associated app. A
                             // configured player is used only if its path exists on disk.
-                            string strCmdText = "Explorer"; //Get Default app to open file, player, app, viewer, etc
+                            string openWith = "Explorer"; //Get Default app to open file, player, app, viewer, etc
                             if (!String.IsNullOrEmpty(Properties.Settings.Default.DefaultMediaPlayerPath) && File.Exists(Properties.Settings.Default.DefaultMediaPlayerPath))
-                                strCmdText = Properties.Settings.Default.DefaultMediaPlayerPath;
+                                openWith = Properties.Settings.Default.DefaultMediaPlayerPath;
                             try
                             {
                                 // For a torrent the largest completed file is played. If there is
@@ -530,18 +530,18 @@ namespace aTubeCatcher
                                     string BiggestCompletedFile = td.GetBiggestCompletedFile();
 
                                     if (BiggestCompletedFile != null && File.Exists(BiggestCompletedFile))
-                                        Process.Start(strCmdText, "\"" + BiggestCompletedFile + "\"");
+                                        Process.Start(openWith, "\"" + BiggestCompletedFile + "\"");
                                     else
-                                        Process.Start(strCmdText, "\"" + (td.manager?.SavePath ?? td.fileInfo.localFilePath) + "\"");
+                                        Process.Start(openWith, "\"" + (td.manager?.SavePath ?? td.fileInfo.localFilePath) + "\"");
                                 }
                                 else
                                 {
                                     // An encoded output, if it exists, takes priority over the raw
                                     // download.
                                     if (mi.fileInfo.encodedFilePath != null && File.Exists(mi.fileInfo.encodedFilePath))
-                                        Process.Start(strCmdText, "\"" + mi.fileInfo.encodedFilePath + "\"");
+                                        Process.Start(openWith, "\"" + mi.fileInfo.encodedFilePath + "\"");
                                     else
-                                        Process.Start(strCmdText, "\"" + mi.fileInfo.localFilePath + "\"");
+                                        Process.Start(openWith, "\"" + mi.fileInfo.localFilePath + "\"");
                                 }
                             }
                             catch (Exception)
@@ -699,8 +699,8 @@ namespace aTubeCatcher
                     {
                         TorrentDownloader td = (TorrentDownloader)item;
                         // Only the first file of a torrent is used, even for multi-file torrents.
-                        var firstFilePath = td.manager?.Files.FirstOrDefault();
-                        var firstFileFullPath = firstFilePath?.FullPath;
+                        var firstFile = td.manager?.Files.FirstOrDefault();
+                        var firstFileFullPath = firstFile?.FullPath;
 
                         if (firstFileFullPath != null && File.Exists(firstFileFullPath))
                             selectCommand = "/select, \"" + firstFileFullPath + "\"";
@@ -921,7 +921,7 @@ namespace aTubeCatcher
         /// <summary>
         /// The bulk controls appear only with more than two items and at least one unfinished.
         /// </summary>
-        private bool setDownloadsControlVisibility()
+        private bool getDownloadsControlVisibility()
         {
             bool visible = false;
             if (descargas.Count > 2)
@@ -1202,7 +1202,7 @@ namespace aTubeCatcher
             lock (lockForTimer)
             {
                 playbackFile?.RaiseCanExecuteChanged();
-                downloadsControlVisibility = setDownloadsControlVisibility();
+                downloadsControlVisibility = getDownloadsControlVisibility();
 
 
                 // New items start only while active downloads stay below the SimultaneousDownloads
@@ -1407,16 +1407,16 @@ namespace aTubeCatcher
         /// </summary>
         private async Task<int> downloadVideo(string strUrl, string outputDirectory, DownloadUserSettings fullUserSettings = new DownloadUserSettings())
         {
-            ProgressDialog viewx = new ProgressDialog();
+            ProgressDialog progressDialog = new ProgressDialog();
             CancellationTokenSource cts = new CancellationTokenSource();
-            viewx.cancelToken = cts;
+            progressDialog.cancelToken = cts;
             // The progress dialog is shown on the UI thread; its cancel button sets cts, which
             // stops extraction.
             Application.Current?.Dispatcher?.Invoke(() =>
-                DialogHost.Show(viewx, "RootDialog"));
+                DialogHost.Show(progressDialog, "RootDialog"));
 
             var myMediaInfoObjects = await new GeneralExtractor(cts).extractVideoAsync(strUrl, false);
-            viewx.Close();
+            progressDialog.Close();
             if (cts.IsCancellationRequested)
                 return -1;
             if (myMediaInfoObjects == null || myMediaInfoObjects?.Count() == 0)
@@ -1429,15 +1429,15 @@ namespace aTubeCatcher
             // whole request.
             if (myMediaInfoObjects.Count > 1)
             {
-                object rd = await DialogHost.Show(new DownloadsDialogSelectFromList(myMediaInfoObjects), "RootDialog", ExtendedOpenedEventHandler, ExtendedClosingEventHandler);
-                if (rd == null)
+                object selection = await DialogHost.Show(new DownloadsDialogSelectFromList(myMediaInfoObjects), "RootDialog", ExtendedOpenedEventHandler, ExtendedClosingEventHandler);
+                if (selection == null)
                     return -3;
         
                 Mouse.OverrideCursor = Cursors.Wait;
                 try
                 {
 
-                    myMediaInfoObjects = ((System.Collections.IList)rd).Cast<MediaInfo>().ToList();
+                    myMediaInfoObjects = ((System.Collections.IList)selection).Cast<MediaInfo>().ToList();
                 }
                 catch (Exception) { }
                 Mouse.OverrideCursor = null;
@@ -1457,23 +1457,23 @@ namespace aTubeCatcher
             foreach (MediaInfo mi in myMediaInfoObjects)
             {
                 
-                IGenericDownloader nd ;
+                IGenericDownloader downloader ;
                 // Live streams go to VLCDownloader; everything else goes to WebDownloader. Both
                 // report completion so the filtered view refreshes.
                 if (mi.isLiveStream)
                 {
-                    nd = new VLCDownloader();
-                   ((VLCDownloader)nd).DownloadComplete += DownloaderViewModel_DownloadComplete;
+                    downloader = new VLCDownloader();
+                   ((VLCDownloader)downloader).DownloadComplete += DownloaderViewModel_DownloadComplete;
                 }
                 else
                 {
-                    nd = new WebDownloader();
-                   ((WebDownloader)nd).DownloadComplete += DownloaderViewModel_DownloadComplete;
+                    downloader = new WebDownloader();
+                   ((WebDownloader)downloader).DownloadComplete += DownloaderViewModel_DownloadComplete;
                 }
                 if (myMediaInfoObjects.Count > 1)
                     mi.isFromPlaylist = true;
 
-                nd.fileInfo = mi;
+                downloader.fileInfo = mi;
                 if (mi != null)
                 {
                     if (Uri.IsWellFormedUriString(mi.thumbnailUrl, UriKind.RelativeOrAbsolute))
@@ -1484,7 +1484,7 @@ namespace aTubeCatcher
                     }
                     
                     if (mi.scheduledTime != null)
-                        nd.status = mediaStatus.scheduled;
+                        downloader.status = mediaStatus.scheduled;
                     // Non-live files get a ".part" extension while downloading. getUniqueFileName
                     // then keeps the result from overwriting an existing file.
                     mi.localFilePath = Path.Combine(outputDirectory, StorageManager.getValidFileNameFromTitle(mi.title, outputDirectory));
@@ -1516,10 +1516,10 @@ namespace aTubeCatcher
                             // true stands for "accepted" when no dialog is shown. A false result
                             // from the dialog skips setting the reference, so the next item asks
                             // again. null stops processing the rest of the list.
-                            object dgr = true;
+                            object dialogResult = true;
                             if (!Properties.Settings.Default.DontShowDownloadsDialog && !fullUserSettings.forceAutoSelectAndSilent)
                             {
-                                dgr = await DialogHost.Show(new DownloadsDialog(mi), "RootDialog", ExtendedOpenedEventHandler, ExtendedClosingEventHandler);
+                                dialogResult = await DialogHost.Show(new DownloadsDialog(mi), "RootDialog", ExtendedOpenedEventHandler, ExtendedClosingEventHandler);
                             }
                             else
                             {
@@ -1552,9 +1552,9 @@ namespace aTubeCatcher
                                     }
                                 }
                             }
-                            if (dgr == null) //cancela another downloads
+                            if (dialogResult == null) //cancela another downloads
                                 break;
-                            if ((bool)dgr)
+                            if ((bool)dialogResult)
                             {
                                 // The choices made for this item become the defaults for the
                                 // remaining items.
@@ -1630,9 +1630,9 @@ namespace aTubeCatcher
                             mi.subtitles.localfile = Path.Combine(referencePath, Path.GetFileName(mi.subtitles.localfile));
                     }
 
-                    await LinkHistoryViewModel.writeNewItemToLinkHistoryFile(new LinkHistoryItem() { url = nd.fileInfo.originalURL, localPath = nd.fileInfo.localFilePath, title = nd.fileInfo.title, date = DateTime.Now });
+                    await LinkHistoryViewModel.writeNewItemToLinkHistoryFile(new LinkHistoryItem() { url = downloader.fileInfo.originalURL, localPath = downloader.fileInfo.localFilePath, title = downloader.fileInfo.title, date = DateTime.Now });
 
-                    descargas.Insert(0,nd);
+                    descargas.Insert(0,downloader);
                 }
             }
             return 0;
@@ -1644,7 +1644,6 @@ namespace aTubeCatcher
         /// </summary>
         private int getSelectedFormatIndex(ref ObservableCollection<MediaUrl> urls, ref MediaQuality referenceFormat)
         {
-            int index = 0;
             try
             {
                 int currentIndex = 0;
@@ -1665,7 +1664,7 @@ namespace aTubeCatcher
             catch (Exception)
             {
             }
-            return index;
+            return 0;
         }
         private void DownloaderViewModel_DownloadComplete(object sender, EventArgs e)
         {
@@ -1685,11 +1684,11 @@ namespace aTubeCatcher
         {
             MenuItem menuItem = new MenuItem();
             menuItem.Header = menuHeader;
-            MaterialDesignThemes.Wpf.PackIcon pi = new MaterialDesignThemes.Wpf.PackIcon();
-            pi.Width = 16;
-            pi.Kind = iconKind;
-            pi.Height = 16;
-            menuItem.Icon = pi;
+            MaterialDesignThemes.Wpf.PackIcon icon = new MaterialDesignThemes.Wpf.PackIcon();
+            icon.Width = 16;
+            icon.Kind = iconKind;
+            icon.Height = 16;
+            menuItem.Icon = icon;
             menuItem.Command = command;
             menuItem.CommandParameter = commandParameter;
             return menuItem;
@@ -1700,24 +1699,24 @@ namespace aTubeCatcher
             {
                 ContextMenu cm = new ContextMenu();
                 cm.Placement = PlacementMode.Bottom;
-                cm.Items.Add(getMenuItem(PackIconKind.PlayCircleOutline, (string)Properties.Resources.Start, startDownload, null));
-                cm.Items.Add(getMenuItem(PackIconKind.StopCircleOutline, (string)Properties.Resources.Stop, stopDownload, null));
-                cm.Items.Add(getMenuItem(PackIconKind.DeleteOutline, (string)Properties.Resources.Delete, deleteFromDescargas, null));
-                cm.Items.Add(getMenuItem(PackIconKind.BugReplay, (string)Properties.Resources.ResetAndRestartDownload, resetAndRestartDownload, null));
-                cm.Items.Add(getMenuItem(PackIconKind.SettingsOutline, (string)Properties.Resources.Settings, showDownloadSettings, null));
+                cm.Items.Add(getMenuItem(PackIconKind.PlayCircleOutline, Properties.Resources.Start, startDownload, null));
+                cm.Items.Add(getMenuItem(PackIconKind.StopCircleOutline, Properties.Resources.Stop, stopDownload, null));
+                cm.Items.Add(getMenuItem(PackIconKind.DeleteOutline, Properties.Resources.Delete, deleteFromDescargas, null));
+                cm.Items.Add(getMenuItem(PackIconKind.BugReplay, Properties.Resources.ResetAndRestartDownload, resetAndRestartDownload, null));
+                cm.Items.Add(getMenuItem(PackIconKind.SettingsOutline, Properties.Resources.Settings, showDownloadSettings, null));
                 cm.Items.Add(new Separator());
-                cm.Items.Add(getMenuItem(PackIconKind.FolderOutline, (string)Properties.Resources.OpenFolder, openFolderCommand, null));
+                cm.Items.Add(getMenuItem(PackIconKind.FolderOutline, Properties.Resources.OpenFolder, openFolderCommand, null));
                 cm.Items.Add(new Separator());
-                cm.Items.Add(getMenuItem(PackIconKind.Bookmark, (string)Properties.Resources.CastTo, castTo, null));
-                cm.Items.Add(getMenuItem(PackIconKind.OpenInNew, (string)Properties.Resources.ShareWithMyMobile, ShareFileWithQR, null));
-                cm.Items.Add(getMenuItem(PackIconKind.ContentCopy, (string)Properties.Resources.CopyTo, copyToFile, null));
-                cm.Items.Add(getMenuItem(PackIconKind.MusicNoteOutline, (string)Properties.Resources.ConvertToMP3, sendToMP3Converter, null));
-                cm.Items.Add(getMenuItem(PackIconKind.VideoSwitchOutline, (string)Properties.Resources.ResizeCutOrTrim, sendToResizeVideoConverter, null));
-                cm.Items.Add(getMenuItem(PackIconKind.EmoticonOutline, (string)Properties.Resources.MakeMeme, sendToMakeMemeGenerator, null));
-                cm.Items.Add(getMenuItem(PackIconKind.VideoMoeMinus, (string)Properties.Resources.SplitInFragments, sendToResizeVideoSplitter, null));
-                cm.Items.Add(getMenuItem(PackIconKind.TransformationOutline, (string)Properties.Resources.ConvertToOtherFormat, sendToMultipleFormatConverter, null));
+                cm.Items.Add(getMenuItem(PackIconKind.Bookmark, Properties.Resources.CastTo, castTo, null));
+                cm.Items.Add(getMenuItem(PackIconKind.OpenInNew, Properties.Resources.ShareWithMyMobile, ShareFileWithQR, null));
+                cm.Items.Add(getMenuItem(PackIconKind.ContentCopy, Properties.Resources.CopyTo, copyToFile, null));
+                cm.Items.Add(getMenuItem(PackIconKind.MusicNoteOutline, Properties.Resources.ConvertToMP3, sendToMP3Converter, null));
+                cm.Items.Add(getMenuItem(PackIconKind.VideoSwitchOutline, Properties.Resources.ResizeCutOrTrim, sendToResizeVideoConverter, null));
+                cm.Items.Add(getMenuItem(PackIconKind.EmoticonOutline, Properties.Resources.MakeMeme, sendToMakeMemeGenerator, null));
+                cm.Items.Add(getMenuItem(PackIconKind.VideoMoeMinus, Properties.Resources.SplitInFragments, sendToResizeVideoSplitter, null));
+                cm.Items.Add(getMenuItem(PackIconKind.TransformationOutline, Properties.Resources.ConvertToOtherFormat, sendToMultipleFormatConverter, null));
                 cm.Items.Add(new Separator());
-                cm.Items.Add(getMenuItem(PackIconKind.Close, (string)Properties.Resources.Close, null, null));
+                cm.Items.Add(getMenuItem(PackIconKind.Close, Properties.Resources.Close, null, null));
 
                 return cm;
             }
@@ -1786,14 +1785,14 @@ namespace aTubeCatcher
         {
             try
             {
-                var dummy = await DialogHost.Show(new aTubeCatcher.Views.ResetDownloadsListView(), "RootDialog", ExtendedOpenedEventHandler, ExtendedClosingEventHandler);
-                int dr = 0;
+                var dialogResult = await DialogHost.Show(new aTubeCatcher.Views.ResetDownloadsListView(), "RootDialog", ExtendedOpenedEventHandler, ExtendedClosingEventHandler);
+                int choice = 0;
                 try
                 {
-                    dr = ((int)dummy);
+                    choice = ((int)dialogResult);
                 }
                 catch (Exception) { }
-                if (dr == 1)
+                if (choice == 1)
                 {
                     lock (descargas)
                     {
@@ -1810,7 +1809,7 @@ namespace aTubeCatcher
                         }
                     }
                 }
-                else if (dr == 2)
+                else if (choice == 2)
                 {
                     foreach (var di in descargas)
                     {
