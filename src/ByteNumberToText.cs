@@ -19,7 +19,7 @@ namespace aTubeCatcher
         public object ConvertValue(object value)
         {
 
-            string tmpStr = "";
+            string text = "";
             try
             {
                 // Only a boxed long unboxes here; int or other types throw and the converter
@@ -28,25 +28,25 @@ namespace aTubeCatcher
                 if (fileSize >= 1073741824)
                 {
                     // The "00.00" format pads to two integer digits, so 5 GB shows "05.00 GB".
-                    tmpStr = String.Format("{0:00.00} GB", (double)((double)fileSize / 1073741824.0));
+                    text = String.Format("{0:00.00} GB", fileSize / 1073741824.0);
                 }
                 else if (fileSize >= 1048576)
                 {
-                    tmpStr = String.Format("{0:00.00} MB", (double)((double)fileSize / 1048576.0));
+                    text = String.Format("{0:00.00} MB", fileSize / 1048576.0);
                 }
                 else if (fileSize >= 1024)
                 {
-                    tmpStr = String.Format("{0:00.00} KB", (double)((double)fileSize / 1024.0));
+                    text = String.Format("{0:00.00} KB", fileSize / 1024.0);
                 }
                 else
                 {
-                    tmpStr = fileSize.ToString() + " B";
+                    text = fileSize.ToString() + " B";
                 }
             }
             catch (Exception e) { }
 
 
-            return tmpStr;
+            return text;
 
         }
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)

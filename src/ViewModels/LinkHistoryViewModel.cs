@@ -35,7 +35,7 @@ namespace aTubeCatcher.ViewModels
         public event PropertyChangedEventHandler PropertyChanged;
 
         private FileSystemWatcher fsw;
-        private System.Timers.Timer timerForReloadThumbnailsFilter;
+        private System.Timers.Timer searchUpdateTimer;
 
         private System.Action<PropertyChangedEventArgs> RaisePropertyChanged()
         {
@@ -147,30 +147,30 @@ namespace aTubeCatcher.ViewModels
             try
             {
 
-                if (this.timerForReloadThumbnailsFilter == null)
+                if (this.searchUpdateTimer == null)
                 {
-                    this.timerForReloadThumbnailsFilter = new System.Timers.Timer(1000);
-                    this.timerForReloadThumbnailsFilter.Elapsed += TimerForReloadThumbnailsFilter_Elapsed;
-                    this.timerForReloadThumbnailsFilter.AutoReset = false;
+                    this.searchUpdateTimer = new System.Timers.Timer(1000);
+                    this.searchUpdateTimer.Elapsed += SearchUpdateTimer_Elapsed;
+                    this.searchUpdateTimer.AutoReset = false;
                 }
-                timerForReloadThumbnailsFilter.Stop();
-                timerForReloadThumbnailsFilter.Start();
+                searchUpdateTimer.Stop();
+                searchUpdateTimer.Start();
             }
             catch (Exception ex)
             {
             }
         }
 
-        private void TimerForReloadThumbnailsFilter_Elapsed(object sender, ElapsedEventArgs e)
+        private void SearchUpdateTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            reloadThumbnailsListFilter();
+            reloadHistoryListFilter();
         }
 
         /// <summary>
         /// The timer raises Elapsed on a pool thread, so the view refresh is marshalled to the UI
         /// dispatcher.
         /// </summary>
-        private void reloadThumbnailsListFilter()
+        private void reloadHistoryListFilter()
         {
             Application.Current?.Dispatcher?.InvokeAsync(new Action(() =>
             {
@@ -216,9 +216,8 @@ namespace aTubeCatcher.ViewModels
             {
                 try
                 {
-                    var data = await JsonCryptoHelper.DecryptAndDeserializeFromFileAsync<ObservableCollection<LinkHistoryItem>>(file);
+                    historyItems = await JsonCryptoHelper.DecryptAndDeserializeFromFileAsync<ObservableCollection<LinkHistoryItem>>(file);
 
-                    historyItems = data;
                     if (historyItems != null)
                     {
                         historyItems = new ObservableCollection<LinkHistoryItem>(historyItems.OrderByDescending(x => x.date));
@@ -242,10 +241,10 @@ namespace aTubeCatcher.ViewModels
 
             // The filter belongs to the default view of this particular collection instance. It is
             // attached after historyItems has received its final instance.
-            var v = CollectionViewSource.GetDefaultView(historyItems);
-            if (v != null)
+            var view = CollectionViewSource.GetDefaultView(historyItems);
+            if (view != null)
             {
-                v.Filter = UserFilter;
+                view.Filter = UserFilter;
             }
         }
 
@@ -281,8 +280,8 @@ namespace aTubeCatcher.ViewModels
                 {
                     File.Delete(file);
                 }
-                string ss = Newtonsoft.Json.JsonConvert.SerializeObject(historyItems);
-                File.WriteAllText(file, ss);
+                string json = Newtonsoft.Json.JsonConvert.SerializeObject(historyItems);
+                File.WriteAllText(file, json);
             }
             catch (Exception ex)
             {

@@ -14,8 +14,7 @@ namespace aTubeCatcher.Views
         {
             // DataContext is set before InitializeComponent, so bindings resolve against the view
             // model on first load.
-            var vm = new LinkHistoryViewModel();
-            this.DataContext = vm;
+            this.DataContext = new LinkHistoryViewModel();
             InitializeComponent();
             this.Loaded += LinkHistoryView_Loaded;
         }
