@@ -238,7 +238,7 @@ namespace aTubeCatcher
 
             }
         }
-        private void Button_Click(object sender, RoutedEventArgs e)
+        private void ChangeFolderButton_Click(object sender, RoutedEventArgs e)
         {
             try
             {
@@ -277,7 +277,7 @@ namespace aTubeCatcher
         private void ExtendedClosingEventHandler(object sender, DialogClosingEventArgs eventArgs)
         {
         }
-        private void Paste_MouseLeftButtonUp(object sender, RoutedEventArgs e)
+        private void Paste_Click(object sender, RoutedEventArgs e)
         {
             if (Clipboard.ContainsText())
             {

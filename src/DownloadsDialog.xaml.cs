@@ -607,7 +607,7 @@ namespace aTubeCatcher
             }
         }
 
-        private void Button_Click(object sender, RoutedEventArgs e)
+        private void ChangeFolderButton_Click(object sender, RoutedEventArgs e)
         {
             try
             {
@@ -731,7 +731,7 @@ namespace aTubeCatcher
 
         }
 
-        private void Button_Click_1(object sender, RoutedEventArgs e)
+        private void CancelButton_Click(object sender, RoutedEventArgs e)
         {
             try
             {

@@ -27,7 +27,7 @@ namespace aTubeCatcher
             
             this.DataContext = new DownloadsDialogSelectFromListViewModel(mediaList);
         }
-        private void Button_Click(object sender, RoutedEventArgs e)
+        private void SelectAllButton_Click(object sender, RoutedEventArgs e)
         {
             try
             {
@@ -39,7 +39,7 @@ namespace aTubeCatcher
         /// <summary>
         /// Inverts the selection: with items A, B, C and B selected, A and C end up selected.
         /// </summary>
-        private void Button_Click_1(object sender, RoutedEventArgs e)
+        private void InvertSelectionButton_Click(object sender, RoutedEventArgs e)
         {
             try
             {

@@ -199,7 +199,7 @@ namespace aTubeCatcher.Views
 		}
 
 
-		private void Button_Click(object sender, RoutedEventArgs e)
+		private void OkButton_Click(object sender, RoutedEventArgs e)
 		{
 			try
 			{
