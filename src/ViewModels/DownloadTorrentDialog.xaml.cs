@@ -171,8 +171,7 @@ namespace aTubeCatcher.ViewModels
         {
             OpenFileDialog dialog = new OpenFileDialog();
             dialog.Filter = "Torrent Files (*.torrent) |*.torrent";
-            var showDialog = dialog.ShowDialog();
-            if (showDialog == true)
+            if (dialog.ShowDialog() == true)
             {
                 // The picked file is put first, separated by CRLF; when the box was still null the
                 // text ends with a bare CRLF.

@@ -87,10 +87,10 @@ namespace aTubeCatcher.Views
 		bool _httpLimitSpeed;
 		WebDownloader? httpDownloader;
 
-		public DownloadSettings(IGenericDownloader c_downloader)
+		public DownloadSettings(IGenericDownloader item)
 		{
 			DataContext = this;
-			downloader = c_downloader;
+			downloader = item;
 
 			if (downloader is WebDownloader)
 			{

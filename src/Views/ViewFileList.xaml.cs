@@ -141,13 +141,12 @@ namespace aTubeCatcher.Views
         }
 
 
-        private void loadFilesFromTorrentDownloader(TorrentDownloader wd)
+        private void loadFilesFromTorrentDownloader(TorrentDownloader td)
         {
             try
             {
-                if (wd != null)
+                if (td != null)
                 {
-                    var td = wd as TorrentDownloader;
                     var files = td.manager.Files;
                     foreach (var torrentFile in files)
                     {
@@ -183,21 +182,21 @@ namespace aTubeCatcher.Views
             }
         }
 
-        private void loadFilesFromVLCDownloader(VLCDownloader wd)
+        private void loadFilesFromVLCDownloader(VLCDownloader vlcDownloader)
         {
             this.FilesObjectCollection.Clear();
 
-            if (File.Exists(wd.fileInfo.localFilePath))
+            if (File.Exists(vlcDownloader.fileInfo.localFilePath))
             {
-                this.FilesObjectCollection.Add(new YourObject { FilePath = wd.fileInfo.localFilePath, Progress = 100, Size = new FileInfo(wd.fileInfo.localFilePath).Length });
+                this.FilesObjectCollection.Add(new YourObject { FilePath = vlcDownloader.fileInfo.localFilePath, Progress = 100, Size = new FileInfo(vlcDownloader.fileInfo.localFilePath).Length });
             }
-            if (File.Exists(wd.fileInfo.encodedFilePath))
+            if (File.Exists(vlcDownloader.fileInfo.encodedFilePath))
             {
-                this.FilesObjectCollection.Add(new YourObject { FilePath = wd.fileInfo.encodedFilePath, Progress = 100, Size = new FileInfo(wd.fileInfo.encodedFilePath).Length });
+                this.FilesObjectCollection.Add(new YourObject { FilePath = vlcDownloader.fileInfo.encodedFilePath, Progress = 100, Size = new FileInfo(vlcDownloader.fileInfo.encodedFilePath).Length });
             }
-            if (File.Exists(wd.fileInfo.subtitles.localfile))
+            if (File.Exists(vlcDownloader.fileInfo.subtitles.localfile))
             {
-                this.FilesObjectCollection.Add(new YourObject { FilePath = wd.fileInfo.subtitles.localfile, Progress = 100, Size = new FileInfo(wd.fileInfo.subtitles.localfile).Length });
+                this.FilesObjectCollection.Add(new YourObject { FilePath = vlcDownloader.fileInfo.subtitles.localfile, Progress = 100, Size = new FileInfo(vlcDownloader.fileInfo.subtitles.localfile).Length });
             }
         }
 
@@ -270,7 +269,6 @@ namespace aTubeCatcher.Views
         {
             try
             {
-                FileSystemWatcher watcher = (FileSystemWatcher)sender;
                 if (e.ChangeType == WatcherChangeTypes.Changed)
                 {
                     foreach (var item in this.FilesObjectCollection)
