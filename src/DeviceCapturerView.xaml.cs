@@ -361,7 +361,7 @@ namespace aTubeCatcher
         /// Settings are saved after every click, even when the dialog was cancelled, in which case
         /// the unchanged text is written back.
         /// </summary>
-        private void Button_Click(object sender, RoutedEventArgs e)
+        private void ChangeFolderButton_Click(object sender, RoutedEventArgs e)
         {
             try
             {

@@ -209,7 +209,7 @@ namespace aTubeCatcher
             catch (System.Exception) { /*esclude el caso en el  que  el toponimo elegido sea inválido*/ }
         }
 
-        private void Button_Click(object sender, RoutedEventArgs e)
+        private void ChangeFolderButton_Click(object sender, RoutedEventArgs e)
         {
             try { 
             showChangeFolder();//show browse folder

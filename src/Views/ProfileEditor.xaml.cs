@@ -1117,7 +1117,7 @@ namespace aTubeCatcher.Views
 
 
         //// SAVE AS FUNCTIONS
-        private void Button_Click(object sender, RoutedEventArgs e)
+        private void OutputFolderButton_Click(object sender, RoutedEventArgs e)
         {
             try
             {
@@ -1143,7 +1143,7 @@ namespace aTubeCatcher.Views
         /// <summary>
         /// Picks the test input file; only the first selected file is used.
         /// </summary>
-        private void Button_Click_1(object sender, RoutedEventArgs e)
+        private void InputFileButton_Click(object sender, RoutedEventArgs e)
         {
             try
             {
