@@ -347,7 +347,7 @@ namespace aTubeCatcher
 
         }
 
-        private void Carpeta_MouseDown(object sender, MouseButtonEventArgs e)
+        private void Carpeta_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
             try
             {

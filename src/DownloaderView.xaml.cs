@@ -226,7 +226,7 @@ namespace aTubeCatcher
                 Console.WriteLine("Mainwindow.initProfiles() : " + e.Message.ToString());
             }
         }
-        private void Carpeta_MouseDown(object sender, MouseButtonEventArgs e)
+        private void Carpeta_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
             try
             {

@@ -199,7 +199,7 @@ namespace aTubeCatcher
             catch (Exception) { /*esclude el caso en el  que  el toponimo elegido sea inválido*/ }
         }
         
-        private void Carpeta_MouseDown(object sender, MouseButtonEventArgs e)
+        private void Carpeta_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
             try
             {

@@ -189,7 +189,7 @@ namespace aTubeCatcher.ViewModels
             };
         }
 
-        private void Carpeta_MouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        private void Carpeta_MouseLeftButtonUp(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
             try
             {

@@ -44,7 +44,7 @@ namespace aTubeCatcher.Views.VideoConverterControls
             this.DataContext = new ConvertToMp3ControlViewModel();
         }
 
-        private void Carpeta_MouseDown(object sender, MouseButtonEventArgs e)
+        private void Carpeta_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
             try
             {

@@ -22,7 +22,7 @@ namespace aTubeCatcher.Views.VideoConverterControls
         /// <summary>
         /// Empty handler: clicking the folder text on this view does nothing.
         /// </summary>
-        private void Carpeta_MouseDown(object sender, MouseButtonEventArgs e)
+        private void Carpeta_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
         }
     }

@@ -93,7 +93,7 @@ namespace aTubeCatcher.Views.VideoConverterControls
 
         }
 
-        private void Carpeta_MouseDown(object sender, MouseButtonEventArgs e)
+        private void Carpeta_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
             try
             {

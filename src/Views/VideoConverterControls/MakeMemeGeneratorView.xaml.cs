@@ -31,7 +31,7 @@ namespace aTubeCatcher.Views.VideoConverterControls
             this.DataContext = new MakeMemeGeneratorViewModel();
         }
 
-        private void Carpeta_MouseDown(object sender, MouseButtonEventArgs e)
+        private void Carpeta_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
             try
             {

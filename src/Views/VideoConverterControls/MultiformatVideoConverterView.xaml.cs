@@ -27,7 +27,7 @@ public partial class MultiformatVideoConverterView : UserControl
     }
 
 
-    private void Carpeta_MouseDown(object sender, MouseButtonEventArgs e)
+    private void Carpeta_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
     {
         try
         {

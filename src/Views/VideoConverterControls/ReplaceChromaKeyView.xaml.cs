@@ -16,7 +16,7 @@ public partial class ReplaceChromaKeyView : UserControl
     /// Exceptions from opening the folder in Explorer are swallowed, so a bad folder path has no
     /// visible effect.
     /// </summary>
-    private void Carpeta_MouseDown(object sender, MouseButtonEventArgs e)
+    private void Carpeta_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
     {
         try
         {

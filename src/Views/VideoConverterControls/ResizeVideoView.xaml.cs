@@ -29,7 +29,7 @@ public partial class ResizeVideoView : UserControl
     /// <summary>
     /// Any failure opening the output folder in Explorer is swallowed.
     /// </summary>
-    private void Carpeta_MouseDown(object sender, MouseButtonEventArgs e)
+    private void Carpeta_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
     {
         try
         {

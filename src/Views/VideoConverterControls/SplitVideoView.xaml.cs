@@ -25,7 +25,7 @@ public partial class SplitVideoView : UserControl
         DataContext = new SplitVideoViewModel();
     }
 
-    private void Carpeta_MouseDown(object sender, MouseButtonEventArgs e)
+    private void Carpeta_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
     {
         try
         {
