@@ -241,7 +241,7 @@ namespace aTubeCatcher
             }
         }
 
-        private void OutputFolderButton_Click(object sender, RoutedEventArgs e)
+        private void ChangeFolderButton_Click(object sender, RoutedEventArgs e)
         {
             try
             {

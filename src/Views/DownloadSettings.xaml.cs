@@ -87,10 +87,10 @@ namespace aTubeCatcher.Views
 		bool _httpLimitSpeed;
 		WebDownloader? httpDownloader;
 
-		public DownloadSettings(IGenericDownloader item)
+		public DownloadSettings(IGenericDownloader downloader)
 		{
 			DataContext = this;
-			downloader = item;
+			this.downloader = downloader;
 
 			if (downloader is WebDownloader)
 			{
