@@ -173,9 +173,17 @@ namespace aTubeCatcher
                 getPercent = 1;
                 status = mediaStatus.seeding;
             }
-            else
+            else if (running)
             {
                 Task.Run(FinishWithoutSeeding);
+            }
+            else
+            {
+                // Stopped by the engine's shutdown, which is still going through its torrents:
+                // the torrent stays in the engine.
+                isIndeterminateProgress = false;
+                getPercent = 1;
+                status = mediaStatus.downloaded;
             }
         }
 
