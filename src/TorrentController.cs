@@ -304,7 +304,9 @@ namespace aTubeCatcher
                     });
                 }
                 else
+                {
                     engine.Value.RemoveAsync(torrent);
+                }
                 torrents.Remove(torrent);
             }
             catch (Exception ex)

@@ -255,7 +255,9 @@ namespace aTubeCatcher.DownloaderEngine.HLS
 
                     M3U8MediaSegment segment;
                     lock (mediaPlaylist.MediaSegments)
+                    {
                         segment = mediaPlaylist.MediaSegments[currentSegmentNumber];
+                    }
                     segment.localFilePath = Path.Combine(localPath, $"aTube_Segment_{randomFileName}_{currentSegmentNumber + 1}.ts");
 
                     var downloadTask = DownloadSegment(segment, cts.Token, mediaPlaylist, mediaUrl);
@@ -301,7 +303,7 @@ namespace aTubeCatcher.DownloaderEngine.HLS
                 // Finished VOD content stops the loop, and so does an end list once the segments the
                 // timer added with it are taken or the time limit is reached; otherwise it waits for
                 // more live segments.
-                if (mediaPlaylist.HasXEndListPresent && (currentSegmentNumber >= mediaPlaylist.MediaSegments.Count || maxSecondsToRecordForLiveStreams > 0 && RecordedTime >= maxSecondsToRecordForLiveStreams) || mediaPlaylist.Type.Equals("VOD"))
+                if (mediaPlaylist.HasXEndListPresent && (currentSegmentNumber >= mediaPlaylist.MediaSegments.Count || (maxSecondsToRecordForLiveStreams > 0 && RecordedTime >= maxSecondsToRecordForLiveStreams)) || mediaPlaylist.Type.Equals("VOD"))
                 {
                     break;
                 }
