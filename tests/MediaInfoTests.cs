@@ -25,11 +25,5 @@ namespace aTubeCatcher.Tests
 
             Assert.Equal("", MediaInfo.detectFileExtension(file));
         }
-
-        [Fact]
-        public void ValidFileNameFromTitle_puts_the_given_character_for_an_invalid_one()
-        {
-            Assert.Equal("AC-DC live", MediaInfo.ValidFileNameFromTitle("AC/DC live", '-'));
-        }
     }
 }

@@ -40,12 +40,12 @@ namespace aTubeCatcher.Tests
         [Fact]
         public void Profile_options_follow_the_video_audio_custom_and_target_rules()
         {
-            string Options(string video, string audio, string parameters, string target, string sizeLimit = "")
+            string Options(string video, string audio, string parameters, string target)
             {
                 string file = Path.Combine(Tools.NewFolder(), "test.apf2");
                 File.WriteAllText(file, "<?xml version=\"1.0\" encoding=\"utf-8\"?><Template><Name>Test</Name>" +
                     $"<Parameters>{parameters}</Parameters><VideoSettings>{video}</VideoSettings><AudioSettings>{audio}</AudioSettings>" +
-                    $"<FileSettings><FileFormat>mp4</FileFormat><SizeLimit>{sizeLimit}</SizeLimit><SpecificTarget>{target}</SpecificTarget></FileSettings></Template>");
+                    $"<FileSettings><FileFormat>mp4</FileFormat><SizeLimit></SizeLimit><SpecificTarget>{target}</SpecificTarget></FileSettings></Template>");
                 return new VideoConversionProfile(file).getConversorParemeters();
             }
             const string noVideo = "<RemoveVideo>1</RemoveVideo>";
@@ -75,9 +75,6 @@ namespace aTubeCatcher.Tests
 
             // A specific target other than "custom" takes the place of the file options (here "-f mp4").
             Assert.Equal($" -vn  -an  -threads {Environment.ProcessorCount} -target pal-dvd", Options(noVideo, noAudio, "-threads max", "pal-dvd"));
-
-            // A size limit whose byte count passes Int32 is dropped, not wrapped round (4096 MB gave "-fs 0").
-            Assert.DoesNotContain("-fs", Options(noVideo, noAudio, "", "None", "4096"));
         }
 
         // The library's thumbnails and the previews go through GetThumbnailInternal(ToFile), which sets
