@@ -626,12 +626,12 @@ namespace aTubeCatcher
                                 if (archivosLibreria.Count > 0)
                                 {
                                     var po = new ParallelOptions();
-                                    // Thumbnail generation runs over a copy of the list, at most
-                                    // four items at a time, and stops being scheduled when the
-                                    // token is cancelled.
+                                    // Thumbnail generation runs over a copy of the list, taken on
+                                    // the UI thread, at most four items at a time, and stops
+                                    // being scheduled when the token is cancelled.
                                     po.MaxDegreeOfParallelism = 4;
                                     po.CancellationToken = cancelToken.Token;
-                                    Parallel.ForEach(archivosLibreria.ToList(), po, x =>
+                                    Parallel.ForEach(Application.Current?.Dispatcher?.Invoke(() => archivosLibreria.ToList()), po, x =>
                                     {
                                         ThumbnailGenerator.loadThumbnail(cancelToken.Token, x).Wait();
                                     });
