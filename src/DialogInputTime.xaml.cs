@@ -12,9 +12,9 @@ namespace aTubeCatcher
         public DialogInputTime()
         {
             InitializeComponent();
-            // The length starts at 00:00:00 for the user to edit. Starting with a value keeps the
-            // limit button enabled, so that clicking it moves the focus out of the picker, which
-            // then reads the typed time before the click closes the dialog.
+            // The length starts at 00:00:00 for the user to edit. Clicking the limit button moves the
+            // focus out of the picker, which then reads the typed time before the click closes the
+            // dialog.
             LimitTimePicker.SelectedTime = DateTime.Today;
         }
     }

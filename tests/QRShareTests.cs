@@ -52,7 +52,7 @@ namespace aTubeCatcher.Tests
             }
             finally
             {
-                // The dialog stops it from its OK button and from Unloaded.
+                // As the dialog's OK button stops it.
                 server.StopServer();
             }
 
