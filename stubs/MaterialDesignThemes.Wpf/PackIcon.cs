@@ -1,71 +1,11 @@
-// Stand-in for the MaterialDesignThemes.Wpf library: PackIcon and PackIconKind. The icon art is not
-// rebuilt: an icon takes its place and size and draws nothing visible.
+// Stand-in for the MaterialDesignThemes.Wpf library: PackIcon. The icon art is not rebuilt: an icon
+// takes its place and size and draws nothing visible.
 using System.Windows;
 using System.Windows.Controls;
 using Size = System.Windows.Size;
 
 namespace MaterialDesignThemes.Wpf
 {
-    /// <summary>
-    /// The icon names the program uses in code, in XAML and as strings bound to Kind. Numeric casts
-    /// such as (PackIconKind)6918 compile but name no member here.
-    /// </summary>
-    public enum PackIconKind
-    {
-        Autorenew,
-        Bookmark,
-        BugReplay,
-        Calendar,
-        Camera,
-        Cast,
-        Cellphone,
-        Clock,
-        ClockWarning,
-        Close,
-        ContentCopy,
-        ContentCutOutline,
-        ContentPaste,
-        DeleteOutline,
-        DotsVertical,
-        Download,
-        EmoticonOutline,
-        File,
-        FileRemoveOutline,
-        FileSearch,
-        FlagOutline,
-        Folder,
-        FolderHome,
-        FolderOpenOutline,
-        FolderOutline,
-        FormatAnnotationPlus,
-        HandsPray,
-        History,
-        Microphone,
-        MusicNoteOutline,
-        MusicNoteSwapOutline,
-        OpenInNew,
-        Pause,
-        Pencil,
-        Play,
-        PlayCircleOutline,
-        PlaylistEdit,
-        Qrcode,
-        Rotate3dVariant,
-        ScissorsCuttingOutline,
-        Settings,
-        SettingsOutline,
-        Stop,
-        StopCircleOutline,
-        Television,
-        TickCircle,
-        TimerSandFull,
-        TransformationOutline,
-        TrayArrowDown,
-        Vacuum,
-        VideoMoeMinus,
-        VideoSwitchOutline,
-    }
-
     /// <summary>
     /// A blank placeholder for an icon: 16 x 16 unless Width/Height say otherwise. Kind takes enum
     /// values or, from XAML and bindings, their names as strings.

@@ -4,7 +4,7 @@ using System.IO;
 
 namespace System.Drawing
 {
-    public class Image : IDisposable
+    public class Image
     {
         private byte[] encoded = Array.Empty<byte>();
 
@@ -20,7 +20,6 @@ namespace System.Drawing
 
         public void Save(string filename, Imaging.ImageFormat format) => File.WriteAllBytes(filename, encoded);
 
-        public void Dispose() { }
     }
 
     public class Bitmap : Image

@@ -25,52 +25,17 @@ namespace System.Windows
 
     public enum FlowDirection { }
 
-    public class DependencyObject
-    {
-        private readonly Collections.Generic.Dictionary<DependencyProperty, object> values = new();
-        public object GetValue(DependencyProperty property) => values.TryGetValue(property, out object value) ? value : null;
-        public void SetValue(DependencyProperty property, object value) => values[property] = value;
-    }
-
-    public class DependencyProperty
-    {
-        public static DependencyProperty Register(string name, Type propertyType, Type ownerType, PropertyMetadata metadata)
-            => new DependencyProperty();
-    }
-
-    public class PropertyMetadata
-    {
-        public PropertyMetadata(object defaultValue) { }
-    }
-
-    public class FrameworkPropertyMetadata : PropertyMetadata
-    {
-        public FrameworkPropertyMetadata(object defaultValue) : base(defaultValue) { }
-    }
-
-    public class FrameworkElement : DependencyObject
-    {
-        protected virtual Size MeasureOverride(Size availableSize) => availableSize;
-    }
-
-    public struct Size
-    {
-        public Size(double width, double height) { Width = width; Height = height; }
-        public double Width { get; }
-        public double Height { get; }
-    }
-
     public enum MessageBoxButton { }
 
     public enum MessageBoxImage { }
 
-    public enum MessageBoxResult { None }
+    public enum MessageBoxResult { }
 
     /// <summary>No one is there to answer: every box returns the default result.</summary>
     public static class MessageBox
     {
         public static MessageBoxResult Show(string messageBoxText, string caption, MessageBoxButton button, MessageBoxImage icon)
-            => MessageBoxResult.None;
+            => default;
         public static MessageBoxResult Show(string messageBoxText, string caption, MessageBoxButton button, MessageBoxImage icon, MessageBoxResult defaultResult)
             => defaultResult;
     }

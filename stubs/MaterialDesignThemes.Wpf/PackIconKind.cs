@@ -1,0 +1,63 @@
+// Stand-in for the MaterialDesignThemes.Wpf library: PackIconKind, the names of the icons.
+namespace MaterialDesignThemes.Wpf
+{
+    /// <summary>
+    /// The icon names the program uses in code, in XAML and as strings bound to Kind. Numeric casts
+    /// such as (PackIconKind)6918 compile but name no member here.
+    /// </summary>
+    public enum PackIconKind
+    {
+        Autorenew,
+        Bookmark,
+        BugReplay,
+        Calendar,
+        Camera,
+        Cast,
+        Cellphone,
+        Clock,
+        ClockWarning,
+        Close,
+        ContentCopy,
+        ContentCutOutline,
+        ContentPaste,
+        DeleteOutline,
+        DotsVertical,
+        Download,
+        EmoticonOutline,
+        File,
+        FileRemoveOutline,
+        FileSearch,
+        FlagOutline,
+        Folder,
+        FolderHome,
+        FolderOpenOutline,
+        FolderOutline,
+        FormatAnnotationPlus,
+        HandsPray,
+        History,
+        Microphone,
+        MusicNoteOutline,
+        MusicNoteSwapOutline,
+        OpenInNew,
+        Pause,
+        Pencil,
+        Play,
+        PlayCircleOutline,
+        PlaylistEdit,
+        Qrcode,
+        Rotate3dVariant,
+        ScissorsCuttingOutline,
+        Settings,
+        SettingsOutline,
+        Stop,
+        StopCircleOutline,
+        Television,
+        TickCircle,
+        TimerSandFull,
+        TransformationOutline,
+        TrayArrowDown,
+        Vacuum,
+        VideoMoeMinus,
+        VideoSwitchOutline,
+    }
+}
